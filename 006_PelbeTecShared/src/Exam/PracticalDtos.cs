@@ -1,0 +1,20 @@
+namespace PelbeTec.Shared.Exam;
+
+public sealed record PracticalTemplateDto(string Name, string Url);
+
+public sealed record PracticalFolderDto(
+    int QuestionId,
+    string FolderName,
+    IReadOnlyList<PracticalTemplateDto> Templates);
+
+/// <summary>
+/// Equality compares these lists by reference, so separately built equal lists make sessions
+/// unequal.
+/// </summary>
+public sealed record PracticalSessionDto(
+    string Token,
+    int AutosaveSec,
+    int MaxFileMb,
+    IReadOnlyList<string> IgnorePatterns,
+    IReadOnlyList<PracticalFolderDto> Folders,
+    IReadOnlyList<string> ProcessBlacklist);
