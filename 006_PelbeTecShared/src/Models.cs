@@ -26,4 +26,7 @@ public sealed record BatchAck(long ServerSeq, int Received, int RetryAfterMs = 0
 public sealed record TimeSyncResult(long ClientSendTicks, long ServerUtcTicks);
 
 // Language — a supported language code and its native name (entries of Loc.Supported).
-public sealed record LanguageInfo(string Code, string NativeName);
+public sealed record LanguageInfo(string Code, string NativeName)
+{
+    public string DisplayName => NativeName;
+}

@@ -30,7 +30,7 @@ public static class Track
     }
 
     /// <summary>Inicializē klientu vienu reizi palaišanas laikā.</summary>
-    public static void Init(TelemetryContext ctx, string dbPath, bool enabled = true)
+    public static void Init(TelemetryContext ctx, string dbPath, bool enabled = true, bool echoToConsole = false)
     {
         // A second Init is ignored even with a different context, so the app, errors-only mode and
         // database path of the first call stay fixed.
@@ -40,7 +40,7 @@ public static class Track
             _enabled = enabled;
             // Only an App of "client", in any letter case, turns on errors-only mode.
             _errorsOnly = string.Equals(ctx.App, "client", StringComparison.OrdinalIgnoreCase);
-            _queue = new TelemetryQueue(dbPath, ctx);
+            _queue = new TelemetryQueue(dbPath, ctx) { Echo = echoToConsole };
             // The flusher reads _enabled through this delegate on each use, so later changes to
             // Enabled take effect without restarting it.
             _flusher = new TelemetryFlusher(_queue, ctx, () => _enabled);

@@ -14,7 +14,17 @@ public enum QuestionType : byte
     Matching,
     Paragraph,
     Choices,
-    AllTypes
+    AllTypes,
+
+    // Other names the callers use for the same values (no new values).
+    TrueFalse = YesNo, DUNGSAI = YesNo, Judgement = YesNo,
+    PHANTUAN_OR = SingleChoice, IMAGE = SingleChoice, GraphicChoice = SingleChoice,
+    MultipleChoice = MultipleChoices, PHANTUAN_MANY = MultipleChoices, MultiSelect = MultipleChoices,
+    MultiChoiceMixed = MultipleChoices, Ordering = MultipleChoices,
+    Fill = FillText, FILL = FillText, FillBlank = FillText, ShortAnswer = FillText,
+    TUDUAN = Essay, Other = Essay,
+    GHEPCAU = Matching, MatchSource = Matching, MatrixChoice = Matching,
+    DOANVAN = Paragraph, Group = Paragraph, MatrixWithChildren = Paragraph
 }
 
 public enum ScoreRoundingRule : byte { Digits, Round25, Round50 }
@@ -29,7 +39,11 @@ public enum ExamDisplayMode : byte
     ByPart,
     ByQuestion,
     ByPartTimed,
-    ByQuestionTimed
+    ByQuestionTimed,
+
+    // Names the server's catalog uses for the same values.
+    FreeAcrossParts = All, Sequential = ByPart, AdoptFull = ByQuestion,
+    PartTimed = ByPartTimed, StepAcross = ByQuestionTimed
 }
 
 /// <summary>Student-facing result visibility mode.</summary>
