@@ -13,7 +13,9 @@ public sealed class ServerDiscoveryClient
         // Binding to port 0 lets the OS pick a free port; replies come back to it.
         udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
         udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
-        var broadcast = new IPEndPoint(IPAddress.Broadcast, 45454);
+        // PELBETEC_DISCOVERY_HOST points the request at one host (127.0.0.1 on a single machine).
+        var host = Environment.GetEnvironmentVariable("PELBETEC_DISCOVERY_HOST");
+        var broadcast = new IPEndPoint(string.IsNullOrWhiteSpace(host) ? IPAddress.Broadcast : IPAddress.Parse(host), 45454);
         var discover = DiscoveryProtocol.EncodeDiscover();
 
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
