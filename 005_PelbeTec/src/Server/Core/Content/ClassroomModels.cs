@@ -122,6 +122,15 @@ public sealed class CandidateRecord
     /// an empty value cannot be told apart from a code that was stored as empty.
     /// </summary>
     public string StudentCode { get; set; } = "";
+
+    /// <summary>The linked student's code, under the name seating sorts by.</summary>
+    public string Code => StudentCode;
+
+    /// <summary>Writes a graded paper's raw score, maximum, converted score and percent at once.</summary>
+    public PelbeTec.Server.Core.Scoring.PaperStats Result
+    {
+        set { RawScore = value.Raw; RawMax = value.RawMax; Score = value.Converted; Percent = value.Percent; }
+    }
 }
 
 /// <summary>

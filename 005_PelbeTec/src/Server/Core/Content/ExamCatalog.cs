@@ -290,8 +290,8 @@ public sealed class ExamCatalog
     /// <summary>Chế độ hiển thị thực tế trên màn hình thí sinh.</summary>
     public static ExamDisplayMode EffectiveMode(int layout, int timingScope) => timingScope switch
     {
-        1 => ExamDisplayMode.StepAcross,                         // giờ theo câu
-        2 => ExamDisplayMode.PartTimed,                          // giờ theo phần
+        1 => ExamDisplayMode.PartTimed,                          // giờ theo phần
+        2 => ExamDisplayMode.StepAcross,                         // giờ theo câu
         _ => layout switch                                       // theo cột Layout
         {
             1 => ExamDisplayMode.Sequential,        // Next part only

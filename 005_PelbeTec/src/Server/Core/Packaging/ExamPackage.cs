@@ -127,22 +127,22 @@ public static class ExamPackage
         return new PackageData(examName, subjects, rooms, tests, questions, candidates, students);
     }
 
-    private static async Task WriteEntry(ZipArchive zip, string name, byte[] bytes)
+    internal static async Task WriteEntry(ZipArchive zip, string name, byte[] bytes)
     {
         var entry = zip.CreateEntry(name, CompressionLevel.Optimal);
         await using var stream = entry.Open();
         await stream.WriteAsync(bytes);
     }
 
-    private static byte[] ReadEntry(ZipArchive zip, string name) =>
+    internal static byte[] ReadEntry(ZipArchive zip, string name) =>
         ReadEntryBytes(zip.GetEntry(name) ?? throw new InvalidDataException(Loc.F("core.package_is_missing", name)));
 
-    private static byte[] ReadEntryBytes(ZipArchiveEntry entry)
+    internal static byte[] ReadEntryBytes(ZipArchiveEntry entry)
     {
         using var stream = entry.Open(); using var ms = new MemoryStream(); stream.CopyTo(ms); return ms.ToArray();
     }
 
-    private static byte[] Encrypt(byte[] plain, string password)
+    internal static byte[] Encrypt(byte[] plain, string password)
     {
         // Each call draws a fresh 16-byte salt, so the manifest, the data blob and every asset get
         // their own derived key. The output is salt (16) + IV (16) + ciphertext. With the default
@@ -159,7 +159,7 @@ public static class ExamPackage
         return salt.Concat(aes.IV).Concat(cipher).ToArray();
     }
 
-    private static byte[] Decrypt(byte[] blob, string password)
+    internal static byte[] Decrypt(byte[] blob, string password)
     {
         // These offsets mirror the layout Encrypt writes, so the blob must be at least 32 bytes
         // long.

@@ -44,7 +44,7 @@ public sealed partial class ExamRepository : IDisposable
             // one option list lines up across all of them.
             await CloneQuestionAsync(c, tx, srcChild, newParent,
                 shuffleAnswers && !sharedOpts, rnd, nextQid, nextAid,
-                forcedAnswerRowPositions: sharedOpts ? sharedOrder : null);
+                answerOrder: sharedOpts ? sharedOrder : null);
         }
         return newParent;
     }

@@ -1,8 +1,6 @@
 using Dapper;
 using PelbeTec.Shared;
-using PelbeTec.Server.Core.Telemetry;
 using Microsoft.Data.Sqlite;
-using PelbeTec.Server.Core.Utilities;
 
 namespace PelbeTec.Server.Core.Persistence;
 

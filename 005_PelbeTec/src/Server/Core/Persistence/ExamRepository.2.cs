@@ -1,5 +1,4 @@
 using Dapper;
-using PelbeTec.Server.Core.Payloads;
 using Microsoft.Data.Sqlite;
 namespace PelbeTec.Server.Core.Persistence;
 /// <summary>

@@ -9,7 +9,6 @@ using Dapper;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using PelbeTec.Server.Core.Contracts;
 using Microsoft.Data.Sqlite;
 
 namespace PelbeTec.Server.Core.Persistence

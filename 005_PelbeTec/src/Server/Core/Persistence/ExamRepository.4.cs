@@ -11,7 +11,7 @@ public sealed partial class ExamRepository : IDisposable
 {
     /// <summary>Nạp dữ liệu mẫu cho kiểm thử tải. TẤT CẢ thay đổi nằm trong MỘT giao dịch: thành công hoàn toàn hoặc
     /// không thay đổi gì (kiểm tra CountSubjectsAsync() chạy trước giao dịch và khóa ghi mang suốt giao dịch).</summary>
-    public async Task SeedLoadAsync(int subjectCount, int perSubject, CancellationToken ct = default)
+    public async Task SeedLoadAsync(int subjectCount = 2, int perSubject = 20, CancellationToken ct = default)
     {
         if (_writeConn is null) throw new InvalidOperationException("InitializeAsync has not been called.");
         using var wl = await WriteLockAsync(ct);

@@ -3,7 +3,6 @@ using System.Data.Common;
 using System.Text.Json;
 using ClosedXML.Excel;
 using Dapper;
-using PelbeTec.Server.Core.Infrastructure;
 using Microsoft.Data.Sqlite;
 
 namespace PelbeTec.Server.Core.Persistence;

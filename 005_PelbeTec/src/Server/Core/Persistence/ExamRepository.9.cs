@@ -1,8 +1,6 @@
 using System.Data;
 using System.Security.Cryptography;
 using Dapper;
-using PelbeTec.Server.Core.Exam.Models;
-using PelbeTec.Server.Core.Models;
 using Microsoft.Data.Sqlite;
 
 namespace PelbeTec.Server.Core.Persistence;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Dapper;
-using PelbeTec.Shared.Domain;
 
 namespace PelbeTec.Server.Core.Persistence;
 
@@ -77,8 +76,8 @@ public sealed partial class ExamRepository
         string? fixedValue,
         int randomLength,
         bool overwrite,
-        IReadOnlyList<int>? studentIds,
-        IReadOnlyList<long>? candidateIds,
+        IReadOnlyList<int>? studentIds = null,
+        IReadOnlyList<long>? candidateIds = null,
         CancellationToken ct = default)
     {
         using var gate = await WriteLockAsync(ct);
