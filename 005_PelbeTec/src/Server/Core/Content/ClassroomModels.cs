@@ -127,7 +127,7 @@ public sealed class CandidateRecord
     public string Code => StudentCode;
 
     /// <summary>Writes a graded paper's raw score, maximum, converted score and percent at once.</summary>
-    public PelbeTec.Server.Core.Scoring.PaperStats Result
+    public PaperStats Result
     {
         set { RawScore = value.Raw; RawMax = value.RawMax; Score = value.Converted; Percent = value.Percent; }
     }

@@ -35,7 +35,7 @@ public static class QtiImportHelper
             using var ms = new MemoryStream();
             fileStream.CopyTo(ms);
             // The bytes are always decoded as UTF-8, whatever encoding the XML declaration names.
-            var xml = Encoding.UTF8.GetString(ms.ToArray());
+            var xml = Encoding.UTF8.GetString(ms.ToArray()).TrimStart('\uFEFF');
             ParseSingleXml(XDocument.Parse(xml), null, result);
         }
 
@@ -90,7 +90,7 @@ public static class QtiImportHelper
                 using var s = entry.Open();
                 using var ms = new MemoryStream();
                 s.CopyTo(ms);
-                loaded[entry.FullName] = XDocument.Parse(Encoding.UTF8.GetString(ms.ToArray()));
+                loaded[entry.FullName] = XDocument.Parse(Encoding.UTF8.GetString(ms.ToArray()).TrimStart('\uFEFF'));
             }
             catch (Exception ex) { result.Warnings.Add(Loc.F("core.could_not_read_xml", entry.FullName, ex.Message)); }
         }

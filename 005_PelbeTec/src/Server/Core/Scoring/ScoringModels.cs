@@ -24,7 +24,4 @@ public enum ItemQuality
     Normal = Excellent, Neutral = Acceptable
 }
 
-/// <summary>A graded paper: raw points, their maximum, the converted score and the percent.</summary>
-public readonly record struct PaperStats(double Raw, double RawMax, double Converted, double Percent);
-
 public sealed record ReliabilityResult(double? Alpha, double?[] AlphaIfDeleted, double TotalMean, double TotalSd);
