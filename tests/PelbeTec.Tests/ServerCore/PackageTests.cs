@@ -92,9 +92,9 @@ public class PackageTests
     {
         var store = await StoreAsync();
         var parsed = (await store.ParseQtiAsync(QtiZip())).Test;
-        var id = await store.SaveParsedAsync(parsed, "Geography 1", "Geography", "Geography 1", DateTime.UtcNow);
+        var id = await store.SaveParsedAsync(parsed, "Địa lý 1", "Địa lý", "Địa lý 1", DateTime.UtcNow);
 
-        var listed = Assert.Single(await store.ListAsync("geo"));
+        var listed = Assert.Single(await store.ListAsync("đỊA"));
         Assert.Equal((id, 1, 1d), (listed.Id, listed.QuestionCount, listed.MaxScore));
         Assert.Empty(await store.ListAsync("history"));
 

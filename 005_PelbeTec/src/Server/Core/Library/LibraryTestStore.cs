@@ -31,17 +31,20 @@ public sealed partial class LibraryTestStore
         return c;
     }
 
-    /// <summary>Tests whose name or subject label contains <paramref name="search"/>, newest first.</summary>
+    /// <summary>Tests whose name or subject label contains <paramref name="search"/> (any case), newest first.</summary>
     public async Task<IReadOnlyList<LibTestInfo>> ListAsync(string? search = null)
     {
         await using var c = await OpenAsync();
-        var s = string.IsNullOrWhiteSpace(search) ? null : "%" + search.Trim() + "%";
         var rows = await c.QueryAsync(
-            "SELECT id,name,subject_label,question_count,max_score,created_utc FROM lib_test " +
-            "WHERE @s IS NULL OR name LIKE @s OR subject_label LIKE @s ORDER BY created_utc DESC, id DESC;", new { s });
-        return rows.Select(r => new LibTestInfo((int)(long)r.id, (string)r.name, (string?)r.subject_label,
+            "SELECT id,name,subject_label,question_count,max_score,created_utc FROM lib_test ORDER BY created_utc DESC, id DESC;");
+        var list = rows.Select(r => new LibTestInfo((int)(long)r.id, (string)r.name, (string?)r.subject_label,
             (int)(long)r.question_count, (double)r.max_score,
-            DateTime.Parse((string)r.created_utc, null, System.Globalization.DateTimeStyles.RoundtripKind))).ToList();
+            DateTime.Parse((string)r.created_utc, null, System.Globalization.DateTimeStyles.RoundtripKind)));
+        var s = search?.Trim();
+        if (!string.IsNullOrEmpty(s))
+            list = list.Where(t => t.Name.Contains(s, StringComparison.OrdinalIgnoreCase)
+                                   || (t.SubjectLabel ?? "").Contains(s, StringComparison.OrdinalIgnoreCase));
+        return list.ToList();
     }
 
     public async Task<ImportTest?> LoadAsync(int id)
