@@ -73,3 +73,6 @@ public sealed class LanguageKeywords
     // MATCHING
     public string[] MatchingHeaders = new string[0];
 }
+
+/// <summary>The kind of part a heading names (the keys of <see cref="LanguageKeywords"/>).</summary>
+public enum PartKind { Choice, TrueFalse, ShortAnswer, Essay }

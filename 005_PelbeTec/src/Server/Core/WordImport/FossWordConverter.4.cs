@@ -241,7 +241,7 @@ public static partial class FossWordConverter
         public Table? FindQuestionTable(WordprocessingDocument doc)
         {
             var body = doc.MainDocumentPart!.Document!.Body!;
-            var tables = body.Elements<Table>().Where(t => t.Descendants<DeletedRun>().Any()).ToList();
+            var tables = body.Elements<Table>().ToList();
             foreach (var table in tables)
             {
                 // Headers are read from the first row only, cleaned and lower-cased before
@@ -382,12 +382,12 @@ public static partial class FossWordConverter
                 return BuildMatching(code, cell, qtype);
 
             if (qtype is "PR" or "MPR" or "DVT" or "ĐVT")
-                return new ImportQuestion { QuestionType = (byte)QuestionType.Group, Code = code,
+                return new ImportQuestion { QuestionType = (sbyte)QuestionType.Group, Code = code,
                     HtmlContent = CellHtml(cell), Score = 1f, MixChildren = qtype != "PR" };
 
             if (qtype is "RW" or "VL")
             {
-                var rw = new ImportQuestion { QuestionType = (byte)QuestionType.MultiChoiceMixed, Code = code, Score = 1f, DisplayType = 7 };
+                var rw = new ImportQuestion { QuestionType = (sbyte)QuestionType.MultiChoiceMixed, Code = code, Score = 1f, DisplayType = 7 };
                 var n = 0;
                 // The cell's plain text is split on '/'. Every part is a correct answer worth 1,
                 // and empty parts are dropped.
@@ -402,7 +402,7 @@ public static partial class FossWordConverter
 
             if (qtype is "FILL" or "DT" or "3")
             {
-                var fi = new ImportQuestion { QuestionType = (byte)QuestionType.Fill, Code = code, HtmlContent = stem0, Score = 1f, Note = note };
+                var fi = new ImportQuestion { QuestionType = (sbyte)QuestionType.Fill, Code = code, HtmlContent = stem0, Score = 1f, Note = note };
                 var j = 0;
                 // Each option may list alternatives separated by '|'. Each becomes a separate
                 // correct answer.
@@ -417,7 +417,7 @@ public static partial class FossWordConverter
 
             if (qtype is "TL" or "ES" or "TH" or "RC" or "ESSAY" or "TULUAN" or "4" || WordKeywords.IsEssayTypeToken(qtype))
             {
-                var essay = new ImportQuestion { QuestionType = (byte)QuestionType.Essay, Code = code,
+                var essay = new ImportQuestion { QuestionType = (sbyte)QuestionType.Essay, Code = code,
                     HtmlContent = stem0.Length > 0 ? stem0 : SliceHtml(tokens, 0, Proj(tokens).Length),
                     Score = 1f, DisplayType = qtype == "TH" ? (sbyte)5 : qtype == "RC" ? (sbyte)2 : (sbyte)0, Note = note };
                 var points = EssayScores(key);
@@ -434,7 +434,7 @@ public static partial class FossWordConverter
             if (qtype is "ĐS" or "DS" or "TF" or "2")
             {
                 var (tfStem, tfOpts) = SplitOptions(tokens, ReTfMarker);
-                var q2 = new ImportQuestion { QuestionType = (byte)QuestionType.TrueFalse, Code = code,
+                var q2 = new ImportQuestion { QuestionType = (sbyte)QuestionType.TrueFalse, Code = code,
                     HtmlContent = tfStem, Score = 1f, Note = note };
                 for (var i = 0; i < tfOpts.Count; i++)
                     q2.Answers.Add(new ImportAnswer { HtmlContent = tfOpts[i].text,
@@ -442,7 +442,7 @@ public static partial class FossWordConverter
                 return q2;
             }
 
-            var q = new ImportQuestion { QuestionType = (byte)QuestionType.SingleChoice, Code = code, HtmlContent = stem0, Score = 1f, Note = note };
+            var q = new ImportQuestion { QuestionType = (sbyte)QuestionType.SingleChoice, Code = code, HtmlContent = stem0, Score = 1f, Note = note };
             var keyLetters = KeyLetters(key);
             for (var i = 0; i < opts.Count; i++)
             {
@@ -450,7 +450,7 @@ public static partial class FossWordConverter
                 q.Answers.Add(new ImportAnswer { HtmlContent = opts[i].text, IsCorrected = answer, IsFixed = opts[i].fixedMark, Score = answer ? 1 : 0, DisplayIndex = i });
             }
             // More than one correct letter turns a single-choice question into multi-choice.
-            if (q.Answers.Count(a => a.IsCorrected) > 1) q.QuestionType = (byte)QuestionType.MultiChoiceMixed;
+            if (q.Answers.Count(a => a.IsCorrected) > 1) q.QuestionType = (sbyte)QuestionType.MultiChoiceMixed;
             return q;
         }
 
@@ -458,7 +458,7 @@ public static partial class FossWordConverter
         {
             // The "-2" variants get display type 8, the others 6.
             var four = qtype is "MC-2" or "GD-2" or "GĐ-2";
-            var q = new ImportQuestion { QuestionType = (byte)QuestionType.MatchSource, Code = code, HtmlContent = CellHtml(cell),
+            var q = new ImportQuestion { QuestionType = (sbyte)QuestionType.MatchSource, Code = code, HtmlContent = CellHtml(cell),
                 Score = 1f, DisplayType = (sbyte)(four ? 8 : 6) };
 
             var inner = cell.Descendants<Table>().FirstOrDefault(); // inner table: reference code, prompt, matching answer
@@ -482,7 +482,7 @@ public static partial class FossWordConverter
             for (var r = 0; r < refs.Count; r++)
             {
                 if (string.IsNullOrWhiteSpace(refs[r].code)) continue; // rows without a reference code only add a choice
-                var child = new ImportQuestion { QuestionType = (byte)QuestionType.SingleChoice, Code = refs[r].code, HtmlContent = refs[r].html, Score = 1f };
+                var child = new ImportQuestion { QuestionType = (sbyte)QuestionType.SingleChoice, Code = refs[r].code, HtmlContent = refs[r].html, Score = 1f };
                 for (var i = 0; i < choices.Count; i++)
                     child.Answers.Add(new ImportAnswer { HtmlContent = choices[i], IsCorrected = i == r, Score = i == r ? 1 : 0, DisplayIndex = i });
                 q.InverseParent.Add(child);
