@@ -11,6 +11,8 @@ using A = DocumentFormat.OpenXml.Drawing;
 using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using M = DocumentFormat.OpenXml.Math;
 using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
+using V = DocumentFormat.OpenXml.Vml;
+using OV = DocumentFormat.OpenXml.Vml.Office;
 
 namespace PelbeTec.Tests.Word;
 
@@ -221,6 +223,61 @@ public sealed class WordImportTests : IDisposable
         using var bmp = SKBitmap.Decode(Path.Combine(_dir, "assets", "img1.png"));
         Assert.Equal((40, 20), (bmp.Width, bmp.Height));
         Assert.Equal(SKColors.Black, bmp.GetPixel(20, 10));
+        Assert.Equal(SKColors.White, bmp.GetPixel(2, 2));
+    }
+
+    /// <summary>A placeable WMF (1440 units an inch, 1 x 0.5 inch) of the given records (function, 16-bit parameters or raw bytes).</summary>
+    static byte[] Wmf(params (int fn, byte[] data)[] records)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write(0x9AC6CDD7u); w.Write((short)0); w.Write((short)0); w.Write((short)0); w.Write((short)1440); w.Write((short)720);
+        w.Write((short)1440); w.Write(0); w.Write((short)0);
+        w.Write((short)1); w.Write((short)9); w.Write((short)0x300); w.Write(0); w.Write((short)1); w.Write(0); w.Write((short)0);
+        foreach (var (fn, data) in records.Append((0, Array.Empty<byte>())))
+        {
+            var padded = data.Length % 2 == 0 ? data : data.Append((byte)0).ToArray();
+            w.Write(3 + padded.Length / 2); w.Write((short)fn); w.Write(padded);
+        }
+        return ms.ToArray();
+    }
+
+    static byte[] Words(params int[] v) => v.SelectMany(x => BitConverter.GetBytes((short)x)).ToArray();
+
+    static EmbeddedObject Ole(MainDocumentPart main, string progId, byte[] preview)
+    {
+        var obj = main.AddEmbeddedObjectPart("application/vnd.openxmlformats-officedocument.oleObject");
+        obj.FeedData(new MemoryStream(new byte[64]));   // no readable OLE container: the preview must serve
+        var pic = main.AddImagePart(ImagePartType.Wmf);
+        pic.FeedData(new MemoryStream(preview));
+        return new EmbeddedObject(
+            new V.Shape(new V.ImageData { RelationshipId = main.GetIdOfPart(pic) }) { Id = "s" + progId, Style = "width:30pt;height:15pt" },
+            new OV.OleObject { ProgId = progId, Type = OV.OleValues.Embed, ShapeId = "s" + progId, ObjectId = "o" + progId, Id = main.GetIdOfPart(obj) });
+    }
+
+    [Fact]
+    public async Task Ole_objects_give_MathType_MathML_or_their_drawn_WMF_preview()
+    {
+        // MTEF 5 "x+1" (line; variable x, symbol +, number 1), hidden in the preview as MathType's AppsMFCC comment.
+        byte[] mtef = { 5, 1, 0, 7, 0, (byte)'D', (byte)'S', (byte)'M', (byte)'T', (byte)'7', 0, 0,
+            1, 0, 2, 0, 0x83, (byte)'x', 0, 2, 0, 0x86, (byte)'+', 0, 2, 0, 0x88, (byte)'1', 0, 0, 0 };
+        var app = System.Text.Encoding.ASCII.GetBytes("Design Science, Inc.\0");
+        var payload = System.Text.Encoding.ASCII.GetBytes("AppsMFCC").Concat(Words(1))
+            .Concat(BitConverter.GetBytes(app.Length + mtef.Length)).Concat(BitConverter.GetBytes(app.Length + mtef.Length)).Concat(app).Concat(mtef).ToArray();
+        var equation = Wmf((0x0626, Words(15, payload.Length).Concat(payload).ToArray()));
+        // A black brush and a rectangle over the middle half of the picture.
+        var drawing = Wmf((0x02FC, Words(0, 0, 0, 0)), (0x012D, Words(0)), (0x041B, Words(540, 1080, 180, 360)));
+        var docx = Docx("ole.docx", (main, b) => b.Append(
+            P(R("Câu 1. Tính "), new Run(Ole(main, "Equation.DSMT4", equation)), R(" và xem "), new Run(Ole(main, "Paint.Picture", drawing))),
+            P("Đáp án: 2")));
+
+        var q = Assert.Single((await Import(docx)).Questions);
+
+        Assert.Equal("Tính <math xmlns=\"http://www.w3.org/1998/Math/MathML\"><mrow><mi>x</mi><mo>+</mo><mn>1</mn></mrow></math>"
+            + " và xem <img src=\"assets/img1.png\" width=\"40\" height=\"20\">", q.HtmlContent);
+        using var bmp = SKBitmap.Decode(Path.Combine(_dir, "assets", "img1.png"));
+        Assert.Equal((96, 48), (bmp.Width, bmp.Height));
+        Assert.Equal(SKColors.Black, bmp.GetPixel(48, 24));
         Assert.Equal(SKColors.White, bmp.GetPixel(2, 2));
     }
 }

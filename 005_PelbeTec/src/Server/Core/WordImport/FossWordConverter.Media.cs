@@ -124,7 +124,9 @@ public static partial class FossWordConverter
             var preview = ole.Descendants<V.ImageData>().FirstOrDefault()?.RelationshipId?.Value;
             if ((At(oleObj, "ProgID") ?? "").StartsWith("Equation", StringComparison.OrdinalIgnoreCase))
             {
-                var mtef = PartOf(At(oleObj, "id")) is { } bin ? new WebSite.Helpers.CfbReader(bin.bytes).GetStream("/Equation Native") : null;
+                byte[]? mtef = null;
+                try { mtef = PartOf(At(oleObj, "id")) is { } bin ? new WebSite.Helpers.CfbReader(bin.bytes).GetStream("/Equation Native") : null; }
+                catch (Exception) { /* not a readable OLE container: look in the preview */ }
                 if (mtef == null && PartOf(preview) is { } pic && WebSite.MtefFromMetaExtractor.TryExtractMtef(pic.bytes, out var found)) mtef = found;
                 if (mtef != null)
                 {
@@ -208,6 +210,24 @@ public static partial class FossWordConverter
             return ImgTag(WriteAsset(png.ToArray(), "png"), w, h);
         }
 
+        // Angle presets take their first two adjust values in degrees (DrawingML: 60000ths).
+        static readonly Dictionary<string, float[]> AngleDefaults = new()
+        {
+            ["arc"] = new[] { 270f, 0f }, ["pie"] = new[] { 0f, 270f }, ["chord"] = new[] { 45f, 270f },
+            ["blockArc"] = new[] { 180f, 0f, 25000f },
+        };
+
+        /// <summary>Three adjust values for the autoshape drawer: the shape's own (a:avLst), else its defaults.</summary>
+        static float[] Adjusts(OpenXmlElement? spPr, string prst)
+        {
+            var adj = AngleDefaults.TryGetValue(prst, out var angles) ? angles.Concat(new[] { 50000f, 50000f }).Take(3).ToArray() : new[] { 50000f, 50000f, 50000f };
+            var gds = Kids(Desc(spPr, "avLst", NsA), "gd", NsA).Take(3).ToList();
+            for (int i = 0; i < gds.Count; i++)
+                if (float.TryParse((At(gds[i], "fmla") ?? "").Replace("val", "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
+                    adj[i] = angles != null && i < 2 ? v / 60000f : v;
+            return adj;
+        }
+
         static (float x, float y, float cx, float cy) Box(OpenXmlElement? xfrm, string off, string ext)
         {
             float F(OpenXmlElement? e, string a) => float.TryParse(At(e, a), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0f;
@@ -253,7 +273,7 @@ public static partial class FossWordConverter
                 default:
                     // The other presets are outlined through the GDI+-style autoshape drawer.
                     if (line != null && AutoShapeTypes.TryGetValue(prst, out var type))
-                        new OfficeAutoShape(new[] { r.Left, r.Top, r.Right, r.Bottom, width, type })
+                        new OfficeAutoShape(new[] { r.Left, r.Top, r.Right, r.Bottom, width, type, 0, 0, 0 }.Concat(Adjusts(spPr, prst)).ToArray())
                             .Draw(new Graphics(canvas), r.MidX, r.MidY, new Axis());
                     break;
             }
