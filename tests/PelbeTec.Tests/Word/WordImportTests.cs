@@ -113,13 +113,16 @@ public sealed class WordImportTests : IDisposable
             Row("2", "Q2", "Số nguyên tố?\nA. 2\nB. 4\nC. 3\nD. 9", "A, C", "", ""),
             Row("3", "Q3", "Cho hàm số y = 2x + 1.\na) Đồng biến.\nb) Qua gốc tọa độ.", "ĐS", "DS", ""),
             Row("4", "Q4", "Tính 3 × 4.", "12", "DT", ""),
-            Row("5", "Q5", "Trình bày cách giải.\nA. Tính biệt thức\nB. Kết luận nghiệm", "A: 0.5; B: 1.5", "TL", ""))));
+            Row("5", "Q5", "Trình bày cách giải.\nA. Tính biệt thức\nB. Kết luận nghiệm", "A: 0.5; B: 1.5", "TL", ""),
+            new TableRow(new TableCell(P("6")), new TableCell(P("Q6")),
+                new TableCell(P("Nối nước với thủ đô."), new Table(Row("M1", "Pháp", "Paris"), Row("M2", "Nhật", "Tokyo")), P("")),
+                new TableCell(P("")), new TableCell(P("MC")), new TableCell(P(""))))));
 
         var t = await Import(docx);
 
         var part = Assert.Single(t.Parts);
         Assert.Equal("Phần 1: Trắc nghiệm", part.Html);
-        Assert.Equal(5, t.Questions.Count);
+        Assert.Equal(6, t.Questions.Count);
         var (q1, q2, q3, q4, q5) = (t.Questions[0], t.Questions[1], t.Questions[2], t.Questions[3], t.Questions[4]);
         Assert.Equal("Q1", q1.Code);
         Assert.Equal((sbyte)QuestionType.SingleChoice, q1.QuestionType);
@@ -136,6 +139,32 @@ public sealed class WordImportTests : IDisposable
         Assert.Equal("12", Assert.Single(q4.Answers).HtmlContent);
         Assert.Equal((sbyte)QuestionType.Essay, q5.QuestionType);
         Assert.Equal(new[] { 0.5f, 1.5f }, q5.Answers.Select(a => a.Score));
+        var q6 = t.Questions[5];
+        Assert.Equal((sbyte)QuestionType.Matching, q6.QuestionType);
+        Assert.Equal(new[] { "M1", "M2" }, q6.InverseParent.Select(c => c.Code));
+        Assert.Equal(new[] { "Paris", "Tokyo" }, q6.InverseParent[1].Answers.Select(a => a.HtmlContent));
+        Assert.Equal(new[] { false, true }, q6.InverseParent[1].Answers.Select(a => a.IsCorrected));
+    }
+
+    [Fact]
+    public async Task Free_form_passage_holds_its_questions_until_it_closes()
+    {
+        var docx = Docx("passage.docx", (_, b) => b.Append(
+            P("<pr>Đọc đoạn văn sau."), P("Hà Nội là thủ đô của Việt Nam."),
+            P("Câu 1. Thủ đô của Việt Nam là?"), P("A. Hà Nội    B. Huế"), P("Đáp án: A"),
+            P("Câu 2. Hà Nội ở miền nào?"), P("A. Nam    B. Bắc"), P("Đáp án: B"),
+            P("</pr>"),
+            P("Câu 3. Tính 2 + 2."), P("Đáp án: 4")));
+
+        var t = await Import(docx);
+
+        Assert.Equal(2, t.Questions.Count);
+        var passage = t.Questions[0];
+        Assert.Equal((sbyte)QuestionType.Paragraph, passage.QuestionType);
+        Assert.Equal("Đọc đoạn văn sau.<br>Hà Nội là thủ đô của Việt Nam.", passage.HtmlContent);
+        Assert.Equal(new[] { "Thủ đô của Việt Nam là?", "Hà Nội ở miền nào?" }, passage.InverseParent.Select(c => c.HtmlContent));
+        Assert.Equal(new[] { 0, 1 }, passage.InverseParent.Select(c => c.Answers.FindIndex(a => a.IsCorrected)));
+        Assert.Equal((sbyte)QuestionType.FillText, t.Questions[1].QuestionType);
     }
 
     [Fact]

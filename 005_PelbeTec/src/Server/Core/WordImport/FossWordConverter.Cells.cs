@@ -40,11 +40,10 @@ public static partial class FossWordConverter
             => e?.GetAttributes().FirstOrDefault(a => a.LocalName == attrLocal).Value;
 
         // ---- text ----
-        /// <summary>Plain text: tags dropped, spaces of every kind folded to one.</summary>
+        /// <summary>Text with spaces of every kind folded to one (marks such as "&lt;pr&gt;" are kept).</summary>
         static string Clean(string s)
         {
-            s = Regex.Replace(s ?? "", "<[^>]*>", "");
-            s = s.Replace('\u00A0', ' ').Replace('\t', ' ').Replace("\u200B", "");
+            s = (s ?? "").Replace('\u00A0', ' ').Replace('\t', ' ').Replace("\u200B", "");
             return Regex.Replace(s, @"\s+", " ").Trim();
         }
 
