@@ -215,11 +215,32 @@ public static partial class FossWordConverter
             }
         }
 
-        /// <summary>Text and marks of elements without writing any picture: one token per character.</summary>
+        /// <summary>
+        /// Text and marks of elements without writing any picture: one token per character. The
+        /// cells of an unlabeled option table are lettered A, B… as the written table cell will be.
+        /// </summary>
         static List<Tok> RawToks(IEnumerable<OpenXmlElement> els)
         {
             var toks = new List<Tok>();
-            foreach (var p in els.SelectMany(e => e is Paragraph p ? new[] { p } : e.Descendants<Paragraph>()))
+            foreach (var e in els)
+            {
+                if (e is Table t && IsUnlabeledOptionTable(t))
+                {
+                    char letter = 'A';
+                    foreach (var cell in t.Descendants<TableCell>().Take(4))
+                    {
+                        toks.AddRange($"{letter++}. ".Select(c => new Tok { Raw = c.ToString() }));
+                        RawParagraphs(toks, cell.Descendants<Paragraph>());
+                    }
+                }
+                else RawParagraphs(toks, e is Paragraph p ? new[] { p } : e.Descendants<Paragraph>());
+            }
+            return toks;
+        }
+
+        static void RawParagraphs(List<Tok> toks, IEnumerable<Paragraph> paragraphs)
+        {
+            foreach (var p in paragraphs)
             {
                 foreach (var el in p.Descendants().Where(d => d is Run || d.LocalName == "oMath" && d.NamespaceUri == MathNs))
                 {
@@ -237,7 +258,6 @@ public static partial class FossWordConverter
                 }
                 toks.Add(new Tok { Raw = "\n" });
             }
-            return toks;
         }
     }
 }
