@@ -43,37 +43,36 @@
     </xsl:choose>
   </xsl:template>
 
-  <!-- one element per character, digits (with a decimal point) joined into one mn -->
+  <!-- one element per character; digits (with a decimal point) join into one mn, and letters of
+       upright (plain) text into one mi, so "sin" stays a word -->
   <xsl:template name="chars">
     <xsl:param name="s"/>
     <xsl:param name="num" select="''"/>
+    <xsl:param name="word" select="''"/>
     <xsl:param name="plain" select="false()"/>
     <xsl:variable name="c" select="substring($s, 1, 1)"/>
     <xsl:variable name="rest" select="substring($s, 2)"/>
-    <xsl:choose>
-      <xsl:when test="$c != '' and (contains('0123456789', $c) or ($c = '.' and $num != '' and contains('0123456789', substring($rest, 1, 1)) and substring($rest, 1, 1) != ''))">
-        <xsl:call-template name="chars">
-          <xsl:with-param name="s" select="$rest"/>
-          <xsl:with-param name="num" select="concat($num, $c)"/>
-          <xsl:with-param name="plain" select="$plain"/>
-        </xsl:call-template>
-      </xsl:when>
-      <xsl:otherwise>
-        <xsl:if test="$num != ''"><mn><xsl:value-of select="$num"/></mn></xsl:if>
-        <xsl:if test="$c != ''">
-          <xsl:choose>
-            <xsl:when test="$c = ' '"><mspace width="0.25em"/></xsl:when>
-            <xsl:when test="contains($ops, $c)"><mo><xsl:value-of select="$c"/></mo></xsl:when>
-            <xsl:when test="$plain"><mi mathvariant="normal"><xsl:value-of select="$c"/></mi></xsl:when>
-            <xsl:otherwise><mi><xsl:value-of select="$c"/></mi></xsl:otherwise>
-          </xsl:choose>
-          <xsl:call-template name="chars">
-            <xsl:with-param name="s" select="$rest"/>
-            <xsl:with-param name="plain" select="$plain"/>
-          </xsl:call-template>
-        </xsl:if>
-      </xsl:otherwise>
-    </xsl:choose>
+    <xsl:variable name="digit" select="$c != '' and (contains('0123456789', $c) or ($c = '.' and $num != '' and substring($rest, 1, 1) != '' and contains('0123456789', substring($rest, 1, 1))))"/>
+    <xsl:variable name="letter" select="$plain and $c != '' and $c != ' ' and not(contains('0123456789', $c)) and not(contains($ops, $c))"/>
+    <xsl:if test="$num != '' and not($digit)"><mn><xsl:value-of select="$num"/></mn></xsl:if>
+    <xsl:if test="$word != '' and not($letter)">
+      <mi><xsl:if test="string-length($word) = 1"><xsl:attribute name="mathvariant">normal</xsl:attribute></xsl:if><xsl:value-of select="$word"/></mi>
+    </xsl:if>
+    <xsl:if test="$c != ''">
+      <xsl:if test="not($digit or $letter)">
+        <xsl:choose>
+          <xsl:when test="$c = ' '"><mspace width="0.25em"/></xsl:when>
+          <xsl:when test="contains($ops, $c)"><mo><xsl:value-of select="$c"/></mo></xsl:when>
+          <xsl:otherwise><mi><xsl:value-of select="$c"/></mi></xsl:otherwise>
+        </xsl:choose>
+      </xsl:if>
+      <xsl:call-template name="chars">
+        <xsl:with-param name="s" select="$rest"/>
+        <xsl:with-param name="num" select="concat(substring($num, 1, string-length($num) * $digit), substring($c, 1, number($digit)))"/>
+        <xsl:with-param name="word" select="concat(substring($word, 1, string-length($word) * $letter), substring($c, 1, number($letter)))"/>
+        <xsl:with-param name="plain" select="$plain"/>
+      </xsl:call-template>
+    </xsl:if>
   </xsl:template>
 
   <!-- ===== fractions ===== -->
@@ -149,16 +148,18 @@
       <xsl:choose><xsl:when test="$pr/m:sepChr"><xsl:value-of select="$pr/m:sepChr/@m:val"/></xsl:when><xsl:otherwise>|</xsl:otherwise></xsl:choose>
     </xsl:variable>
     <mrow>
-      <mo fence="true">
+      <xsl:variable name="beg">
         <xsl:choose><xsl:when test="$pr/m:begChr"><xsl:value-of select="$pr/m:begChr/@m:val"/></xsl:when><xsl:otherwise>(</xsl:otherwise></xsl:choose>
-      </mo>
+      </xsl:variable>
+      <xsl:if test="$beg != ''"><mo fence="true"><xsl:value-of select="$beg"/></mo></xsl:if>
       <xsl:for-each select="m:e">
         <xsl:if test="position() > 1"><mo separator="true"><xsl:value-of select="$sep"/></mo></xsl:if>
         <xsl:apply-templates select="."/>
       </xsl:for-each>
-      <mo fence="true">
+      <xsl:variable name="end">
         <xsl:choose><xsl:when test="$pr/m:endChr"><xsl:value-of select="$pr/m:endChr/@m:val"/></xsl:when><xsl:otherwise>)</xsl:otherwise></xsl:choose>
-      </mo>
+      </xsl:variable>
+      <xsl:if test="$end != ''"><mo fence="true"><xsl:value-of select="$end"/></mo></xsl:if>
     </mrow>
   </xsl:template>
 
