@@ -309,4 +309,28 @@ public sealed class WordImportTests : IDisposable
         Assert.Equal(SKColors.Black, bmp.GetPixel(48, 24));
         Assert.Equal(SKColors.White, bmp.GetPixel(2, 2));
     }
+
+    [Fact]
+    public async Task Drawn_shape_is_rendered_to_a_png_at_twice_its_size()
+    {
+        const string ns = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\" "
+            + "xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\" "
+            + "xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" "
+            + "xmlns:wps=\"http://schemas.microsoft.com/office/word/2010/wordprocessingShape\"";
+        // A preset arrow (drawn through the autoshape drawer) with a text box, one inch by half an inch.
+        var shape = new Run { InnerXml = $"<w:drawing {ns}><wp:inline><wp:extent cx=\"914400\" cy=\"457200\"/><wp:docPr id=\"2\" name=\"s\"/>"
+            + "<a:graphic><a:graphicData uri=\"http://schemas.microsoft.com/office/word/2010/wordprocessingShape\"><wps:wsp><wps:spPr>"
+            + "<a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"914400\" cy=\"457200\"/></a:xfrm><a:prstGeom prst=\"rightArrow\"><a:avLst/></a:prstGeom>"
+            + "<a:ln w=\"19050\"><a:solidFill><a:srgbClr val=\"000000\"/></a:solidFill></a:ln></wps:spPr>"
+            + "<wps:txbx><w:txbxContent><w:p><w:r><w:t>x = 2</w:t></w:r></w:p></w:txbxContent></wps:txbx><wps:bodyPr/></wps:wsp>"
+            + "</a:graphicData></a:graphic></wp:inline></w:drawing>" };
+        var docx = Docx("shape.docx", (_, b) => b.Append(P(R("Câu 1. Hình: "), shape), P("Đáp án: 1")));
+
+        var q = Assert.Single((await Import(docx)).Questions);
+
+        Assert.Equal("Hình: <img src=\"assets/img1.png\" width=\"96\" height=\"48\">", q.HtmlContent);
+        using var bmp = SKBitmap.Decode(Path.Combine(_dir, "assets", "img1.png"));
+        Assert.Equal((192, 96), (bmp.Width, bmp.Height));
+        Assert.Contains(Enumerable.Range(0, 192), x => bmp.GetPixel(x, 48).Alpha > 0);
+    }
 }
