@@ -89,6 +89,15 @@ public sealed partial class LibraryTestStore
         if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
     }
 
+    /// <summary>Reads a Word test into a new asset scope of the library.</summary>
+    public async Task<ImportTest> ParseWordAsync(string path)
+    {
+        var scope = TestAssetScope.New();
+        var test = await new WordImport.WordImportService().ParseAsync(path, LibRoot, scope);
+        test.AssetScope = scope;
+        return test;
+    }
+
     /// <summary>Reads a QTI file (zip or xml) into a new asset scope of the library.</summary>
     public Task<QtiImportResult> ParseQtiAsync(string path) => Task.Run(() =>
     {
