@@ -36,13 +36,13 @@
     el.classList.add('cur');
   };
 
-  // Scratch pen: a canvas over the whole page; Esc or the bar's ✕ closes it, 🗑 wipes it.
+  // Scratch pen: a canvas over the whole page; Esc or the bar's ✕ closes it, ⌫ wipes it.
   var canvas, ctx, bar, drawing = false;
   window.__setDraw = function (on) {
     if (!canvas) {
       canvas = document.createElement('canvas'); canvas.id = '__draw';
       bar = document.createElement('div'); bar.id = '__drawbar';
-      bar.innerHTML = '<button type="button">&#128465;</button><button type="button">&#10005;</button>';
+      bar.innerHTML = '<button type="button">&#9003;</button><button type="button">&#10005;</button>';
       bar.children[0].onclick = function () { ctx.clearRect(0, 0, canvas.width, canvas.height); };
       bar.children[1].onclick = function () { window.__setDraw(false); };
       document.body.appendChild(canvas); document.body.appendChild(bar);

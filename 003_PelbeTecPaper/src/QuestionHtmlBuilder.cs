@@ -137,7 +137,7 @@ public static class QuestionHtmlBuilder
                 break;
             case FileSubmissionQuestionViewModel fs:
                 sb.Append("<div class=\"files\"><button type=\"button\"").Append(dis).Append(" onclick=\"__post({q:").Append(q.Id)
-                  .Append(",openFolder:1})\">&#128194;</button>").Append(fs.HasFiles ? "<span class=\"ok\">&#10003;</span>" : "").Append("</div>");
+                  .Append(",openFolder:1})\"><svg viewBox=\"0 0 24 24\" width=\"1.2em\" height=\"1.2em\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"2\"><path d=\"M3 6h6l2 2h10v10H3z\"/></svg></button>").Append(fs.HasFiles ? "<span class=\"ok\">&#10003;</span>" : "").Append("</div>");
                 break;
         }
         sb.Append("</div>");

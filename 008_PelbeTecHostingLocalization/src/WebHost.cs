@@ -50,11 +50,15 @@ public class WebHost : Decorator
     public void NavigateToString(string html, Uri? baseUri = null)
         => _view.NavigateToString(WithBridge(html), baseUri!);
 
-    /// <summary>Runs a script in the page; before the first page has loaded it waits for it.</summary>
+    /// <summary>
+    /// Runs a script in the page; before the first page has loaded it waits for it. Callers do not
+    /// await it, so a script error gives null instead of an unobserved exception.
+    /// </summary>
     public async Task<string?> InvokeScript(string script)
     {
         await _firstLoad.Task;
-        return await _view.InvokeScript(script);
+        try { return await _view.InvokeScript(script); }
+        catch (Exception) { return null; }
     }
 
     /// <summary>
