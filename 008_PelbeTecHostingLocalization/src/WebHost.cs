@@ -20,15 +20,15 @@ public sealed class WebHostMessageEventArgs : EventArgs
 public class WebHost : Decorator
 {
     /// <summary>
-    /// Put at the top of each page. invokeCSharpAction is the function NativeWebView defines on
-    /// every platform.
+    /// Put at the top of each page. invokeCSharpAction is the function NativeWebView defines in
+    /// the pages it shows.
     /// </summary>
     const string Bridge = "<script>window.__post=function(m){invokeCSharpAction(typeof m==='string'?m:JSON.stringify(m));};</script>";
 
     readonly NativeWebView _view = new();
     readonly TaskCompletionSource _firstLoad = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    /// <summary>Raised when the web engine cannot be loaded or a view fails to start.</summary>
+    /// <summary>Raised when <see cref="PreWarm"/> finds that the web engine cannot be loaded.</summary>
     public static event EventHandler<Exception>? InitializationFailed;
 
     public event EventHandler<WebHostMessageEventArgs>? WebMessageReceived;
@@ -68,8 +68,9 @@ public class WebHost : Decorator
     public static void PreWarm()
     {
         if (!OperatingSystem.IsLinux()) return;
-        if (!NativeLibrary.TryLoad("libwebkit2gtk-4.1.so.0", out _))
-            InitializationFailed?.Invoke(null, new DllNotFoundException("libwebkit2gtk-4.1.so.0 could not be loaded."));
+        // NativeWebView takes WPE WebKit where it is installed, WebKitGTK otherwise.
+        if (!NativeLibrary.TryLoad("libwebkit2gtk-4.1.so.0", out _) && !NativeLibrary.TryLoad("libWPEWebKit-2.0.so.1", out _))
+            InitializationFailed?.Invoke(null, new DllNotFoundException("Neither libwebkit2gtk-4.1.so.0 nor libWPEWebKit-2.0.so.1 could be loaded."));
     }
 
     /// <summary>Puts the bridge script first in the head (or the body), after any doctype.</summary>

@@ -8,6 +8,9 @@ using Xunit;
 
 namespace PelbeTec.Tests.Hosting;
 
+/// <summary>Switches the process-wide language, so it runs while no other test does.</summary>
+[CollectionDefinition(nameof(LocalizationTests), DisableParallelization = true)]
+[Collection(nameof(LocalizationTests))]
 public class LocalizationTests
 {
     [AvaloniaFact]
