@@ -9,7 +9,6 @@ using System.IO.Compression;
 namespace PelbeTec.Server.Core;
 
 using PelbeTec.Server.Core.Content;
-using PelbeTec.Server.Core.Offline;
 using PelbeTec.Server.Core.Persistence;
 
 public sealed partial class ExamServer : IAsyncDisposable

@@ -24,6 +24,9 @@ public sealed partial class ExamServer : IAsyncDisposable
             return new ArrangeResult(0, 0, 0, 0, PelbeTec.Shared.Loc.T("core.the_subject_has_no_candidates"));
 
         var schedules = SchedulesOf(subjectId);
+        // The distinct rooms of the subject's schedules that the filter keeps, in schedule order.
+        List<RoomRecord> RoomsOf(Func<ScheduleRecord, bool> pick) => schedules.Where(pick).Select(s => s.RoomId).Distinct()
+            .Select(id => _catalog.Rooms.GetValueOrDefault(id)).OfType<RoomRecord>().ToList();
         var slotIds = schedules.Where(s => s.SlotId is not null)
                                .Select(s => s.SlotId!.Value).Distinct().OrderBy(i => i).ToList();
 
@@ -67,7 +70,7 @@ public sealed partial class ExamServer : IAsyncDisposable
                 if (shiftRooms.Count == 0) continue;
                 // Only tests that are roots of this subject are kept. When none are kept, the
                 // shift falls back to the subject's own tests.
-                var roots = _catalog.TestSlotLinks.Where(l => l.SubjectId == sid).Select(l => l.TestId).Where(t => IsSubjectRoot(subjectId, t)).ToList();
+                var roots = _catalog.TestSlotLinks.Where(l => l.SlotId == sid).Select(l => l.TestId).Where(t => IsSubjectRoot(subjectId, t)).ToList();
                 var codes = roots.Count > 0 ? CodesForRoots(roots) : SubjectCodeTests(subjectId);
                 if (codes.Count == 0) continue;
                 placed += SeatInto(shiftCands, shiftRooms, codes, sid, assignments, ref totalClashes);

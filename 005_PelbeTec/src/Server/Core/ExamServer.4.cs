@@ -4,8 +4,6 @@ using System.Text;
 using System.Text.Json;
 using PelbeTec.Server.Core.Analysis;
 using PelbeTec.Server.Core.Content;
-using PelbeTec.Server.Core.Exams;
-using PelbeTec.Server.Core.Offline;
 using PelbeTec.Server.Core.Persistence;
 using PelbeTec.Server.Core.Prefetch;
 using PelbeTec.Shared;

@@ -12,10 +12,7 @@ using System.Threading.Tasks;
 using PelbeTec.Server.Core.Content;
 using PelbeTec.Server.Core.Discovery;
 using PelbeTec.Server.Core.Dashboard;
-using PelbeTec.Server.Core.Logs;
-using PelbeTec.Server.Core.Offline;
 using PelbeTec.Server.Core.Persistence;
-using PelbeTec.Server.Core.Relay;
 using PelbeTec.Server.Core.Scoring;
 using PelbeTec.Shared.Exam;
 using Microsoft.AspNetCore.Builder;
@@ -136,7 +133,7 @@ public sealed partial class ExamServer : IAsyncDisposable
             // the next.
             if (agg.ContainsKey(q.Qid)) continue;
             order.Add(q.Qid);
-            agg[q.Qid] = new ItemAgg { Q = q };
+            agg[q.Qid] = new ItemAgg { Q = q, Scored = IsGraded(q.Type) };
         }
 
         // Each finished sheet scored question by question with its test's part scores.
@@ -234,9 +231,9 @@ public sealed partial class ExamServer : IAsyncDisposable
                 {
                     int chosen = g.OptionCounts.GetValueOrDefault(o.Id);
                     double chosenPct = g.Examinees > 0 ? chosen * 100.0 / g.Examinees : 0;
-                    double upper = Share(top, rid, it => it.Options.Contains(o.Id)) * 100;
-                    double lower = Share(bottom, rid, it => it.Options.Contains(o.Id)) * 100;
-                    double? corr = g.Scored ? CttStatistics.Pearson(examinees.Select(c => perCand[c.Id][rid].Options.Contains(o.Id) ? 1.0 : 0.0).ToList(), totalScores) : null;
+                    double upper = Share(top, rid, it => it.Selected.Contains(o.Id)) * 100;
+                    double lower = Share(bottom, rid, it => it.Selected.Contains(o.Id)) * 100;
+                    double? corr = g.Scored ? CttStatistics.Pearson(examinees.Select(c => perCand[c.Id][rid].Selected.Contains(o.Id) ? 1.0 : 0.0).ToList(), totalScores) : null;
                     // True-false options are never given an option issue, though they are still
                     // counted.
                     string? issue = g.Scored && q.Type != QuestionType.DUNGSAI ? CttStatistics.OptionIssue(o.IsCorrected, chosenPct, corr, g.Examinees) : null;
@@ -293,6 +290,22 @@ public sealed partial class ExamServer : IAsyncDisposable
         return new ExamAnalysisDto(subj?.Title ?? "", finished.Count, rows.Count, mean, rows,
             relItems.Count, rel.Alpha, kr20, sem, rel.TotalMean, rel.TotalSd,
             total, sheetScores);
+
+        // Scores one top-level question of a candidate's sheet and adds it to the cohort's numbers.
+        void AddCandidateItem(QuestionRecord q, IReadOnlyDictionary<int, string> answers, Dictionary<int, CandItem> perQ, string? partScore)
+        {
+            var item = ScoreItem(q, answers, partScore);
+            perQ[q.Id] = item;
+            if (!agg.TryGetValue(q.Id, out var g)) return;
+            g.Examinees++;
+            if (Answered(q, answers, cat)) g.Answered++;
+            if (item.Correct) g.Correct++;
+            foreach (var id in item.Selected) g.OptionCounts[id] = g.OptionCounts.GetValueOrDefault(id) + 1;
+        }
+
+        // The share of a group whose item satisfies the test; 0 for an empty group.
+        double Share(List<CandidateRecord> group, int qid, Func<CandItem, bool> test)
+            => group.Count == 0 ? 0 : group.Count(c => perCand[c.Id].TryGetValue(qid, out var it) && test(it)) / (double)group.Count;
     }
 
     private ExamCatalog? _catalog
@@ -377,7 +390,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     /// extra seconds added together. For example, 300 for the subject plus 120 for the candidate
     /// gives 420.
     /// </summary>
-    private static PelbeTec.Shared.Time.SubjectTimeInfo CombinedTime(SubjectRecord s, CandidateRecord c)
+    internal static PelbeTec.Shared.Time.SubjectTimeInfo CombinedTime(SubjectRecord s, CandidateRecord c)
         => s.Time with { ExtraSeconds = s.Time.ExtraSeconds + c.ExtraSeconds };
 
     public async Task AddTimeToSubjectAsync(int subjectId, int seconds)

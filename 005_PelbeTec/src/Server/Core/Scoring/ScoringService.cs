@@ -68,11 +68,11 @@ public static class ScoringService
         }
     }
 
-    private static List<int> Ids(string? csv) =>
+    internal static List<int> Ids(string? csv) =>
         (csv ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                    .Select(s => int.TryParse(s, out var id) ? id : -1).ToList();
 
-    private static Dictionary<int, bool> TrueFalseMap(string? json)
+    internal static Dictionary<int, bool> TrueFalseMap(string? json)
     {
         var map = new Dictionary<int, bool>();
         if (string.IsNullOrWhiteSpace(json)) return map;
