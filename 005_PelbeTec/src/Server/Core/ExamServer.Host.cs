@@ -93,7 +93,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         app.MapHub<ExamHub>(NetworkDefaults.HubPath);
         MapPrefetchEndpoints(app);
         MapTelemetryEndpoint(app);
-        app.MapPost("/practical/file", PracticalUploadFileAsync);
+        app.MapPost("/practical/file", (Delegate)PracticalUploadFileAsync);
         app.MapDelete("/practical/file", PracticalDeleteFile);
         app.MapGet("/practical/template", PracticalTemplate);
 
