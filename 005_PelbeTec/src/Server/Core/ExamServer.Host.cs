@@ -152,7 +152,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     public IReadOnlyList<SubjectRecord> SubjectList()
         => _catalog?.Subjects.Values.OrderBy(s => s.Id).ToList() ?? [];
 
-    public IEnumerable<ScheduleRecord> SchedulesOf(int subjectId)
+    public IReadOnlyList<ScheduleRecord> SchedulesOf(int subjectId)
         => _catalog?.Schedules.Where(s => s.SubjectId == subjectId).ToList() ?? [];
 
     private List<CandidateRecord> CandidatesOf(int subjectId)

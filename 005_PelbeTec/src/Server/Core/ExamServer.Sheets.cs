@@ -1,0 +1,30 @@
+using PelbeTec.Server.Core.Scoring;
+using PelbeTec.Shared.Exam;
+
+namespace PelbeTec.Server.Core;
+
+public sealed partial class ExamServer
+{
+    /// <summary>
+    /// A candidate's answer sheet: who, where and which test, each leaf question's answer and points as the
+    /// grading counts them, the score (and the score after any penalty) on the subject's scale.
+    /// Null when the candidate is unknown.
+    /// </summary>
+    public AnswerSheetDto? AnswerSheet(long candidateId)
+    {
+        var cat = _catalog;
+        if (cat is null || !cat.CandidatesById.TryGetValue(candidateId, out var c) || cat.SubjectFor(c) is not { } s) return null;
+        var walk = new SheetWalk { answers = AnswersForView(State, _repo, c.Id), rows = new() };
+        foreach (var q in cat.QuestionsFor(c)) SheetNode(q, cat.PartScoreFor(c.TestId, q.Group)!, ref walk);
+
+        var room = c.RoomId is int rid ? cat.Rooms.GetValueOrDefault(rid) : null;
+        var slot = c.SlotId is int sid ? cat.Slots.GetValueOrDefault(sid) : null;
+        var student = c.StudentId is int stid ? cat.Students.GetValueOrDefault(stid) : null;
+        return new AnswerSheetDto(c.Id, c.Sbd, c.FullName, c.StudentCode, student?.Birthday, s.Title, room?.Name, slot?.Name,
+            SeatFormat.Display(c.SeatNo, room?.Cols ?? 0), cat.TestNames.GetValueOrDefault(c.TestId) ?? "",
+            cat.TestCodes.GetValueOrDefault(c.TestId) ?? "", c.Status, c.Score,
+            c.Score is double score ? ScoreFormula.ApplyPenalty(score, c.Penalty, s) : null,
+            s.MaxScore > 0 ? s.MaxScore : walk.max, walk.answered, walk.leafCount,
+            ScoreRounding.DisplayDigits(s.RoundRule, s.RoundDigit), c.Penalty, c.FinishedUtc, walk.rows);
+    }
+}
