@@ -10,10 +10,9 @@ using Xunit;
 namespace PelbeTec.Tests.ServerMembers;
 
 /// <summary>The ExamServer operations of the server app's pages, over a temporary exam.db, called as the view models call them.</summary>
+[Collection("Discovery port")]
 public class ServerMembersTests
 {
-    private static readonly SemaphoreSlim StartGate = new(1, 1);
-
     /// <summary>An exam server on a free port over a new exam.db, seeded first when asked.</summary>
     private static async Task<ExamServer> StartAsync(Func<ExamRepository, Task>? seed = null)
     {
@@ -24,18 +23,13 @@ public class ServerMembersTests
             await repo.InitializeAsync();
             await seed(repo);
         }
-        var server = new ExamServer();
-        await StartGate.WaitAsync();
-        try
+        using (var probe = new TcpListener(IPAddress.Loopback, 0))
         {
-            using var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Environment.SetEnvironmentVariable("PELBETEC_PORT", port.ToString());
-            await server.StartAsync(db);
+            Environment.SetEnvironmentVariable("PELBETEC_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
         }
-        finally { StartGate.Release(); }
+        var server = new ExamServer();
+        await server.StartAsync(db);
         return server;
     }
 
