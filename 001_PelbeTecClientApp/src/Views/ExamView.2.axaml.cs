@@ -11,7 +11,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using PelbeTec.Client.App.ViewModels;
 using PelbeTec.Client.Core;
-using PelbeTec.Client.Core.Commands;
 using PelbeTec.Hosting;
 using PelbeTec.Hosting.Localization;
 using PelbeTec.Paper;
@@ -28,37 +27,6 @@ public partial class ExamView : UserControl
     private static readonly IServiceProvider NoServices = new EmptyServiceProvider();
 
     private WebHost QuestionWeb = null!;
-
-    public ExamView()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// Each supported view model type gets the same debug exit treatment. The checks are exclusive,
-    /// so only the first matching type is applied, and any other DataContext, including null, is
-    /// ignored.
-    /// </summary>
-    protected override void OnDataContextChanged(System.EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        if (DataContext is ExamViewModel vm)
-        {
-            ApplyDebugForceExit(vm);
-            return;
-        }
-
-        if (DataContext is MockExamViewModel mock)
-        {
-            ApplyDebugForceExit(mock);
-            return;
-        }
-
-        if (DataContext is PastExamViewModel past)
-        {
-            ApplyDebugForceExit(past);
-        }
-    }
 
     private void InitializeComponent()
     {
@@ -596,6 +564,66 @@ public partial class ExamView : UserControl
         item.Children.Add(swatch);
         item.Children.Add(label);
         return item;
+    }
+
+    private static Panel CreateQuestionItemsPanel() => new WrapPanel();
+
+    private static Panel CreateSectionItemsPanel() => new StackPanel { Spacing = 12 };
+
+    /// <summary>
+    /// One navigator cell for a question: its label, the answered/flagged/current classes, disabled
+    /// while locked; a click passes the question to NavigateToQuestionCommand of the view's DataContext.
+    /// </summary>
+    private static Control CreateQuestionItem()
+    {
+        var cell = new Button { FontSize = 13 };
+        cell.Classes.Add("nav-cell");
+        cell.BindClass("answered", new Binding("IsAnswered"), null);
+        cell.BindClass("flagged", new Binding("IsFlagged"), null);
+        cell.BindClass("current", new Binding("IsCurrent"), null);
+        cell.Bind(InputElement.IsEnabledProperty, new Binding("!IsLocked"));
+        cell.Bind(ContentControl.ContentProperty, new Binding("DisplayLabel"));
+        cell.Bind(Button.CommandProperty, new Binding("DataContext.NavigateToQuestionCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
+        });
+        cell.Bind(Button.CommandParameterProperty, new Binding());
+        return cell;
+    }
+
+    /// <summary>One section of the navigator: title, its timer when timed, its cells and its progress.</summary>
+    private static Control CreateSectionItem()
+    {
+        var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        var timer = new TextBlock { Foreground = FindStaticResource("AccentDark") as IBrush };
+        timer.Bind(TextBlock.TextProperty, new Binding("TimerText"));
+        timer.Bind(Visual.IsVisibleProperty, new Binding("Timed"));
+
+        var cells = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel>(CreateQuestionItemsPanel),
+            ItemTemplate = new FuncDataTemplate<QuestionViewModel>((_, _) => CreateQuestionItem()),
+        };
+        cells.Bind(ItemsControl.ItemsSourceProperty, new Binding("Cells"));
+
+        var progress = new TextBlock();
+        progress.Classes.Add("muted");
+        progress.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        status.Classes.Add("muted");
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(Visual.IsVisibleProperty, new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
+
+        var stack = new StackPanel { Spacing = 6 };
+        stack.Children.Add(title);
+        stack.Children.Add(timer);
+        stack.Children.Add(cells);
+        stack.Children.Add(progress);
+        stack.Children.Add(status);
+        var card = new Border { Padding = new Thickness(10), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Child = stack };
+        card.Bind(Border.BorderBrushProperty, new Binding("IsActive") { Converter = new FuncValueConverter<bool, IBrush?>(a => FindStaticResource(a ? "Accent" : "Border") as IBrush) });
+        return card;
     }
 
     private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key)
