@@ -107,7 +107,8 @@ public sealed partial class MainWindowViewModel
             q.AnswerChanged += OnAnswerChanged;
         }
         Questions = qs;
-        _ = _session.FlushAsync();
+        // Answers kept here from an earlier run of this paper are sent again (the server keeps the newer).
+        _ = _session.ResyncAllAsync();
 
         BuildPages(paper, qs);
         StartPractical(paper);
