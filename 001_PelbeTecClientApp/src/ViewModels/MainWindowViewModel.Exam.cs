@@ -364,8 +364,9 @@ public sealed partial class MainWindowViewModel
             if (_recorder is { IsRecording: true }) await StopRecordingAsync(0);
             if (_practical is not null) await _practical.FlushAsync();
             await _session.FlushAsync();
-            // "closed": the server has already collected this paper (the proctor stopped the subject).
-            if (_session.LastRejected != AnswerReject.Closed && !_session.HasUnsentAnswers)
+            // "closed": the server has already collected this paper (the proctor stopped the subject);
+            // "expired": answers past the time are refused, but the paper is still handed in.
+            if (_session.LastRejected != AnswerReject.Closed && (!_session.HasUnsentAnswers || _session.LastRejected == AnswerReject.Expired))
                 r = await _hub.SubmitExamAsync();
         }
         catch (Exception ex) { Log(ex.Message); }
