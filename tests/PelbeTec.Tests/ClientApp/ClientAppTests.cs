@@ -88,8 +88,7 @@ public class ClientAppTests(ServerFixture fx) : IClassFixture<ServerFixture>
         Assert.True(vm.Questions[1].IsAnswered);
 
         await vm.FlushBeforeCloseAsync();
-        var onServer = fx.Server.State.GetAnswers(cid);
-        Assert.Equal(("3", "15"), (onServer[2], onServer[4]));
+        await Until(() => fx.Server.State.GetAnswers(cid) is var a && a.GetValueOrDefault(2) == "3" && a.GetValueOrDefault(4) == "15");
         vm.ShutdownPrefetch();
     }
 
