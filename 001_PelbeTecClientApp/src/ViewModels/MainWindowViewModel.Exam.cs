@@ -29,7 +29,7 @@ public sealed partial class MainWindowViewModel
     private readonly Dictionary<int, DateTime> _pageStart = new();
     private Func<int, int>? _pageSeconds;
     private bool _sequential, _submitted;
-    private int _pageIndex = -1;
+    private int _pageIndex = -1, _recordingQid;
     private QuestionViewModel? _current;
 
     /// <summary>Raised with the question to scroll to; true when its page is being reloaded first.</summary>
@@ -208,7 +208,7 @@ public sealed partial class MainWindowViewModel
     public void StartRecording(int qid)
     {
         _recorder?.Dispose();
-        _recorder = new AudioRecorder();
+        (_recorder, _recordingQid) = (new AudioRecorder(), qid);
         NoticeText = _recorder.Start() ? Loc.T("cli.recording_press_stop_when_done") : Loc.T("cli.no_microphone_found");
     }
 
@@ -361,7 +361,7 @@ public sealed partial class MainWindowViewModel
         SubmitExamResult? r = null;
         try
         {
-            if (_recorder is { IsRecording: true }) await StopRecordingAsync(0);
+            if (_recorder is { IsRecording: true }) await StopRecordingAsync(_recordingQid);
             if (_practical is not null) await _practical.FlushAsync();
             await _session.FlushAsync();
             // "closed": the server has already collected this paper (the proctor stopped the subject);
