@@ -83,7 +83,10 @@ public class DiscoveryClientTests
     public async Task Discovery_finds_a_responder_at_PELBETEC_DISCOVERY_HOST()
     {
         Environment.SetEnvironmentVariable("PELBETEC_DISCOVERY_HOST", "127.0.0.1");
-        using var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, DiscoveryProtocol.Port));
+        // Shares the port with an exam server that may run on this machine, as the server's responder does.
+        using var responder = new UdpClient();
+        responder.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        responder.Client.Bind(new IPEndPoint(IPAddress.Loopback, DiscoveryProtocol.Port));
         var offer = new ServerOffer("Room A", "127.0.0.1", 5123, "Final", "1.0");
         var answer = Task.Run(async () =>
         {
@@ -94,7 +97,7 @@ public class DiscoveryClientTests
 
         var found = await new ServerDiscoveryClient().DiscoverAsync(TimeSpan.FromSeconds(1));
 
-        Assert.Equal([offer], found);
+        Assert.Contains(offer, found);
         await answer;
     }
 }
