@@ -98,14 +98,14 @@ public class App : Avalonia.Application
                 await ConfirmDialog.AskAsync(owner,
                     Loc.T("common.a_new_update_is_available"),
                     Loc.F("srv.version_has_been_downloaded_candidates_a", pending.Version, close.TestingCandidates),
-                    Loc.T("srv.got_it"), dangerConfirm: false);
+                    Loc.T("srv.got_it"), danger: false);
                 return;
             }
             // ② 그 외(예정·마감·대기): 즉시 업데이트를 허용.
             var go = await ConfirmDialog.AskAsync(owner,
                 Loc.T("common.a_new_update_is_available"),
                 Loc.F("srv.version_has_been_downloaded_update_now", pending.Version),
-                Loc.T("srv.update_and_restart_now"), dangerConfirm: false);
+                Loc.T("srv.update_and_restart_now"), danger: false);
             if (!go) return; // 현재 버전 유지
             // The server must finish stopping and saving data before the update is applied, or
             // unsaved exam data could be lost at restart.

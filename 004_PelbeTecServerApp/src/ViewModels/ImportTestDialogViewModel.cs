@@ -42,7 +42,7 @@ public sealed partial class ImportTestDialogViewModel : ObservableObject
     {
         get
         {
-            var path = Path.Combine(AppContext.BaseDirectory, "Templates", "Cac_mau_cau_hoi_vi_du.docx");
+            var path = Path.Combine(System.AppContext.BaseDirectory, "Templates", "Cac_mau_cau_hoi_vi_du.docx");
             return File.Exists(path) ? path : null;
         }
     }

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using PelbeTec.Server.Core.Database;
 using PelbeTec.Server.Core.Library;
 using PelbeTec.Shared;
 

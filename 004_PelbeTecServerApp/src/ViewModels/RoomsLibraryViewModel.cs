@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PelbeTec.Server.App.Services;
 using PelbeTec.Server.Core.Library;
 using PelbeTec.Shared;
 

@@ -68,7 +68,7 @@ public sealed class LibraryImportTarget : ITestImportTarget, IDisposable
         ExistingCount = existingCount;
         _subjectLabel = subjectLabel;
         // The preview serves its assets from the library's own folder.
-        _host = new PaperPreviewHost(Path.Combine(AppContext.BaseDirectory, "wwwroot"))
+        _host = new PaperPreviewHost(Path.Combine(System.AppContext.BaseDirectory, "wwwroot"))
         {
             AssetRootDir = store.LibRoot,
         };

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using Avalonia.Media;
 
 using PelbeTec.Server.Core;
-using PelbeTec.WebHost;
 using PelbeTec.Shared;
 
 using CommunityToolkit.Mvvm.ComponentModel;

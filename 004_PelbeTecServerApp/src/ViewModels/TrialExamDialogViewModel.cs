@@ -30,7 +30,7 @@ public sealed partial class TrialExamDialogViewModel : ObservableObject, IDispos
         Render();
     }
 
-    private static string WebRoot => Path.Combine(AppContext.BaseDirectory, "wwwroot");
+    private static string WebRoot => Path.Combine(System.AppContext.BaseDirectory, "wwwroot");
 
     private void Render()
     {

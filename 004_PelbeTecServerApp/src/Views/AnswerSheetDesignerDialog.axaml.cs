@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using PelbeTec.Hosting;
 using PelbeTec.Server.App.Reports;
-using PelbeTec.Server.App.Services;
 using PelbeTec.Server.App.ViewModels;
 using PelbeTec.Shared;
 

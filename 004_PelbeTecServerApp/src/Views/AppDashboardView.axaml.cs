@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using PelbeTec.Server.App.Services;
 using PelbeTec.Server.App.ViewModels;
 using PelbeTec.Shared;
 using PelbeTec.Telemetry;
@@ -46,7 +45,7 @@ public partial class AppDashboardView : UserControl
 
     private async void OnOpenHelpDoc(object? sender, RoutedEventArgs e)
     {
-        string pdf = Path.Combine(AppContext.BaseDirectory, "Docs", HelpDocFileName);
+        string pdf = Path.Combine(System.AppContext.BaseDirectory, "Docs", HelpDocFileName);
         // If the bundled PDF is missing, open the online guide instead and return without trying
         // the local file.
         if (!File.Exists(pdf))

@@ -128,7 +128,7 @@ public partial class CandidateDetailDialog : Window
             result.Ok ? Loc.F("srv.questions_score_raw", result.Sbd, result.Name, result.Answered,
                                             result.Converted, result.Scale, result.Raw, result.RawMax)
                       : result.Message,
-            "OK", isDanger: !result.Ok);
+            "OK", danger: !result.Ok);
     }
 
     private async void OnRetake(object? sender, RoutedEventArgs e)
@@ -142,7 +142,7 @@ public partial class CandidateDetailDialog : Window
             Loc.T("srv.delete_answers_and_let_the_candidate"),
             Loc.T("srv.all_of_the_candidate_s_answers"),
             Loc.T("srv.delete_retake"),
-            isDanger: true))
+            danger: true))
         {
             return;
         }

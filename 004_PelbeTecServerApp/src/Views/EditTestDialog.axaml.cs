@@ -22,6 +22,14 @@ public partial class EditTestDialog : Window
 {
     private EditTestDialogViewModel? Vm => DataContext as EditTestDialogViewModel;
 
+    public EditTestDialog()
+    {
+        InitializeComponent();
+        KeyDown += OnKeyDown;
+        PreviewWeb.WebMessageReceived += OnPreviewMessage;
+        EditorWeb.WebMessageReceived += OnEditorMessage;
+    }
+
     private async void OnKeyDown(object? sender, KeyEventArgs e)
     {
         // Esc v režimu editoru = zpět do náhledu (s uložením).

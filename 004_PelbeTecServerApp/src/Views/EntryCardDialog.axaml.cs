@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using PelbeTec.Server.App.Services;
 using PelbeTec.Server.App.ViewModels;
 
 namespace PelbeTec.Server.App.Views;

@@ -80,7 +80,7 @@ public partial class ExamShellView : UserControl
         if (n == 0) return;
         if (await ConfirmDialog.AskAsync(win, Loc.T("srv.discard_failed_sheets"),
             Loc.F("srv.discard_answer_sheets_that_failed_to", n),
-            Loc.T("srv.discard_sheets"), accent: true))
+            Loc.T("srv.discard_sheets"), danger: true))
             vm.AutoPrint.DiscardFailed();
     }
 }

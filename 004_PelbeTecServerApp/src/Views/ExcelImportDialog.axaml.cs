@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using PelbeTec.Hosting.Localization;
-using PelbeTec.Server.App.Services;
 using PelbeTec.Server.App.ViewModels;
 using PelbeTec.Server.Core;
 

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                 Loc.T("srv.candidates_are_taking_the_exam"),
                 Loc.F("srv.candidates_are_currently_taking_the_exam", assessment.TestingCandidates, assessment.TestingSubjects),
                 confirmText: Loc.T("srv.close_anyway"),
-                destructive: true);
+                danger: true);
         }
         else
         {
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
                 Loc.T("srv.close_the_server"),
                 Loc.T("srv.the_exam_is_open_closing_will"),
                 confirmText: Loc.T("srv.close_server"),
-                destructive: true);
+                danger: true);
         }
         // Cancel stays true here, so no shutdown runs.
         if (!proceed)
@@ -85,8 +85,8 @@ public partial class MainWindow : Window
         await ShutdownProgressDialog.RunAsync(
             this,
             title: Loc.T("srv.closing_the_exam_server"),
-            subtitle: disconnectSub,
-            shutdown: vm.ShutdownAsync);
+            message: disconnectSub,
+            work: vm.ShutdownAsync);
 
         // Apply a pending update, then let our own Close pass through.
         vm.PendingUpdate?.ApplyOnClose();
