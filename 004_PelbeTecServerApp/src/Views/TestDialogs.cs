@@ -23,8 +23,9 @@ public sealed class TestPreviewDialog : Window
             [!ItemsControl.ItemsSourceProperty] = new Binding("Tabs"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTab") { Mode = BindingMode.TwoWay },
             ItemTemplate = new FuncDataTemplate<TestTabVm>((t, _) => new TextBlock { Text = t?.Name }) };
-        DockPanel.SetDock(tabs, Dock.Top);
-        Content = new DockPanel { Margin = new Thickness(12), Children = { tabs, _web } };
+        var top = UiKit.Row(tabs, UiKit.Button(Loc.T("common.close"), Close));
+        DockPanel.SetDock(top, Dock.Top);
+        Content = new DockPanel { Margin = new Thickness(12), Children = { top, _web } };
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -52,7 +53,7 @@ public sealed class TrialExamDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var size = new Slider { Minimum = 12, Maximum = 28, Width = 200, [!RangeBase.ValueProperty] = new Binding("FontSize") { Mode = BindingMode.TwoWay } };
         var top = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Margin = new Thickness(0, 0, 0, 8),
-            Children = { new TextBlock { [!TextBlock.TextProperty] = new Binding("Summary"), VerticalAlignment = VerticalAlignment.Center }, size } };
+            Children = { new TextBlock { [!TextBlock.TextProperty] = new Binding("Summary"), VerticalAlignment = VerticalAlignment.Center }, size, UiKit.Button(Loc.T("common.close"), Close) } };
         DockPanel.SetDock(top, Dock.Top);
         Content = new DockPanel { Margin = new Thickness(12), Children = { top, _web } };
         Closed += (_, _) => (DataContext as IDisposable)?.Dispose();

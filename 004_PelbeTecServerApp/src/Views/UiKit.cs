@@ -21,7 +21,7 @@ internal static class UiKit
         new() { Text = text, FontSize = size, FontWeight = weight, VerticalAlignment = VerticalAlignment.Center };
 
     public static TextBox Box(string path, string? placeholder = null, double width = double.NaN) =>
-        new() { [!TextBox.TextProperty] = Two(path), PlaceholderText = placeholder, Width = width };
+        new() { [!TextBox.TextProperty] = Two(path), PlaceholderText = placeholder, Width = width, HorizontalAlignment = HorizontalAlignment.Left };
 
     public static NumericUpDown Number(string path, double width = 140) =>
         new() { [!NumericUpDown.ValueProperty] = Two(path), Width = width, Minimum = 0 };
