@@ -1,0 +1,315 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using Avalonia.Headless.XUnit;
+using ClosedXML.Excel;
+using PelbeTec.Server.App;
+using PelbeTec.Server.App.Printing;
+using PelbeTec.Server.App.Reports;
+using PelbeTec.Server.App.ViewModels;
+using PelbeTec.Server.Core;
+using PelbeTec.Server.Core.Accounts;
+using PelbeTec.Server.Core.Scoring;
+using Xunit;
+using AppContext = PelbeTec.Server.App.AppContext;
+
+namespace PelbeTec.Tests.ServerApp;
+
+/// <summary>The server app's jobs, through its view models as its views call them, over data in a temporary home.</summary>
+[Collection("Discovery port")]
+public class ServerAppTests
+{
+    static ServerAppTests()
+    {
+        // The app keeps app.db and its exams under local app data, reports and settings under app data.
+        var home = Directory.CreateTempSubdirectory("pt-app").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+    }
+
+    private static readonly AppContext App = new();
+
+    private static void FreePort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Environment.SetEnvironmentVariable("PELBETEC_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    /// <summary>A QTI zip of n single-choice items, B right in each.</summary>
+    private static string QtiZip(int n)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("pt-qti").FullName, "test.zip");
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        for (int i = 1; i <= n; i++)
+        {
+            using var w = new StreamWriter(zip.CreateEntry($"q{i}.xml").Open());
+            w.Write($"""
+<assessmentItem xmlns="http://www.imsglobal.org/xsd/imsqti_v2p1" identifier="Q{i}" title="Q{i}">
+  <responseDeclaration identifier="RESPONSE" cardinality="single" baseType="identifier"><correctResponse><value>B</value></correctResponse></responseDeclaration>
+  <itemBody><p>Question {i}</p><choiceInteraction responseIdentifier="RESPONSE" maxChoices="1">
+    <simpleChoice identifier="A">no</simpleChoice><simpleChoice identifier="B">yes</simpleChoice></choiceInteraction></itemBody>
+</assessmentItem>
+""");
+        }
+        return path;
+    }
+
+    private static async Task<AccountRepository> FreshAccountsAsync()
+    {
+        var accounts = new AccountRepository(Path.Combine(Directory.CreateTempSubdirectory("pt-acc").FullName, "app.db"));
+        await accounts.InitializeAsync();
+        return accounts;
+    }
+
+    [Fact]
+    public async Task S1_first_start_creates_the_admin_with_a_recovery_code_then_signs_in_and_refuses_a_wrong_password()
+    {
+        var accounts = await FreshAccountsAsync();
+        UserRecord? signedIn = null;
+        var setup = new LoginViewModel(accounts, u => signedIn = u);
+        await Until(() => setup.ShowSetup);
+        setup.Username = "admin"; setup.Email = "admin@school.test"; setup.SetupPassword = setup.SetupConfirm = "Secret123";
+        await setup.CreateAdminCommand.ExecuteAsync(null);
+        Assert.True(setup.ShowRecovery);
+        Assert.False(string.IsNullOrEmpty(setup.RecoveryCode));
+        setup.ContinueAfterRecoveryCommand.Execute(null);
+        Assert.Equal("admin", signedIn?.Username);
+
+        signedIn = null;
+        var login = new LoginViewModel(accounts, u => signedIn = u);
+        await Until(() => login.ShowLogin);
+        login.Username = "admin"; login.LoginPassword = "wrong";
+        await login.LoginCommand.ExecuteAsync(null);
+        Assert.Null(signedIn);
+        Assert.NotEqual("", login.Message);
+        login.LoginPassword = "Secret123";
+        await login.LoginCommand.ExecuteAsync(null);
+        Assert.Equal(UserRole.Admin, signedIn?.Role);
+    }
+
+    [Fact]
+    public async Task S2_a_reset_code_mailed_through_the_relay_sets_a_new_password()
+    {
+        var accounts = await FreshAccountsAsync();
+        await accounts.CreateAsync("admin", "Secret123", UserRole.Admin, "admin@school.test");
+        // The mail service: an HTTP endpoint on this machine that keeps what it is sent.
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start(); var p = ((IPEndPoint)port.LocalEndpoint).Port; port.Stop();
+        using var relay = new HttpListener();
+        relay.Prefixes.Add($"http://127.0.0.1:{p}/");
+        relay.Start();
+        Environment.SetEnvironmentVariable("PELBETEC_MAIL_URL", $"http://127.0.0.1:{p}/");
+        var received = Task.Run(async () =>
+        {
+            var ctx = await relay.GetContextAsync();
+            var body = await JsonDocument.ParseAsync(ctx.Request.InputStream);
+            ctx.Response.StatusCode = 200; ctx.Response.Close();
+            return (To: body.RootElement.GetProperty("to").GetString(), Code: body.RootElement.GetProperty("code").GetString());
+        });
+
+        var vm = new LoginViewModel(accounts, _ => { });
+        await Until(() => vm.ShowLogin);
+        vm.Username = "admin";
+        vm.GotoResetCommand.Execute(null);
+        await Until(() => vm.HasResetEmail);
+        await vm.SendResetCodeCommand.ExecuteAsync(null);
+        var mail = await received;
+        Assert.Equal("admin@school.test", mail.To);
+        vm.RecoveryInput = mail.Code!; vm.ResetPassword = vm.ResetConfirm = "NewSecret1";
+        await vm.ResetCommand.ExecuteAsync(null);
+        Assert.True(vm.MessageOk);
+        Assert.NotNull(await accounts.VerifyLoginAsync("admin", "NewSecret1"));
+    }
+
+    [Fact]
+    public async Task S4_an_exam_is_created_opened_renamed_archived_and_deleted()
+    {
+        ExamEntry? opened = null;
+        var list = new ExamsListViewModel(App, e => opened = e);
+        await list.CreateCommand.ExecuteAsync(null);
+        Assert.NotNull(opened);
+        FreePort();
+        await using (var state = await App.OpenExamAsync(opened!))
+            Assert.Equal(opened!.Name, state.ExamName);
+
+        var row = list.Exams.Single(r => r.Entry.Id == opened!.Id);
+        list.BeginRenameCommand.Execute(row);
+        row.EditName = "Midterm";
+        list.SaveRenameCommand.Execute(row);
+        Assert.Contains(App.ListExams(), e => e.Id == opened!.Id && e.Name == "Midterm");
+
+        var archive = Path.Combine(Directory.CreateTempSubdirectory("pt-arc").FullName, "midterm.stbak");
+        Assert.True(await list.ExportArchiveAsync(row, archive));
+        await list.DeleteCommand.ExecuteAsync(row);
+        Assert.DoesNotContain(App.ListExams(), e => e.Id == opened!.Id);
+        await list.ImportArchiveAsync(archive);
+        Assert.Contains(list.Exams, r => r.Name == "Midterm");
+    }
+
+    [Fact]
+    public async Task S5_a_room_is_added_and_its_machine_layout_saved()
+    {
+        var rooms = new RoomsLibraryViewModel(App) { NewName = "Lab " + Guid.NewGuid().ToString("N")[..6], NewRows = 2, NewCols = 3 };
+        await rooms.AddCommand.ExecuteAsync(null);
+        var row = (await App.Library.RoomsAsync()).Single(r => r.Name == rooms.Rooms.Last().Name);
+        var layout = new MachineLayoutDialogViewModel(row.Name, row.Rows, row.Cols, row.Layout);
+        layout.Cells[1].On = false;
+        layout.AddRowCommand.Execute(null);
+        layout.Commit();
+        await rooms.ApplyLayoutAsync(rooms.Rooms.Single(r => r.Id == row.Id), layout.ResultRows, layout.ResultCols, layout.ResultLayout!);
+        var saved = (await App.Library.RoomsAsync()).Single(r => r.Id == row.Id);
+        Assert.Equal((3, 3, "101111111", 8), (saved.Rows, saved.Cols, saved.Layout, saved.Capacity));
+    }
+
+    [Fact]
+    public async Task S6_students_are_imported_from_Excel_with_their_columns()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("pt-xl").FullName, "students.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("List");
+            string[][] rows = [["Mã HS", "Họ tên", "Lớp"], ["X901", "Carol Le", "10A"], ["X902", "Dan Pham", "10B"], ["", "no code", "10B"]];
+            for (int r = 0; r < rows.Length; r++) for (int c = 0; c < 3; c++) ws.Cell(r + 1, c + 1).Value = rows[r][c];
+            wb.SaveAs(path);
+        }
+        var lib = new StudentsLibraryViewModel(App);
+        var dialog = lib.BuildImportDialog(path);
+        // The code and name columns are found by their headers; a row without a code is left out.
+        dialog.GroupCol = dialog.OptionalColumns.Single(c => c.Index == 2);
+        Assert.Equal(["X901", "X902"], dialog.Preview.Select(p => p.Code));
+        Assert.True(await dialog.SaveAsync());
+        var stored = await App.Library.StudentsAsync("X90");
+        Assert.Contains(stored, s => s.Code == "X902" && s.FullName == "Dan Pham" && s.Group == "10B");
+    }
+
+    [Fact]
+    public async Task S7_a_QTI_test_is_imported_into_the_library_with_its_preview()
+    {
+        var tests = new TestsLibraryViewModel(App);
+        var import = tests.BuildImport(ImportSource.Qti);
+        await import.LoadFileAsync(QtiZip(4));
+        Assert.Contains("Question 4", import.PreviewHtml);
+        import.TestName = "Quiz " + Guid.NewGuid().ToString("N")[..6];
+        await import.SaveCommand.ExecuteAsync(null);
+        Assert.True(import.Saved);
+        Assert.Contains(await App.LibraryTests.ListAsync(import.TestName), t => t.QuestionCount == 4);
+    }
+
+    [Fact]
+    public void S8_organisation_settings_are_kept_for_the_printouts()
+    {
+        var org = new OrgConfigViewModel { GoverningBody = "District", UnitName = "North High", FooterNote = "Room B" };
+        org.Save();
+        Assert.True(org.Saved);
+        var stored = ReportStore.LoadOrg();
+        Assert.Equal(("District", "North High", "Room B"), (stored.ParentUnit, stored.Name, stored.Footer));
+    }
+
+    private static async Task<(ExamShellViewModel Shell, AppState State)> OpenNewExamAsync()
+    {
+        FreePort();
+        var state = await App.OpenExamAsync(await App.CreateEmptyAsync("Exam " + Guid.NewGuid().ToString("N")[..6]));
+        return (new ExamShellViewModel(state, () => Task.CompletedTask), state);
+    }
+
+    [AvaloniaFact]
+    public async Task S9_a_subject_is_added_to_the_open_exam_and_configured()
+    {
+        var (shell, state) = await OpenNewExamAsync();
+        await using var _ = shell;
+        var subjects = Assert.IsType<ExamSubjectsViewModel>(shell.CurrentPage);
+        subjects.NewTitle = "Math";
+        await subjects.AddSubjectCommand.ExecuteAsync(null);
+        var detail = Assert.IsType<SubjectDetailViewModel>(shell.CurrentPage);
+        var info = Assert.IsType<SubjectInfoViewModel>(detail.CurrentSection);
+        info.DurationMinutes = 45; info.MaxScore = 20; info.DisplayLayout = 1;
+        await info.SaveCommand.ExecuteAsync(null);
+        var s = state.Server.Subject(state.Server.SubjectList().Single().Id)!;
+        Assert.Equal((45 * 60, 20d, 1), (s.Time.DurationSec, s.MaxScore, s.DisplayLayout));
+    }
+
+    [AvaloniaFact]
+    public async Task S10_a_subject_test_is_imported_and_versions_generated_renamed_and_deleted()
+    {
+        var (shell, state) = await OpenNewExamAsync();
+        await using var _ = shell;
+        var id = await state.AddSubjectWithDefaultsAsync("Physics");
+        var tests = new SubjectTestViewModel(state, id);
+        var import = tests.BuildImport(ImportSource.Qti);
+        await import.LoadFileAsync(QtiZip(3));
+        await import.SaveCommand.ExecuteAsync(null);
+        tests.RefreshAfterDialog();
+        var paper = Assert.Single(tests.Tests);
+
+        var versions = tests.BuildVariants(paper.TestId);
+        versions.NumVariantsText = "2";
+        await versions.GenerateCommand.ExecuteAsync(null);
+        Assert.Equal(2, versions.Variants.Count);
+        var first = versions.Variants[0];
+        versions.BeginEditCommand.Execute(first);
+        first.EditName = "Version A";
+        await versions.CommitEditCommand.ExecuteAsync(first);
+        await versions.DeleteVariantCommand.ExecuteAsync(versions.Variants[1]);
+        Assert.Equal(["Version A"], state.Server.TestVariants(paper.TestId).Where(v => !v.IsRoot).Select(v => v.Name));
+        Assert.True(versions.Changed);
+    }
+
+    [Fact]
+    public void S13_the_item_analysis_report_draws_its_charts()
+    {
+        ItemAnalysisDto Item(int n, ItemQuality q, DifficultyBand d, DiscriminationBand r) => new(n, $"Q{n}", "<p>q</p>", "single", 1, 10, 10, 6, 0.6, 0.4, 0, true,
+            0.35, null, d, r, q, "", [], false, []);
+        var data = new ExamAnalysisDto("Math", 10, 2, 6.5,
+            [Item(1, ItemQuality.Good, DifficultyBand.Moderate, DiscriminationBand.Good), Item(2, ItemQuality.Poor, DifficultyBand.Hard, DiscriminationBand.Negative)],
+            2, 0.7, 0.7, 1.1, 6.5, 1.2, 10, [5, 6, 7, 8]);
+        var html = AnalysisReport.Compile(data, new OrgConfig(), DateTime.Now);
+        Assert.Contains("<h2 class=\"sec\">1. ", html);
+        Assert.Contains("class=\"charts\"", html);
+        // A row for each difficulty (5), discrimination (6) and quality (5) band.
+        Assert.Equal(16, html.Split("<div class=\"hb\">").Length - 1);
+    }
+
+    [Fact]
+    public async Task S14_auto_print_of_answer_sheets_is_refused_on_the_free_tier()
+    {
+        Assert.False(LicenseGate.CanExportReport);
+        var config = new AutoPrintConfigViewModel { Enabled = true, PrinterName = "PDF" };
+        Assert.False(await config.SaveAsync(null));
+        Assert.False(AutoPrintSettings.Current.Enabled);
+        var missing = await SilentPrinter.PrintHtmlAsync("<p>x</p>", "no-such-printer-" + Guid.NewGuid().ToString("N"), false);
+        Assert.Equal(PrintOutcome.PrinterUnavailable, missing.Outcome);
+    }
+
+    [Fact]
+    public void Room_values_of_an_Excel_file_map_onto_the_exam_rooms_by_name()
+    {
+        var columns = new System.Collections.ObjectModel.ObservableCollection<ColumnOption>
+        { new() { Index = -1, Display = "skip" }, new() { Index = 0, Display = "Room" } };
+        var rooms = new ImportAssignColumn("Room", [new AssignTarget(7, "P-03"), new AssignTarget(8, "P-04")], columns);
+        List<string[]> grid = [["Room"], ["p03"], ["P 04"], ["Gym"], ["p03"]];
+        rooms.Column = columns[1];
+        rooms.RebuildMaps(grid, 1);
+        Assert.Equal((7, 8, null), (rooms.Resolve(["p03"]), rooms.Resolve(["P 04"]), rooms.Resolve(["Gym"])));
+        Assert.Equal(1, rooms.UnmatchedCount);
+        rooms.Entries.Single(e => e.Value == "Gym").Target = new AssignTarget(8, "P-04");
+        Assert.Equal(8, rooms.Resolve(["Gym"]));
+    }
+
+    [Fact]
+    public void A_port_held_by_this_process_counts_as_its_own()
+    {
+        using var l = new TcpListener(IPAddress.Any, 0);
+        l.Start();
+        var status = PortGuard.CheckTcp(((IPEndPoint)l.LocalEndpoint).Port);
+        Assert.False(status.Free);
+        Assert.True(status.OwnerIsSelf);
+    }
+}
