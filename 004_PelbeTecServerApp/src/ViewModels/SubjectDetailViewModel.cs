@@ -40,6 +40,7 @@ public sealed partial class SubjectDetailViewModel : ViewModelBase, IDisposable
         ViewModelBase? next = key switch
         {
             "info" => new SubjectInfoViewModel(_state, _subjectId, () => OnPropertyChanged(nameof(Title))),
+            "schedule" => new SubjectScheduleViewModel(_state, _subjectId),
             "test" => new SubjectTestViewModel(_state, _subjectId),
             "seating" => new SubjectSeatingViewModel(_state, _subjectId),
             _ => null,

@@ -157,14 +157,15 @@ public class ServerAppTests
     [Fact]
     public async Task S5_a_room_is_added_and_its_machine_layout_saved()
     {
-        var rooms = new RoomsLibraryViewModel(App) { NewName = "Lab " + Guid.NewGuid().ToString("N")[..6], NewRows = 2, NewCols = 3 };
+        var name = "Lab " + Guid.NewGuid().ToString("N")[..6];
+        var rooms = new RoomsLibraryViewModel(App) { NewName = name, NewRows = 2, NewCols = 3 };
         await rooms.AddCommand.ExecuteAsync(null);
-        var row = (await App.Library.RoomsAsync()).Single(r => r.Name == rooms.Rooms.Last().Name);
+        var row = (await App.Library.RoomsAsync()).Single(r => r.Name == name);
         var layout = new MachineLayoutDialogViewModel(row.Name, row.Rows, row.Cols, row.Layout);
         layout.Cells[1].On = false;
         layout.AddRowCommand.Execute(null);
         layout.Commit();
-        await rooms.ApplyLayoutAsync(rooms.Rooms.Single(r => r.Id == row.Id), layout.ResultRows, layout.ResultCols, layout.ResultLayout!);
+        await rooms.ApplyLayoutAsync(rooms.Rooms.First(r => r.Id == row.Id), layout.ResultRows, layout.ResultCols, layout.ResultLayout!);
         var saved = (await App.Library.RoomsAsync()).Single(r => r.Id == row.Id);
         Assert.Equal((3, 3, "101111111", 8), (saved.Rows, saved.Cols, saved.Layout, saved.Capacity));
     }
@@ -221,7 +222,7 @@ public class ServerAppTests
     }
 
     [AvaloniaFact]
-    public async Task S9_a_subject_is_added_to_the_open_exam_and_configured()
+    public async Task S9_a_subject_is_added_to_the_open_exam_configured_and_scheduled()
     {
         var (shell, state) = await OpenNewExamAsync();
         await using var _ = shell;
@@ -234,6 +235,17 @@ public class ServerAppTests
         await info.SaveCommand.ExecuteAsync(null);
         var s = state.Server.Subject(state.Server.SubjectList().Single().Id)!;
         Assert.Equal((45 * 60, 20d, 1), (s.Time.DurationSec, s.MaxScore, s.DisplayLayout));
+
+        // Its schedule: a room of the exam in a new slot.
+        var room = await state.Server.AddRoomAsync("Lab", 30, null, 5, 6, null);
+        detail.SelectSectionCommand.Execute("schedule");
+        var schedule = Assert.IsType<SubjectScheduleViewModel>(detail.CurrentSection);
+        schedule.NewSlotName = "Morning"; schedule.NewSlotTime = "08:00";
+        await schedule.AddSlotCommand.ExecuteAsync(null);
+        schedule.Cells.Single().IsChecked = true;
+        await schedule.SaveCommand.ExecuteAsync(null);
+        var sch = Assert.Single(state.Server.SchedulesOf(s.Id));
+        Assert.Equal((room, state.Server.Slots().Single().Id), (sch.RoomId, sch.SlotId));
     }
 
     [AvaloniaFact]

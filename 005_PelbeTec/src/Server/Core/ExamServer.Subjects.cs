@@ -57,6 +57,31 @@ public sealed partial class ExamServer
         return id;
     }
 
+    /// <summary>Adds a time slot (name, date, time) to the exam.</summary>
+    public async Task<int> AddSlotAsync(string name, string date, string time)
+    {
+        if (_repo is null) return 0;
+        var id = await _repo.InsertSlotAsync(name, date, time);
+        await ReloadAsync();
+        return id;
+    }
+
+    /// <summary>Removes a slot with its schedules and test links.</summary>
+    public async Task DeleteSlotAsync(int slotId)
+    {
+        if (_repo is null) return;
+        await _repo.DeleteSlotAsync(slotId);
+        await ReloadAsync();
+    }
+
+    /// <summary>Replaces a subject's schedule: the rooms (and slots) it sits in.</summary>
+    public async Task SaveSchedulesAsync(int subjectId, IReadOnlyList<(int RoomId, int? SlotId, string Password)> items)
+    {
+        if (_repo is null) return;
+        await _repo.SaveSchedulesAsync(subjectId, items);
+        await ReloadAsync();
+    }
+
     /// <summary>Sets a room's rows × columns; its seat mask applies only while it fits that size.</summary>
     public async Task SetRoomGridAsync(int roomId, int rows, int cols)
     {
