@@ -43,6 +43,7 @@ public sealed partial class SubjectDetailViewModel : ViewModelBase, IDisposable
             "schedule" => new SubjectScheduleViewModel(_state, _subjectId),
             "test" => new SubjectTestViewModel(_state, _subjectId),
             "seating" => new SubjectSeatingViewModel(_state, _subjectId),
+            "operate" => new SubjectOperateViewModel(_state, _subjectId),
             _ => null,
         };
         if (next is null) return;

@@ -19,9 +19,13 @@ namespace PelbeTec.Server.App.Views;
 
 public partial class CandidateDetailDialog : Window
 {
+    /// <summary>The paper (the candidate's answer sheet), built in <see cref="BuildLayout"/>.</summary>
+    private WebHost Web = null!;
+
     public CandidateDetailDialog()
     {
         BuildLayout();
+        Web.WebMessageReceived += OnWebMessage;
     }
 
     private void BuildLayout()
@@ -225,9 +229,9 @@ public partial class CandidateDetailDialog : Window
         BindTo(webCard, Visual.IsVisibleProperty, "ShowPaperView");
         // The Name is set on the control and also registered by hand in the scope, because
         // controls built in code are not added to a name scope automatically.
-        var web = new WebHost { Name = "Web" };
-        nameScope.Register("Web", web);
-        webCard.Child = web;
+        Web = new WebHost { Name = "Web" };
+        nameScope.Register("Web", Web);
+        webCard.Child = Web;
         body.Children.Add(webCard);
 
         var emptyCard = new Border();
@@ -519,4 +523,12 @@ public partial class CandidateDetailDialog : Window
         /// </summary>
         public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
+
+    /// <summary>One saved answer in the history: local time, question, answer, attempt.</summary>
+    private static Control CreateTimelineEntryView(AnswerTimelineEntry entry) => new TextBlock
+    {
+        Text = $"{entry.LoggedUtc.ToLocalTime():HH:mm:ss}   #{entry.QuestionId}   {entry.Answer}" + (entry.Attempt > 1 ? $"   ({entry.Attempt})" : ""),
+        Margin = new Thickness(0, 2),
+        TextWrapping = TextWrapping.Wrap,
+    };
 }

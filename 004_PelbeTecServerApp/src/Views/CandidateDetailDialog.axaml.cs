@@ -12,11 +12,6 @@ namespace PelbeTec.Server.App.Views;
 
 public partial class CandidateDetailDialog : Window
 {
-    public CandidateDetailDialog()
-    {
-        InitializeComponent();
-        Web.WebMessageReceived += OnWebMessage;
-    }
 
     protected override void OnLoaded(RoutedEventArgs e)
     {

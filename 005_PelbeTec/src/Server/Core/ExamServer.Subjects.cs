@@ -57,6 +57,56 @@ public sealed partial class ExamServer
         return id;
     }
 
+    /// <summary>A candidate of the exam, as the server holds it.</summary>
+    public CandidateRecord? Candidate(long candidateId) =>
+        _catalog is { } cat && cat.CandidatesById.TryGetValue(candidateId, out var c) ? c : null;
+
+    public async Task<long> AddCandidateAsync(int subjectId, int testId, string sbd, string fullName, string code,
+        string birthday, int? roomId, int? slotId, string? gender)
+    {
+        if (_repo is null) return 0;
+        var id = await _repo.InsertCandidateFullAsync(subjectId, testId, sbd, fullName, code, birthday, roomId, slotId, gender);
+        await ReloadAsync();
+        return id;
+    }
+
+    public async Task UpdateCandidateAsync(long id, string sbd, string fullName, string code, string birthday,
+        int? roomId, int? slotId, int testId, string? gender)
+    {
+        if (_repo is null) return;
+        await _repo.UpdateCandidateFullAsync(id, sbd, fullName, code, birthday, roomId, slotId, testId, gender);
+        await ReloadAsync();
+    }
+
+    public async Task DeleteCandidatesAsync(IReadOnlyList<long> ids)
+    {
+        if (_repo is null) return;
+        await _repo.DeleteCandidatesAsync(ids);
+        await ReloadAsync();
+    }
+
+    public async Task AssignRoomAsync(IReadOnlyList<long> ids, int? roomId)
+    {
+        if (_repo is null) return;
+        await _repo.AssignRoomAsync(ids, roomId);
+        await ReloadAsync();
+    }
+
+    public async Task SetCandidatesTestAsync(IReadOnlyList<long> ids, int testId)
+    {
+        if (_repo is null) return;
+        await _repo.SetCandidatesTestAsync(ids, testId);
+        await ReloadAsync();
+    }
+
+    /// <summary>A candidate's answer changes, oldest first, as the answer log holds them.</summary>
+    public async Task<IReadOnlyList<AnswerTimelineEntry>> AnswerTimelineAsync(long candidateId)
+    {
+        if (_repo is null) return [];
+        return (await _repo.LoadAnswerLogAsync(candidateId))
+            .Select(r => new AnswerTimelineEntry(r.LoggedUtc, r.QuestionId, r.AnswersText, r.Attempt)).ToList();
+    }
+
     /// <summary>Adds a time slot (name, date, time) to the exam.</summary>
     public async Task<int> AddSlotAsync(string name, string date, string time)
     {

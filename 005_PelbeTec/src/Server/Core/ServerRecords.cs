@@ -49,3 +49,6 @@ public struct LeafNumbering
     public Dictionary<int, int> numberOf;
     public int n;
 }
+
+/// <summary>One saved answer of a candidate: when, which question, what, in which attempt.</summary>
+public sealed record AnswerTimelineEntry(DateTime LoggedUtc, int QuestionId, string Answer, int Attempt);
