@@ -22,7 +22,7 @@ public static class LicenseGate
         if (CanExportReport) return true;
         if (owner == null) return false;
         if (await ConfirmDialog.AskAsync(owner, Loc.T("srv.the_current_license_plan_does_not"),
-                Loc.F("srv.the_current_license_plan_does_not_2", LicenseService.Shared.PlanName), Loc.T("srv.upgrade")))
+                Loc.F("srv.the_current_license_plan_does_not_2", LicenseService.Shared.PlanName), Loc.T("srv.upgrade_plan_2")))
             await new LicenseDialog().ShowTracked(owner);
         return CanExportReport;
     }

@@ -274,6 +274,40 @@ public class ServerAppTests
         Assert.True(versions.Changed);
     }
 
+    [AvaloniaFact]
+    public async Task S11_S12_a_candidate_is_added_the_subject_started_and_the_proctor_acts_on_the_candidate()
+    {
+        var (shell, state) = await OpenNewExamAsync();
+        await using var _ = shell;
+        var id = await state.AddSubjectWithDefaultsAsync("Chemistry");
+        var import = new SubjectTestViewModel(state, id).BuildImport(ImportSource.Qti);
+        await import.LoadFileAsync(QtiZip(2));
+        await import.SaveCommand.ExecuteAsync(null);
+
+        var operate = new SubjectOperateViewModel(state, id);
+        var add = operate.BuildCandidateDialog(null);
+        add.CandidateCode = "C001"; add.FullName = "Ann Ho"; add.CandidateNo = "01";
+        Assert.True((await add.SaveAsync()).Ok);
+        operate.ReloadNow();
+        var row = Assert.Single(operate.Candidates);
+        Assert.Equal(("01", "Ann Ho"), (row.Data.Sbd, row.Data.FullName));
+        Assert.Contains("Ann Ho", operate.BuildCandidateListView().CompileSaved());
+
+        operate.StartSubjectCommand.Execute(null);
+        Assert.Equal(PelbeTec.Server.Core.Dashboard.ExamStatus.Testing, state.Server.Subject(id)!.Status);
+        row.IsSelected = true;
+        operate.RecountSelection();
+        await operate.ApplyAdjustTimeAsync(300);
+        await operate.BulkWarn25Command.ExecuteAsync(null);
+        var c = state.Server.Candidate(row.Id)!;
+        Assert.Equal((300, 25), (c.ExtraSeconds, c.Penalty));
+        var detail = operate.BuildCandidateDetail(row.Id);
+        Assert.True(detail.HasViolation);
+        await detail.ClearViolationCommand.ExecuteAsync(null);
+        Assert.Equal(0, state.Server.Candidate(row.Id)!.Penalty);
+        operate.Dispose();
+    }
+
     [Fact]
     public void S13_the_item_analysis_report_draws_its_charts()
     {
