@@ -109,9 +109,18 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
 
     // ---- candidates ----
 
+    /// <summary>Excel import into the subject; rows mapped to a room or slot are placed there after the import.</summary>
     public ExcelImportDialogViewModel BuildImportDialog(string path) => new(path, Loc.T("srv.import_excel"), async rows =>
-        await State.Server.ImportStudentsToSubjectAsync(_subjectId,
-            rows.Select(r => (r.Code, r.Name, r.Group ?? "", r.Birthday ?? "", r.Gender ?? "", (int?)null, (int?)null, r.Sbd ?? "")).ToList()));
+    {
+        var result = await State.Server.ImportStudentsToSubjectAsync(_subjectId,
+            rows.Select(r => (r.Code, r.Name, r.Group ?? "", r.Birthday ?? "", r.Gender ?? "", (int?)null, (int?)null, r.Sbd ?? "")).ToList());
+        var byCode = State.Snapshot().Candidates.Where(c => c.SubjectId == _subjectId)
+            .GroupBy(c => c.Code, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        foreach (var r in rows.Where(r => r.RoomId != null || r.SlotId != null))
+            if (byCode.TryGetValue(r.Code, out var c)) await MoveAsync(c, r.RoomId ?? c.RoomId, r.SlotId ?? c.SlotId);
+        return result;
+    }, State.Server.Rooms().Select(r => new AssignTarget(r.Id, r.Name)).ToList(),
+       State.Server.Slots().Select(s => new AssignTarget(s.Id, s.Name)).ToList());
 
     public StudentPickerDialogViewModel BuildStudentPicker() => new(State, _subjectId);
     public CandidateDialogViewModel BuildCandidateDialog(long? candidateId) => new(State, _subjectId, candidateId);

@@ -293,6 +293,24 @@ public class ServerAppTests
         Assert.Equal(("01", "Ann Ho"), (row.Data.Sbd, row.Data.FullName));
         Assert.Contains("Ann Ho", operate.BuildCandidateListView().CompileSaved());
 
+        // From Excel, with a room column mapped onto the exam's rooms.
+        var lab = await state.Server.AddRoomAsync("Lab B", 30, null, 5, 6, null);
+        await state.Server.AddRoomAsync("Lab C", 30, null, 5, 6, null);
+        var xlsx = Path.Combine(Directory.CreateTempSubdirectory("pt-xl").FullName, "c.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("S");
+            ws.Cell(1, 1).Value = "Code"; ws.Cell(1, 2).Value = "Name"; ws.Cell(1, 3).Value = "Room";
+            ws.Cell(2, 1).Value = "C002"; ws.Cell(2, 2).Value = "Bo Le"; ws.Cell(2, 3).Value = "lab b";
+            wb.SaveAs(xlsx);
+        }
+        var excel = operate.BuildImportDialog(xlsx);
+        excel.RoomAssign!.Column = excel.OptionalColumns.Single(c => c.Index == 2);
+        Assert.True(await excel.SaveAsync());
+        operate.ReloadNow();
+        Assert.Equal(lab, operate.Candidates.Single(c => c.Data.Code == "C002").Data.RoomId);
+        operate.Candidates.Single(c => c.Data.Code == "C002").IsSelected = false;
+
         operate.StartSubjectCommand.Execute(null);
         Assert.Equal(PelbeTec.Server.Core.Dashboard.ExamStatus.Testing, state.Server.Subject(id)!.Status);
         row.IsSelected = true;
