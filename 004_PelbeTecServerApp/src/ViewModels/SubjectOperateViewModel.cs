@@ -151,10 +151,10 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
         Status = Loc.F("srv.password_set_for_candidates", d.SelectedMode?.Label, n);
     }
 
-    public PickOneDialogViewModel BuildRoomPick() => new(Loc.T("common.room"), ScopeText, Loc.T("common.ok"),
+    public PickOneDialogViewModel BuildRoomPick() => new(Loc.T("common.room"), ScopeText, Loc.T("srv.ok"),
         [new PickOption("—", null), .. State.Server.Rooms().Select(r => new PickOption(r.Name, r.Id))]);
 
-    public PickOneDialogViewModel BuildSlotPick() => new(Loc.T("common.slot"), ScopeText, Loc.T("common.ok"),
+    public PickOneDialogViewModel BuildSlotPick() => new(Loc.T("common.slot"), ScopeText, Loc.T("srv.ok"),
         [new PickOption("—", null), .. State.Server.Slots().Select(s => new PickOption(s.Name, s.Id))]);
 
     public async Task ApplyAssignRoomAsync(int? roomId)

@@ -90,7 +90,7 @@ public sealed class AccountDialog : SimpleDialog
         var newPw = new TextBox { PasswordChar = '●', Watermark = Loc.T("srv.password") + " (2)" };
         Body.Children.Add(email); Body.Children.Add(oldPw); Body.Children.Add(newPw);
         var status = Line("");
-        AddButton(Loc.T("common.save"), async () =>
+        AddButton(Loc.T("srv.save"), async () =>
         {
             try
             {

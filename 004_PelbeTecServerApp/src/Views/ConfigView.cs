@@ -26,7 +26,7 @@ public sealed class ConfigView : UserControl
         Row(Loc.T("srv.pass_score"), Num("Defaults.PassScore"));
         Row(Loc.T("srv.decimal_places"), Num("Defaults.RoundDigit"));
         Row(Loc.T("srv.kiosk_mode"), new CheckBox { [!CheckBox.IsCheckedProperty] = new Binding("Defaults.KioskMode") { Mode = BindingMode.TwoWay } });
-        var save = new Button { Content = Loc.T("common.save"), [!Button.CommandProperty] = new Binding("SaveDefaultsCommand") };
+        var save = new Button { Content = Loc.T("srv.save"), [!Button.CommandProperty] = new Binding("SaveDefaultsCommand") };
         Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(20), Spacing = 16, Children =
         {
             new OrgConfigView { [!DataContextProperty] = new Binding("Org") },

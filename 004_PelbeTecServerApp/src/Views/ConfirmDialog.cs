@@ -43,14 +43,14 @@ public sealed class ConfirmDialog : Window
     }
 
     public static async Task<bool> AskAsync(Window owner, string title, string message, string? confirmText = null, bool danger = false)
-        => await Show(owner, new ConfirmDialog(title, message, confirmText ?? Loc.T("common.ok"), Loc.T("common.cancel"), null, danger)) == ConfirmResult.Ok;
+        => await Show(owner, new ConfirmDialog(title, message, confirmText ?? Loc.T("srv.ok"), Loc.T("common.cancel"), null, danger)) == ConfirmResult.Ok;
 
     /// <summary>Three ways out: confirm, the alternative action, or cancel.</summary>
     public static Task<ConfirmResult> AskAsync(Window owner, string title, string message, string? confirmText, bool danger, string altText)
         => Show(owner, new ConfirmDialog(title, message, confirmText, Loc.T("common.cancel"), altText, danger));
 
     public static Task NotifyAsync(Window owner, string title, string message)
-        => Show(owner, new ConfirmDialog(title, message, Loc.T("common.ok"), null, null, false));
+        => Show(owner, new ConfirmDialog(title, message, Loc.T("srv.ok"), null, null, false));
 
     private static async Task<ConfirmResult> Show(Window owner, ConfirmDialog d)
     {

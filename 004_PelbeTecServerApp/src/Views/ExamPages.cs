@@ -15,7 +15,7 @@ public sealed class ExamSubjectsView : UserControl
     {
         ExamSubjectsViewModel? Vm() => DataContext as ExamSubjectsViewModel;
         Content = Page(Loc.T("common.subject_2"),
-            Row(Box("NewTitle", Loc.T("common.subject_2"), 320), Command(Loc.T("common.add"), "AddSubjectCommand"), Text("Status")),
+            Row(Box("NewTitle", Loc.T("common.subject_2"), 320), Command(Loc.T("srv.add"), "AddSubjectCommand"), Text("Status")),
             List<SubjectRowViewModel>("Subjects", row => Row(
                 Text("Data.Title", 15, FontWeight.SemiBold),
                 Text("Data.Status"),
@@ -25,7 +25,7 @@ public sealed class ExamSubjectsView : UserControl
                     Bindings = { new Avalonia.Data.Binding("Data.Total"), new Avalonia.Data.Binding("Data.Testing"), new Avalonia.Data.Binding("Data.Finished"),
                                  new Avalonia.Data.Binding("Data.Online"), new Avalonia.Data.Binding("Data.DurationMin") },
                 }, VerticalAlignment = VerticalAlignment.Center },
-                Button(Loc.T("common.open"), () => Vm()?.OpenCommand.Execute(row)))));
+                Button(Loc.T("srv.open"), () => Vm()?.OpenCommand.Execute(row)))));
     }
 }
 
@@ -53,7 +53,7 @@ public sealed class SubjectInfoView : UserControl
         Field(Loc.T("srv.round_rule"), Choice(new[] { "0.01", "0.25", "0.5" }, "RoundRule"));
         Field(Loc.T("srv.decimal_places"), Number("RoundDigit"));
         Field(Loc.T("srv.result_view"), Choice(new[] { "0", "1", "2" }, "ViewScore"));
-        Content = new ScrollViewer { Content = Column(grid, Row(Command(Loc.T("common.save"), "SaveCommand"), Text("Status"))) };
+        Content = new ScrollViewer { Content = Column(grid, Row(Command(Loc.T("srv.save"), "SaveCommand"), Text("Status"))) };
     }
 }
 
@@ -73,7 +73,7 @@ public sealed class SubjectSeatingView : UserControl
             Row(Command(Loc.T("srv.arrange"), "ArrangeCommand"), export, Text("Status")),
             List<RoomGridVm>("Rooms", room => Column(
                 Row(Label(room.RoomName, 15, FontWeight.SemiBold), Text("GridText"), Number("Rows", 110), Label("×"), Number("Cols", 110),
-                    Button(Loc.T("common.save"), () => Vm()?.SaveGridCommand.Execute(room))),
+                    Button(Loc.T("srv.save"), () => Vm()?.SaveGridCommand.Execute(room))),
                 new ItemsControl
                 {
                     ItemsSource = room.Cells,
@@ -113,7 +113,7 @@ public sealed class StudentsPasswordView : UserControl
                 Label(r.Code, 13, FontWeight.SemiBold), Label(r.FullName), Label(r.SubjectCount.ToString()),
                 new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("HasPassword") { Converter = new Avalonia.Data.Converters.FuncValueConverter<bool, string>(b => b ? "✓" : "—") }, VerticalAlignment = VerticalAlignment.Center },
                 Box("NewPassword", Loc.T("srv.password"), 160),
-                Button(Loc.T("common.save"), () => Vm()?.SavePasswordCommand.Execute(r)))));
+                Button(Loc.T("srv.save"), () => Vm()?.SavePasswordCommand.Execute(r)))));
     }
 }
 
@@ -132,7 +132,7 @@ public sealed class PasswordModeDialog : SimpleDialog
         var overwrite = Check("Overwrite", Loc.T("srv.overwrite"));
         overwrite.Bind(IsVisibleProperty, new Avalonia.Data.Binding("ShowOverwriteOption"));
         Body.Children.Add(overwrite);
-        AddButton(Loc.T("common.ok"), () => { (DataContext as PasswordModeDialogViewModel)?.Confirm(); Close(); });
+        AddButton(Loc.T("srv.ok"), () => { (DataContext as PasswordModeDialogViewModel)?.Confirm(); Close(); });
         AddButton(Loc.T("common.cancel"), Close);
     }
 }

@@ -107,7 +107,7 @@ public sealed class StudentPickerDialog : SimpleDialog
             },
         });
         Body.Children.Add(Text("Status"));
-        AddButton(Loc.T("common.add"), async () => { if (DataContext is StudentPickerDialogViewModel vm && await vm.AddSelectedAsync()) Close(); });
+        AddButton(Loc.T("srv.add"), async () => { if (DataContext is StudentPickerDialogViewModel vm && await vm.AddSelectedAsync()) Close(); });
         AddButton(Loc.T("common.close"), Close);
     }
 }
@@ -134,7 +134,7 @@ public sealed class SubjectDistributeDialog : SimpleDialog
                 })),
         });
         Body.Children.Add(Text("SummaryText"));
-        AddButton(Loc.T("common.ok"), () => { (DataContext as SubjectDistributeDialogViewModel)?.Confirm(); Close(); });
+        AddButton(Loc.T("srv.ok"), () => { (DataContext as SubjectDistributeDialogViewModel)?.Confirm(); Close(); });
         AddButton(Loc.T("common.cancel"), Close);
     }
 }
@@ -152,7 +152,7 @@ public sealed class PickOneDialog : SimpleDialog
             ItemTemplate = new FuncDataTemplate<PickOption>((o, _) => new TextBlock { Text = o?.Label }),
             Width = 300,
         });
-        AddButton(Loc.T("common.ok"), () => { (DataContext as PickOneDialogViewModel)?.Confirm(); Close(); });
+        AddButton(Loc.T("srv.ok"), () => { (DataContext as PickOneDialogViewModel)?.Confirm(); Close(); });
         AddButton(Loc.T("common.cancel"), Close);
     }
 

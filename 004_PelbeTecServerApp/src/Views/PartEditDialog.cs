@@ -16,7 +16,7 @@ public sealed class PartEditDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var html = new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, [!TextBox.TextProperty] = new Binding("Html") };
         var score = new NumericUpDown { Width = 140, Minimum = 0, Increment = 0.25m, [!NumericUpDown.ValueProperty] = new Binding("Score") };
-        var ok = new Button { Content = Loc.T("common.save"), IsDefault = true };
+        var ok = new Button { Content = Loc.T("srv.save"), IsDefault = true };
         var cancel = new Button { Content = Loc.T("common.cancel"), IsCancel = true };
         ok.Click += (_, _) => { (DataContext as PartEditDialogViewModel)?.Confirm(); Close(); };
         cancel.Click += (_, _) => Close();

@@ -16,15 +16,15 @@ public sealed class StudentsLibraryView : UserControl
     public StudentsLibraryView()
     {
         var add = Row(Box("NewCode", Loc.T("common.code"), 140), Box("NewName", Loc.T("common.full_name"), 220),
-            Box("NewGroup", Loc.T("srv.group"), 120), Command(Loc.T("common.add"), "AddCommand"),
+            Box("NewGroup", Loc.T("srv.group"), 120), Command(Loc.T("srv.add"), "AddCommand"),
             Button(Loc.T("srv.import_excel"), ImportExcel));
         var bulk = Row(Check("AllSelected"), Text("SelectedCount"), Box("BulkGroup", Loc.T("srv.group"), 140),
-            Button(Loc.T("common.save"), () => _ = Vm?.ApplyBulkGroupAsync()),
+            Button(Loc.T("srv.save"), () => _ = Vm?.ApplyBulkGroupAsync()),
             Button(Loc.T("srv.delete_selected"), () => _ = Vm?.DeleteSelectedAsync()), Text("Status"));
         Content = Page(Loc.T("srv.candidates_2"), Column(Box("Search", Loc.T("common.search"), 320), add, bulk),
             List<StudentRow>("Students", s => Row(Check("IsSelected"), Label(s.Code, 13, FontWeight.SemiBold), Label(s.FullName),
                 Label(s.Group ?? ""), Label(s.Birthday ?? ""), Label(s.Gender ?? ""),
-                Button(Loc.T("common.edit"), () => Edit(s)), Button(Loc.T("common.delete"), () => _ = Vm?.DeleteAsync(s)))));
+                Button(Loc.T("srv.edit_3"), () => Edit(s)), Button(Loc.T("srv.delete_2"), () => _ = Vm?.DeleteAsync(s)))));
     }
 
     private async void Edit(StudentRow s)

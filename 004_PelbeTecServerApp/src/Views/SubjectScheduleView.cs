@@ -31,7 +31,7 @@ public sealed class SubjectScheduleView : UserControl
             [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("Cells"),
             ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ScheduleCell>((c, _) => Check("IsChecked", c?.Label)),
         };
-        Content = new ScrollViewer { Content = Column(Row(rooms, slots, Command(Loc.T("common.save"), "SaveCommand"), Text("Status")), cells) };
+        Content = new ScrollViewer { Content = Column(Row(rooms, slots, Command(Loc.T("srv.save"), "SaveCommand"), Text("Status")), cells) };
     }
 }
 
@@ -50,9 +50,9 @@ public sealed class RoomPickerDialog : SimpleDialog
                 ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<LibRoomPick>((r, _) => Check("IsSelected", r?.Display)),
             },
         });
-        Body.Children.Add(Row(Box("NewRoomName", Loc.T("srv.room_name"), 200), Box("NewRoomCapacity", null, 70), Command(Loc.T("common.add"), "AddNewCommand")));
+        Body.Children.Add(Row(Box("NewRoomName", Loc.T("srv.room_name"), 200), Box("NewRoomCapacity", null, 70), Command(Loc.T("srv.add"), "AddNewCommand")));
         Body.Children.Add(Text("Status"));
-        AddButton(Loc.T("common.add"), async () =>
+        AddButton(Loc.T("srv.add"), async () =>
         {
             if (DataContext is RoomPickerDialogViewModel vm && await vm.AddSelectedAsync()) Close();
         });

@@ -83,7 +83,7 @@ public sealed class TestPickerDialog : Window
             ItemTemplate = new FuncDataTemplate<LibTestPick>((_, _) => new CheckBox {
                 [!ToggleButton.IsCheckedProperty] = new Binding("IsSelected") { Mode = BindingMode.TwoWay },
                 [!ContentControl.ContentProperty] = new Binding("Display") }) };
-        var add = new Button { Content = Loc.T("common.add"), IsDefault = true };
+        var add = new Button { Content = Loc.T("srv.add"), IsDefault = true };
         var close = new Button { Content = Loc.T("common.close"), IsCancel = true };
         add.Click += async (_, _) => { if (DataContext is TestPickerDialogViewModel vm && await vm.AddSelectedAsync()) Close(); };
         close.Click += (_, _) => Close();
