@@ -129,6 +129,19 @@ public class ServerAppTests
         Assert.NotNull(await accounts.VerifyLoginAsync("admin", "NewSecret1"));
     }
 
+    [AvaloniaFact]
+    public async Task S3_the_dashboard_shows_the_counts_the_free_plan_and_the_address_with_its_QR_code()
+    {
+        await App.Library.AddRoomAsync("Dash " + Guid.NewGuid().ToString("N")[..6], 20, 0, 0, null);
+        var rooms = (await App.Library.RoomsAsync()).Count;
+        var dash = new AppDashboardViewModel(App);
+        await Until(() => dash.RoomCount == rooms);
+        Assert.Equal(App.ListExams().Count, dash.ExamCount);
+        Assert.True(dash.IsFree);
+        Assert.NotNull(dash.QrImage);
+        Assert.EndsWith(": 5000", dash.ServerAddress);
+    }
+
     [Fact]
     public async Task S4_an_exam_is_created_opened_renamed_archived_and_deleted()
     {
