@@ -27,6 +27,26 @@ public class LocTests
     }
 
     [Fact]
+    public void English_table_loads_and_templates_take_the_arguments_their_callers_pass()
+    {
+        Assert.True(Loc.Table("en").Count > 1000);
+        // A template asking for more placeholders than the caller passes falls back to the key.
+        (string Key, object[] Args)[] calls =
+        [
+            ("common.answered", [3, 10]),
+            ("srv.after_which_this_machine_reverts_to", ["expires today", "Free", ""]),
+            ("srv.grid_seats", ["P101", 5, 8, 40]),
+            ("core.seated_candidates_rooms_test_versions_ne", [30, 2, 4, "", 0]),
+            ("srv.questions_score_raw", ["01", "Ann", 20, 7.5, 10, 15, 20]),
+            ("srv.free_disk_space_gb", ["", "C:\\", 12.3]),
+        ];
+        foreach (var (key, args) in calls)
+            Assert.NotEqual(key, Loc.F(key, args));
+        Assert.Equal("Seated 30 candidates in 2 rooms with 4 test versions; 0 neighbours with the same version.",
+            Loc.F("core.seated_candidates_rooms_test_versions_ne", 30, 2, 4, "", 0));
+    }
+
+    [Fact]
     public void Unsupported_codes_normalize_to_null_and_set_English()
     {
         Assert.Equal("pt", Loc.Normalize(" pt_BR "));
