@@ -17,7 +17,7 @@ public sealed partial class ExamRowViewModel : ObservableObject
     public ExamRowViewModel(ExamEntry entry) { Entry = entry; _name = entry.Name; }
 }
 
-/// <summary>The exam library: create, open, rename, delete, archive export and import.</summary>
+/// <summary>The exam library: create, open, rename, delete, archive export and import, exam package import.</summary>
 public sealed partial class ExamsListViewModel : ViewModelBase
 {
     private readonly AppContext _app;
@@ -112,10 +112,16 @@ public sealed partial class ExamsListViewModel : ViewModelBase
         finally { IsBusy = false; }
     }
 
-    public async Task ImportArchiveAsync(string path)
+    public Task ImportArchiveAsync(string path) => ImportAsync(() => _app.ImportArchiveAsync(path));
+
+    /// <summary>Exam package import; a blank password means the package has none.</summary>
+    public Task ImportPackageAsync(string path, string? password) =>
+        ImportAsync(() => _app.ImportPackageAsync(path, string.IsNullOrEmpty(password) ? null : password));
+
+    private async Task ImportAsync(Func<Task<ExamEntry>> import)
     {
         IsBusy = true;
-        try { var e = await _app.ImportArchiveAsync(path); Reload(); StatusMessage = e.Name; }
+        try { var e = await import(); Reload(); StatusMessage = e.Name; }
         catch (Exception ex) { StatusMessage = ex.Message; }
         finally { IsBusy = false; }
     }

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelbeTec.Server.App.Reports;
+using PelbeTec.Server.Core;
 using PelbeTec.Server.Core.Dashboard;
 using PelbeTec.Shared;
 
@@ -21,6 +22,8 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
     [ObservableProperty] private string _status = "";
     [ObservableProperty] private string _subjectStatus = "";
     public int CandidateCount => Candidates.Count;
+    [ObservableProperty] private IReadOnlyList<ExamExitRequest> _exitRequests = [];
+    [ObservableProperty] private IReadOnlyList<ExamSwitchRequest> _switchRequests = [];
 
     public SubjectOperateViewModel(AppState state, int subjectId) : base(state)
     {
@@ -34,6 +37,11 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
         SubjectStatus = State.Server.Subject(_subjectId)?.Status ?? "";
         OnPropertyChanged(nameof(CandidateCount));
         RecountSelection();
+        // Replaced only on a change, so the request rows are not rebuilt under the proctor's click.
+        var exits = State.Server.ExitRequestsFor(_subjectId);
+        if (!exits.SequenceEqual(ExitRequests)) ExitRequests = exits;
+        var switches = State.Server.SwitchRequestsFor(_subjectId);
+        if (!switches.SequenceEqual(SwitchRequests)) SwitchRequests = switches;
     }
 
     /// <summary>Called after a dialog changed candidates, so the list does not wait for the timer.</summary>
@@ -67,6 +75,12 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
         await State.Server.StopSubjectAsync(_subjectId);
         Refresh();
     }
+
+    // ---- exit and machine-switch requests ----
+
+    [RelayCommand] private async Task ApproveExit(ExamExitRequest r) { await State.Server.ApproveExitAsync(r.CandidateId); Refresh(); }
+    [RelayCommand] private async Task ApproveSwitch(ExamSwitchRequest r) { await State.Server.ApproveSwitchAsync(r.CandidateId); Refresh(); }
+    [RelayCommand] private void RejectSwitch(ExamSwitchRequest r) { State.Server.RejectSwitch(r.CandidateId); Refresh(); }
 
     // ---- reports ----
 

@@ -31,6 +31,21 @@ public partial class ExamsListView : UserControl
         if (!string.IsNullOrEmpty(path)) await vm.ImportArchiveAsync(path);
     }
 
+    private async void OnImportPackage(object? sender, RoutedEventArgs e)
+    {
+        if (TopLevel.GetTopLevel(this) is not Window top || DataContext is not ExamsListViewModel vm) return;
+        var files = await top.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = Loc.T("srv.import_exam_package"), AllowMultiple = false,
+            FileTypeFilter = new[] { new FilePickerFileType(Loc.T("srv.import_exam_package")) { Patterns = new[] { "*.zip", "*" } } }
+        });
+        string? path = files.FirstOrDefault()?.TryGetLocalPath();
+        if (string.IsNullOrEmpty(path)) return;
+        // Cancelling the password prompt cancels the import; a blank one opens an unprotected package.
+        var password = await TextPromptDialog.AskImportPasswordAsync(top);
+        if (password != null) await vm.ImportPackageAsync(path, password);
+    }
+
     /// <summary>Nút "Lưu trữ" (bên cạnh nút xoá) trên mỗi dòng – mặc định là kỳ thi của dòng đó.</summary>
     private async void OnArchive(object? sender, RoutedEventArgs e)
     {
