@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using ClosedXML.Excel;
+using PelbeTec.Client.Core;
 using PelbeTec.Server.App;
 using PelbeTec.Server.App.Printing;
 using PelbeTec.Server.App.Reports;
@@ -165,6 +166,21 @@ public class ServerAppTests
         Assert.DoesNotContain(App.ListExams(), e => e.Id == opened!.Id);
         await list.ImportArchiveAsync(archive);
         Assert.Contains(list.Exams, r => r.Name == "Midterm");
+    }
+
+    [Fact]
+    public async Task S4_an_exam_package_is_imported_with_its_password()
+    {
+        var source = await App.CreateEmptyAsync("Final");
+        var list = new ExamsListViewModel(App, _ => { });
+        var package = Path.Combine(Directory.CreateTempSubdirectory("pt-pkg").FullName, "final.zip");
+        await PelbeTec.Server.Core.Packaging.ExamPackage.ExportAsync(source.DbPath, package, "pw");
+        var before = list.Exams.Count;
+        await list.ImportPackageAsync(package, "wrong");
+        Assert.Equal(before, list.Exams.Count);
+        await list.ImportPackageAsync(package, "pw");
+        Assert.Equal(before + 1, list.Exams.Count);
+        Assert.Contains(list.Exams, r => r.Entry.Id != source.Id && r.Name == list.StatusMessage);
     }
 
     [Fact]
@@ -337,6 +353,50 @@ public class ServerAppTests
         await detail.ClearViolationCommand.ExecuteAsync(null);
         Assert.Equal(0, state.Server.Candidate(row.Id)!.Penalty);
         operate.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task S12_the_proctor_approves_a_machine_switch_and_an_exit_from_the_subject_page()
+    {
+        var (shell, state) = await OpenNewExamAsync();
+        await using var _ = shell;
+        var id = await state.AddSubjectWithDefaultsAsync("Biology");
+        var import = new SubjectTestViewModel(state, id).BuildImport(ImportSource.Qti);
+        await import.LoadFileAsync(QtiZip(2));
+        await import.SaveCommand.ExecuteAsync(null);
+        using var operate = new SubjectOperateViewModel(state, id);
+        var add = operate.BuildCandidateDialog(null);
+        add.CandidateCode = "C009"; add.FullName = "Cy Vo"; add.CandidateNo = "09";
+        Assert.True((await add.SaveAsync()).Ok);
+        operate.StartSubjectCommand.Execute(null);
+
+        var port = int.Parse(Environment.GetEnvironmentVariable("PELBETEC_PORT")!);
+        async Task<HubConnectionManager> SignInAsync(string machine)
+        {
+            var hub = new HubConnectionManager { ClientId = machine };
+            await hub.ConnectAsync("127.0.0.1", port);
+            Assert.True((await hub.LoginAsync("C009", "", machine))!.Ok);
+            return hub;
+        }
+        await using var first = await SignInAsync("pc-a");
+        Assert.True((await first.JoinSubjectAsync(id, "pc-a"))!.Ok);
+        var taken = new TaskCompletionSource<string>();
+        first.SessionTakenOver += m => taken.TrySetResult(m);
+        await using var second = await SignInAsync("pc-b");
+        await second.JoinSubjectAsync(id, "pc-b");
+        operate.ReloadNow();
+        await operate.ApproveSwitchCommand.ExecuteAsync(Assert.Single(operate.SwitchRequests));
+        await taken.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Empty(operate.SwitchRequests);
+        Assert.True((await second.JoinSubjectAsync(id, "pc-b"))!.Ok);
+
+        var released = new TaskCompletionSource<string>();
+        second.ExitApproved += m => released.TrySetResult(m);
+        await second.RequestExitAsync();
+        operate.ReloadNow();
+        await operate.ApproveExitCommand.ExecuteAsync(Assert.Single(operate.ExitRequests));
+        await released.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Empty(operate.ExitRequests);
     }
 
     [Fact]
