@@ -250,6 +250,17 @@ public class ServerAppTests
         return (new ExamShellViewModel(state, () => Task.CompletedTask), state);
     }
 
+    /// <summary>An open exam with a subject of a two-question QTI test, and the subject's candidates page.</summary>
+    private static async Task<(ExamShellViewModel Shell, AppState State, int SubjectId, SubjectOperateViewModel Operate)> OpenSubjectAsync(string title)
+    {
+        var (shell, state) = await OpenNewExamAsync();
+        var id = await state.AddSubjectWithDefaultsAsync(title);
+        var import = new SubjectTestViewModel(state, id).BuildImport(ImportSource.Qti);
+        await import.LoadFileAsync(QtiZip(2));
+        await import.SaveCommand.ExecuteAsync(null);
+        return (shell, state, id, new SubjectOperateViewModel(state, id));
+    }
+
     [AvaloniaFact]
     public async Task S9_a_subject_is_added_to_the_open_exam_configured_and_scheduled()
     {
@@ -306,14 +317,8 @@ public class ServerAppTests
     [AvaloniaFact]
     public async Task S11_S12_a_candidate_is_added_the_subject_started_and_the_proctor_acts_on_the_candidate()
     {
-        var (shell, state) = await OpenNewExamAsync();
+        var (shell, state, id, operate) = await OpenSubjectAsync("Chemistry");
         await using var _ = shell;
-        var id = await state.AddSubjectWithDefaultsAsync("Chemistry");
-        var import = new SubjectTestViewModel(state, id).BuildImport(ImportSource.Qti);
-        await import.LoadFileAsync(QtiZip(2));
-        await import.SaveCommand.ExecuteAsync(null);
-
-        var operate = new SubjectOperateViewModel(state, id);
         var add = operate.BuildCandidateDialog(null);
         add.CandidateCode = "C001"; add.FullName = "Ann Ho"; add.CandidateNo = "01";
         Assert.True((await add.SaveAsync()).Ok);
@@ -358,13 +363,9 @@ public class ServerAppTests
     [AvaloniaFact]
     public async Task S12_the_proctor_approves_a_machine_switch_and_an_exit_from_the_subject_page()
     {
-        var (shell, state) = await OpenNewExamAsync();
+        var (shell, state, id, operate) = await OpenSubjectAsync("Biology");
         await using var _ = shell;
-        var id = await state.AddSubjectWithDefaultsAsync("Biology");
-        var import = new SubjectTestViewModel(state, id).BuildImport(ImportSource.Qti);
-        await import.LoadFileAsync(QtiZip(2));
-        await import.SaveCommand.ExecuteAsync(null);
-        using var operate = new SubjectOperateViewModel(state, id);
+        using var __ = operate;
         var add = operate.BuildCandidateDialog(null);
         add.CandidateCode = "C009"; add.FullName = "Cy Vo"; add.CandidateNo = "09";
         Assert.True((await add.SaveAsync()).Ok);
