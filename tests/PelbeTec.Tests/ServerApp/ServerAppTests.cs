@@ -44,25 +44,6 @@ public class ServerAppTests
         Assert.True(done());
     }
 
-    /// <summary>A QTI zip of n single-choice items, B right in each.</summary>
-    private static string QtiZip(int n)
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("pt-qti").FullName, "test.zip");
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        for (int i = 1; i <= n; i++)
-        {
-            using var w = new StreamWriter(zip.CreateEntry($"q{i}.xml").Open());
-            w.Write($"""
-<assessmentItem xmlns="http://www.imsglobal.org/xsd/imsqti_v2p1" identifier="Q{i}" title="Q{i}">
-  <responseDeclaration identifier="RESPONSE" cardinality="single" baseType="identifier"><correctResponse><value>B</value></correctResponse></responseDeclaration>
-  <itemBody><p>Question {i}</p><choiceInteraction responseIdentifier="RESPONSE" maxChoices="1">
-    <simpleChoice identifier="A">no</simpleChoice><simpleChoice identifier="B">yes</simpleChoice></choiceInteraction></itemBody>
-</assessmentItem>
-""");
-        }
-        return path;
-    }
-
     private static async Task<AccountRepository> FreshAccountsAsync()
     {
         var accounts = new AccountRepository(Path.Combine(Directory.CreateTempSubdirectory("pt-acc").FullName, "app.db"));
@@ -225,7 +206,7 @@ public class ServerAppTests
     {
         var tests = new TestsLibraryViewModel(App);
         var import = tests.BuildImport(ImportSource.Qti);
-        await import.LoadFileAsync(QtiZip(4));
+        await import.LoadFileAsync(ServerMembers.ServerMembersTests.QtiZip(4));
         Assert.Contains("Question 4", import.PreviewHtml);
         import.TestName = "Quiz " + Guid.NewGuid().ToString("N")[..6];
         await import.SaveCommand.ExecuteAsync(null);
@@ -256,7 +237,7 @@ public class ServerAppTests
         var (shell, state) = await OpenNewExamAsync();
         var id = await state.AddSubjectWithDefaultsAsync(title);
         var import = new SubjectTestViewModel(state, id).BuildImport(ImportSource.Qti);
-        await import.LoadFileAsync(QtiZip(2));
+        await import.LoadFileAsync(ServerMembers.ServerMembersTests.QtiZip(2));
         await import.SaveCommand.ExecuteAsync(null);
         return (shell, state, id, new SubjectOperateViewModel(state, id));
     }
@@ -296,7 +277,7 @@ public class ServerAppTests
         var id = await state.AddSubjectWithDefaultsAsync("Physics");
         var tests = new SubjectTestViewModel(state, id);
         var import = tests.BuildImport(ImportSource.Qti);
-        await import.LoadFileAsync(QtiZip(3));
+        await import.LoadFileAsync(ServerMembers.ServerMembersTests.QtiZip(3));
         await import.SaveCommand.ExecuteAsync(null);
         tests.RefreshAfterDialog();
         var paper = Assert.Single(tests.Tests);

@@ -34,7 +34,7 @@ public class ServerMembersTests
     }
 
     /// <summary>A QTI zip of <paramref name="n"/> single-choice items Q1…Qn, B right in each.</summary>
-    private static string QtiZip(int n)
+    internal static string QtiZip(int n)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("pt-qti").FullName, "test.zip");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
