@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using PelbeTec.Client.Core;
@@ -44,10 +42,7 @@ public sealed class ServerFixture : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(Dir, "assets"));
         File.WriteAllBytes(Path.Combine(Dir, "assets", "pic.png"), Picture);
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Port = TestPorts.Free();
         Environment.SetEnvironmentVariable("PELBETEC_PORT", Port.ToString());
         await Server.StartAsync(db);
     }

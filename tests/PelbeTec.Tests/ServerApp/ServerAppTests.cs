@@ -31,12 +31,7 @@ public class ServerAppTests
 
     private static readonly AppContext App = new();
 
-    private static void FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Environment.SetEnvironmentVariable("PELBETEC_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
-    }
+    private static void FreePort() => Environment.SetEnvironmentVariable("PELBETEC_PORT", TestPorts.Free().ToString());
 
     private static async Task Until(Func<bool> done)
     {
@@ -83,8 +78,7 @@ public class ServerAppTests
         var accounts = await FreshAccountsAsync();
         await accounts.CreateAsync("admin", "Secret123", UserRole.Admin, "admin@school.test");
         // The mail service: an HTTP endpoint on this machine that keeps what it is sent.
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start(); var p = ((IPEndPoint)port.LocalEndpoint).Port; port.Stop();
+        var p = TestPorts.Free();
         using var relay = new HttpListener();
         relay.Prefixes.Add($"http://127.0.0.1:{p}/");
         relay.Start();

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using ClosedXML.Excel;
 using PelbeTec.Server.Core;
 using PelbeTec.Server.Core.Content;
@@ -23,11 +21,7 @@ public class ServerMembersTests
             await repo.InitializeAsync();
             await seed(repo);
         }
-        using (var probe = new TcpListener(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            Environment.SetEnvironmentVariable("PELBETEC_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
-        }
+        Environment.SetEnvironmentVariable("PELBETEC_PORT", TestPorts.Free().ToString());
         var server = new ExamServer();
         await server.StartAsync(db);
         return server;

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using PelbeTec.Telemetry;
@@ -36,7 +35,7 @@ public class TelemetryTests
         q.EnqueueUnique("error", TelemetryPriority.Error, "{\"message\":\"b\"}");
         var keep = q.Peek(10)[1].EventId;
 
-        var port = FreePort();
+        var port = TestPorts.Free();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -80,14 +79,5 @@ public class TelemetryTests
         Assert.DoesNotContain("ann", s);
         Assert.DoesNotContain("10.1.2.3", s);
         Assert.Equal("", PiiScrubber.Scrub(null));
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
     }
 }
