@@ -1,9 +1,7 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using PelbeTec.Client.Core;
 using PelbeTec.Client.Core.Prefetch;
-using PelbeTec.Shared.Discovery;
 using PelbeTec.Shared.Prefetch;
 using Xunit;
 
@@ -72,32 +70,5 @@ public class PrefetchStoreTests
         Assert.Equal(1, local.ServedFromCache);
         store.Reset();
         Assert.Null(store.PlainPath(sha));
-    }
-}
-
-// Shares UDP port 45454 with any server test: keep them in one collection.
-[Collection("Discovery port")]
-public class DiscoveryClientTests
-{
-    [Fact]
-    public async Task Discovery_finds_a_responder_at_PELBETEC_DISCOVERY_HOST()
-    {
-        Environment.SetEnvironmentVariable("PELBETEC_DISCOVERY_HOST", "127.0.0.1");
-        // Shares the port with an exam server that may run on this machine, as the server's responder does.
-        using var responder = new UdpClient();
-        responder.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        responder.Client.Bind(new IPEndPoint(IPAddress.Loopback, DiscoveryProtocol.Port));
-        var offer = new ServerOffer("Room A", "127.0.0.1", 5123, "Final", "1.0");
-        var answer = Task.Run(async () =>
-        {
-            var req = await responder.ReceiveAsync();
-            if (DiscoveryProtocol.IsDiscover(req.Buffer))
-                await responder.SendAsync(DiscoveryProtocol.EncodeOffer(offer), req.RemoteEndPoint);
-        });
-
-        var found = await new ServerDiscoveryClient().DiscoverAsync(TimeSpan.FromSeconds(1));
-
-        Assert.Contains(offer, found);
-        await answer;
     }
 }

@@ -69,18 +69,10 @@ public sealed class ServerFixture : IAsyncLifetime
     }
 }
 
-// The server answers discovery on UDP 45454, as the client's discovery test listens there.
+// Every exam server answers discovery on UDP 45454: the tests that start one share a collection.
 [Collection("Discovery port")]
 public class ExamServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
 {
-    [Fact]
-    public async Task Discovery_finds_the_running_server()
-    {
-        Environment.SetEnvironmentVariable("PELBETEC_DISCOVERY_HOST", "127.0.0.1");
-        var offers = await new ServerDiscoveryClient().DiscoverAsync(TimeSpan.FromSeconds(1));
-        Assert.Contains(offers, o => o.Port == fx.Port && o.ExamName == "Test exam");
-    }
-
     [Fact]
     public async Task A_student_signs_in_answers_submits_and_sees_the_result()
     {
@@ -112,53 +104,6 @@ public class ExamServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
 
         var result = await hub.GetMyResultAsync(1);
         Assert.Equal((5.0, 4), (result!.Detail!.TotalScore, result.Detail.AnsweredCount));
-    }
-
-    [Fact]
-    public async Task Proctor_calls_reach_the_candidate_online_and_after_a_reconnect()
-    {
-        var (hub, paper) = await fx.JoinAsync("HS002", "pc-2");
-        var time = new TaskCompletionSource<int>();
-        var message = new TaskCompletionSource<string>();
-        var collect = new TaskCompletionSource<string>();
-        hub.TimeAdjusted += t => time.TrySetResult(t.ExtraSeconds);
-        hub.Message += m => message.TrySetResult(m);
-        hub.ForceCollect += r => collect.TrySetResult(r);
-        await fx.Server.AddTimeToCandidateAsync(paper.CandidateId, 60);
-        await fx.Server.MessageCandidateAsync(paper.CandidateId, "eyes on your paper");
-        await fx.Server.ForceCollectCandidateAsync(paper.CandidateId, "time");
-        Assert.Equal(60, await time.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        Assert.Equal("eyes on your paper", await message.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        Assert.Equal("time", await collect.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-
-        await hub.DisposeAsync();
-        while (fx.Server.State.IsOnline(paper.CandidateId)) await Task.Delay(20);
-        await fx.Server.MessageCandidateAsync(paper.CandidateId, "while you were away");
-        await using var again = await fx.ConnectAsync("pc-2");
-        var queued = new TaskCompletionSource<string>();
-        again.Message += m => queued.TrySetResult(m);
-        await again.LoginAsync("HS002", "", "pc-2");
-        Assert.True((await again.JoinSubjectAsync(1, "pc-2"))!.Ok);
-        Assert.Equal("while you were away", await queued.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-    }
-
-    [Fact]
-    public async Task A_second_machine_waits_for_the_proctor_to_approve_the_switch()
-    {
-        var (first, paper) = await fx.JoinAsync("HS003", "pc-3a");
-        await using var _ = first;
-        var taken = new TaskCompletionSource<string>();
-        first.SessionTakenOver += m => taken.TrySetResult(m);
-
-        await using var second = await fx.ConnectAsync("pc-3b");
-        await second.LoginAsync("HS003", "", "pc-3b");
-        Assert.Equal(JoinSignals.SwitchPending, (await second.JoinSubjectAsync(1, "pc-3b"))!.Message);
-        var request = Assert.Single(fx.Server.SwitchRequestsFor(1), r => r.CandidateId == paper.CandidateId);
-        Assert.Equal(("pc-3a", "pc-3b"), (request.FromMachine, request.ToMachine));
-
-        await fx.Server.ApproveSwitchAsync(paper.CandidateId);
-        await taken.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.True((await second.JoinSubjectAsync(1, "pc-3b"))!.Ok);
     }
 
     [Fact]

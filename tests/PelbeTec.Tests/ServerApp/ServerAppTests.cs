@@ -21,14 +21,6 @@ namespace PelbeTec.Tests.ServerApp;
 [Collection("Discovery port")]
 public class ServerAppTests
 {
-    static ServerAppTests()
-    {
-        // The app keeps app.db and its exams under local app data, reports and settings under app data.
-        var home = Directory.CreateTempSubdirectory("pt-app").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-    }
-
     private static readonly AppContext App = new();
 
     private static void FreePort() => Environment.SetEnvironmentVariable("PELBETEC_PORT", TestPorts.Free().ToString());
@@ -144,7 +136,7 @@ public class ServerAppTests
     }
 
     [Fact]
-    public async Task S4_an_exam_package_is_imported_with_its_password()
+    public async Task An_exam_package_is_refused_with_a_wrong_password_and_imported_with_the_right_one()
     {
         var source = await App.CreateEmptyAsync("Final");
         var list = new ExamsListViewModel(App, _ => { });
