@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using PelbeTec.Shared;
 using PelbeTec.Shared.Discovery;
 using PelbeTec.Shared.Exam;
@@ -8,22 +9,38 @@ using Xunit;
 
 namespace PelbeTec.Tests.Shared;
 
+/// <summary>Switches the process-wide language: runs in the localization collection, while no other test does.</summary>
+[Collection(nameof(PelbeTec.Tests.Hosting.LocalizationTests))]
 public class LocTests
 {
     [Fact]
-    public void Lookup_falls_back_from_current_language_to_English_then_to_the_key()
+    public void Lookup_takes_the_current_language_then_the_key()
     {
         try
         {
-            Loc.SetLanguage("de");   // no German table: English fills in
-            Assert.Equal("Female", Loc.T("common.female"));
+            Loc.SetLanguage("de");
+            Assert.Equal(Loc.Table("de")["common.female"], Loc.T("common.female"));
+            Assert.NotEqual("Female", GenderText.Display("Nữ"));
             Assert.Equal("no.such.key", Loc.T("no.such.key"));
-            Assert.Equal("Female", GenderText.Display("Nữ"));
             Assert.Equal("no.such.key", Loc.F("no.such.key", 1));
             // A template that takes no argument still formats; extra args are ignored.
-            Assert.Equal("Essay", Loc.F("common.essay", 1, 2));
+            Assert.Equal(Loc.T("common.essay"), Loc.F("common.essay", 1, 2));
         }
         finally { Loc.SetLanguage("en"); }
+    }
+
+    [Fact]
+    public void Every_language_table_has_the_English_keys_and_their_placeholders()
+    {
+        static string Slots(string text) => string.Join(" ", Regex.Matches(text, @"\{\d+(:[^}]*)?\}").Select(m => m.Value).Order());
+        var en = Loc.Table("en");
+        foreach (var language in Loc.Supported.Where(l => l.Code != "en"))
+        {
+            var table = Loc.Table(language.Code);
+            Assert.Equal(en.Keys.Order(), table.Keys.Order());
+            foreach (var (key, english) in en)
+                Assert.True(Slots(english) == Slots(table[key]), $"{language.Code} {key}: {table[key]}");
+        }
     }
 
     [Fact]
