@@ -38,7 +38,7 @@ public sealed partial class AnswerSheetViewModel : ViewModelBase
     /// </summary>
     public ObservableCollection<string> PageSizes { get; } = new()
     {
-        Loc.T("srv.a4_portrait"), "A4 ngang"
+        Loc.T("srv.a4_portrait"), Loc.T("srv.a4_landscape")
     };
 
     public AnswerSheetViewModel(AppState state, int subjectId, IReadOnlyList<long> candidateIds)

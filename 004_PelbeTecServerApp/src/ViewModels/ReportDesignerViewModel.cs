@@ -31,7 +31,7 @@ public sealed partial class ReportDesignerViewModel : ViewModelBase
         new() { Loc.T("srv.left"), Loc.T("srv.center"), Loc.T("srv.right") };
 
     public ObservableCollection<string> GroupOptions { get; } = new() { Loc.T("srv.all"), Loc.T("srv.by_room") };
-    public ObservableCollection<string> PageSizes { get; } = new() { Loc.T("srv.a4_portrait"), "A4 ngang" };
+    public ObservableCollection<string> PageSizes { get; } = new() { Loc.T("srv.a4_portrait"), Loc.T("srv.a4_landscape") };
     public ObservableCollection<string> VariantOptions { get; } = new();
 
     [ObservableProperty] private int _variantIndex;
