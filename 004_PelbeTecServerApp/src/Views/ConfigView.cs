@@ -2,7 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
-using PelbeTec.Shared;
+using PelbeTec.Hosting.Localization;
 
 namespace PelbeTec.Server.App.Views;
 
@@ -12,21 +12,22 @@ public sealed class ConfigView : UserControl
     public ConfigView()
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("220,200"), RowSpacing = 8 };
-        void Row(string label, Control input)
+        // Labels follow the language picked on this page without leaving it.
+        void Row(string key, Control input)
         {
             int r = grid.RowDefinitions.Count;
             grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            var t = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center };
+            var t = new TextBlock { [!TextBlock.TextProperty] = (BindingBase)new TExtension(key).ProvideValue(null!), VerticalAlignment = VerticalAlignment.Center };
             Grid.SetRow(t, r); Grid.SetRow(input, r); Grid.SetColumn(input, 1);
             grid.Children.Add(t); grid.Children.Add(input);
         }
         NumericUpDown Num(string path) => new() { Minimum = 0, [!NumericUpDown.ValueProperty] = new Binding(path) { Mode = BindingMode.TwoWay } };
-        Row(Loc.T("srv.duration_minutes"), Num("DurationMinutes"));
-        Row(Loc.T("srv.max_score"), Num("Defaults.MaxScore"));
-        Row(Loc.T("srv.pass_score"), Num("Defaults.PassScore"));
-        Row(Loc.T("srv.decimal_places"), Num("Defaults.RoundDigit"));
-        Row(Loc.T("srv.kiosk_mode"), new CheckBox { [!CheckBox.IsCheckedProperty] = new Binding("Defaults.KioskMode") { Mode = BindingMode.TwoWay } });
-        var save = new Button { Content = Loc.T("srv.save"), [!Button.CommandProperty] = new Binding("SaveDefaultsCommand") };
+        Row("srv.duration_minutes", Num("DurationMinutes"));
+        Row("srv.max_score", Num("Defaults.MaxScore"));
+        Row("srv.pass_score", Num("Defaults.PassScore"));
+        Row("srv.decimal_places", Num("Defaults.RoundDigit"));
+        Row("srv.kiosk_mode", new CheckBox { [!CheckBox.IsCheckedProperty] = new Binding("Defaults.KioskMode") { Mode = BindingMode.TwoWay } });
+        var save = new Button { [!ContentProperty] = (BindingBase)new TExtension("srv.save").ProvideValue(null!), [!Button.CommandProperty] = new Binding("SaveDefaultsCommand") };
         Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(20), Spacing = 16, Children =
         {
             new OrgConfigView { [!DataContextProperty] = new Binding("Org") },
