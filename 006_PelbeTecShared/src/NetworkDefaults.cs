@@ -7,4 +7,7 @@ public static class NetworkDefaults
     public const string HubPath = "/hubs/exam";
 
     public static string HubUrl(string host, int port) => $"http://{host}:{port}{HubPath}";
+
+    /// <summary>The exam server's port: <c>PELBETEC_PORT</c> when it is set, else 5000.</summary>
+    public static int ServerPort => int.TryParse(Environment.GetEnvironmentVariable("PELBETEC_PORT"), out var port) ? port : 5000;
 }

@@ -28,6 +28,7 @@ public sealed partial class AppDashboardViewModel : ViewModelBase
 
     private readonly Action<string>? _navigate;
     private readonly Func<Task>? _createExam;
+    private readonly int _port = NetworkDefaults.ServerPort;
 
     /// <summary>Chưa có đề thi nào.</summary>
     public bool HasNoExams => ExamCount == 0;
@@ -97,8 +98,8 @@ public sealed partial class AppDashboardViewModel : ViewModelBase
         // notifications when loading completes.
         LoadAsync(app);
         ServerIp = Core.LanAddress.GetLocalIPv4();
-        // Port 5000 is fixed and shared by the address text, the QR link and the port check.
-        ServerAddress = $"{ServerIp} : {5000}";
+        // The exam server's port setting is shared by the address text, the QR link and the port check.
+        ServerAddress = $"{ServerIp} : {_port}";
         // This must run after ServerIp is set, because the QR link is built from it.
         GenerateQr();
         var now = DateTime.Now;
@@ -116,9 +117,9 @@ public sealed partial class AppDashboardViewModel : ViewModelBase
             DiskText = Loc.F("srv.free_disk_space_gb", (gb >= 1 ? "✅ " : "⚠️ "), root, gb);
         }
         catch { DiskText = Loc.T("srv.free_disk_space"); }
-        var port = PortGuard.CheckTcp(5000);
+        var port = PortGuard.CheckTcp(_port);
         // Tiến trình CHÍNH MÌNH đang giữ cổng thì không tính là "cổng bận".
-        PortText = port.Free || port.OwnerIsSelf ? Loc.F("srv.port_available", 5000) : Loc.F("srv.port_in_use_by", 5000, port.OwnerName);
+        PortText = port.Free || port.OwnerIsSelf ? Loc.F("srv.port_available", _port) : Loc.F("srv.port_in_use_by", _port, port.OwnerName);
         // Xem đề cần WebView2 (Windows) hoặc WebKitGTK (Linux).
         var os = OperatingSystem.IsLinux() ? "WebKitGTK" : "WebView2";
         var installed = DetectWebView();
@@ -130,7 +131,7 @@ public sealed partial class AppDashboardViewModel : ViewModelBase
         try
         {
             using var gen = new QRCodeGenerator();
-            using var data = gen.CreateQrCode($"http://{ServerIp}:{5000}", QRCodeGenerator.ECCLevel.M);
+            using var data = gen.CreateQrCode($"http://{ServerIp}:{_port}", QRCodeGenerator.ECCLevel.M);
             // Each QR module is drawn 6 pixels wide.
             var png = new PngByteQRCode(data).GetGraphic(6);
             using var ms = new MemoryStream(png);

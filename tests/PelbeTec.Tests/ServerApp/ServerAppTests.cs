@@ -106,16 +106,17 @@ public class ServerAppTests
     }
 
     [AvaloniaFact]
-    public async Task S3_the_dashboard_shows_the_counts_the_free_plan_and_the_address_with_its_QR_code()
+    public async Task S3_the_dashboard_shows_the_counts_the_free_plan_and_the_address_on_the_set_port_with_its_QR_code()
     {
         await App.Library.AddRoomAsync("Dash " + Guid.NewGuid().ToString("N")[..6], 20, 0, 0, null);
         var rooms = (await App.Library.RoomsAsync()).Count;
+        FreePort();
         var dash = new AppDashboardViewModel(App);
         await Until(() => dash.RoomCount == rooms);
         Assert.Equal(App.ListExams().Count, dash.ExamCount);
         Assert.True(dash.IsFree);
         Assert.NotNull(dash.QrImage);
-        Assert.EndsWith(": 5000", dash.ServerAddress);
+        Assert.EndsWith(": " + Environment.GetEnvironmentVariable("PELBETEC_PORT"), dash.ServerAddress);
     }
 
     [Fact]

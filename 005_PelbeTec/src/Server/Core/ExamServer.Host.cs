@@ -65,7 +65,7 @@ public sealed partial class ExamServer : IAsyncDisposable
             State.SetAttempt(candidateId, attempt);
         _writer = Task.Run(WriteLoopAsync);
 
-        Port = int.TryParse(Environment.GetEnvironmentVariable("PELBETEC_PORT"), out var port) ? port : 5000;
+        Port = NetworkDefaults.ServerPort;
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
         {
             ContentRootPath = AppContext.BaseDirectory,
