@@ -38,6 +38,7 @@ public class App : Avalonia.Application
             var root = new MainWindowViewModel();
             _main = new MainWindow { DataContext = root };
             desktop.MainWindow = _main;
+            root.AskEmail = (user, save) => EmailRequiredDialog.AskAsync(_main!, user, save);
 
             // The flag must match "--demo" exactly, case included.
             if (desktop.Args != null && System.Linq.Enumerable.Contains(desktop.Args, "--demo"))

@@ -31,8 +31,26 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _current = new LoginViewModel(_app.Accounts, OnSignedIn);
     }
 
-    private void OnSignedIn(UserRecord user)
+    /// <summary>Asks a signed-in account without a recovery e-mail for one (the e-mail dialog, given
+    /// its saver); null means the user signed out instead.</summary>
+    public Func<UserRecord, Func<string, Task<string?>>, Task<string?>>? AskEmail { get; set; }
+
+    private void OnSignedIn(UserRecord user) => _ = SignInAsync(user);
+
+    private async Task SignInAsync(UserRecord user)
     {
+        // Every account must carry a recovery e-mail: without one it is asked for, or sign-in ends
+        // on the sign-in screen.
+        if (string.IsNullOrWhiteSpace(user.Email) && AskEmail != null)
+        {
+            var email = await AskEmail(user, async e =>
+            {
+                try { await _app.Accounts.SetEmailAsync(user.Id, e); return null; }
+                catch (Exception ex) { return Loc.F("common.error", ex.Message); }
+            });
+            if (email is null) return;
+            user = user with { Email = email };
+        }
         _user = user;
         _app.CurrentUserId = user.Id;
         _app.IsAdmin = user.Role == UserRole.Admin;
