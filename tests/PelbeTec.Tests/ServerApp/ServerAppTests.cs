@@ -120,6 +120,53 @@ public class ServerAppTests
     }
 
     [Fact]
+    public async Task S3_the_account_dialog_changes_nothing_on_a_wrong_current_password_and_refuses_a_short_or_unconfirmed_one()
+    {
+        var accounts = await FreshAccountsAsync();
+        var (admin, _) = await accounts.CreateAsync("admin", "Secret123", UserRole.Admin, "admin@school.test");
+        var vm = new AccountDialogViewModel(accounts, admin, isAdmin: false);
+        await Until(() => vm.Email == "admin@school.test");
+        vm.Email = "new@school.test"; vm.CurrentPassword = "wrong";
+        await vm.SaveOwnCommand.ExecuteAsync(null);
+        vm.NewPassword = vm.NewConfirm = "NewSecret1";
+        await vm.SaveOwnCommand.ExecuteAsync(null);
+        vm.CurrentPassword = "Secret123"; vm.NewPassword = vm.NewConfirm = "abc";
+        await vm.SaveOwnCommand.ExecuteAsync(null);
+        vm.NewPassword = "NewSecret1"; vm.NewConfirm = "NewSecret2";
+        await vm.SaveOwnCommand.ExecuteAsync(null);
+        Assert.False(vm.MessageOk);
+        Assert.Equal("admin@school.test", await accounts.GetEmailAsync("admin"));
+        Assert.NotNull(await accounts.VerifyLoginAsync("admin", "Secret123"));
+
+        vm.NewConfirm = "NewSecret1";
+        await vm.SaveOwnCommand.ExecuteAsync(null);
+        Assert.True(vm.MessageOk);
+        Assert.Equal("new@school.test", await accounts.GetEmailAsync("admin"));
+        Assert.NotNull(await accounts.VerifyLoginAsync("admin", "NewSecret1"));
+    }
+
+    [Fact]
+    public async Task S3_a_teacher_created_in_the_account_dialog_signs_in_and_not_once_deactivated()
+    {
+        var accounts = await FreshAccountsAsync();
+        var (admin, _) = await accounts.CreateAsync("admin", "Secret123", UserRole.Admin, "admin@school.test");
+        var vm = new AccountDialogViewModel(accounts, admin, isAdmin: true);
+        await Until(() => vm.Users.Count == 1);
+        vm.TeacherUsername = "teacher"; vm.TeacherEmail = "teacher@school.test"; vm.TeacherPassword = vm.TeacherConfirm = "Teach1";
+        await vm.CreateTeacherCommand.ExecuteAsync(null);
+        Assert.NotEqual("", vm.RecoveryCode);
+        Assert.Equal(UserRole.Teacher, (await accounts.VerifyLoginAsync("teacher", "Teach1"))?.Role);
+
+        vm.Selected = vm.Users.Single(u => u.Username == "teacher");
+        vm.UserPassword = vm.UserConfirm = "Teach2";
+        await vm.SetUserPasswordCommand.ExecuteAsync(null);
+        await vm.DeactivateCommand.ExecuteAsync(null);
+        Assert.Null(await accounts.VerifyLoginAsync("teacher", "Teach2"));
+        await vm.ReactivateCommand.ExecuteAsync(null);
+        Assert.NotNull(await accounts.VerifyLoginAsync("teacher", "Teach2"));
+    }
+
+    [Fact]
     public async Task S4_an_exam_is_created_opened_renamed_archived_and_deleted()
     {
         ExamEntry? opened = null;
