@@ -113,7 +113,7 @@ public sealed class AccountDialog : SimpleDialog
 
     private static TextBox Secret(string path, string? placeholder = null)
     {
-        var box = Box(path, placeholder, 175);
+        var box = Box(path, placeholder, 196);
         box.PasswordChar = '●';
         return box;
     }
@@ -123,7 +123,7 @@ public sealed class AccountDialog : SimpleDialog
     {
         var list = new ListBox
         {
-            Height = 150, Width = 400, [!ItemsControl.ItemsSourceProperty] = new Binding("Users"),
+            Height = 110, Width = 400, [!ItemsControl.ItemsSourceProperty] = new Binding("Users"),
             [!SelectingItemsControl.SelectedItemProperty] = Two("Selected"),
             ItemTemplate = new FuncDataTemplate<UserRecord>((u, _) => new TextBlock
             {
@@ -140,6 +140,7 @@ public sealed class AccountDialog : SimpleDialog
                 {
                     [!TextBlock.TextProperty] = new Binding("RecoveryCode"), FontSize = 20, FontWeight = FontWeight.Bold,
                     FontFamily = new FontFamily("Consolas, monospace"), HorizontalAlignment = HorizontalAlignment.Center,
+                    Foreground = new SolidColorBrush(Color.Parse("#92400E")),
                 },
             });
         code[!IsVisibleProperty] = new Binding("RecoveryCode") { Converter = StringConverters.IsNotNullOrEmpty };
@@ -148,7 +149,7 @@ public sealed class AccountDialog : SimpleDialog
             Row(Command(Loc.T("srv.set_password"), "SetUserPasswordCommand"),
                 Command(Loc.T("srv.deactivate"), "DeactivateCommand"), Command(Loc.T("srv.reactivate"), "ReactivateCommand")),
             Label(Loc.T("srv.new_teacher_account"), 14, FontWeight.SemiBold),
-            Row(Box("TeacherUsername", Loc.T("srv.username_2"), 175), Box("TeacherEmail", Loc.T("srv.e_g_school_gmail_com"), 217)),
+            Row(Box("TeacherUsername", Loc.T("srv.username_2"), 196), Box("TeacherEmail", Loc.T("srv.e_g_school_gmail_com"), 196)),
             Row(Secret("TeacherPassword", Loc.T("common.password")), Secret("TeacherConfirm", Loc.T("srv.confirm_password"))),
             Command(Loc.T("srv.create_teacher_account"), "CreateTeacherCommand"),
             code);
