@@ -191,6 +191,13 @@ public sealed class HubConnectionManager : IAsyncDisposable
         return await CallAsync<JoinExamResult>("JoinSubject", ct, subjectId, machineName, ClientId, isRebind);
     }
 
+    /// <summary>The joined paper is on screen: the server then sends the proctor's commands that waited for it.</summary>
+    public async Task PaperReadyAsync(CancellationToken ct = default)
+    {
+        if (_connection is null || _connection.State != HubConnectionState.Connected) return;
+        await CallAsync("PaperReady", ct);
+    }
+
     public async Task CancelSwitchAsync(int subjectId, CancellationToken ct = default)
     {
         if (_connection is null || _connection.State != HubConnectionState.Connected) return;

@@ -38,6 +38,8 @@ public sealed class PracticalSessionManager : IDisposable
     /// </summary>
     private volatile bool _dirty;
     private volatile bool _disposed;
+    /// <summary>Fills the folders with their templates once; a flush waits for it.</summary>
+    private readonly Task _templates;
 
     public string WorkRoot { get; }
 
@@ -75,6 +77,35 @@ public sealed class PracticalSessionManager : IDisposable
         _debounce = new Timer(_ => _ = RunSyncAsync(), null, Timeout.Infinite, Timeout.Infinite);
         _periodic = new Timer(_ => _ = RunSyncAsync(), null, interval, interval);
         _log?.Invoke(Loc.F("cli.practical_task_ready_folders_at", _folderByQid.Count, WorkRoot));
+        _templates = FetchTemplatesAsync(session.Folders);
+    }
+
+    /// <summary>
+    /// Puts each question's templates (or the candidate's own copy the server holds, after a machine switch)
+    /// into its folder where no file of that name is yet, then syncs. The sync gate is held meanwhile, so no
+    /// pass sees a half-filled folder.
+    /// </summary>
+    private async Task FetchTemplatesAsync(IReadOnlyList<PracticalFolderDto> folders)
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            foreach (var f in folders)
+                foreach (var t in f.Templates)
+                {
+                    var file = Path.Combine(_folderByQid[f.QuestionId], t.Name);
+                    if (_disposed || File.Exists(file)) continue;
+                    try
+                    {
+                        var bytes = await _http.GetByteArrayAsync(_baseUrl + t.Url);
+                        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                        await File.WriteAllBytesAsync(file, bytes);
+                    }
+                    catch (Exception ex) { _log?.Invoke(Loc.F("cli.network_error_syncing", t.Name, ex.Message)); }
+                }
+        }
+        finally { _gate.Release(); }
+        await RunSyncAsync();
     }
 
     private void StartWatch(string dir)
@@ -143,7 +174,11 @@ public sealed class PracticalSessionManager : IDisposable
     }
 
     /// <summary>Force a final sync (e.g. right before submitting). Awaits no debounce.</summary>
-    public Task FlushAsync() => RunSyncAsync();
+    public async Task FlushAsync()
+    {
+        await _templates;
+        await RunSyncAsync();
+    }
 
     private async Task RunSyncAsync()
     {

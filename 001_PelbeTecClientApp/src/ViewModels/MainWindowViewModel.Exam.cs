@@ -120,6 +120,8 @@ public sealed partial class MainWindowViewModel
         Screen = AppScreen.Exam;
         if (qs.Count > 0) GoTo(qs[0]);
         TickExam();
+        // Only now, with the paper on screen, may the proctor's waiting commands (a message, a collect) arrive.
+        _ = _hub.PaperReadyAsync();
     }
 
     /// <summary>Pages by display mode: one per part, one per question, or one for all; parts become sections.</summary>

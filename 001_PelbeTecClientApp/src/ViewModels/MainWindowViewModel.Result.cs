@@ -37,7 +37,7 @@ public sealed partial class MainWindowViewModel
     public bool HasResultPenalty => ResultDetail is { Penalty: > 0 };
     public string ResultPenaltyText => Loc.F("cli.penalty", ResultDetail?.Penalty ?? 0);
     public double ResultRingPercent => Math.Clamp(ResultDetail?.Percent ?? 0, 0, 100);
-    public double ResultHeadlineScore => ResultDetail?.TotalScore ?? 0;
+    public double ResultHeadlineScore => ResultDetail?.FinalScore ?? 0;
 
     public string ChoiceAnsweredText => $"{ResultDetail?.ChoiceCount}/{ResultDetail?.ChoiceTotal}";
     public string ChoiceScoreText => Pair(ResultDetail?.ChoiceScore, ResultDetail?.ChoiceMaxScore);

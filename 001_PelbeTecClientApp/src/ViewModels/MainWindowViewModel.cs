@@ -327,8 +327,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             if (_student is null) return;
             await _hub.LoginAsync(_student.Code, _signedInPassword, Machine);
-            if (_exam is { } e && !_submitted)
-                await _hub.JoinSubjectAsync(e.Item.SubjectId, Machine, isRebind: true);
+            if (_exam is { } e && !_submitted && await _hub.JoinSubjectAsync(e.Item.SubjectId, Machine, isRebind: true) is { Ok: true })
+                await _hub.PaperReadyAsync();
             _ = _clock.SyncAsync();
         }
         catch (Exception ex) { Log(ex.Message); }

@@ -41,7 +41,7 @@ public static class SubjectStatsReport
 
         // Only candidates with a score count toward the average, highest/lowest score, pass rate
         // and histogram. Unscored candidates still count in the headcounts.
-        var scored = pool.Where(c => c.Score.HasValue).Select(c => c.Score!.Value).ToList();
+        var scored = pool.Where(c => c.SumScore.HasValue).Select(c => c.SumScore!.Value).ToList();
         // Invariant culture, at most two decimals: 7.5 gives "7.5", 8.0 gives "8", 6.666 gives
         // "6.67".
         string NumS(double d) => d.ToString("0.##", CultureInfo.InvariantCulture);
@@ -158,7 +158,7 @@ public static class SubjectStatsReport
             foreach (var kv in rooms)
             {
                 // Room average uses scored candidates only. It shows "—" when none have a score.
-                var rs = kv.Where(c => c.Score.HasValue).Select(c => c.Score!.Value).ToList();
+                var rs = kv.Where(c => c.SumScore.HasValue).Select(c => c.SumScore!.Value).ToList();
                 sb.Append("<tr><td>").Append(Dfn(kv.Key)).Append("</td><td style=\"text-align:center\">").Append(kv.Count())
                   .Append("</td><td style=\"text-align:center\">").Append(kv.Count(c => c.Status == "Finished"))
                   .Append("</td><td style=\"text-align:center\">").Append(rs.Count > 0 ? NumS(rs.Average()) : "—").Append("</td></tr>");

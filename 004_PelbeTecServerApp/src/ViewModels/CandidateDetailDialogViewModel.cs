@@ -80,7 +80,7 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
         var entries = await _state.Server.AnswerTimelineAsync(_id);
         Timeline.Clear();
         foreach (var e in entries) Timeline.Add(e);
-        HistorySummary = $"{entries.Count} · {entries.Select(e => e.QuestionId).Distinct().Count()}";
+        HistorySummary = $"{entries.Count} · {entries.Select(e => e.Number).Distinct().Count()}";
     }
 
     public void OpenPracticalFolder(int questionId)
@@ -115,7 +115,13 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
     private Task AddTime() => int.TryParse(AddMinutesText, out var m) && m != 0
         ? Act(() => _state.Server.AddTimeToCandidateAsync(_id, m * 60)) : Task.CompletedTask;
 
-    [RelayCommand] private Task CollectPaper() => Act(() => _state.Server.ForceCollectCandidateAsync(_id));
+    [RelayCommand]
+    private async Task CollectPaper()
+    {
+        await Act(() => _state.Server.ForceCollectCandidateAsync(_id));
+        // Not on the paper now: the collect waits until the candidate is back on it.
+        if (!_state.Server.State.IsOnline(_id)) ActionStatus = Loc.T("srv.collect_waits_for_the_candidate");
+    }
     [RelayCommand] private Task Reset() => Act(() => { _state.Server.ResetCandidate(_id); return Task.CompletedTask; });
     [RelayCommand] private Task Retake() => Act(() => _state.Server.RetakeCandidateAsync(_id));
 
@@ -139,7 +145,7 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
     public string ViolationReason => _state.Server.Candidate(_id)?.PenaltyReason ?? "";
     public string RawScoreText => _state.Server.Candidate(_id)?.RawScore is double r ? r.ToString("0.##") : "—";
     public string DeductionText => HasViolation ? $"-{_c!.Penalty}%" : "0%";
-    public string FinalScoreText => _c?.Score is double s ? s.ToString("0.##") : "—";
+    public string FinalScoreText => _c?.SumScore is double s ? s.ToString("0.##") : "—";
 
     [RelayCommand] private Task Deduct25() => Act(() => _state.Server.ApplyPenaltyAsync(_id, 25, ViolationReasonInput));
     [RelayCommand] private Task Deduct50() => Act(() => _state.Server.ApplyPenaltyAsync(_id, 50, ViolationReasonInput));

@@ -527,7 +527,7 @@ public partial class CandidateDetailDialog : Window
     /// <summary>One saved answer in the history: local time, question, answer, attempt.</summary>
     private static Control CreateTimelineEntryView(AnswerTimelineEntry entry) => new TextBlock
     {
-        Text = $"{entry.LoggedUtc.ToLocalTime():HH:mm:ss}   #{entry.QuestionId}   {entry.Answer}" + (entry.Attempt > 1 ? $"   ({entry.Attempt})" : ""),
+        Text = $"{entry.LoggedUtc.ToLocalTime():HH:mm:ss}   #{entry.Number}   {entry.Answer}" + (entry.Attempt > 1 ? $"   ({entry.Attempt})" : ""),
         Margin = new Thickness(0, 2),
         TextWrapping = TextWrapping.Wrap,
     };

@@ -139,6 +139,7 @@ public class ExamServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
         again.Message += m => queued.TrySetResult(m);
         await again.LoginAsync("HS002", "", "pc-2");
         Assert.True((await again.JoinSubjectAsync(1, "pc-2"))!.Ok);
+        await again.PaperReadyAsync();
         Assert.Equal("while you were away", await queued.Task.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 

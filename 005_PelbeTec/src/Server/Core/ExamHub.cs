@@ -84,7 +84,7 @@ public sealed class ExamHub : Hub
             var status = s?.Status switch { "Testing" => "ongoing", "Stopped" => "closed", _ => "notStarted" };
             bool showScore = c.Status == "Finished" && s?.ViewScore > 0;
             return new SubjectListItemDto(c.SubjectId, c.Id, s?.Title ?? "", c.Sbd, room, status, c.Status,
-                showScore ? c.Score : null, c.StartUtc,
+                showScore && c.Score is double score ? ScoreFormula.ApplyPenalty(score, c.Penalty, s!) : null, c.StartUtc,
                 CanEnter: status == "ongoing" && c.Status is "NotLogin" or "Testing",
                 CanViewResult: showScore,
                 CanWait: status == "notStarted" && c.Status == "NotLogin",
@@ -146,9 +146,6 @@ public sealed class ExamHub : Hub
         ExamServer.HydrateAnswers(State, _server.Repo, c.Id);
         await Groups.AddToGroupAsync(Context.ConnectionId, ExamServer.SubjectGroup(c.SubjectId));
         await Groups.AddToGroupAsync(Context.ConnectionId, ExamServer.CandidateGroup(c.Id));
-        // Proctor commands sent while the candidate was away.
-        foreach (var (method, payload) in State.TakeCommands(c.Id))
-            await Clients.Caller.SendAsync(method, payload);
         State.Log(Loc.F("core.joined_on", c.Sbd, s.Title, machineName));
         return new(true, "", PaperFor(cat, c, s));
     }
@@ -166,6 +163,14 @@ public sealed class ExamHub : Hub
             cat.BuildDisplay(s, c), s.KioskMode,
             Convert.ToBase64String(keys.DeriveKey(c.Id, s.Id, attempt)), attempt, _server.ReleasePin(s.Id),
             _server.PracticalSessionFor(c, s), assetKeys, manifest?.Version);
+    }
+
+    /// <summary>The client shows the paper it joined: proctor commands sent while the candidate was away take effect now.</summary>
+    public async Task PaperReady()
+    {
+        if (Me.CandidateId is not long cid) return;
+        foreach (var (method, payload) in State.TakeCommands(cid))
+            await Clients.Caller.SendAsync(method, payload);
     }
 
     public void CancelSwitch(int subjectId)
@@ -228,7 +233,7 @@ public sealed class ExamHub : Hub
                 x.FinishedUtc = now;
                 x.Result = new PaperStats(raw, max, converted, percent);
             }))
-            return new SubmitExamResult(false, c.Score ?? 0, s.MaxScore > 0 ? s.MaxScore : c.RawMax ?? 0, c.RawScore ?? 0, c.RawMax ?? 0, c.Percent ?? 0);
+            return new SubmitExamResult(c.Status == "Finished", c.Score ?? 0, s.MaxScore > 0 ? s.MaxScore : c.RawMax ?? 0, c.RawScore ?? 0, c.RawMax ?? 0, c.Percent ?? 0);
         State.NotifyFinalized(cid);
         State.RemoveExitRequest(cid);
         State.Log(Loc.F("core.submitted", c.Sbd, converted));

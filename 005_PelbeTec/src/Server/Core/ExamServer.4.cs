@@ -90,6 +90,7 @@ namespace PelbeTec.Server.Core
                 State.UpsertAnswer(candidateId, questionId, answerJson, marker);
                 var q = _queue;
                 q?.TryEnqueue(new AnswerUpserted(candidateId, questionId, answerJson, marker, DateTime.UtcNow));
+                q?.TryEnqueue(new AnswerLogged(candidateId, questionId, answerJson, marker, State.CurrentAttempt(candidateId), DateTime.UtcNow));
             }
         }
 

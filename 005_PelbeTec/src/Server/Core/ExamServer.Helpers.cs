@@ -57,18 +57,25 @@ public sealed partial class ExamServer : IAsyncDisposable
         return Results.Ok(new { ok = true });
     }
 
-    /// <summary>GET /practical/template?qid=&amp;name=: a template file of a practical question the candidate sits.</summary>
+    /// <summary>
+    /// GET /practical/template?qid=&amp;name=: a template file of a practical question the candidate sits, or the
+    /// candidate's own uploaded copy of that name (so a new machine gets the candidate's work back).
+    /// </summary>
     IResult PracticalTemplate(HttpContext ctx)
     {
-        if (!TryAuth(ctx, out long candidateId, out _)) return Results.Unauthorized();
+        if (!TryAuth(ctx, out long candidateId, out int subjectId)) return Results.Unauthorized();
         if (!int.TryParse((string?)ctx.Request.Query["qid"], out int questionId)) return Results.BadRequest("Missing qid.");
         if (!IsFileQuestionOf(candidateId, questionId)) return Results.StatusCode(StatusCodes.Status403Forbidden);
         string? rel = SanitizeRelPath(ctx.Request.Query["name"]);
-        var file = rel == null ? null : Path.Combine(TemplateDir(questionId), rel);
-        return file != null && File.Exists(file) ? Results.File(file, "application/octet-stream", Path.GetFileName(file)) : Results.NotFound();
+        var file = rel == null ? null : new[] { QuestionDir(subjectId, candidateId, questionId), TemplateDir(questionId) }
+            .Select(d => Path.Combine(d, rel)).FirstOrDefault(File.Exists);
+        return file != null ? Results.File(file, "application/octet-stream", Path.GetFileName(file)) : Results.NotFound();
     }
 
-    /// <summary>The practical session a candidate gets with the paper, or null when the paper has no file question.</summary>
+    /// <summary>
+    /// The practical session a candidate gets with the paper, or null when the paper has no file question. Each folder
+    /// lists its templates and the files the candidate already uploaded, which the client puts in the folder.
+    /// </summary>
     internal PracticalSessionDto? PracticalSessionFor(CandidateRecord c, SubjectRecord s)
     {
         var leaves = _catalog!.PracticalLeavesFor(c);
@@ -76,10 +83,10 @@ public sealed partial class ExamServer : IAsyncDisposable
         var folders = leaves.Select(l =>
         {
             var dir = TemplateDir(l.Q.Id);
-            var templates = Directory.Exists(dir)
-                ? Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f).Replace('\\', '/'))
-                    .Select(n => new PracticalTemplateDto(n, $"practical/template?qid={l.Q.Id}&name={Uri.EscapeDataString(n)}")).ToList()
-                : [];
+            var templates = (Directory.Exists(dir)
+                    ? Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f).Replace('\\', '/'))
+                    : []).Union(PracticalFilesFor(s.Id, c.Id, l.Q.Id))
+                .Select(n => new PracticalTemplateDto(n, $"practical/template?qid={l.Q.Id}&name={Uri.EscapeDataString(n)}")).ToList();
             return new PracticalFolderDto(l.Q.Id, Loc.F("core.practical_folder", l.No), templates);
         }).ToList();
         return new PracticalSessionDto(State.IssuePracticalToken(c.Id, s.Id), s.AutosaveSec, s.MaxFileMb,
@@ -115,6 +122,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     string? DescribeAns(QuestionRecord q, string? ans)
     {
         if (string.IsNullOrWhiteSpace(ans)) return null;
+        if (QDisplay.IsPracticalFile(q.Type, q.DisplayType)) return HandedIn(q, ans);
         if (!HasOptions(q)) return Strip(ans);
         if (q.Type == QuestionType.YesNo)
         {
@@ -128,6 +136,19 @@ public sealed partial class ExamServer : IAsyncDisposable
             return string.Join(" → ", chosen.Select(id => o.FindIndex(a => a.Id == id)).Where(i => i >= 0).Select(Label));
         }
         return OptionsText(q, a => chosen.Contains(a.Id));
+    }
+
+    /// <summary>A practical or voice answer (the manifest of the uploaded files): the file names, or the recording.</summary>
+    static string? HandedIn(QuestionRecord q, string ans)
+    {
+        try
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(ans);
+            var names = string.Join(", ", doc.RootElement.GetProperty("files").EnumerateArray().Select(f => f.GetProperty("name").GetString()));
+            if (names.Length == 0) return null;
+            return q.DisplayType == QDisplay.EssayAudio ? Loc.F("core.voice_recording", names) : names;
+        }
+        catch { return Strip(ans); }
     }
 
     /// <summary>As <see cref="DescribeAns"/>, cut short for one cell of the answer sheet.</summary>
@@ -249,11 +270,12 @@ public sealed partial class ExamServer : IAsyncDisposable
         }
         var questions = cat.QuestionsFor(c).Select(q => Node(q, cat.PartScoreFor(c.TestId, q.Group))).ToList();
         var score = c.Score ?? 0;
+        var final = ScoreFormula.ApplyPenalty(score, c.Penalty, s);
         var scale = s.MaxScore > 0 ? s.MaxScore : c.RawMax ?? 0;
         int duration = c.StartUtc is { } st && c.FinishedUtc is { } fin && fin > st ? (int)(fin - st).TotalSeconds : 0;
         return new ResultDetailDto(c.Id, s.Title, c.FullName, c.StudentCode, c.Sbd, score, scale, c.Percent ?? 0, s.PassScore,
-            score >= s.PassScore, answers.Count(a => !string.IsNullOrWhiteSpace(a.Value)), n, c.FinishedUtc, s.ViewScore,
+            final >= s.PassScore, answers.Count(a => !string.IsNullOrWhiteSpace(a.Value)), n, c.FinishedUtc, s.ViewScore,
             view >= ViewScoreMode.Detail ? questions : [], c.RawScore ?? 0, c.RawMax ?? 0, c.Penalty,
-            ScoreFormula.ApplyPenalty(score, c.Penalty, s), DurationSec: duration);
+            final, DurationSec: duration);
     }
 }

@@ -99,12 +99,15 @@ public sealed partial class ExamServer
         await ReloadAsync();
     }
 
-    /// <summary>A candidate's answer changes, oldest first, as the answer log holds them.</summary>
+    /// <summary>A candidate's answer changes, oldest first, as the answer log holds them: question number and answer in words.</summary>
     public async Task<IReadOnlyList<AnswerTimelineEntry>> AnswerTimelineAsync(long candidateId)
     {
-        if (_repo is null) return [];
+        if (_repo is null || _catalog is not { } cat || !cat.CandidatesById.TryGetValue(candidateId, out var c)) return [];
+        var numbering = new LeafNumbering { numberOf = new(), n = 1 };
+        foreach (var q in cat.QuestionsFor(c)) NumberLeaves(q, ref numbering);
         return (await _repo.LoadAnswerLogAsync(candidateId))
-            .Select(r => new AnswerTimelineEntry(r.LoggedUtc, r.QuestionId, r.AnswersText, r.Attempt)).ToList();
+            .Select(r => new AnswerTimelineEntry(r.LoggedUtc, numbering.numberOf.GetValueOrDefault(r.QuestionId),
+                cat.Questions.TryGetValue(r.QuestionId, out var q) ? DescribeAns(q, r.AnswersText) ?? "" : r.AnswersText, r.Attempt)).ToList();
     }
 
     /// <summary>Adds a time slot (name, date, time) to the exam.</summary>

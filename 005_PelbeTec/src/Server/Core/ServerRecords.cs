@@ -50,5 +50,5 @@ public struct LeafNumbering
     public int n;
 }
 
-/// <summary>One saved answer of a candidate: when, which question, what, in which attempt.</summary>
-public sealed record AnswerTimelineEntry(DateTime LoggedUtc, int QuestionId, string Answer, int Attempt);
+/// <summary>One saved answer of a candidate: when, which question (its number in the paper), what, in which attempt.</summary>
+public sealed record AnswerTimelineEntry(DateTime LoggedUtc, int Number, string Answer, int Attempt);
