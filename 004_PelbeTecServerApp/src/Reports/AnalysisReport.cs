@@ -230,7 +230,7 @@ public static partial class AnalysisReport
               .Append("<text x=\"").Append(F1(gx)).Append("\" y=\"").Append(F1(T + ph + 14)).Append("\" text-anchor=\"middle\" font-size=\"10\" fill=\"").Append(Ink2).Append("\">")
               .Append((t / 10.0).ToString("0.0", Inv)).Append("</text>");
         }
-        sb.Append("<text x=\"").Append(F1(L + pw / 2)).Append("\" y=\"").Append(F1(T + ph + 32)).Append("\" text-anchor=\"middle\" font-size=\"10.5\" fill=\"").Append(Ink2).Append(Loc.T("srv.difficulty_p_proportion_correct") + "</text>")
+        sb.Append("<text x=\"").Append(F1(L + pw / 2)).Append("\" y=\"").Append(F1(T + ph + 32)).Append("\" text-anchor=\"middle\" font-size=\"10.5\" fill=\"").Append(Ink2).Append("\">").Append(Loc.T("srv.difficulty_p_proportion_correct") + "</text>")
           .Append("<text transform=\"translate(11 ").Append(F1(T + ph / 2)).Append(") rotate(-90)\" text-anchor=\"middle\" font-size=\"10.5\" fill=\"").Append(Ink2).Append("\">r pb</text>");
         // points (filled by quality) + bold number for special questions
         const double dotR = 4.5, hitR = 9;   // transparent hit target so hover works anywhere on the point

@@ -100,25 +100,37 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
 
     /// <summary>
     /// Zips the files candidates uploaded for practical questions (<c>practical/&lt;subject&gt;/&lt;candidate&gt;/…</c>
-    /// beside exam.db), one folder per candidate number. Returns (candidates, files, essays).
+    /// beside exam.db) and the essays they wrote (<c>Question n.txt</c>), one folder per candidate number; with
+    /// nothing to export no zip is written. Returns (candidates, files, essays).
     /// </summary>
     public Task<(int, int, int)> ExportPracticalAsync(string path) => Task.Run(() =>
     {
         var root = Path.Combine(State.Server.ExamDirectory, "practical", _subjectId.ToString());
         var bySbd = State.Snapshot().Candidates.ToDictionary(c => c.Id, c => c.Sbd);
-        int candidates = 0, files = 0;
+        var uploads = Directory.Exists(root)
+            ? Directory.GetDirectories(root).Select(dir => (Dir: dir, Files: Directory.GetFiles(dir, "*", SearchOption.AllDirectories)))
+                .Where(u => u.Files.Length > 0).ToList()
+            : [];
+        var essays = State.Server.EssayAnswers(_subjectId);
+        if (uploads.Count == 0 && essays.Count == 0) return (0, 0, 0);
+        var candidates = new HashSet<string>();
+        int files = 0;
         if (File.Exists(path)) File.Delete(path);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        if (Directory.Exists(root))
-            foreach (var dir in Directory.GetDirectories(root))
-            {
-                var all = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
-                if (all.Length == 0) continue;
-                candidates++;
-                var name = long.TryParse(Path.GetFileName(dir), out var id) && bySbd.TryGetValue(id, out var sbd) ? sbd : Path.GetFileName(dir);
-                foreach (var f in all) { zip.CreateEntryFromFile(f, name + "/" + Path.GetRelativePath(dir, f).Replace('\\', '/')); files++; }
-            }
-        return (candidates, files, 0);
+        foreach (var (dir, all) in uploads)
+        {
+            var name = long.TryParse(Path.GetFileName(dir), out var id) && bySbd.TryGetValue(id, out var sbd) ? sbd : Path.GetFileName(dir);
+            candidates.Add(name);
+            foreach (var f in all) { zip.CreateEntryFromFile(f, name + "/" + Path.GetRelativePath(dir, f).Replace('\\', '/')); files++; }
+        }
+        foreach (var (candidateId, no, text) in essays)
+        {
+            var name = bySbd.GetValueOrDefault(candidateId) ?? candidateId.ToString();
+            candidates.Add(name);
+            using var w = new StreamWriter(zip.CreateEntry($"{name}/{Loc.F("core.practical_folder", no)}.txt").Open());
+            w.Write(text);
+        }
+        return (candidates.Count, files, essays.Count);
     });
 
     // ---- candidates ----

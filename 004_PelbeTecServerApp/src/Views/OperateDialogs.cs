@@ -62,6 +62,8 @@ public class HtmlReportDialog : Window
 /// <summary>Score statistics of a subject (its compiled HTML).</summary>
 public sealed class SubjectStatsDialog : HtmlReportDialog
 {
+    public SubjectStatsDialog() => Title = Loc.T("srv.score_distribution");
+
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);

@@ -313,7 +313,8 @@ namespace PelbeTec.Server.Core
         {
             if (_catalog is null) return null;
             var subj     = _catalog.Subjects.GetValueOrDefault(subjectId);
-            var finished = _catalog.CandidatesById.Values.Where(c => c.SubjectId == subjectId).ToList();
+            // Only handed-in papers, as in the item analysis: a candidate who never signed in has no paper.
+            var finished = _catalog.CandidatesById.Values.Where(c => c.SubjectId == subjectId && c.Status == "Finished").ToList();
 
             // Part columns = the distinct groups of the questions, in definition order.
             // The displayed part of a question is its OWN explicit group ('Group'); a

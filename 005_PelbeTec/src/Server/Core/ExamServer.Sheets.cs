@@ -27,4 +27,24 @@ public sealed partial class ExamServer
             s.MaxScore > 0 ? s.MaxScore : walk.max, walk.answered, walk.leafCount,
             ScoreRounding.DisplayDigits(s.RoundRule, s.RoundDigit), c.Penalty, c.FinishedUtc, walk.rows);
     }
+
+    /// <summary>
+    /// The essays a subject's candidates wrote in the paper's editor (file questions aside), blank ones left
+    /// out: the candidate, the question's number on the paper and the text.
+    /// </summary>
+    public IReadOnlyList<(long CandidateId, int No, string Text)> EssayAnswers(int subjectId)
+    {
+        var cat = _catalog;
+        if (cat is null) return [];
+        var result = new List<(long, int, string)>();
+        foreach (var c in cat.CandidatesById.Values.Where(c => c.SubjectId == subjectId).OrderBy(c => c.Id))
+        {
+            var leaves = cat.EssayEditorLeavesFor(c);
+            if (leaves.Count == 0) continue;
+            var answers = AnswersForView(State, _repo, c.Id);
+            foreach (var (q, no) in leaves)
+                if (answers.GetValueOrDefault(q.Id) is { } text && !string.IsNullOrWhiteSpace(text)) result.Add((c.Id, no, text));
+        }
+        return result;
+    }
 }

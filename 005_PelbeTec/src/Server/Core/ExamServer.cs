@@ -122,18 +122,20 @@ public sealed partial class ExamServer : IAsyncDisposable
         // answered all of it yet.
         var finished = cat.CandidatesById.Values.Where(c => c.SubjectId == subjectId && c.Status == "Finished").ToList();
 
-        // Every question of the tests the finished candidates sat, each once, in test order.
-        var order = new List<int>();              // qid per row, in delivered order
-        var agg = new Dictionary<int, ItemAgg>(); // qid → numbers gathered across the cohort
+        // Every question of the tests the finished candidates sat, each once, in test order. A test
+        // version holds copies of its source's questions, so a row is keyed by the original question.
+        var order = new List<int>();              // original qid per row, in delivered order
+        var agg = new Dictionary<int, ItemAgg>(); // original qid → numbers gathered across the cohort
         foreach (var testId in finished.Select(c => c.TestId).Distinct().OrderBy(id => id))
         foreach (var q in cat.QuestionsOf(testId))
         {
             // Tests of one subject can share questions, so a question is listed only once, under
             // the first test by id that holds it. This keeps the row order stable from one run to
             // the next.
-            if (agg.ContainsKey(q.Qid)) continue;
-            order.Add(q.Qid);
-            agg[q.Qid] = new ItemAgg { Q = q, Scored = IsGraded(q.Type) };
+            var rid = RowId(q);
+            if (agg.ContainsKey(rid)) continue;
+            order.Add(rid);
+            agg[rid] = new ItemAgg { Q = cat.Questions.GetValueOrDefault(rid) ?? q, Scored = IsGraded(q.Type) };
         }
 
         // Each finished sheet scored question by question with its test's part scores.
@@ -291,12 +293,17 @@ public sealed partial class ExamServer : IAsyncDisposable
             relItems.Count, rel.Alpha, kr20, sem, rel.TotalMean, rel.TotalSd,
             total, sheetScores);
 
-        // Scores one top-level question of a candidate's sheet and adds it to the cohort's numbers.
+        // The question a version's copy was made from; the question itself when it is no copy.
+        static int RowId(QuestionRecord q) => q.SourceQuestionId ?? q.Id;
+
+        // Scores one top-level question of a candidate's sheet and adds it to the cohort's numbers,
+        // under the original question and with the options chosen on a copy counted as the originals.
         void AddCandidateItem(QuestionRecord q, IReadOnlyDictionary<int, string> answers, Dictionary<int, CandItem> perQ, string? partScore)
         {
             var item = ScoreItem(q, answers, partScore);
-            perQ[q.Id] = item;
-            if (!agg.TryGetValue(q.Id, out var g)) return;
+            item = item with { Selected = item.Selected.Select(id => q.Answers.FirstOrDefault(a => a.Id == id)?.SourceAnswerId ?? id).ToHashSet() };
+            perQ[RowId(q)] = item;
+            if (!agg.TryGetValue(RowId(q), out var g)) return;
             g.Examinees++;
             if (Answered(q, answers, cat)) g.Answered++;
             if (item.Correct) g.Correct++;

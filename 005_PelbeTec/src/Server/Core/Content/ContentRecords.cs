@@ -6,8 +6,6 @@ namespace PelbeTec.Server.Core.Content;
 public sealed class QuestionRecord
 {
     public required int Id { get; init; }
-    /// <summary>The same id under the name the item analysis uses.</summary>
-    public int Qid => Id;
     public required QuestionType Type { get; init; }
     public string Html { get; init; } = "";
     public double Score { get; init; }
@@ -19,6 +17,8 @@ public sealed class QuestionRecord
     public string? Group { get; init; }
     public string? Note { get; init; }
     public bool MixChildren { get; init; }
+    /// <summary>For a question of a test version, the question of the test it was copied from.</summary>
+    public int? SourceQuestionId { get; init; }
     public List<AnswerRecord> Answers { get; } = new();
 }
 
@@ -32,6 +32,8 @@ public sealed class AnswerRecord
     public bool IsFixed { get; init; }
     public double Score { get; init; }
     public string? Note { get; init; }
+    /// <summary>For an option of a test version, the option it was copied from.</summary>
+    public int? SourceAnswerId { get; init; }
 }
 
 /// <summary>A test (paper code) and its top-level questions in display order.</summary>

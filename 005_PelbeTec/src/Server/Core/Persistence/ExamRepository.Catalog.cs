@@ -67,6 +67,7 @@ public sealed partial class ExamRepository
                 AllowedChoices = I(r["allowed_choices"]), ParentId = r["parent_id"] is null ? null : I(r["parent_id"]),
                 Code = (string?)r["code"], DisplayType = I(r["display_type"]), ChildCols = I(r["child_cols"]),
                 Group = (string?)r["question_group"], Note = (string?)r["note"], MixChildren = I(r["mix_children"]) != 0,
+                SourceQuestionId = r["source_question_id"] is null ? null : I(r["source_question_id"]),
             };
             cat.Questions[q.Id] = q;
         }
@@ -76,6 +77,7 @@ public sealed partial class ExamRepository
                 {
                     Id = I(r["id"]), Html = S(r["html"]), DisplayIndex = I(r["display_index"]),
                     IsCorrected = I(r["is_corrected"]) != 0, IsFixed = I(r["is_fixed"]) != 0, Score = D(r["score"]), Note = (string?)r["note"],
+                    SourceAnswerId = r["source_answer_id"] is null ? null : I(r["source_answer_id"]),
                 });
         foreach (var q in cat.Questions.Values)
             if (q.ParentId is int p)
