@@ -12,7 +12,7 @@ namespace PelbeTec.Tests.ServerMembers;
 public class ServerMembersTests
 {
     /// <summary>An exam server on a free port over a new exam.db, seeded first when asked.</summary>
-    private static async Task<ExamServer> StartAsync(Func<ExamRepository, Task>? seed = null)
+    internal static async Task<ExamServer> StartAsync(Func<ExamRepository, Task>? seed = null)
     {
         var db = Path.Combine(Directory.CreateTempSubdirectory("pt-members").FullName, "exam.db");
         if (seed is not null)
