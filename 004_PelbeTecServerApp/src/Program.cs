@@ -6,7 +6,7 @@ using PelbeTec.Shared;
 
 namespace PelbeTec.Server.App;
 
-sealed class Program
+public sealed class Program
 {
     [STAThread]
     public static void Main(string[] args)
@@ -25,14 +25,18 @@ sealed class Program
         PelbeTec.Telemetry.Track.Flush();
     }
 
-    /// <summary>Local telemetry queue (telemetry.db beside app.db); opt-in from Settings.</summary>
-    private static void InitTelemetry(bool enabled)
+    /// <summary>Local telemetry queue (telemetry.db beside app.db); opt-in from Settings. Sent to the
+    /// product's telemetry service; <c>PELBETEC_TELEMETRY_URL</c> points it elsewhere.</summary>
+    public static void InitTelemetry(bool enabled)
     {
         try
         {
             var ver = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
-            PelbeTec.Telemetry.Track.Init(new PelbeTec.Telemetry.TelemetryContext { App = "server", Version = ver },
-                Path.Combine(AppDataPaths.Root, "telemetry.db"), enabled);
+            PelbeTec.Telemetry.Track.Init(new PelbeTec.Telemetry.TelemetryContext
+            {
+                App = "server", Version = ver,
+                Endpoint = () => Environment.GetEnvironmentVariable("PELBETEC_TELEMETRY_URL") is { Length: > 0 } url ? url : SiteUrls.TelemetryBatch,
+            }, Path.Combine(AppDataPaths.Root, "telemetry.db"), enabled);
         }
         catch { }
     }

@@ -12,6 +12,7 @@ using PelbeTec.Server.App.ViewModels;
 using PelbeTec.Server.Core;
 using PelbeTec.Server.Core.Accounts;
 using PelbeTec.Server.Core.Scoring;
+using PelbeTec.Telemetry;
 using Xunit;
 using AppContext = PelbeTec.Server.App.AppContext;
 
@@ -399,6 +400,34 @@ public class ServerAppTests
         Assert.False(AutoPrintSettings.Current.Enabled);
         var missing = await SilentPrinter.PrintHtmlAsync("<p>x</p>", "no-such-printer-" + Guid.NewGuid().ToString("N"), false);
         Assert.Equal(PrintOutcome.PrinterUnavailable, missing.Outcome);
+    }
+
+    [Fact]
+    public async Task C10_the_telemetry_queue_goes_to_the_telemetry_service_only_while_telemetry_is_on()
+    {
+        var p = TestPorts.Free();
+        using var service = new HttpListener();
+        service.Prefixes.Add($"http://127.0.0.1:{p}/");
+        service.Start();
+        Environment.SetEnvironmentVariable("PELBETEC_TELEMETRY_URL", $"http://127.0.0.1:{p}/batch");
+        PelbeTec.Server.App.Program.InitTelemetry(false);
+        var queue = new TelemetryQueue(Path.Combine(AppDataPaths.Root, "telemetry.db"), new TelemetryContext());
+        queue.Clear();
+        queue.EnqueueUnique("error", TelemetryPriority.Error, "{}");
+        var request = service.GetContextAsync();
+        Track.Flush();
+        Assert.NotSame(request, await Task.WhenAny(request, Task.Delay(1000)));
+        Assert.Equal(1, queue.Count());
+
+        Track.Enabled = true;
+        Track.Flush();
+        var ctx = await request.WaitAsync(TimeSpan.FromSeconds(10));
+        var ids = JsonDocument.Parse(ctx.Request.InputStream).RootElement.GetProperty("events").EnumerateArray()
+            .Select(e => e.GetProperty("event_id").GetString());
+        await ctx.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(new { ok = true, accepted = ids }));
+        ctx.Response.Close();
+        await Until(() => queue.Count() == 0);
+        Track.Enabled = false;
     }
 
     [Fact]
