@@ -337,6 +337,34 @@ public class ServerAppTests
     }
 
     [AvaloniaFact]
+    public async Task S11_a_seated_candidate_moved_to_a_smaller_room_leaves_the_old_seat_and_stays_in_the_seating_export()
+    {
+        var (shell, state, id, operate) = await OpenSubjectAsync("Seating");
+        await using var _ = shell;
+        var hall = await state.Server.AddRoomAsync("Hall", 10, null, 2, 5, null);
+        var nook = await state.Server.AddRoomAsync("Nook", 4, null, 2, 2, null);
+        await state.Server.SaveSchedulesAsync(id, [(hall, null, "")]);
+        var test = state.Server.SubjectTests(id).First().TestId;
+        for (int i = 1; i <= 5; i++)
+            await state.Server.AddCandidateAsync(id, test, $"0{i}", $"Cand {i}", $"S00{i}", "", null, null, null);
+        var seating = new SubjectSeatingViewModel(state, id);
+        await seating.ArrangeCommand.ExecuteAsync(null);
+        operate.ReloadNow();
+        var moved = operate.Candidates.Single(c => state.Server.Candidate(c.Id)!.SeatNo == "0,4");
+
+        moved.IsSelected = true;
+        operate.RecountSelection();
+        await operate.ApplyAssignRoomAsync(nook);
+        var seat = state.Server.Candidate(moved.Id)!.SeatNo?.Split(',').Select(int.Parse).ToArray();
+        Assert.True(seat is null || (seat[0] < 2 && seat[1] < 2), $"seat {state.Server.Candidate(moved.Id)!.SeatNo} outside the 2×2 room");
+        var xlsx = Path.Combine(Directory.CreateTempSubdirectory("pt-seat").FullName, "seating.xlsx");
+        seating.ExportTo(xlsx);
+        using var wb = new XLWorkbook(xlsx);
+        Assert.Contains(wb.Worksheets.SelectMany(ws => ws.CellsUsed()), c => c.GetString().Split('\n')[0] == moved.Data.Sbd);
+        operate.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task S12_the_proctor_approves_a_machine_switch_and_an_exit_from_the_subject_page()
     {
         var (shell, state, id, operate) = await OpenSubjectAsync("Biology");

@@ -177,11 +177,24 @@ public sealed partial class ExamServer
         return result;
     }
 
-    /// <summary>Writes the subject's seating to an Excel workbook, one sheet per room (its name on top) laid out as its grid.</summary>
+    /// <summary>Writes the subject's seating to an Excel workbook, one sheet per room (its name on top) laid out as its grid,
+    /// with the room's candidates that hold no seat of it listed below; candidates of no room get a sheet of their own.</summary>
     public void ExportSeating(int subjectId, string path)
     {
         using var wb = new XLWorkbook();
-        foreach (var room in SubjectSeating(subjectId))
+        var rooms = SubjectSeating(subjectId);
+        var seated = rooms.SelectMany(r => r.Cells).Select(s => s.Sbd).OfType<string>().ToHashSet();
+        var unseated = _catalog?.CandidatesById.Values.Where(c => c.SubjectId == subjectId && !seated.Contains(c.Sbd))
+            .OrderBy(c => c.Sbd, StringComparer.OrdinalIgnoreCase).ToList() ?? [];
+        void ListUnseated(IXLWorksheet ws, int row, Func<CandidateRecord, bool> pick)
+        {
+            foreach (var c in unseated.Where(pick))
+            {
+                ws.Cell(row, 1).Value = c.Sbd;
+                ws.Cell(row++, 2).Value = _catalog!.TestCodes.GetValueOrDefault(c.TestId);
+            }
+        }
+        foreach (var room in rooms)
         {
             var ws = wb.AddWorksheet();
             ws.Cell(1, 1).Value = room.RoomName;
@@ -195,7 +208,17 @@ public sealed partial class ExamServer
                 cell.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                 if (!seat.HasMachine) cell.Style.Fill.BackgroundColor = XLColor.LightGray;
             }
+            ListUnseated(ws, 4 + room.Rows, c => c.RoomId == room.RoomId);
             ws.Columns().Width = 12;
+        }
+        var roomIds = rooms.Select(r => r.RoomId).ToHashSet();
+        Func<CandidateRecord, bool> noRoom = c => c.RoomId is not int id || !roomIds.Contains(id);
+        if (unseated.Any(noRoom))
+        {
+            var ws = wb.AddWorksheet();
+            ws.Cell(1, 1).Value = PelbeTec.Shared.Loc.T("srv.no_room_assigned");
+            ws.Cell(1, 1).Style.Font.Bold = true;
+            ListUnseated(ws, 3, noRoom);
         }
         if (wb.Worksheets.Count == 0) wb.AddWorksheet("Seating");
         wb.SaveAs(path);

@@ -186,6 +186,8 @@ ORDER BY st.code;";
         {
             await using SqliteConnection c = await OpenAsync(ct);
             await using SqliteTransaction tx = (SqliteTransaction)await c.BeginTransactionAsync(ct);
+            // Moved to another room, the candidate leaves the old room's seat.
+            await c.ExecuteAsync("UPDATE candidate SET seat_no=NULL WHERE id=@id AND room_id IS NOT @room;", new { id, room = roomId }, tx);
             // A testId of zero or less keeps the current test_id, so callers pass 0 to leave the
             // assigned test unchanged. Any positive value overwrites it.
             await c.ExecuteAsync("UPDATE candidate SET sbd=@sbd, full_name=@name, room_id=@room, slot_id=@slot, test_id=CASE WHEN @tid>0 THEN @tid ELSE test_id END WHERE id=@id;",
@@ -254,6 +256,8 @@ ORDER BY st.code;";
         using (await WriteLockAsync(ct))
         {
             await using SqliteConnection c = await OpenAsync(ct);
+            // A seat belongs to its room: one moved to another room has none until seating is arranged again.
+            await c.ExecuteAsync("UPDATE candidate SET seat_no=NULL WHERE id IN @ids AND room_id IS NOT @room;", new { ids, room = roomId });
             await c.ExecuteAsync("UPDATE candidate SET room_id=@room WHERE id IN @ids;", new { ids, room = roomId });
         }
     }
