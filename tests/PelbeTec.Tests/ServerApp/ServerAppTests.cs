@@ -12,6 +12,7 @@ using PelbeTec.Server.App.ViewModels;
 using PelbeTec.Server.Core;
 using PelbeTec.Server.Core.Accounts;
 using PelbeTec.Server.Core.Scoring;
+using PelbeTec.Telemetry;
 using Xunit;
 using AppContext = PelbeTec.Server.App.AppContext;
 
@@ -376,6 +377,34 @@ public class ServerAppTests
     }
 
     [AvaloniaFact]
+    public async Task S11_a_seated_candidate_moved_to_a_smaller_room_leaves_the_old_seat_and_stays_in_the_seating_export()
+    {
+        var (shell, state, id, operate) = await OpenSubjectAsync("Seating");
+        await using var _ = shell;
+        var hall = await state.Server.AddRoomAsync("Hall", 10, null, 2, 5, null);
+        var nook = await state.Server.AddRoomAsync("Nook", 4, null, 2, 2, null);
+        await state.Server.SaveSchedulesAsync(id, [(hall, null, "")]);
+        var test = state.Server.SubjectTests(id).First().TestId;
+        for (int i = 1; i <= 5; i++)
+            await state.Server.AddCandidateAsync(id, test, $"0{i}", $"Cand {i}", $"S00{i}", "", null, null, null);
+        var seating = new SubjectSeatingViewModel(state, id);
+        await seating.ArrangeCommand.ExecuteAsync(null);
+        operate.ReloadNow();
+        var moved = operate.Candidates.Single(c => state.Server.Candidate(c.Id)!.SeatNo == "0,4");
+
+        moved.IsSelected = true;
+        operate.RecountSelection();
+        await operate.ApplyAssignRoomAsync(nook);
+        var seat = state.Server.Candidate(moved.Id)!.SeatNo?.Split(',').Select(int.Parse).ToArray();
+        Assert.True(seat is null || (seat[0] < 2 && seat[1] < 2), $"seat {state.Server.Candidate(moved.Id)!.SeatNo} outside the 2×2 room");
+        var xlsx = Path.Combine(Directory.CreateTempSubdirectory("pt-seat").FullName, "seating.xlsx");
+        seating.ExportTo(xlsx);
+        using var wb = new XLWorkbook(xlsx);
+        Assert.Contains(wb.Worksheets.SelectMany(ws => ws.CellsUsed()), c => c.GetString().Split('\n')[0] == moved.Data.Sbd);
+        operate.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task S12_the_proctor_approves_a_machine_switch_and_an_exit_from_the_subject_page()
     {
         var (shell, state, id, operate) = await OpenSubjectAsync("Biology");
@@ -439,6 +468,34 @@ public class ServerAppTests
         Assert.False(AutoPrintSettings.Current.Enabled);
         var missing = await SilentPrinter.PrintHtmlAsync("<p>x</p>", "no-such-printer-" + Guid.NewGuid().ToString("N"), false);
         Assert.Equal(PrintOutcome.PrinterUnavailable, missing.Outcome);
+    }
+
+    [Fact]
+    public async Task C10_the_telemetry_queue_goes_to_the_telemetry_service_only_while_telemetry_is_on()
+    {
+        var p = TestPorts.Free();
+        using var service = new HttpListener();
+        service.Prefixes.Add($"http://127.0.0.1:{p}/");
+        service.Start();
+        Environment.SetEnvironmentVariable("PELBETEC_TELEMETRY_URL", $"http://127.0.0.1:{p}/batch");
+        PelbeTec.Server.App.Program.InitTelemetry(false);
+        var queue = new TelemetryQueue(Path.Combine(AppDataPaths.Root, "telemetry.db"), new TelemetryContext());
+        queue.Clear();
+        queue.EnqueueUnique("error", TelemetryPriority.Error, "{}");
+        var request = service.GetContextAsync();
+        Track.Flush();
+        Assert.NotSame(request, await Task.WhenAny(request, Task.Delay(1000)));
+        Assert.Equal(1, queue.Count());
+
+        Track.Enabled = true;
+        Track.Flush();
+        var ctx = await request.WaitAsync(TimeSpan.FromSeconds(10));
+        var ids = JsonDocument.Parse(ctx.Request.InputStream).RootElement.GetProperty("events").EnumerateArray()
+            .Select(e => e.GetProperty("event_id").GetString());
+        await ctx.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(new { ok = true, accepted = ids }));
+        ctx.Response.Close();
+        await Until(() => queue.Count() == 0);
+        Track.Enabled = false;
     }
 
     [Fact]
