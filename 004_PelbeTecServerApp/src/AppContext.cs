@@ -110,7 +110,14 @@ public sealed class AppContext
         var (id, dir, dbPath) = NewExamDir();
         // Only the exam name from the import result is used; if it is blank, the package file name
         // without its extension becomes the title.
-        var examName = (await ExamPackage.ImportAsync(packagePath, dbPath, password)).Item1;
+        string examName;
+        try { examName = (await ExamPackage.ImportAsync(packagePath, dbPath, password)).Item1; }
+        catch
+        {
+            // A failed import leaves no empty exam folder behind.
+            RetryFileOp(() => Directory.Delete(dir, recursive: true));
+            throw;
+        }
         var name = string.IsNullOrWhiteSpace(examName) ? Path.GetFileNameWithoutExtension(packagePath) : examName;
         WriteMeta(dir, name, CurrentUserId);
         return new ExamEntry(id, name, dbPath, Loc.T("srv.loaded_from_package"), 0);

@@ -106,7 +106,7 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
 
     private async Task Act(Func<Task> action)
     {
-        try { await action(); ActionStatus = "✓"; Changed = true; }
+        try { await action(); ActionStatus = Loc.T("srv.finished"); Changed = true; }
         catch (Exception ex) { ActionStatus = ex.Message; }
         Load();
     }

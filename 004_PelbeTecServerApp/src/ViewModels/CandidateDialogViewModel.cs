@@ -56,16 +56,18 @@ public sealed partial class CandidateDialogViewModel : ObservableObject
 
     public async Task<(bool Ok, string? Error)> SaveAsync()
     {
-        if (string.IsNullOrWhiteSpace(CandidateCode) || string.IsNullOrWhiteSpace(FullName)) return (false, null);
         var sbd = string.IsNullOrWhiteSpace(CandidateNo) ? CandidateCode.Trim() : CandidateNo.Trim();
+        if (sbd.Length == 0 || string.IsNullOrWhiteSpace(FullName)) return (false, null);
+        // A blank code uses the candidate number.
+        var code = string.IsNullOrWhiteSpace(CandidateCode) ? sbd : CandidateCode.Trim();
         string? gender = GenderIndex switch { 1 => "Nam", 2 => "Nữ", _ => null };
         var testId = SelectedTestVersion?.Id ?? 0;
         try
         {
             if (_id is long id)
-                await _state.Server.UpdateCandidateAsync(id, sbd, FullName.Trim(), CandidateCode.Trim(), Dob.Trim(), SelectedRoom?.Id, SelectedSlot?.Id, testId, gender);
+                await _state.Server.UpdateCandidateAsync(id, sbd, FullName.Trim(), code, Dob.Trim(), SelectedRoom?.Id, SelectedSlot?.Id, testId, gender);
             else
-                await _state.Server.AddCandidateAsync(_subjectId, testId, sbd, FullName.Trim(), CandidateCode.Trim(), Dob.Trim(), SelectedRoom?.Id, SelectedSlot?.Id, gender);
+                await _state.Server.AddCandidateAsync(_subjectId, testId, sbd, FullName.Trim(), code, Dob.Trim(), SelectedRoom?.Id, SelectedSlot?.Id, gender);
             Saved = true;
             return (true, null);
         }

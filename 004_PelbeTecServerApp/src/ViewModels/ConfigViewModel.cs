@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelbeTec.Server.App.Reports;
+using PelbeTec.Shared;
 
 namespace PelbeTec.Server.App.ViewModels;
 
@@ -22,7 +23,7 @@ public sealed partial class ConfigViewModel : ViewModelBase
             var prefs = AppPrefsStore.Load();
             prefs.SubjectDefaults = Defaults;
             AppPrefsStore.Save(prefs);
-            Status = "✓";
+            Status = Loc.T("srv.saved");
         }
         catch (Exception ex) { Status = ex.Message; }
     }

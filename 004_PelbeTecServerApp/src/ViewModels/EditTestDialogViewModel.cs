@@ -20,9 +20,11 @@ public sealed partial class EditTestDialogViewModel : ObservableObject
     private readonly AppState _state;
     private readonly int _testId;
     private readonly ImportTest? _test;
+    private readonly string _name;
     private string _editorContent = "";
 
-    public string TestName { get; }
+    /// <summary>The name box; Save renames the test when it was changed.</summary>
+    public string TestName { get; set; }
     public string EditorTitle => TestName;
     public string BaseUri => _state.Server.ExamBaseUri;
     public int Port => _state.Server.Port;
@@ -40,7 +42,7 @@ public sealed partial class EditTestDialogViewModel : ObservableObject
 
     public EditTestDialogViewModel(AppState state, int testId, string name, int variantCount)
     {
-        _state = state; _testId = testId; TestName = name;
+        _state = state; _testId = testId; _name = TestName = name;
         _test = state.Server.TestModel(testId);
         HasWarning = variantCount > 0;
         WarningText = HasWarning ? Loc.F("srv.test_versions", variantCount) : "";
@@ -112,6 +114,7 @@ public sealed partial class EditTestDialogViewModel : ObservableObject
         try
         {
             await _state.Server.SaveTestContentAsync(_testId, _test);
+            if (TestName.Trim() is { Length: > 0 } newName && newName != _name) await _state.Server.RenameTestAsync(_testId, newName);
             Saved = true;
         }
         catch (Exception ex) { LastErrors = [ex.Message]; StatusText = ex.Message; }

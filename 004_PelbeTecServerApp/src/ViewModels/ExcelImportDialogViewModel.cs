@@ -136,8 +136,9 @@ public sealed partial class ExcelImportDialogViewModel : ObservableObject
         // A family-name column sits beside the given-name one and both read
         // "name" / "họ tên", so the Name match would otherwise pick the wrong
         // half; naming it first keeps the two parts distinct.
-        CodeCol = Find(Columns, "mã hs", "mã học sinh", "mã đăng nhập", "mã",
-                       "code", "código", "codice", "kode", "kennung") ?? Columns.FirstOrDefault();
+        // Code offers the skip option too: an unmapped code takes the candidate no.
+        CodeCol = Find(OptionalColumns, "mã hs", "mã học sinh", "mã đăng nhập", "mã",
+                       "code", "código", "codice", "kode", "kennung") ?? OptionalColumns.FirstOrDefault(c => c.Index == 0) ?? OptionalColumns.First();
         // With no valid header row there is no family column, so FamilyCol falls back to the skip
         // option.
         var familyIndex = _grid.Count >= HeaderRow && HeaderRow >= 1
@@ -155,7 +156,7 @@ public sealed partial class ExcelImportDialogViewModel : ObservableObject
             : null;
         NameCol = givenName
                   ?? Find(nameCands, "họ tên", "họ và tên", "tên", "name", "nombre", "nom", "nome", "nama")
-                  ?? nameCands.FirstOrDefault(c => !ReferenceEquals(c, CodeCol))
+                  ?? nameCands.FirstOrDefault(c => c.Index != CodeCol?.Index)
                   ?? Columns.FirstOrDefault();
         SbdCol = Find(OptionalColumns, "sbd", "số báo", "so bao", "stt", "số thứ tự", "so thu tu", "thứ tự",
                       "cand. no", "candidate no", "n.º", "n°", "teiln.-nr", "nº", "no. peserta", "nomor")
@@ -197,7 +198,7 @@ public sealed partial class ExcelImportDialogViewModel : ObservableObject
     private void BuildPreview()
     {
         Preview.Clear();
-        if (CodeCol is null || CodeCol.Index < 0)
+        if ((CodeCol is null || CodeCol.Index < 0) && (SbdCol is null || SbdCol.Index < 0))
         {
             Status = Loc.T("srv.select_the_code_column");
             return;
@@ -206,14 +207,14 @@ public sealed partial class ExcelImportDialogViewModel : ObservableObject
         // it; with HeaderRow 3, data starts at _grid[3].
         foreach (var row in _grid.Skip(HeaderRow))
         {
-            var code = Cell(row, CodeCol.Index);
+            var sbd = Cell(row, SbdCol?.Index ?? -1);
+            var code = CodeCol is { Index: >= 0 } ? Cell(row, CodeCol.Index) : sbd;
             // Rows with a blank code are dropped, so they are neither previewed nor saved.
             if (string.IsNullOrWhiteSpace(code)) continue;
             var name = ImportNameColumns.Join(
                 Cell(row, NameCol?.Index ?? -1),
                 Cell(row, FamilyCol?.Index ?? -1),
                 Loc.Language);
-            var sbd = Cell(row, SbdCol?.Index ?? -1);
             var grp = Cell(row, GroupCol?.Index ?? -1);
             var bday = Cell(row, BirthdayCol?.Index ?? -1);
             var gender = Cell(row, GenderCol?.Index ?? -1);

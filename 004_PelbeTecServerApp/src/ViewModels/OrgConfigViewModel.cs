@@ -51,7 +51,7 @@ public sealed partial class OrgConfigViewModel : ObservableObject
             AppPrefsStore.Save(prefs);
             Telemetry.Track.Enabled = TelemetryEnabled;
             Saved = true;
-            StatusText = "✓";
+            StatusText = Loc.T("srv.saved");
         }
         catch (Exception ex) { StatusText = ex.Message; }
     }

@@ -11,6 +11,7 @@ public sealed partial class SubjectInfoViewModel : ViewModelBase
     private readonly AppState _state;
     private readonly int _subjectId;
     private readonly Action _saved;
+    private readonly string? _latestJoinUtc;
 
     [ObservableProperty] private string _title = "";
     [ObservableProperty] private int _timeMode;
@@ -24,9 +25,12 @@ public sealed partial class SubjectInfoViewModel : ViewModelBase
     [ObservableProperty] private int _viewScore;
     [ObservableProperty] private string _status = "";
 
-    public IReadOnlyList<string> TimeModes { get; } = Enum.GetNames<PelbeTec.Shared.Time.TimeMode>();
+    /// <summary>Names of <see cref="PelbeTec.Shared.Time.TimeMode"/> in its order.</summary>
+    public IReadOnlyList<string> TimeModes { get; } =
+        [Loc.T("common.flexible"), Loc.T("common.fixed_start"), Loc.T("common.fixed"), Loc.T("common.fixed_end")];
+    /// <summary>The layouts the paper shows: <see cref="ExamDisplayMode.All"/>, ByPart and ByQuestion.</summary>
     public IReadOnlyList<string> DisplayModes { get; } =
-        Enum.GetValues<ExamDisplayMode>().Distinct().Select(m => m.ToString()).ToList();
+        [Loc.T("common.whole_test"), Loc.T("srv.display_by_part"), Loc.T("srv.display_by_question")];
 
     public SubjectInfoViewModel(AppState state, int subjectId, Action saved)
     {
@@ -34,9 +38,11 @@ public sealed partial class SubjectInfoViewModel : ViewModelBase
         var s = state.Server.Subject(subjectId);
         if (s is null) return;
         Title = s.Title;
+        _latestJoinUtc = s.LatestJoinUtc?.ToString("o");
         TimeMode = (int)s.Time.Mode;
         DurationMinutes = s.Time.DurationSec / 60m;
-        DisplayLayout = s.DisplayLayout;
+        // Layouts past ByQuestion are shown as the whole test, as the paper treats them.
+        DisplayLayout = s.DisplayLayout is >= 0 and < 3 ? s.DisplayLayout : 0;
         KioskMode = s.KioskMode;
         MaxScore = (decimal)s.MaxScore;
         PassScore = (decimal)s.PassScore;
@@ -51,11 +57,11 @@ public sealed partial class SubjectInfoViewModel : ViewModelBase
         try
         {
             var max = (double)(MaxScore ?? 10);
-            await _state.Server.UpdateSubjectConfigAsync(_subjectId, Title.Trim(), TimeMode, (int)((DurationMinutes ?? 0) * 60), null, KioskMode);
+            await _state.Server.UpdateSubjectConfigAsync(_subjectId, Title.Trim(), TimeMode, (int)((DurationMinutes ?? 0) * 60), _latestJoinUtc, KioskMode);
             await _state.Server.UpdateSubjectLayoutAsync(_subjectId, DisplayLayout);
             await _state.Server.UpdateSubjectScoreFormulaAsync(_subjectId, max, RoundRule, (int)(RoundDigit ?? 2));
             await _state.Server.UpdateSubjectResultConfigAsync(_subjectId, (double)(PassScore ?? 0), ViewScore, max);
-            Status = "✓";
+            Status = Loc.T("srv.saved");
             _saved();
         }
         catch (Exception ex) { Status = ex.Message; }

@@ -50,7 +50,7 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
     public void RecountSelection() => SelectedCount = Candidates.Count(c => c.IsSelected);
 
     private List<long> Selected() => Candidates.Where(c => c.IsSelected).Select(c => c.Id).ToList();
-    private string ScopeText => Loc.F("srv.candidates_selected", SelectedCount, Candidates.Count);
+    private string ScopeText => Loc.F("srv.candidates_selected", Candidates.Count, SelectedCount);
 
     [RelayCommand]
     private void SelectAll() { foreach (var c in Candidates) c.IsSelected = true; RecountSelection(); }
@@ -65,7 +65,7 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
     {
         var (ok, why) = State.Server.CanStartSubject(_subjectId);
         if (ok) State.Server.StartSubject(_subjectId);
-        Status = ok ? "▶" : why;
+        Status = ok ? Loc.F("core.started_subject", State.Server.Subject(_subjectId)?.Title) : why;
         Refresh();
     }
 
@@ -204,7 +204,7 @@ public sealed partial class SubjectOperateViewModel : SectionViewModel
     public async Task ApplyAdjustTimeAsync(int seconds) { await State.Server.AddTimeToCandidatesAsync(Selected(), seconds); Refresh(); }
 
     public BulkMessageDialogViewModel BuildBulkMessageDialog() => new(ScopeText);
-    public async Task ApplyBulkMessageAsync(string text) { await State.Server.MessageCandidatesAsync(Selected(), text); Status = "✓"; }
+    public async Task ApplyBulkMessageAsync(string text) { await State.Server.MessageCandidatesAsync(Selected(), text); Status = Loc.F("srv.message_sent_to_candidates", SelectedCount); }
 
     [RelayCommand] private async Task BulkForceCollect() { await State.Server.ForceCollectCandidatesAsync(Selected()); Refresh(); }
     [RelayCommand] private void BulkReLogin() { State.Server.ResetCandidates(Selected()); Refresh(); }

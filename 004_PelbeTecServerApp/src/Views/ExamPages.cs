@@ -21,7 +21,7 @@ public sealed class ExamSubjectsView : UserControl
                 Text("Data.Status"),
                 new TextBlock { Text = "", [!TextBlock.TextProperty] = new Avalonia.Data.MultiBinding
                 {
-                    StringFormat = "{0} · ▶ {1} · ✓ {2} · ● {3} · {4}'",
+                    StringFormat = Loc.T("srv.subject_counts"),
                     Bindings = { new Avalonia.Data.Binding("Data.Total"), new Avalonia.Data.Binding("Data.Testing"), new Avalonia.Data.Binding("Data.Finished"),
                                  new Avalonia.Data.Binding("Data.Online"), new Avalonia.Data.Binding("Data.DurationMin") },
                 }, VerticalAlignment = VerticalAlignment.Center },
@@ -50,9 +50,9 @@ public sealed class SubjectInfoView : UserControl
         Field(Loc.T("srv.kiosk_mode"), Check("KioskMode"));
         Field(Loc.T("srv.max_score"), Number("MaxScore"));
         Field(Loc.T("srv.pass_score"), Number("PassScore"));
-        Field(Loc.T("srv.round_rule"), Choice(new[] { "0.01", "0.25", "0.5" }, "RoundRule"));
+        Field(Loc.T("srv.round_rule"), Choice(new[] { Loc.T("srv.round_decimal_places"), Loc.T("srv.round_quarter"), Loc.T("srv.round_half") }, "RoundRule"));
         Field(Loc.T("srv.decimal_places"), Number("RoundDigit"));
-        Field(Loc.T("srv.result_view"), Choice(new[] { "0", "1", "2" }, "ViewScore"));
+        Field(Loc.T("srv.result_view"), Choice(new[] { Loc.T("srv.result_none"), Loc.T("srv.result_total"), Loc.T("srv.result_detail"), Loc.T("srv.result_detail_answers") }, "ViewScore"));
         Content = new ScrollViewer { Content = Column(grid, Row(Command(Loc.T("srv.save"), "SaveCommand"), Text("Status"))) };
     }
 }

@@ -23,7 +23,7 @@ public sealed class StudentsLibraryView : UserControl
             Button(Loc.T("srv.delete_selected"), () => _ = Vm?.DeleteSelectedAsync()), Text("Status"));
         Content = Page(Loc.T("srv.candidates_2"), Column(Box("Search", Loc.T("common.search"), 320), add, bulk),
             List<StudentRow>("Students", s => Row(Check("IsSelected"), Label(s.Code, 13, FontWeight.SemiBold), Label(s.FullName),
-                Label(s.Group ?? ""), Label(s.Birthday ?? ""), Label(s.Gender ?? ""),
+                Label(s.Group ?? ""), Label(s.Birthday ?? ""), Label(GenderText.Display(s.Gender)),
                 Button(Loc.T("srv.edit_3"), () => Edit(s)), Button(Loc.T("srv.delete_2"), () => _ = Vm?.DeleteAsync(s)))));
     }
 

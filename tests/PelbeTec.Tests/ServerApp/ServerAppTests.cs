@@ -151,8 +151,11 @@ public class ServerAppTests
         var package = Path.Combine(Directory.CreateTempSubdirectory("pt-pkg").FullName, "final.zip");
         await PelbeTec.Server.Core.Packaging.ExamPackage.ExportAsync(source.DbPath, package, "pw");
         var before = list.Exams.Count;
+        var folders = Directory.GetDirectories(Path.Combine(AppDataPaths.Root, "ExamSessions")).Length;
         await list.ImportPackageAsync(package, "wrong");
         Assert.Equal(before, list.Exams.Count);
+        Assert.Equal(PelbeTec.Shared.Loc.T("core.wrong_password"), list.StatusMessage);
+        Assert.Equal(folders, Directory.GetDirectories(Path.Combine(AppDataPaths.Root, "ExamSessions")).Length);
         await list.ImportPackageAsync(package, "pw");
         Assert.Equal(before + 1, list.Exams.Count);
         Assert.Contains(list.Exams, r => r.Entry.Id != source.Id && r.Name == list.StatusMessage);
@@ -264,6 +267,20 @@ public class ServerAppTests
     }
 
     [AvaloniaFact]
+    public async Task S9_saving_the_subject_configuration_keeps_its_entry_deadline()
+    {
+        var (shell, state) = await OpenNewExamAsync();
+        await using var _ = shell;
+        var id = await state.AddSubjectWithDefaultsAsync("History");
+        var deadline = new DateTime(2030, 5, 1, 8, 30, 0, DateTimeKind.Utc);
+        await state.Server.UpdateSubjectConfigAsync(id, "History", 0, 3600, deadline.ToString("o"), false);
+        var info = new SubjectInfoViewModel(state, id, () => { }) { DurationMinutes = 50 };
+        await info.SaveCommand.ExecuteAsync(null);
+        var s = state.Server.Subject(id)!;
+        Assert.Equal((50 * 60, deadline), (s.Time.DurationSec, s.LatestJoinUtc));
+    }
+
+    [AvaloniaFact]
     public async Task S10_a_subject_test_is_imported_and_versions_generated_renamed_and_deleted()
     {
         var (shell, state) = await OpenNewExamAsync();
@@ -287,6 +304,32 @@ public class ServerAppTests
         await versions.DeleteVariantCommand.ExecuteAsync(versions.Variants[1]);
         Assert.Equal(["Version A"], state.Server.TestVariants(paper.TestId).Where(v => !v.IsRoot).Select(v => v.Name));
         Assert.True(versions.Changed);
+    }
+
+    [AvaloniaFact]
+    public async Task S10_the_edit_test_dialog_renames_the_test_on_save()
+    {
+        var (shell, state, id, _) = await OpenSubjectAsync("Biology");
+        await using var __ = shell;
+        var tests = new SubjectTestViewModel(state, id);
+        var edit = tests.BuildEdit(Assert.Single(tests.Tests));
+        edit.TestName = "Biology final";
+        await edit.SaveCommand.ExecuteAsync(null);
+        Assert.True(edit.Saved);
+        Assert.Equal("Biology final", Assert.Single(state.Server.SubjectTests(id)).Name);
+    }
+
+    [AvaloniaFact]
+    public async Task S11_a_candidate_added_with_a_blank_code_takes_the_candidate_number()
+    {
+        var (shell, _, _, operate) = await OpenSubjectAsync("Geography");
+        await using var __ = shell;
+        var add = operate.BuildCandidateDialog(null);
+        add.CandidateNo = "07"; add.FullName = "Chi Tran";
+        Assert.True((await add.SaveAsync()).Ok);
+        operate.ReloadNow();
+        Assert.Equal(("07", "07"), (Assert.Single(operate.Candidates).Data.Sbd, operate.Candidates[0].Data.Code));
+        operate.Dispose();
     }
 
     [AvaloniaFact]

@@ -100,7 +100,8 @@ public class PackageTests
 
         var tpk = Path.Combine(Directory.CreateTempSubdirectory("pt-tpk").FullName, "t.tpk");
         Assert.True(await store.ExportTpkAsync(id, tpk, "pw"));
-        await Assert.ThrowsAnyAsync<Exception>(() => store.ParseTpkAsync(tpk, "bad"));
+        var wrong = await Assert.ThrowsAsync<InvalidDataException>(() => store.ParseTpkAsync(tpk, "bad"));
+        Assert.Equal(PelbeTec.Shared.Loc.T("core.wrong_password"), wrong.Message);
         var back = (await store.ParseTpkAsync(tpk, "pw")).Test;
 
         Assert.NotEqual(parsed.AssetScope, back.AssetScope);

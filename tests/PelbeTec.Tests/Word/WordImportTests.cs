@@ -147,6 +147,22 @@ public sealed class WordImportTests : IDisposable
     }
 
     [Fact]
+    public async Task The_server_apps_template_imports_one_question_of_each_kind()
+    {
+        var t = await Import(Path.Combine(AppContext.BaseDirectory, "Templates", "Cac_mau_cau_hoi_vi_du.docx"));
+
+        Assert.Equal(5, t.Parts.Count);
+        Assert.Equal(
+            new[] { QuestionType.SingleChoice, QuestionType.MultipleChoices, QuestionType.YesNo, QuestionType.FillText, QuestionType.Essay,
+                    QuestionType.Essay, QuestionType.Essay, QuestionType.MultipleChoices, QuestionType.Matching, QuestionType.Paragraph },
+            t.Questions.Select(q => (QuestionType)(byte)q.QuestionType));
+        Assert.Equal(new[] { 0, 0, 0, 0, 0, 5, 2, 7, 6, 0 }, t.Questions.Select(q => (int)q.DisplayType));
+        Assert.Equal(new[] { true, false, true, false }, t.Questions[2].Answers.Select(a => a.IsCorrected));
+        Assert.Equal(3, t.Questions[8].InverseParent.Count);
+        Assert.Equal(new[] { QuestionType.SingleChoice, QuestionType.FillText }, t.Questions[9].InverseParent.Select(q => (QuestionType)(byte)q.QuestionType));
+    }
+
+    [Fact]
     public async Task Free_form_passage_holds_its_questions_until_it_closes()
     {
         var docx = Docx("passage.docx", (_, b) => b.Append(

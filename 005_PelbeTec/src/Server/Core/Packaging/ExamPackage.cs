@@ -171,6 +171,8 @@ public static class ExamPackage
         aes.Key = kdf.GetBytes(32);
         aes.IV = iv;
         using var dec = aes.CreateDecryptor();
-        return dec.TransformFinalBlock(cipher, 0, cipher.Length);
+        // A wrong password derives another key, whose output fails the padding check.
+        try { return dec.TransformFinalBlock(cipher, 0, cipher.Length); }
+        catch (CryptographicException) { throw new InvalidDataException(Loc.T("core.wrong_password")); }
     }
 }
