@@ -11,7 +11,7 @@ public class PackageTests
 {
     private static readonly byte[] Png = [137, 80, 78, 71, 1, 2, 3];
 
-    /// <summary>A QTI 2.1 zip with one single-choice item whose stem shows a picture.</summary>
+    /// <summary>A QTI 2.1 zip with one single-choice item whose prompt shows a picture.</summary>
     private static string QtiZip()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("pt-qti").FullName, "test.zip");
@@ -23,8 +23,8 @@ public class PackageTests
     <correctResponse><value>B</value></correctResponse>
   </responseDeclaration>
   <itemBody>
-    <p>Which is the capital? <img src="pic.png"/></p>
     <choiceInteraction responseIdentifier="RESPONSE" maxChoices="1">
+      <prompt>Which is the capital? <img src="pic.png"/></prompt>
       <simpleChoice identifier="A">Hue</simpleChoice>
       <simpleChoice identifier="B">Ha Noi</simpleChoice>
     </choiceInteraction>

@@ -116,7 +116,7 @@ public static class QtiConverter
         if (string.IsNullOrEmpty(html)) return html;
         return System.Text.RegularExpressions.Regex.Replace(
             html,
-            System.Text.RegularExpressions.Regex.Escape(QtiImportHelper.MediaTokenPrefix) + @"([^""'\s>]+)",
+            System.Text.RegularExpressions.Regex.Escape(QtiImportHelper.MediaTokenPrefix) + @"([^""']+)",
             m =>
             {
                 var key = m.Groups[1].Value;

@@ -283,15 +283,17 @@ public static class QtiImportHelper
         return Regex.Replace(html, @"\s+xmlns(:\w+)?\s*=\s*""[^""]*""", string.Empty);
     }
 
-    // Body HTML with the interaction element removed (so it doesn't show in question text).
+    // Body HTML with the interaction element replaced by its prompt (so its choices don't show in
+    // question text, while the prompt's text and pictures do).
     private static string BodyHtmlWithoutInteraction(XElement body, XElement interaction)
     {
         // The body is cloned so removing the interaction leaves the parsed document unchanged for
         // later lookups.
         var clone = new XElement(body);
-        // The element removed is the first with the same normalized name, which is the interaction
+        // The element replaced is the first with the same normalized name, which is the interaction
         // found earlier by the same search.
-        clone.Descendants().FirstOrDefault(x => Normalize(x.Name.LocalName) == Normalize(interaction.Name.LocalName))?.Remove();
+        var found = clone.Descendants().FirstOrDefault(x => Normalize(x.Name.LocalName) == Normalize(interaction.Name.LocalName));
+        found?.ReplaceWith(Children(found, "prompt").Select(p => new XElement(p.Name.Namespace + "div", p.Nodes())).ToList());
         return InnerHtml(clone);
     }
 
