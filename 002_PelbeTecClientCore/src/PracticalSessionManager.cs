@@ -100,6 +100,8 @@ public sealed class PracticalSessionManager : IDisposable
                         var bytes = await _http.GetByteArrayAsync(_baseUrl + t.Url);
                         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
                         await File.WriteAllBytesAsync(file, bytes);
+                        // Handed out, not handed in: the file goes back only once the candidate changes it.
+                        _uploaded[f.QuestionId + "|" + t.Name] = File.GetLastWriteTimeUtc(file).Ticks;
                     }
                     catch (Exception ex) { _log?.Invoke(Loc.F("cli.network_error_syncing", t.Name, ex.Message)); }
                 }

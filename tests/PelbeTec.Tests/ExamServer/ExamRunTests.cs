@@ -105,6 +105,8 @@ public class ExamRunTests(ServerFixture fx) : IClassFixture<ServerFixture>
         await practical.FlushAsync();
         Directory.Delete(templates, true);               // the other papers of this class get none
         Assert.Equal("fill me in", File.ReadAllText(Path.Combine(practical.WorkRoot, paper.Practical!.Folders.Single().FolderName, "sheet.txt")));
+        // An untouched template is not handed in as the candidate's work.
+        Assert.False(File.Exists(Path.Combine(fx.Dir, "practical", "1", paper.CandidateId.ToString(), "5", "sheet.txt")));
     }
 
     [Fact]
