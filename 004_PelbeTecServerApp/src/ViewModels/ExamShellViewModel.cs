@@ -34,7 +34,7 @@ public sealed partial class ExamShellViewModel : ViewModelBase, IAsyncDisposable
         OnPropertyChanged(nameof(IsStudentsActive));
     }
 
-    public string AutoPrintStatus => $"✓ {AutoPrint.PrintedCount}   … {AutoPrint.WaitingCount}   ✗ {AutoPrint.FailedCount}";
+    public string AutoPrintStatus => Loc.F("srv.auto_print_counts", AutoPrint.PrintedCount, AutoPrint.WaitingCount, AutoPrint.FailedCount);
     public string? AutoPrintError => AutoPrint.LastError;
     public bool AutoPrintHasFailures => AutoPrint.FailedCount > 0;
 

@@ -79,7 +79,7 @@ public sealed partial class SubjectScheduleViewModel : ViewModelBase
     {
         var items = Cells.Where(c => c.IsChecked).Select(c => (c.RoomId, c.SlotId, "")).ToList();
         await _state.Server.SaveSchedulesAsync(_subjectId, items);
-        Status = "✓ " + items.Count;
+        Status = Loc.T("srv.saved");
     }
 
     public RoomPickerDialogViewModel BuildRoomPicker() =>

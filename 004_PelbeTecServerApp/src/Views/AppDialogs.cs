@@ -63,7 +63,7 @@ public sealed class LicenseDialog : SimpleDialog
             var lic = LicenseService.Shared;
             var previous = lic.RawToken;
             lic.InstallToken(text);
-            if (lic.IsLicensed) { _result.Text = "✓ " + lic.PlanName; _result.Foreground = Brushes.SeaGreen; }
+            if (lic.IsLicensed) { _result.Text = Loc.T("srv.activated") + " · " + Loc.F("srv.plan", lic.PlanName); _result.Foreground = Brushes.SeaGreen; }
             else
             {
                 _result.Text = lic.RejectReason ?? "";

@@ -111,7 +111,7 @@ public sealed class StudentsPasswordView : UserControl
         Content = Page(Loc.T("srv.candidates_2"), Row(Box("Search", Loc.T("common.search"), 260), byMode, Text("Status")),
             List<StudentPwRow>("Students", r => Row(
                 Label(r.Code, 13, FontWeight.SemiBold), Label(r.FullName), Label(r.SubjectCount.ToString()),
-                new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("HasPassword") { Converter = new Avalonia.Data.Converters.FuncValueConverter<bool, string>(b => b ? "✓" : "—") }, VerticalAlignment = VerticalAlignment.Center },
+                new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("HasPassword") { Converter = new Avalonia.Data.Converters.FuncValueConverter<bool, string>(b => Loc.T(b ? "srv.password_is_set" : "srv.no_password_set")) }, VerticalAlignment = VerticalAlignment.Center },
                 Box("NewPassword", Loc.T("srv.password"), 160),
                 Button(Loc.T("srv.save"), () => Vm()?.SavePasswordCommand.Execute(r)))));
     }
