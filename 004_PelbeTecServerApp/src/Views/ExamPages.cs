@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
+using PelbeTec.Hosting.Localization;
 using PelbeTec.Server.App.ViewModels;
 using PelbeTec.Shared;
 using static PelbeTec.Server.App.Views.UiKit;
@@ -15,10 +16,10 @@ public sealed class ExamSubjectsView : UserControl
     {
         ExamSubjectsViewModel? Vm() => DataContext as ExamSubjectsViewModel;
         Content = Page(Loc.T("common.subject_2"),
-            Row(Box("NewTitle", Loc.T("common.subject_2"), 320), Command(Loc.T("srv.add"), "AddSubjectCommand"), Text("Status")),
+            Row(Box("NewTitle", Loc.T("srv.subject_name"), 320), Command(Loc.T("srv.add"), "AddSubjectCommand"), Text("Status")),
             List<SubjectRowViewModel>("Subjects", row => Row(
                 Text("Data.Title", 15, FontWeight.SemiBold),
-                Text("Data.Status"),
+                new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Data.Status") { Converter = new StatusLabelConverter() }, VerticalAlignment = VerticalAlignment.Center },
                 new TextBlock { Text = "", [!TextBlock.TextProperty] = new Avalonia.Data.MultiBinding
                 {
                     StringFormat = Loc.T("srv.subject_counts"),
@@ -43,7 +44,7 @@ public sealed class SubjectInfoView : UserControl
             Grid.SetRow(t, r); Grid.SetRow(input, r); Grid.SetColumn(input, 1);
             grid.Children.Add(t); grid.Children.Add(input);
         }
-        Field(Loc.T("common.subject_2"), Box("Title"));
+        Field(Loc.T("srv.subject_name"), Box("Title"));
         Field(Loc.T("srv.time_mode"), new ComboBox { [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("TimeModes"), [!Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty] = Two("TimeMode"), Width = 220 });
         Field(Loc.T("srv.duration_minutes"), Number("DurationMinutes"));
         Field(Loc.T("srv.display_mode"), new ComboBox { [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("DisplayModes"), [!Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty] = Two("DisplayLayout"), Width = 220 });
