@@ -25,10 +25,12 @@ public sealed class PracticalSessionManager : IDisposable
     private readonly Dictionary<int, string> _folderByQid = new();
     private readonly List<FileSystemWatcher> _watchers = new();
     /// <summary>
-    /// Key "qid|rel" maps to the last-write ticks uploaded; equal ticks on the next scan mean the
-    /// file is skipped.
+    /// Key "qid|rel" maps to the last-write ticks uploaded, or handed out by the server (a template or
+    /// the candidate's own copy); equal ticks on the next scan mean the file is skipped.
     /// </summary>
     private readonly ConcurrentDictionary<string, long> _uploaded = new();   // "qid|rel" -> writeTicks
+    /// <summary>Templates as handed out, "qid|rel" -> write ticks: unchanged, one is no work of the candidate's.</summary>
+    private readonly ConcurrentDictionary<string, long> _handedOut = new();
     private readonly Timer _debounce;
     private readonly Timer _periodic;
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -82,7 +84,8 @@ public sealed class PracticalSessionManager : IDisposable
 
     /// <summary>
     /// Puts each question's templates (or the candidate's own copy the server holds, after a machine switch)
-    /// into its folder where no file of that name is yet, then syncs. The sync gate is held meanwhile, so no
+    /// into its folder where no file of that name is yet, then syncs; a template already there as it was
+    /// handed out (the client restarted) is known again as one. The sync gate is held meanwhile, so no
     /// pass sees a half-filled folder.
     /// </summary>
     private async Task FetchTemplatesAsync(IReadOnlyList<PracticalFolderDto> folders)
@@ -94,14 +97,24 @@ public sealed class PracticalSessionManager : IDisposable
                 foreach (var t in f.Templates)
                 {
                     var file = Path.Combine(_folderByQid[f.QuestionId], t.Name);
-                    if (_disposed || File.Exists(file)) continue;
+                    if (_disposed || File.Exists(file) && t.Own) continue;
                     try
                     {
                         var bytes = await _http.GetByteArrayAsync(_baseUrl + t.Url);
-                        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-                        await File.WriteAllBytesAsync(file, bytes);
+                        if (File.Exists(file))
+                        {
+                            var there = await File.ReadAllBytesAsync(file);
+                            if (!bytes.SequenceEqual(there)) continue;
+                        }
+                        else
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                            await File.WriteAllBytesAsync(file, bytes);
+                        }
                         // Handed out, not handed in: the file goes back only once the candidate changes it.
-                        _uploaded[f.QuestionId + "|" + t.Name] = File.GetLastWriteTimeUtc(file).Ticks;
+                        var key = f.QuestionId + "|" + t.Name;
+                        _uploaded[key] = File.GetLastWriteTimeUtc(file).Ticks;
+                        if (!t.Own) _handedOut[key] = _uploaded[key];
                     }
                     catch (Exception ex) { _log?.Invoke(Loc.F("cli.network_error_syncing", t.Name, ex.Message)); }
                 }
@@ -221,12 +234,13 @@ public sealed class PracticalSessionManager : IDisposable
                 // Partial files still being written under this suffix are not uploaded.
                 if (rel.EndsWith(".uploading", StringComparison.OrdinalIgnoreCase)) continue;
                 if (IsIgnored(rel)) continue;
-                fileCount++;
                 var key = qid + "|" + rel;
                 present.Add(key);
                 long ticks;
                 try { ticks = File.GetLastWriteTimeUtc(f).Ticks; }
                 catch { continue; }                 // file vanished mid-scan
+                // A template as it was handed out does not answer the question.
+                if (!(_handedOut.TryGetValue(key, out var given) && given == ticks)) fileCount++;
                 // Unchanged write time means already uploaded; a failed upload leaves the old
                 // ticks so the file is retried next pass.
                 if (_uploaded.TryGetValue(key, out var prev) && prev == ticks) continue;

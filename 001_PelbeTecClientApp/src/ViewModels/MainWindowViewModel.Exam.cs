@@ -423,8 +423,12 @@ public sealed partial class MainWindowViewModel
         _ = RefreshSubjectsAsync().ContinueWith(_ => Ui(() => SubjectList.StatusText = message));
     }
 
-    private void LockMachine(string message)
+    /// <summary>Set when a suspension locked the machine (not a session moved elsewhere): letting the candidate back in unlocks it.</summary>
+    private bool _lockedBySuspension;
+
+    private void LockMachine(string message, bool suspended = false)
     {
+        _lockedBySuspension = suspended;
         if (_exam is not null) EndExam();
         (IsMachineLocked, MachineLockedMessage) = (true, message);
         Screen = AppScreen.Result;

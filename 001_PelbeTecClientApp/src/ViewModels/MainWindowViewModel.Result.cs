@@ -36,7 +36,8 @@ public sealed partial class MainWindowViewModel
     public bool ResultPassed => ResultDetail?.IsPassed == true;
     public bool HasResultPenalty => ResultDetail is { Penalty: > 0 };
     public string ResultPenaltyText => Loc.F("cli.penalty", ResultDetail?.Penalty ?? 0);
-    public double ResultRingPercent => Math.Clamp(ResultDetail?.Percent ?? 0, 0, 100);
+    /// <summary>The share of the maximum that the headline score (after any deduction) stands for.</summary>
+    public double ResultRingPercent => Math.Clamp(Percent(ResultHeadlineScore, ResultDetail?.MaxScore), 0, 100);
     public double ResultHeadlineScore => ResultDetail?.FinalScore ?? 0;
 
     public string ChoiceAnsweredText => $"{ResultDetail?.ChoiceCount}/{ResultDetail?.ChoiceTotal}";

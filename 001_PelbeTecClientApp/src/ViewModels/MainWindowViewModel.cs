@@ -225,6 +225,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         var list = SubjectList;
         list.IsOnline = _hub.IsConnected;
+        // Taken before the call: a suspension that arrives meanwhile waits for a list that knows of it.
+        var suspended = IsMachineLocked && _lockedBySuspension;
         try
         {
             var r = await _hub.GetMySubjectsAsync();
@@ -232,6 +234,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             list.StatusText = r is null ? Loc.T("cli.connection_to_the_server_lost_retrying_3")
                 : r.Ok ? DateTime.Now.ToString("HH:mm:ss") : r.Message;
             if (r is { Ok: true }) list.SetSubjects(r.Subjects);
+            // The proctor let the suspended candidate back in: the lock card gives way to the subject list.
+            if (suspended && IsMachineLocked && r is { Ok: true } && !r.Subjects.Any(s => s.CandidateStatus == "Suspension"))
+                (IsMachineLocked, Screen) = (false, AppScreen.Subjects);
         }
         catch (Exception ex) { (list.HasError, list.StatusText) = (true, ex.Message); }
         OnPropertyChanged(nameof(CompletedSubjectsSummary));
@@ -311,7 +316,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _hub.Message += m => Ui(() => ProctorMessage = m);
         _hub.TimeAdjusted += t => Ui(() => OnTimeAdjusted(t));
         _hub.ForceCollect += r => Ui(() => { NoticeText = r; _ = SubmitAsync(); });
-        _hub.Suspended += m => Ui(() => LockMachine(m));
+        _hub.Suspended += m => Ui(() => LockMachine(m, suspended: true));
         _hub.SessionTakenOver += m => Ui(() => LockMachine(m));
         _hub.ExitApproved += m => Ui(() => OnExitApproved(m));
         _hub.SubjectStateChanged += (_, _) => Ui(() => { if (_student != null) _ = RefreshSubjectsAsync(); });

@@ -142,7 +142,7 @@ public sealed partial class StudentsLibraryViewModel : ViewModelBase
     {
         int added = 0;
         // Every row passed in is added and counted; the other three counts are always 0.
-        foreach (var r in rows) { await _app.Library.AddStudentAsync(r.Code, r.Name, r.Group, r.Birthday, r.Gender); added++; }
+        foreach (var r in rows) { await _app.Library.AddStudentAsync(r.Code, r.Name, r.Group, r.Birthday, r.Gender is { } g ? GenderText.Normalize(g) : null); added++; }
         return new PelbeTec.Server.Core.Persistence.ImportResult(added, 0, 0, 0);
     });
 

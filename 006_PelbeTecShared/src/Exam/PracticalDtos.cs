@@ -1,6 +1,7 @@
 namespace PelbeTec.Shared.Exam;
 
-public sealed record PracticalTemplateDto(string Name, string Url);
+/// <summary>A file the client puts in a practical folder: a template, or (Own) a file the candidate already handed in.</summary>
+public sealed record PracticalTemplateDto(string Name, string Url, bool Own = false);
 
 public sealed record PracticalFolderDto(
     int QuestionId,

@@ -97,10 +97,14 @@ public class ClientAppTests(ServerFixture fx) : IClassFixture<ServerFixture>
     {
         var vm = await InExamAsync("HS003");
         vm.ApplyWebAnswer(2, "3");
+        await fx.Server.ApplyPenaltyAsync(vm.SubjectList.Subjects[0].CandidateId, 25);
         await vm.SubmitCommand.ExecuteAsync(null);
         Assert.Equal(AppScreen.Result, vm.Screen);
         Assert.Equal(1.0, vm.ResultDetail?.TotalScore);
         Assert.True(vm.HasReviewQuestions);
+        // The ring reads the percent of the score it stands beside, after the deduction.
+        Assert.Equal(100 * vm.ResultHeadlineScore / vm.ResultDetail!.MaxScore, vm.ResultRingPercent);
+        Assert.NotEqual(vm.ResultDetail.Percent, vm.ResultRingPercent);
         vm.ShutdownPrefetch();
     }
 
@@ -115,6 +119,20 @@ public class ClientAppTests(ServerFixture fx) : IClassFixture<ServerFixture>
 
         await fx.Server.ForceCollectCandidateAsync(cid, "time");
         await Until(() => vm.Screen == AppScreen.Result && vm.ResultDetail is not null);
+        vm.ShutdownPrefetch();
+    }
+
+    [AvaloniaFact]
+    public async Task C5_a_suspended_candidate_let_back_in_leaves_the_lock_card()
+    {
+        var vm = await InExamAsync("HS007");
+        var cid = vm.SubjectList.Subjects[0].CandidateId;
+        await fx.Server.SuspendCandidateAsync(cid, "phone");
+        await Until(() => vm.IsMachineLocked && vm.Screen == AppScreen.Result);
+
+        fx.Server.ResetCandidate(cid);
+        await Until(() => !vm.IsMachineLocked && vm.Screen == AppScreen.Subjects);
+        Assert.True(vm.SubjectList.Subjects.Single(s => s.SubjectId == 1).CanEnter);
         vm.ShutdownPrefetch();
     }
 

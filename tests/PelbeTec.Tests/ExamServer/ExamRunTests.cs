@@ -95,18 +95,34 @@ public class ExamRunTests(ServerFixture fx) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task A_practical_question_folder_receives_its_templates()
+    public async Task A_template_alone_is_neither_answered_nor_handed_in_also_after_the_client_restarts()
     {
         var templates = Directory.CreateDirectory(Path.Combine(fx.Dir, "templates", "5")).FullName;
         File.WriteAllText(Path.Combine(templates, "sheet.txt"), "fill me in");
         var (hub, paper) = await fx.JoinAsync("HS015", "pc-15");
         await using var _ = hub;
-        using var practical = new PracticalSessionManager(paper.Practical!, fx.BaseUrl, paper.CandidateId);
-        await practical.FlushAsync();
+        var handedIn = Path.Combine(fx.Dir, "practical", "1", paper.CandidateId.ToString(), "5");
+        var hasFiles = new Dictionary<int, bool>();
+        string folder;
+        using (var first = new PracticalSessionManager(paper.Practical!, fx.BaseUrl, paper.CandidateId, onFolderState: (q, has) => hasFiles[q] = has))
+        {
+            await first.FlushAsync();
+            folder = Path.Combine(first.WorkRoot, paper.Practical!.Folders.Single().FolderName);
+        }
+        Assert.Equal("fill me in", File.ReadAllText(Path.Combine(folder, "sheet.txt")));
+        Assert.False(hasFiles[5]);
+
+        hasFiles.Clear();                                 // the client restarts over the same folder
+        using var again = new PracticalSessionManager(paper.Practical!, fx.BaseUrl, paper.CandidateId, onFolderState: (q, has) => hasFiles[q] = has);
+        await again.FlushAsync();
         Directory.Delete(templates, true);               // the other papers of this class get none
-        Assert.Equal("fill me in", File.ReadAllText(Path.Combine(practical.WorkRoot, paper.Practical!.Folders.Single().FolderName, "sheet.txt")));
-        // An untouched template is not handed in as the candidate's work.
-        Assert.False(File.Exists(Path.Combine(fx.Dir, "practical", "1", paper.CandidateId.ToString(), "5", "sheet.txt")));
+        Assert.False(hasFiles[5]);
+        Assert.False(File.Exists(Path.Combine(handedIn, "sheet.txt")));
+
+        File.WriteAllText(Path.Combine(folder, "sheet.txt"), "filled in");
+        await again.FlushAsync();
+        Assert.True(hasFiles[5]);
+        Assert.Equal("filled in", File.ReadAllText(Path.Combine(handedIn, "sheet.txt")));
     }
 
     [Fact]

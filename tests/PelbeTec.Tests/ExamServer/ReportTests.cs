@@ -26,30 +26,37 @@ public class ReportTests
     }
 
     [Fact]
-    public async Task Item_analysis_over_two_versions_gives_one_row_per_original_question()
+    public async Task Item_analysis_over_two_versions_gives_one_row_per_original_question_in_its_order()
     {
         await using var server = await StartAsync(r => r.SeedLoadAsync());
         var (tid, _) = await server.SaveImportedTestAsync(1, (await server.ParseQtiAsync(QtiZip(4))).Test, "Đề 1");
-        var versions = await server.GenerateVariantsAsync(tid, 2);
-        await SitAsync(server, 1, versions[0].Id, "yes");
-        await SitAsync(server, 3, versions[1].Id, "no");
+        var original = server.PreviewQuestions(tid).Select(q => q.Html).ToList();
+        int shuffled;                                    // the first version sat holds the questions in another order
+        do shuffled = (await server.GenerateVariantsAsync(tid, 1))[0].Id;
+        while (server.PreviewQuestions(shuffled).Select(q => q.Html).SequenceEqual(original));
+        await SitAsync(server, 1, shuffled, "yes");
+        await SitAsync(server, 3, (await server.GenerateVariantsAsync(tid, 1))[0].Id, "no");
 
         var a = (await server.BuildExamAnalysisAsync(1))!;
-        Assert.Equal(4, a.QuestionCount);
+        Assert.Equal(original, a.Items.Select(i => i.Html));
         // Each original option was chosen once, whichever version showed it and where.
         Assert.All(a.Items, i => Assert.Equal((2, 1, 1, 1), (i.Examinees, i.Correct, i.Options[0].Count, i.Options[1].Count)));
     }
 
     [Fact]
-    public async Task Candidate_analysis_counts_only_finished_papers()
+    public async Task Candidate_analysis_counts_only_finished_papers_with_the_score_after_the_deduction()
     {
         await using var server = await StartAsync(r => r.SeedLoadAsync());
         server.State.UpsertAnswer(1, 2, "3", 1);
+        await server.ApplyPenaltyAsync(1, 25);
         await server.StopCandidateNoPenaltyAsync(1);
 
         var s = (await server.BuildStudentAnalysisAsync(1))!;
         Assert.Equal((1, "SV0001"), (s.FinishedCount, s.Students.Single().Sbd));
         Assert.Equal(20, s.CohortPercent.Values.Single());   // 1 of 5 right
+        var sheet = server.AnswerSheet(1)!;
+        Assert.Equal(sheet.FinalScore, s.Students.Single().Score);
+        Assert.NotEqual(sheet.Score, sheet.FinalScore);
     }
 
     [AvaloniaFact]

@@ -324,8 +324,8 @@ namespace PelbeTec.Server.Core
             var partSeen  = new HashSet<string>();
 
             // Per-candidate answer-change totals: every write of an answer beyond its
-            // first counts as a change. Bulk-loaded for the whole subject's candidates
-            // in ONE statement instead of a per-row loop.
+            // first counts as a change. Bulk-loaded for the finished candidates in ONE
+            // statement instead of a per-row loop.
             var changeByCand = new Dictionary<long, int>();
             if (_repo is not null)
             {
@@ -340,7 +340,7 @@ namespace PelbeTec.Server.Core
             var cohortTotal   = new Dictionary<string, int>();
             var rows = new List<StudentAnalysisRow>();
 
-            // Bulk-load all answers for this subject's candidates in one round-trip.
+            // Bulk-load all answers of the finished candidates in one round-trip.
             var bulkAnswers  = await AnswersForReportAsync(finished);
 
             foreach (var c in finished)
@@ -387,7 +387,9 @@ namespace PelbeTec.Server.Core
                 // zero or negative span gives null.
                 int? duration = (c.StartUtc is var s && c.FinishedUtc is var f && s.HasValue && f.HasValue && f.Value > s.Value)
                     ? (int)(f!.Value - s!.Value).TotalSeconds : (int?)null;
-                rows.Add(new StudentAnalysisRow(c.Sbd, c.FullName, c.Score, parts,
+                // The score after any deduction, as the score sheet shows it.
+                var score = c.Score is double sc && subj is not null ? Scoring.ScoreFormula.ApplyPenalty(sc, c.Penalty, subj) : c.Score;
+                rows.Add(new StudentAnalysisRow(c.Sbd, c.FullName, score, parts,
                     strongest, weakest, changeByCand.GetValueOrDefault(c.Id), blank, duration));
             }
 

@@ -83,10 +83,11 @@ public sealed partial class ExamServer : IAsyncDisposable
         var folders = leaves.Select(l =>
         {
             var dir = TemplateDir(l.Q.Id);
+            var own = PracticalFilesFor(s.Id, c.Id, l.Q.Id);
             var templates = (Directory.Exists(dir)
                     ? Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f).Replace('\\', '/'))
-                    : []).Union(PracticalFilesFor(s.Id, c.Id, l.Q.Id))
-                .Select(n => new PracticalTemplateDto(n, $"practical/template?qid={l.Q.Id}&name={Uri.EscapeDataString(n)}")).ToList();
+                    : []).Union(own)
+                .Select(n => new PracticalTemplateDto(n, $"practical/template?qid={l.Q.Id}&name={Uri.EscapeDataString(n)}", own.Contains(n))).ToList();
             return new PracticalFolderDto(l.Q.Id, Loc.F("core.practical_folder", l.No), templates);
         }).ToList();
         return new PracticalSessionDto(State.IssuePracticalToken(c.Id, s.Id), s.AutosaveSec, s.MaxFileMb,
@@ -174,17 +175,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     static string Strip(string? html)
         => Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(html ?? "", "<.*?>", " ")), @"\s+", " ").Trim();
 
-    /// <summary>"Nam" or "Nữ", as genders are stored, from what an imported sheet says.</summary>
-    static string NormalizeGender(string gender)
-    {
-        var g = gender.Trim();
-        if (g.Equals("Nam", StringComparison.OrdinalIgnoreCase) || g.Equals("M", StringComparison.OrdinalIgnoreCase)
-            || g.Equals("Male", StringComparison.OrdinalIgnoreCase) || g == GenderText.Display("Nam")) return "Nam";
-        if (g.Equals("Nữ", StringComparison.OrdinalIgnoreCase) || g.Equals("Nu", StringComparison.OrdinalIgnoreCase)
-            || g.Equals("F", StringComparison.OrdinalIgnoreCase) || g.Equals("Female", StringComparison.OrdinalIgnoreCase)
-            || g == GenderText.Display("Nữ")) return "Nữ";
-        return g;
-    }
+    static string NormalizeGender(string gender) => GenderText.Normalize(gender);
 
     // ---- item analysis ----
 

@@ -122,8 +122,8 @@ public sealed partial class ExamServer : IAsyncDisposable
         // answered all of it yet.
         var finished = cat.CandidatesById.Values.Where(c => c.SubjectId == subjectId && c.Status == "Finished").ToList();
 
-        // Every question of the tests the finished candidates sat, each once, in test order. A test
-        // version holds copies of its source's questions, so a row is keyed by the original question.
+        // Every question of the tests the finished candidates sat, each once. A test version holds
+        // copies of its source's questions, so a row is keyed by the original question.
         var order = new List<int>();              // original qid per row, in delivered order
         var agg = new Dictionary<int, ItemAgg>(); // original qid → numbers gathered across the cohort
         foreach (var testId in finished.Select(c => c.TestId).Distinct().OrderBy(id => id))
@@ -137,6 +137,12 @@ public sealed partial class ExamServer : IAsyncDisposable
             order.Add(rid);
             agg[rid] = new ItemAgg { Q = cat.Questions.GetValueOrDefault(rid) ?? q, Scored = IsGraded(q.Type) };
         }
+        // Rows are numbered as the original test numbers its questions: by the first test by id that holds
+        // the original question, then its place there.
+        var place = new Dictionary<int, (int, int)>();
+        foreach (var (id, t) in cat.Tests.OrderBy(t => t.Key))
+            for (int i = 0; i < t.QuestionIds.Count; i++) place.TryAdd(t.QuestionIds[i], (id, i));
+        order = order.OrderBy(rid => place.GetValueOrDefault(rid, (int.MaxValue, 0))).ToList();
 
         // Each finished sheet scored question by question with its test's part scores.
         var answersById = await AnswersForReportAsync(finished);
