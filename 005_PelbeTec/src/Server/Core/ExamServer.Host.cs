@@ -113,7 +113,8 @@ public sealed partial class ExamServer : IAsyncDisposable
         if (_discovery is not null) await _discovery.DisposeAsync();
         if (_app is not null)
         {
-            await _app.StopAsync();
+            // A connected client's hub connection would hold the stop for the host's 30 s shutdown timeout.
+            using (var stop = new CancellationTokenSource(TimeSpan.FromSeconds(2))) await _app.StopAsync(stop.Token);
             await _app.DisposeAsync();
         }
         // The writer drains what is queued, then ends.
