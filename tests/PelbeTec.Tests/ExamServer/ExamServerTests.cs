@@ -176,4 +176,22 @@ public class ExamServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
             foreach (var h in hubs) await h.DisposeAsync();
         }
     }
+
+    [Fact]
+    public async Task After_a_restart_the_live_list_counts_the_answers_given_before_it()
+    {
+        var server = await ServerMembers.ServerMembersTests.StartAsync(r => r.SeedLoadAsync());
+        await using (var hub = new HubConnectionManager { ClientId = "pc" })
+        {
+            await hub.ConnectAsync("127.0.0.1", server.Port);
+            await hub.LoginAsync("HS001", "", "pc");
+            Assert.True((await hub.JoinSubjectAsync(1, "pc"))!.Ok);
+            await hub.SubmitAnswerBatchAsync([new AnswerDto(1, 2, "3", 1)]);
+        }
+        await server.DisposeAsync();
+
+        await using var again = new ExamServer();
+        await again.StartAsync(server.DbPath);
+        Assert.Equal(1, again.BuildDashboard().Candidates.Single(c => c.Id == 1).Answered);
+    }
 }
