@@ -26,14 +26,10 @@ public sealed class ScoreSheetSpec : TableReportSpec
             .Where(c => c.SubjectId == subjectId)
             .OrderBy(c => c.RoomName).ThenBy(c => c.Sbd, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        // The penalty only applies when both a score and the subject exist; otherwise the raw
-        // score (or null) passes through unchanged.
-        double? Fin(double? score, int penalty) =>
-            score is { } s && subj is not null ? ScoreFormula.ApplyPenalty(s, penalty, subj) : score;
         string Num(double v) => v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         foreach (var c in list)
         {
-            var finalScore = Fin(c.Score, c.Penalty);
+            var finalScore = ScoreFormula.ApplyPenalty(c.Score, c.Penalty, subj);
             // A pass mark of 0 or less means the subject has no threshold, so Result is left blank
             // rather than marking everyone as passed.
             bool? passed = finalScore is { } fs && passScore > 0 ? fs >= passScore : null;
@@ -57,7 +53,7 @@ public sealed class ScoreSheetSpec : TableReportSpec
             });
         }
         // Whole-group aggregates (overrideable by ComputeGroupVars per room / slot).
-        var scores = list.Select(c => Fin(c.Score, c.Penalty)).Where(s => s.HasValue).Select(s => s!.Value).ToList();
+        var scores = list.Select(c => ScoreFormula.ApplyPenalty(c.Score, c.Penalty, subj)).Where(s => s.HasValue).Select(s => s!.Value).ToList();
         var participated = scores.Count;
         var passed_n = passScore > 0 ? scores.Count(v => v >= passScore) : 0;
         data.Vars["MON"] = subj?.Title ?? "";

@@ -84,7 +84,7 @@ public sealed class ExamHub : Hub
             var status = s?.Status switch { "Testing" => "ongoing", "Stopped" => "closed", _ => "notStarted" };
             bool showScore = c.Status == "Finished" && s?.ViewScore > 0;
             return new SubjectListItemDto(c.SubjectId, c.Id, s?.Title ?? "", c.Sbd, room, status, c.Status,
-                showScore && c.Score is double score ? ScoreFormula.ApplyPenalty(score, c.Penalty, s!) : null, c.StartUtc,
+                showScore ? ScoreFormula.ApplyPenalty(c.Score, c.Penalty, s) : null, c.StartUtc,
                 CanEnter: status == "ongoing" && c.Status is "NotLogin" or "Testing",
                 CanViewResult: showScore,
                 CanWait: status == "notStarted" && c.Status == "NotLogin",

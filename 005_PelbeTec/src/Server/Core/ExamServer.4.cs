@@ -388,8 +388,7 @@ namespace PelbeTec.Server.Core
                 int? duration = (c.StartUtc is var s && c.FinishedUtc is var f && s.HasValue && f.HasValue && f.Value > s.Value)
                     ? (int)(f!.Value - s!.Value).TotalSeconds : (int?)null;
                 // The score after any deduction, as the score sheet shows it.
-                var score = c.Score is double sc && subj is not null ? Scoring.ScoreFormula.ApplyPenalty(sc, c.Penalty, subj) : c.Score;
-                rows.Add(new StudentAnalysisRow(c.Sbd, c.FullName, score, parts,
+                rows.Add(new StudentAnalysisRow(c.Sbd, c.FullName, Scoring.ScoreFormula.ApplyPenalty(c.Score, c.Penalty, subj), parts,
                     strongest, weakest, changeByCand.GetValueOrDefault(c.Id), blank, duration));
             }
 

@@ -23,7 +23,7 @@ public sealed partial class ExamServer
         return new AnswerSheetDto(c.Id, c.Sbd, c.FullName, c.StudentCode, student?.Birthday, s.Title, room?.Name, slot?.Name,
             SeatFormat.Display(c.SeatNo, room?.Cols ?? 0), cat.TestNames.GetValueOrDefault(c.TestId) ?? "",
             cat.TestCodes.GetValueOrDefault(c.TestId) ?? "", c.Status, c.Score,
-            c.Score is double score ? ScoreFormula.ApplyPenalty(score, c.Penalty, s) : null,
+            ScoreFormula.ApplyPenalty(c.Score, c.Penalty, s),
             s.MaxScore > 0 ? s.MaxScore : walk.max, walk.answered, walk.leafCount,
             ScoreRounding.DisplayDigits(s.RoundRule, s.RoundDigit), c.Penalty, c.FinishedUtc, walk.rows);
     }

@@ -47,9 +47,7 @@ public static class DashboardBuilder
                                   ? 2
                                   : ScoreRounding.DisplayDigits(sub.RoundRule, sub.RoundDigit);
             // Raw tổng (sau phạt nếu môn bật scoring_time_mode). Chỉ khi đã cấu hình môn mới tính.
-            double? sumScore = c.Score is double score && sub is not null
-                ? ScoreFormula.ApplyPenalty(score, c.Penalty, sub)
-                : c.Score;
+            double? sumScore = ScoreFormula.ApplyPenalty(c.Score, c.Penalty, sub);
             candidates.Add(new DashboardCandidate(c.Id, c.Sbd, c.FullName, c.SubjectId,
                                                   sub?.Title ?? "?", c.Status,
                                                   state.AnsweredCount(c.Id), expected,

@@ -26,4 +26,8 @@ public static class ScoreFormula
     /// <summary>The score less a penalty in percent (0–100), rounded by the subject's rule.</summary>
     public static double ApplyPenalty(double score, int penalty, SubjectRecord subject)
         => ScoreRounding.Apply(score * (100 - Math.Clamp(penalty, 0, 100)) / 100.0, subject.RoundRule, subject.RoundDigit);
+
+    /// <summary>As above when both a score and the subject exist; otherwise the score (or null) unchanged.</summary>
+    public static double? ApplyPenalty(double? score, int penalty, SubjectRecord? subject)
+        => score is double s && subject is not null ? ApplyPenalty(s, penalty, subject) : score;
 }
