@@ -100,7 +100,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         _hubContext = app.Services.GetRequiredService<IHubContext<ExamHub>>();
         await ReloadAsync();
         // The live list counts answers in memory: the answers given before a restart come back.
-        foreach (var id in _catalog!.CandidatesById.Keys) HydrateAnswers(State, _repo, id);
+        foreach (var c in _catalog!.CandidatesById.Values) if (c.Status != "NotLogin") HydrateAnswers(State, _repo, c.Id);
         await app.StartAsync();
 
         _discovery = new DiscoveryResponder(

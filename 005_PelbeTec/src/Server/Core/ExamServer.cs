@@ -124,7 +124,7 @@ public sealed partial class ExamServer : IAsyncDisposable
 
         // Every question of the tests the finished candidates sat, each once. A test version holds
         // copies of its source's questions, so a row is keyed by the original question.
-        var order = new List<int>();              // original qid per row, in delivered order
+        var order = new List<int>();              // original qid per row
         var agg = new Dictionary<int, ItemAgg>(); // original qid → numbers gathered across the cohort
         foreach (var testId in finished.Select(c => c.TestId).Distinct().OrderBy(id => id))
         foreach (var q in cat.QuestionsOf(testId))
@@ -169,7 +169,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         // than two groups' worth the same sheets can sit in both groups.
         var bottom = ranked.AsEnumerable().Reverse().Take(third).ToList();
 
-        // Reliability runs over graded items only, in the order the questions were delivered:
+        // Reliability runs over graded items only, in row order:
         // Cronbach's alpha and KR-20.
         var relItems = order.Where(qid => IsGraded(agg[qid].Q.Type)).ToList();
         var relIndex = new Dictionary<int, int>(relItems.Count);
