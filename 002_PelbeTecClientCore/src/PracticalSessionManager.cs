@@ -84,9 +84,9 @@ public sealed class PracticalSessionManager : IDisposable
 
     /// <summary>
     /// Puts each question's templates (or the candidate's own copy the server holds, after a machine switch)
-    /// into its folder where no file of that name is yet, then syncs; a template already there as it was
-    /// handed out (the client restarted) is known again as one. The sync gate is held meanwhile, so no
-    /// pass sees a half-filled folder.
+    /// into its folder where no file of that name is yet, then syncs; a file already there as the server holds
+    /// it (the paper opened again) is known again as handed out or handed in. The sync gate is held meanwhile,
+    /// so no pass sees a half-filled folder.
     /// </summary>
     private async Task FetchTemplatesAsync(IReadOnlyList<PracticalFolderDto> folders)
     {
@@ -97,7 +97,7 @@ public sealed class PracticalSessionManager : IDisposable
                 foreach (var t in f.Templates)
                 {
                     var file = Path.Combine(_folderByQid[f.QuestionId], t.Name);
-                    if (_disposed || File.Exists(file) && t.Own) continue;
+                    if (_disposed) continue;
                     try
                     {
                         var bytes = await _http.GetByteArrayAsync(_baseUrl + t.Url);
@@ -111,7 +111,7 @@ public sealed class PracticalSessionManager : IDisposable
                             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
                             await File.WriteAllBytesAsync(file, bytes);
                         }
-                        // Handed out, not handed in: the file goes back only once the candidate changes it.
+                        // As the server holds it: the file goes back only once the candidate changes it.
                         var key = f.QuestionId + "|" + t.Name;
                         _uploaded[key] = File.GetLastWriteTimeUtc(file).Ticks;
                         if (!t.Own) _handedOut[key] = _uploaded[key];

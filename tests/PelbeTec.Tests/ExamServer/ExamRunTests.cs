@@ -95,7 +95,7 @@ public class ExamRunTests(ServerFixture fx) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task A_template_alone_is_neither_answered_nor_handed_in_also_after_the_client_restarts()
+    public async Task A_template_alone_is_neither_answered_nor_handed_in_and_the_candidates_own_file_goes_up_once_across_restarts()
     {
         var templates = Directory.CreateDirectory(Path.Combine(fx.Dir, "templates", "5")).FullName;
         File.WriteAllText(Path.Combine(templates, "sheet.txt"), "fill me in");
@@ -123,6 +123,30 @@ public class ExamRunTests(ServerFixture fx) : IClassFixture<ServerFixture>
         await again.FlushAsync();
         Assert.True(hasFiles[5]);
         Assert.Equal("filled in", File.ReadAllText(Path.Combine(handedIn, "sheet.txt")));
+
+        var sent = File.GetLastWriteTimeUtc(Path.Combine(handedIn, "sheet.txt"));
+        var resumed = (await hub.JoinSubjectAsync(1, "pc-15"))!.Paper!;   // the paper opened again: the file is the candidate's own
+        using var third = new PracticalSessionManager(resumed.Practical!, fx.BaseUrl, paper.CandidateId);
+        await third.FlushAsync();
+        Assert.Equal(sent, File.GetLastWriteTimeUtc(Path.Combine(handedIn, "sheet.txt")));
+    }
+
+    [Fact]
+    public async Task A_candidate_left_without_a_test_holds_and_is_graded_against_the_test_served()
+    {
+        var (hub, paper) = await fx.JoinAsync("HS018", "pc-18");
+        await using var _ = hub;
+        await AnswerAsync(hub, paper.CandidateId, (2, "3"), (4, "15"));
+        Assert.Equal((2, 5), fx.Server.BuildDashboard().Candidates.Where(c => c.Id == paper.CandidateId).Select(c => (c.Answered, c.Expected)).Single());
+        var submitted = await hub.SubmitExamAsync();
+        Assert.Equal((2.0, 6.0), (submitted!.TotalScore, submitted.RawMax));
+
+        using var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(fx.Dir, "exam.db")};Pooling=False");
+        db.Open();
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = $"SELECT test_id FROM candidate WHERE id={paper.CandidateId};";
+        for (int i = 0; i < 250 && Convert.ToInt32(cmd.ExecuteScalar()) == 0; i++) await Task.Delay(20);
+        Assert.Equal(1, Convert.ToInt32(cmd.ExecuteScalar()));
     }
 
     [Fact]

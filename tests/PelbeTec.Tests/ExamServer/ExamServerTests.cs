@@ -13,7 +13,7 @@ namespace PelbeTec.Tests.ExamServerTests;
 
 /// <summary>
 /// A seeded exam on a free port of 127.0.0.1: HS001 has a password, question 1 shows an asset,
-/// question 5 takes files (practical).
+/// question 5 takes files (practical), HS018 has no test assigned in subject 1.
 /// </summary>
 public sealed class ServerFixture : IAsyncLifetime
 {
@@ -36,7 +36,7 @@ public sealed class ServerFixture : IAsyncLifetime
             c.Open();
             using var cmd = c.CreateCommand();
             cmd.CommandText = "UPDATE test SET subject_id=1; UPDATE question SET html=html||'<img src=\"assets/pic.png\">' WHERE id=1;" +
-                              "UPDATE question SET type=4, display_type=5 WHERE id=5;";
+                              "UPDATE question SET type=4, display_type=5 WHERE id=5; UPDATE candidate SET test_id=0 WHERE sbd='SV0035';";
             cmd.ExecuteNonQuery();
         }
         Directory.CreateDirectory(Path.Combine(Dir, "assets"));

@@ -48,7 +48,7 @@ public class ExamRepositoryTests
         using var repo = await SeededAsync();
         var t = new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc);
         await repo.WriteBatchAsync([
-            new CandidateStarted(1, t),
+            new CandidateStarted(1, t, 1),
             new AnswerLogged(1, 2, "3", 1, 1, t),
             new SubjectUpdated(1, "Stopped", 120, t),
             new CandidateExtraUpdated(2, 300),

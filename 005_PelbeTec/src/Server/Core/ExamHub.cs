@@ -139,9 +139,10 @@ public sealed class ExamHub : Hub
 
         if (c.Status == "NotLogin")
         {
+            c.TestId = cat.EffectiveTestId(c);   // the test served is the one graded, counted and resumed
             c.StartUtc ??= DateTime.UtcNow;
             c.Status = "Testing";
-            _server.Queue?.TryEnqueue(new CandidateStarted(c.Id, c.StartUtc.Value));
+            _server.Queue?.TryEnqueue(new CandidateStarted(c.Id, c.StartUtc.Value, c.TestId));
         }
         ExamServer.HydrateAnswers(State, _server.Repo, c.Id);
         await Groups.AddToGroupAsync(Context.ConnectionId, ExamServer.SubjectGroup(c.SubjectId));

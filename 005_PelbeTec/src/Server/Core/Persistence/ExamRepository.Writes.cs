@@ -7,10 +7,10 @@ public sealed partial class ExamRepository
 {
     // ---- The steps of WriteBatchAsync: each runs on the writer inside the batch transaction. ----
 
-    /// <summary>The candidate is testing; the first start time is kept.</summary>
+    /// <summary>The candidate is testing and holds the test served; the first start time is kept.</summary>
     private Task UpdateCandidateStartsCoreAsync(SqliteTransaction tx, IReadOnlyList<CandidateStarted> batch) =>
-        _writeConn!.ExecuteAsync("UPDATE candidate SET status='Testing', start_utc=COALESCE(start_utc, @StartUtc) WHERE id=@CandidateId;",
-            batch.Select(s => new { s.CandidateId, StartUtc = s.StartUtc.ToString("o") }), tx);
+        _writeConn!.ExecuteAsync("UPDATE candidate SET status='Testing', start_utc=COALESCE(start_utc, @StartUtc), test_id=@TestId WHERE id=@CandidateId;",
+            batch.Select(s => new { s.CandidateId, StartUtc = s.StartUtc.ToString("o"), s.TestId }), tx);
 
     /// <summary>An answer replaces the stored one only when its client sequence is not older.</summary>
     private Task UpsertAnswersCoreAsync(SqliteTransaction tx, IReadOnlyList<AnswerUpserted> batch) =>

@@ -9,8 +9,8 @@ public sealed record AnswerLogged(long CandidateId, int QuestionId, string Answe
 
 public sealed record CandidateFinished(long CandidateId, double TotalScore, double RawScore, double RawMax, double Percent, DateTime FinishedUtc) : PersistEvent;
 
-/// <summary>The candidate began testing: status Testing and the start time.</summary>
-public sealed record CandidateStarted(long CandidateId, DateTime StartUtc) : PersistEvent;
+/// <summary>The candidate began testing: status Testing, the start time and the test the candidate was served.</summary>
+public sealed record CandidateStarted(long CandidateId, DateTime StartUtc, int TestId) : PersistEvent;
 
 public sealed record SubjectUpdated(int SubjectId, string Status, int ExtraSeconds, DateTime? LatestJoinUtc) : PersistEvent;
 
