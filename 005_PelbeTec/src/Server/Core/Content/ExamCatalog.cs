@@ -117,7 +117,7 @@ public sealed class ExamCatalog
     public IReadOnlyList<QuestionRecord> QuestionsFor(CandidateRecord c) => QuestionsOf(c.TestId);
 
     /// <summary>Đề THỰC TẾ thí sinh làm — có thể khác <c>c.TestId</c> khi đề gán cho thí sinh
-    /// không có câu nào và môn có nhiều đề con. Dùng cho phần render (để khớp câu/phần).</summary>
+    /// không có câu nào và môn có nhiều đề con. The hub makes it the candidate's TestId when the candidate begins.</summary>
     public int EffectiveTestId(CandidateRecord c)
     {
         // Đề được gán đã có câu → dùng nguyên đề đó.
@@ -141,7 +141,7 @@ public sealed class ExamCatalog
     private int VariantSlot(CandidateRecord c)
     {
         // Candidates without a room sort last and a missing seat sorts as ""; adding or moving a
-        // candidate can shift everyone after them to another variant.
+        // candidate can shift everyone after them who has not begun to another variant.
         var hasList = CandidatesById.Values
             .Where(x => x.SubjectId == c.SubjectId)
             .OrderBy(x => x.RoomId ?? int.MaxValue).ThenBy(x => x.SeatNo ?? "", StringComparer.OrdinalIgnoreCase)
