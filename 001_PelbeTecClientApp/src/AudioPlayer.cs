@@ -42,7 +42,7 @@ namespace PelbeTec.Client.App
                 _out.Init(_reader);
                 // Releases the device and reader when the file ends by itself, so IsPlaying turns
                 // false.
-                _out.PlaybackStopped += (_, _) => Stop();
+                _out.PlaybackStopped += (s, _) => { if (ReferenceEquals(s, _out)) Stop(); };
                 _out.Play();
                 return true;
             }
