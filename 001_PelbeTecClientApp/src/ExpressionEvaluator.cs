@@ -17,10 +17,10 @@ namespace PelbeTec.Client.App
 
         public double Evaluate(string expr)
         {
-            // Display symbols are mapped to ASCII operators first; "√" becomes a space, so "√(9)"
-            // is only a bracket and yields 9.
+            // Display symbols are mapped to ASCII operators first; "√" is kept and read as a
+            // prefix square root, so "√(9)" yields 3.
             _s = (expr ?? "").Replace('×', '*').Replace('÷', '/').Replace('−', '-')
-                             .Replace("π", "pi").Replace('√', ' ').Trim();
+                             .Replace("π", "pi").Trim();
             _pos = 0;
             double v = ParseExpr();
             SkipWs();
@@ -74,6 +74,7 @@ namespace PelbeTec.Client.App
             SkipWs();
             if (Match('+')) return ParseUnary();
             if (Match('-')) return -ParseUnary();
+            if (Match('√')) return System.Math.Sqrt(ParseUnary());
             return ParsePostfix();
         }
 
