@@ -199,7 +199,7 @@ public static class ResultHtmlBuilder
         sb.Append("<div class=\"result-breakdown-card\"><div class=\"result-breakdown-title\">").Append(Icon("bar"))
           .Append(" " + Loc.T("cli.part_score") + "</div><div class=\"tbl-wrap\"><table class=\"result-breakdown-table\"><thead><tr>")
           .Append("<th class=\"w40\">" + Loc.T("cli.part_questions_score") + "</th>")
-          .Append("<th class=\"text-end\">" + Loc.T("cli.max") + "</th></tr></thead><tbody>");
+          .Append("<th class=\"text-end\">" + Loc.T("cli.max") + "</th><th class=\"w120\"></th></tr></thead><tbody>");
         for (var i = 0; i < parts.Count; i++)
         {
             var p = parts[i];
