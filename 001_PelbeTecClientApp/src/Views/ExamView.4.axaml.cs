@@ -170,7 +170,10 @@ public partial class ExamView : UserControl
             if (vm.State.IsAnswered(q.Part, q.Number)) answered++;
         // The cast avoids integer division: 12 of 40 answered gives 0.3, not 0. An empty session
         // gives 0 instead of a NaN from 0 / 0.
-        ProgressBar.Width = total == 0 ? 0 : (double)answered / total;
+        double fraction = total == 0 ? 0 : (double)answered / total;
+        // The fraction scales the width of the bar's containing track.
+        double trackWidth = ProgressBar.Parent is Control track ? track.Bounds.Width : 0;
+        ProgressBar.Width = fraction * trackWidth;
     }
 
     // Card for one exam part: title with an optional timer pill, a wrap
