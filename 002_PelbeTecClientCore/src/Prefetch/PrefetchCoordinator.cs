@@ -130,7 +130,7 @@ public sealed class PrefetchCoordinator : IDisposable
         if (_local == null || string.IsNullOrEmpty(_ticket)) return;
 
         // Already recorded at this version: nothing to do. The downloader checks again under the gate.
-        if (_manifests.TryGetValue(subjectId, out var known) && known.Version == version) return;
+        if (IsRecorded(subjectId, version)) return;
 
         var ticket = _ticket!;
         // With no run started, this is CancellationToken.None, and Stop cannot cancel the run.
@@ -162,7 +162,7 @@ public sealed class PrefetchCoordinator : IDisposable
                 try
                 {
                     if (expectedVersion != null
-                        && _manifests.TryGetValue(subjectId, out var now) && now.Version == expectedVersion)
+                        && IsRecorded(subjectId, expectedVersion))
                         continue; // another run already downloaded this exact version
 
                     var progress = await dl.RunAsync(subjectId, jitter, ct);
@@ -174,7 +174,7 @@ public sealed class PrefetchCoordinator : IDisposable
                     // for this subject runs again.
                     if (final == null) continue;
 
-                    _manifests[subjectId] = final;
+                    lock (_manifests) _manifests[subjectId] = final;
                     _local?.SetManifest(final);
 
                     // Subjects without files aren't reported.
@@ -209,6 +209,12 @@ public sealed class PrefetchCoordinator : IDisposable
         }
     }
 
+    private bool IsRecorded(int subjectId, string version)
+    {
+        lock (_manifests)
+            return _manifests.TryGetValue(subjectId, out var m) && m.Version == version;
+    }
+
     /// <summary>Hands the paper's resource keys to the local server so cached ciphertext can be decrypted.</summary>
     public void UseKeys(ExamPaperDto? paper)
     {
@@ -225,7 +231,7 @@ public sealed class PrefetchCoordinator : IDisposable
         _local?.Dispose();
         _local = null;
         // Clearing this lets the next sitting download every subject again.
-        _manifests.Clear();
+        lock (_manifests) _manifests.Clear();
         _ticket = null;
         _store.Reset();
     }
