@@ -215,6 +215,12 @@ public sealed class YesNoQuestionViewModel : QuestionViewModel
             Id = o.Id,
             Html = o.Html,
         }).ToList();
+        foreach (var s in Statements)
+            s.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(YesNoStatementViewModel.Value))
+                    Emit(Statements.Any(x => x.Value.HasValue) ? Serialize() : null);
+            };
     }
 
     public override void Restore(string? answersText)
