@@ -164,7 +164,8 @@ public sealed partial class ExcelImportDialogViewModel : ObservableObject
         GroupCol = Find(OptionalColumns, "lớp", "nhóm", "group", "class", "clase", "classe", "klasse",
                         "turma", "kelas", "grupo", "gruppe", "kelompok")
                    ?? OptionalColumns.First();
-        BirthdayCol = Find(OptionalColumns, "ngày sinh", "ngay sinh", "birth", "dob", "sinh",
+        BirthdayCol = Find(OptionalColumns.Where(c => c.Index != (CodeCol?.Index ?? -1)),
+                           "ngày sinh", "ngay sinh", "birth", "dob", "sinh",
                            "nacimiento", "naissance", "geburt", "nascimento", "lahir")
                       ?? OptionalColumns.First();
         GenderCol = Find(OptionalColumns, "giới tính", "gioi tinh", "giới", "gender", "phái",

@@ -225,8 +225,9 @@ public class ServerAppTests
         using (var wb = new XLWorkbook())
         {
             var ws = wb.AddWorksheet("List");
-            string[][] rows = [["Mã HS", "Họ tên", "Lớp", "Gender"], ["X901", "Carol Le", "10A", "F"], ["X902", "Dan Pham", "10B", "Male"], ["", "no code", "10B", ""]];
-            for (int r = 0; r < rows.Length; r++) for (int c = 0; c < 4; c++) ws.Cell(r + 1, c + 1).Value = rows[r][c];
+            // "Mã học sinh" (student code) holds "sinh", as the birthday header "Ngày sinh" after it does.
+            string[][] rows = [["Mã học sinh", "Họ tên", "Lớp", "Gender", "Ngày sinh"], ["X901", "Carol Le", "10A", "F", "01/03/2009"], ["X902", "Dan Pham", "10B", "Male", "02/05/2009"], ["", "no code", "10B", "", ""]];
+            for (int r = 0; r < rows.Length; r++) for (int c = 0; c < 5; c++) ws.Cell(r + 1, c + 1).Value = rows[r][c];
             wb.SaveAs(path);
         }
         var lib = new StudentsLibraryViewModel(App);
@@ -236,7 +237,7 @@ public class ServerAppTests
         Assert.Equal(["X901", "X902"], dialog.Preview.Select(p => p.Code));
         Assert.True(await dialog.SaveAsync());
         var stored = await App.Library.StudentsAsync("X90");
-        Assert.Contains(stored, s => s.Code == "X902" && s.FullName == "Dan Pham" && s.Group == "10B" && s.Gender == "Nam");
+        Assert.Contains(stored, s => s.Code == "X902" && s.FullName == "Dan Pham" && s.Group == "10B" && s.Gender == "Nam" && s.Birthday == "02/05/2009");
         // The sheet's gender words are stored as genders are, so the list and the Edit dialog show them.
         Assert.Contains(stored, s => s.Code == "X901" && s.Gender == "Nữ");
     }
