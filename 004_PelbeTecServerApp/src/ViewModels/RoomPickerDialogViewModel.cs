@@ -18,6 +18,7 @@ public sealed partial class RoomPickerDialogViewModel : ObservableObject
 {
     private readonly AppState _state;
     private readonly HashSet<string> _memberNames;     // already in the exam
+    private bool _resettingAll;
 
     /// <summary>Flipped only inside <see cref="AddSelectedAsync"/> (the caller's view
     /// refreshes).</summary>
@@ -60,15 +61,18 @@ public sealed partial class RoomPickerDialogViewModel : ObservableObject
         Items.Clear();
         foreach (var r in _all)
             if (q.Length == 0 || r.Name.Contains(q, StringComparison.OrdinalIgnoreCase)) Items.Add(r);
-        // The select-all box resets on every filter, but ticks on rooms hidden by the search stay
-        // set and are still counted and added.
-        AllChecked = false;
+        // The select-all box resets on every filter without unticking any room; ticks on rooms
+        // hidden by the search stay set and are still counted and added.
+        _resettingAll = true;
+        try { AllChecked = false; }
+        finally { _resettingAll = false; }
         UpdateStatus();
     }
     partial void OnSearchChanged(string value) => ApplyFilter();
 
     partial void OnAllCheckedChanged(bool value)
     {
+        if (_resettingAll) return;
         // Rooms already in the exam are never ticked.
         foreach (var r in Items.Where(r => !r.AlreadyIn)) r.IsSelected = value;
         UpdateStatus();
