@@ -130,6 +130,7 @@ public sealed partial class TestsLibraryViewModel : ViewModelBase
         var vm = new ImportTestDialogViewModel(
             new LibraryImportTarget(_app.LibraryTests, Tests.Count, () => _pendingLabel),
             source);
+        _pendingLabel = vm.SubjectLabel;
         // Keeps _pendingLabel in step with the dialog on every edit, before import is pressed.
         vm.PropertyChanged += (_, e) =>
         {

@@ -250,9 +250,16 @@ public class ServerAppTests
         await import.LoadFileAsync(ServerMembers.ServerMembersTests.QtiZip(4));
         Assert.Contains("Question 4", import.PreviewHtml);
         import.TestName = "Quiz " + Guid.NewGuid().ToString("N")[..6];
+        import.SubjectLabel = "Maths";
         await import.SaveCommand.ExecuteAsync(null);
         Assert.True(import.Saved);
-        Assert.Contains(await App.LibraryTests.ListAsync(import.TestName), t => t.QuestionCount == 4);
+        Assert.Contains(await App.LibraryTests.ListAsync(import.TestName), t => t.QuestionCount == 4 && t.SubjectLabel == "Maths");
+        // The next import, its label left as it is, does not take the label typed in the last one.
+        var next = tests.BuildImport(ImportSource.Qti);
+        await next.LoadFileAsync(ServerMembers.ServerMembersTests.QtiZip(2));
+        next.TestName = import.TestName + " b";
+        await next.SaveCommand.ExecuteAsync(null);
+        Assert.Contains(await App.LibraryTests.ListAsync(next.TestName), t => string.IsNullOrEmpty(t.SubjectLabel));
     }
 
     [Fact]
