@@ -71,7 +71,7 @@ namespace PelbeTec.Server.App.Views
 
             var attemptChip = new Border { Background = new ImmutableSolidColorBrush(0xFFFDECECu) };
             attemptChip.Classes.Add("chip");
-            attemptChip.Bind(Visual.IsVisibleProperty, new Binding("Answer.IsCorrect"));
+            attemptChip.Bind(Visual.IsVisibleProperty, new Binding("!Answer.IsCorrect"));
             var attemptText = new TextBlock();
             attemptChip.Child = attemptText;
             attemptText.Bind(TextBlock.TextProperty, new Binding("Answer.SelectedIndex")
