@@ -52,8 +52,7 @@ public partial class ExcelImportDialog : Window
         var s = vm.Settings;
         DateOnly? birthDate = null;
         if (imp.BirthDateColumn != null
-            && !DateOnly.TryParse(imp.DefaultBirthDate?.Trim(), out var bd)
-            && string.IsNullOrWhiteSpace(imp.DefaultBirthDate))
+            && !DateOnly.TryParse(imp.DefaultBirthDate?.Trim(), out var bd))
         {
             ThemedMessageBox.ShowAsync(TMsg.X("srv_set_default_birth"));
             return;
