@@ -852,17 +852,17 @@ namespace PelbeTec.ExamKeywords
             Concat(Entries(l => l.TrueWords)).Any(e => Compact(e.Word) == Compact(word));
 
         /// <summary>
-        /// A label saying True: it contains "dung" once compacted, or equals or starts with a
+        /// A label saying True: it starts with "dung" once compacted, or equals or starts with a
         /// True word of any language.
         /// </summary>
         public static bool IsTrueLabel(string label)
         {
             string c = Compact(label);
             if (c.Length == 0) return false;
-            // Any compacted label containing "dung" counts before the per-language words are
+            // Any compacted label starting with "dung" counts before the per-language words are
             // tried. Those words match exactly or as a prefix, so "Richtige" matches through
             // "richtig".
-            if (c.Contains("dung")) return true;
+            if (c.StartsWith("dung", StringComparison.Ordinal)) return true;
             return All.SelectMany(l => l.TrueWords).Any(w =>
             {
                 string t = Compact(w);
@@ -1035,7 +1035,7 @@ namespace PelbeTec.ExamKeywords
             string cs = (cell ?? "").Trim().ToLowerInvariant();
             // Vietnamese headers are checked raw first, with and without marks. "de " needs the
             // trailing space so that longer words starting with "de" are not taken for "Đề".
-            if (cs.Contains("nội dung") || cs.Contains("noi dung") || cs.Contains("câu hỏi") || cs.Contains("cau hoi") || cs.StartsWith("đề") || cs.StartsWith("de "))
+            if (!IsCodeHeader(cell) && (cs.Contains("nội dung") || cs.Contains("noi dung") || cs.Contains("câu hỏi") || cs.Contains("cau hoi") || cs.StartsWith("đề") || cs.StartsWith("de ")))
                 return true;
             return HeaderIs(cell, All.SelectMany(l => l.ContentHeaders));
         }
