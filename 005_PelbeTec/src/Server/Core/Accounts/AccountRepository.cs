@@ -214,6 +214,12 @@ public sealed class AccountRepository
             await c.ExecuteAsync("DELETE FROM email_reset_code WHERE user_id=@userId;", new { userId });
             return false;
         }
+        // The attempt is counted before the code is checked, and only while attempts remain, so
+        // concurrent calls cannot all pass on the same count.
+        var reserved = await c.ExecuteAsync(
+            "UPDATE email_reset_code SET attempts = attempts + 1 WHERE user_id=@userId AND code_hash=@h AND attempts < @max;",
+            new { userId, h = (byte[])row.code_hash, max = EmailCodeMaxAttempts });
+        if (reserved == 0) return false;
         // E-mail codes are always six digits, so any other length is rejected without hashing but
         // still counts as an attempt.
         if (code.Length == 6 && PasswordHasher.Verify(code, (byte[])row.code_hash, (byte[])row.code_salt, (int)row.code_iter))
@@ -222,7 +228,6 @@ public sealed class AccountRepository
             await c.ExecuteAsync("DELETE FROM email_reset_code WHERE user_id=@userId;", new { userId });
             return true;
         }
-        await c.ExecuteAsync("UPDATE email_reset_code SET attempts = attempts + 1 WHERE user_id=@userId;", new { userId });
         return false;
     }
 
