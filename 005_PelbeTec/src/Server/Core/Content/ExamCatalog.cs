@@ -303,7 +303,7 @@ public sealed class ExamCatalog
     private static int[]? ParseSecCsv(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
-        var parts = s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = s.Split(',', StringSplitOptions.TrimEntries);
         var arr = new int[parts.Length];
         // Unparsable entries stay 0, which the caller treats as "use the equal share"; positions
         // still line up with parts.
