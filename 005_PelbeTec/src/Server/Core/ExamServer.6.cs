@@ -113,31 +113,34 @@ public sealed partial class ExamServer : IAsyncDisposable
             return;
         }
 
-        candidate.Penalty = 100;
-        if (!string.IsNullOrWhiteSpace(reason))
-            candidate.PenaltyReason = reason.Trim();
-        candidate.Status = "Suspension";
+        lock (State.FinalizeGate)
+        {
+            candidate.Penalty = 100;
+            if (!string.IsNullOrWhiteSpace(reason))
+                candidate.PenaltyReason = reason.Trim();
+            candidate.Status = "Suspension";
 
-        var subject = _catalog.SubjectFor(candidate);
-        if (subject != null)
-        {
-            // Grading happens only when the subject is known; otherwise the penalty and status are
-            // queued without any score fields.
-            var (raw, max) = GradeCurrent(candidate);
-            candidate.RawScore = raw;
-            candidate.RawMax = max;
-            candidate.Percent = ScoreFormula.Percent(raw, max);
-            candidate.Score = ScoreFormula.Converted(raw, max, subject);
-            // An existing finish time is kept, so suspending a candidate who already finished does
-            // not move the timestamp.
-            candidate.FinishedUtc ??= DateTime.UtcNow;
-            _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, 100, candidate.PenaltyReason, "Suspension", true,
-                candidate.Score, raw, max, candidate.Percent, candidate.FinishedUtc));
-        }
-        else
-        {
-            _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, 100, candidate.PenaltyReason, "Suspension", false,
-                null, null, null, null, null));
+            var subject = _catalog.SubjectFor(candidate);
+            if (subject != null)
+            {
+                // Grading happens only when the subject is known; otherwise the penalty and status are
+                // queued without any score fields.
+                var (raw, max) = GradeCurrent(candidate);
+                candidate.RawScore = raw;
+                candidate.RawMax = max;
+                candidate.Percent = ScoreFormula.Percent(raw, max);
+                candidate.Score = ScoreFormula.Converted(raw, max, subject);
+                // An existing finish time is kept, so suspending a candidate who already finished does
+                // not move the timestamp.
+                candidate.FinishedUtc ??= DateTime.UtcNow;
+                _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, 100, candidate.PenaltyReason, "Suspension", true,
+                    candidate.Score, raw, max, candidate.Percent, candidate.FinishedUtc));
+            }
+            else
+            {
+                _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, 100, candidate.PenaltyReason, "Suspension", false,
+                    null, null, null, null, null));
+            }
         }
 
         await SendCandidateCommandAsync(candidateId, "Suspended", reason);
