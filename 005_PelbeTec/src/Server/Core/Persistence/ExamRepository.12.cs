@@ -186,8 +186,8 @@ public sealed partial class ExamRepository : IDisposable
     public async Task<(string Name, string MimeType, byte[] Data, long? CandidateId)> GetAttachmentByIdAsync(long id, CancellationToken ct = default)
     {
         using var c = Open();
-        var row = await c.QueryAsync<(byte[] Data, long? CandidateId)>(
-            "SELECT data AS Data, candidate_id AS CandidateId FROM attachments WHERE id = @id;", new { id });
+        var row = await c.QueryAsync<(string Name, string MimeType, byte[] Data, long? CandidateId)>(
+            "SELECT file_name AS Name, mime AS MimeType, data AS Data, candidate_id AS CandidateId FROM attachments WHERE id = @id;", new { id });
         var list = row.ToList();
         // An unknown id returns an empty payload with a null candidate rather than throwing;
         // callers must check for empty data.
@@ -195,7 +195,7 @@ public sealed partial class ExamRepository : IDisposable
         {
             return ("document", "application/octet-stream", Array.Empty<byte>(), null);
         }
-        return ("attachment", "application/octet-stream", list[0].Data, list[0].CandidateId);
+        return (list[0].Name, list[0].MimeType, list[0].Data, list[0].CandidateId);
     }
 
     private Microsoft.Data.Sqlite.SqliteConnection Open()
@@ -280,6 +280,8 @@ SELECT a.id,           a.question_id,        a.text, a.sort_order
         await cn.ExecuteAsync("DELETE FROM answer_logs WHERE candidate_id = @cid;",
             new { cid = candidateId });
         await cn.ExecuteAsync("DELETE FROM student_questions WHERE candidate_id = @cid;",
+            new { cid = candidateId });
+        await cn.ExecuteAsync("DELETE FROM course_prices WHERE candidate_id = @cid;",
             new { cid = candidateId });
         // Returns true only when a student row was actually deleted.
         return await cn.ExecuteAsync("DELETE FROM students WHERE id = @cid;", new { cid = candidateId })
