@@ -156,8 +156,8 @@ public async Task WriteBatchAsync(IReadOnlyList<PersistEvent> batch, Cancellatio
         return list;
     }
     /// <summary>
-    /// Counts logged answer changes per candidate and question. The whole id list is bound in a
-    /// single query, so it is not chunked like GetAnswersForCandidatesAsync.
+    /// Counts logged answer changes per candidate and question. The id list is bound in chunks,
+    /// as in GetAnswersForCandidatesAsync.
     /// </summary>
     public async Task<IReadOnlyList<(long CandidateId, int QuestionId, int C)>> LoadAnswerChangeCountsAsync(IReadOnlyList<long> candidateIds, CancellationToken ct = default)
     {
@@ -167,11 +167,14 @@ public async Task WriteBatchAsync(IReadOnlyList<PersistEvent> batch, Cancellatio
         }
         await using SqliteConnection read = new(_connectionString);
         await read.OpenAsync(ct);
-        IEnumerable<dynamic> rows = await read.QueryAsync("SELECT candidate_id, question_id, COUNT(*) AS c FROM answer_log WHERE candidate_id IN @ids GROUP BY candidate_id, question_id;", new { ids = candidateIds });
         List<(long, int, int)> list = new();
-        foreach (dynamic row in rows)
+        foreach (long[] chunk in candidateIds.Chunk(900))
         {
-            list.Add(((long)row.candidate_id, (int)(long)row.question_id, (int)(long)row.c));
+            IEnumerable<dynamic> rows = await read.QueryAsync("SELECT candidate_id, question_id, COUNT(*) AS c FROM answer_log WHERE candidate_id IN @ids GROUP BY candidate_id, question_id;", new { ids = chunk });
+            foreach (dynamic row in rows)
+            {
+                list.Add(((long)row.candidate_id, (int)(long)row.question_id, (int)(long)row.c));
+            }
         }
         return list;
     }
