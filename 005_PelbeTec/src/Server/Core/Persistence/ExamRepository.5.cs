@@ -197,10 +197,17 @@ ORDER BY st.code;";
             if (sidq != null)
             {
                 int sid = sidq.Value;
-                // This rewrites the code of the already linked student, not a lookup by code. If
-                // another student already has that code, two rows can end up sharing it.
+                string stuCode = string.IsNullOrWhiteSpace(code) ? sbd : code;
+                // This rewrites the code of the already linked student. If another student already
+                // has that code, the candidate is relinked to that student and its profile is updated.
+                int? other = await c.ExecuteScalarAsync<int?>("SELECT id FROM student WHERE code=@code AND id<>@sid;", new { code = stuCode, sid }, tx);
+                if (other != null)
+                {
+                    sid = other.Value;
+                    await c.ExecuteAsync("UPDATE candidate SET student_id=@stu WHERE id=@id;", new { id, stu = sid }, tx);
+                }
                 await c.ExecuteAsync("UPDATE student SET code=@code, full_name=@name, birthday=@b WHERE id=@sid;",
-                    new { sid, code = string.IsNullOrWhiteSpace(code) ? sbd : code, name = fullName, b = birthday }, tx);
+                    new { sid, code = stuCode, name = fullName, b = birthday }, tx);
                 // (WELF) giữ giới tính cá nhân khi sửa
                 if (gender != null)
                 {
