@@ -84,6 +84,13 @@ public class ExamRepositoryTests
     }
 
     [Fact]
+    public void A_shuffled_version_synced_again_keeps_the_places_its_answers_had()
+    {
+        // Answer 1 is fixed; the free answers stood at places 4, 0, 5, 2 and 3.
+        Assert.Equal([4, 1, 0, 5, 2, 3], ExamRepository.PlaceAnswers([false, true, false, false, false, false], [4, 1, 0, 5, 2, 3], true, new Random(1)));
+    }
+
+    [Fact]
     public async Task Passwords_are_set_by_each_mode()
     {
         using var repo = await SeededAsync();

@@ -25,10 +25,10 @@ public sealed partial class ExamRepository:IDisposable {
         if (!shuffled)
             order = freeIdx;
         else {
-            order = freeIdx.Where(i => currentPos[i] is null).OrderBy(i => currentPos[i]).ToList();
+            order = freeIdx.Where(i => currentPos[i] is not null).OrderBy(i => currentPos[i]).ToList();
             // Each remaining free answer goes in at a random spot from 0 to order.Count inclusive,
             // so it can land anywhere, including the end.
-            foreach (int i in freeIdx.Where(i => currentPos[i] is not null)) order.Insert(rnd.Next(order.Count + 1), i);
+            foreach (int i in freeIdx.Where(i => currentPos[i] is null)) order.Insert(rnd.Next(order.Count + 1), i);
         }
         var result = new int[n];
         // Holds the same indices as freeIdx. Order and slots have equal length, so every free
