@@ -369,8 +369,8 @@ public static partial class FossWordConverter
             char letter = 'A';
             foreach (var cell in tbl.Descendants<W.TableCell>())
             {
-                // Only the first four cells become options A to D; any fifth cell is dropped.
-                if (letter > 'D') break;
+                // Only the first five cells become options A to E; any further cell is dropped.
+                if (letter > 'E') break;
                 q.Opts.Add(new Opt { Letter = letter, Html = CellHtml(cell) });
                 letter++;
             }
