@@ -50,7 +50,7 @@ namespace PelbeTec.Server.Core.WordImport
         // Runs after flattening, so key labels inside flattened option lines are also found.
         if (stripAnswerLabel) StripShortAnswerLabel(cell);
         // A cell must end with a paragraph, not a table, or the layout breaks
-        if (cell.LastChild == null || cell.LastChild is Table)
+        if (cell.LastChild == null || cell.LastChild is Table || cell.LastChild is TableCellProperties)
 
             cell.AppendChild(new Paragraph());
 
@@ -216,8 +216,11 @@ namespace PelbeTec.Server.Core.WordImport
         try
         {
             var ext = src.ExternalRelationships.FirstOrDefault(r => r.Id == oldId);
+            var hl = src.HyperlinkRelationships.FirstOrDefault(r => r.Id == oldId);
             if (ext != null)
                 newId = dst.AddExternalRelationship(ext.RelationshipType, ext.Uri).Id;
+            else if (hl != null)
+                newId = dst.AddHyperlinkRelationship(hl.Uri, hl.IsExternal).Id;
             else
                 newId = CopyPart(src.GetPartById(oldId), dst);
         }
