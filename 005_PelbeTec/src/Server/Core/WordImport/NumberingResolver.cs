@@ -84,7 +84,13 @@ internal sealed class NumberingResolver
         var marker = def.LvlText.Replace("%" + (lvlIdx + 1), value);
         // A template without any % still shows the number, e.g. "c)".
         if (marker == def.LvlText && !def.LvlText.Contains('%')) marker = value + ")";   // % içermeyen garip şablon
-        else if (marker.Contains('%')) marker = Regex.Replace(marker, @"%\d", value);
+        else if (marker.Contains('%')) marker = Regex.Replace(marker, @"%(\d)", m =>
+        {
+            int pl = m.Groups[1].Value[0] - '1';
+            var pd = levels.TryGetValue(pl, out var d) ? d : null;
+            int pv = _counters.TryGetValue((numId.Value, pl), out var c) ? c : pd?.Start ?? 1;
+            return FormatNumber(pv, pd?.NumFmt ?? "decimal");
+        });
         // Trailing spaces are trimmed and exactly one is appended, so the marker always ends in a
         // single space before the text.
         return marker.TrimEnd() + " ";
