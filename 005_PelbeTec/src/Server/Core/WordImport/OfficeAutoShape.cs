@@ -2287,8 +2287,8 @@ namespace PelbeTec.Server.Core.WordImport
 			float x2sq = x2 * x2 + y2 * y2;
 			float x3sq = x3 * x3 + y3 * y3;
 
-			float ux = (d * (x1sq - x2sq) - b * (x2sq - x3sq)) / denominator;
-			float uy = (a * (x2sq - x3sq) - c * (x1sq - x2sq)) / denominator;
+			float ux = (d * (x2sq - x1sq) - b * (x3sq - x2sq)) / denominator;
+			float uy = (a * (x3sq - x2sq) - c * (x2sq - x1sq)) / denominator;
 			float radius = (float)Math.Sqrt((x1 - ux) * (x1 - ux) + (y1 - uy) * (y1 - uy));
 
 			return new CircleFit { CenterX = ux, CenterY = uy, Radius = radius };
