@@ -494,7 +494,7 @@ internal sealed class EmfParser
         if (n <= 0 || p + (long)n * (shortPts ? 5 : 9) > data.Length) return;
         // The type bytes follow the complete point array, so end marks where those bytes begin.
         int end = p + n * (shortPts ? 4 : 8);
-        bool open = false; const int PT_CTL = 0x04;
+        const int PT_CTL = 0x04;
         bool sawFigure = false;
         for (int i = 0; i < n; i++)
         {
@@ -503,21 +503,13 @@ internal sealed class EmfParser
             int ft = U8(data, end + i), f = ft & ~1;
             if (f == PT_MOVETO)
             {
-                // A MOVETO inside an open figure is drawn as a line, which keeps the figures
-                // connected.
-                if (open)
-                    gdi.LineTo(pt.X, pt.Y);
-                else
-                {
-                    gdi.MoveToEx(pt.X, pt.Y, null);
-                    sawFigure = true;
-                    open = true;
-                }
+                // A MOVETO always starts a new figure, so separate figures stay unconnected.
+                gdi.MoveToEx(pt.X, pt.Y, null);
+                sawFigure = true;
             }
             else if (f == PT_LINETO)
             {
                 gdi.LineTo(pt.X, pt.Y);
-                open = true;
             }
             else if (f == PT_CTL)
             {
@@ -531,19 +523,17 @@ internal sealed class EmfParser
                     i += 2; p += shortPts ? 8 : 16; ft = U8(data, end + i);
                     var end2 = shortPts ? TPt(tr, I16(data, p), I16(data, p + 2)) : TPt(tr, I32(data, p), I32(data, p + 4));
                     gdi.PolyBezierTo(new[] { c1, c2, end2 });
-                    open = true;
                 }
                 else
                 {
                     // A trailing control point without two points after it is drawn as a straight
                     // line.
                     gdi.LineTo(pt.X, pt.Y);
-                    open = true;
                 }
             }
             // Close is applied only after some MOVETO has started a figure, so a close flag at the
             // very start is ignored.
-            if ((ft & 1) != 0 && sawFigure) { gdi.CloseFigure(); open = false; }
+            if ((ft & 1) != 0 && sawFigure) gdi.CloseFigure();
             p += shortPts ? 4 : 8;
         }
     }
@@ -657,8 +647,8 @@ internal sealed class EmfParser
         return mode switch
         {
             MWT_IDENTITY => Identity(),
-            MWT_LEFTMULTIPLY => Mul(next, cur),  // new = next · cur
-            MWT_RIGHTMULTIPLY => Mul(cur, next), // new = cur · next
+            MWT_LEFTMULTIPLY => Mul(cur, next),  // new = next · cur
+            MWT_RIGHTMULTIPLY => Mul(next, cur), // new = cur · next
             _ => cur,
         };
     }
