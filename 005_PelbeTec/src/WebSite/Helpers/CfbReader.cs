@@ -234,8 +234,8 @@ public sealed class CfbReader
             ms.Position = pos;
             if (maybeFormat == 0x02 || maybeFormat == 0x00)
             {
-                // có thể thêm 4 bytes padding
-                br.ReadBytes(4);
+                // có thể thêm 2 bytes (format/flags)
+                br.ReadBytes(2);
             }
 
             string ReadZ()
@@ -286,9 +286,11 @@ public sealed class CfbReader
                 return null;
 
             ms.Position = 28;
+            br.ReadInt32(); // độ dài chuỗi AnsiUserType
             string userType = ReadAnsiZ(br);
 
             // Sau đó có thể là 4 bytes (cbFormat) + chuỗi CF_FORMAT (VD see ECF [MS-OLEDS] - Version 20200713)
+            br.ReadInt32(); // cbFormat
             string clipFmt = ReadAnsiZ(br);
 
             // Phần tiếp theo là dữ liệu UniCode (nếu có)
@@ -509,7 +511,7 @@ public sealed class CfbReader
     {
         var root = _dirEntries.FirstOrDefault(d =>
             d.Type == CfbDirEntryType.Stream &&
-            d.Name.Equals("Ole10Native", StringComparison.OrdinalIgnoreCase));
+            d.Name.TrimStart('\u0001').Equals("Ole10Native", StringComparison.OrdinalIgnoreCase));
 
         if (root == null) return null;
 
