@@ -317,9 +317,11 @@ namespace WebSite
                                     new XAttribute("close", close),
                                     second
                                 );
-                                // Replace the contents of the mrow with the mfenced
-                                mrow.RemoveNodes();
-                                mrow.Add(mfenced);
+                                // Replace the open fence, the table and any matching close with the mfenced
+                                if (close != "")
+                                    children[2].Remove();
+                                second.Remove();
+                                first.ReplaceWith(mfenced);
                             }
                         }
                     }
