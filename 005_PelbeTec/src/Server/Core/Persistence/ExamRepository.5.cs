@@ -237,9 +237,10 @@ ORDER BY st.code;";
         using (await WriteLockAsync(ct))
         {
             await using SqliteConnection c = await OpenAsync(ct);
-            // Dapper expands @ids into one parameter per element, so a very long list runs into
-            // SQLite's limit on the number of parameters.
-            await c.ExecuteAsync("DELETE FROM candidate WHERE id IN @ids;", new { ids });
+            // Dapper expands @ids into one parameter per element, so the list is bound in chunks
+            // that stay under SQLite's limit on the number of parameters.
+            foreach (long[] chunk in ids.Chunk(900))
+                await c.ExecuteAsync("DELETE FROM candidate WHERE id IN @ids;", new { ids = chunk });
         }
     }
 

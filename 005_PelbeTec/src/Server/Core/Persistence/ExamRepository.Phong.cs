@@ -18,7 +18,8 @@ public sealed partial class ExamRepository
         if (ids.Count == 0) return;
         using var gate = await WriteLockAsync(ct);
         using var c = await OpenAsync(ct);
-        await c.ExecuteAsync("UPDATE candidate SET test_id=@t WHERE id IN @ids;", new { ids, t = testId });
+        foreach (long[] chunk in ids.Chunk(900))
+            await c.ExecuteAsync("UPDATE candidate SET test_id=@t WHERE id IN @ids;", new { ids = chunk, t = testId });
     }
 
     public async Task SetPasswordForCandidatesAsync(IReadOnlyList<long> ids, string? password, CancellationToken ct = default)
@@ -26,9 +27,10 @@ public sealed partial class ExamRepository
         if (ids.Count == 0) return;
         using var gate = await WriteLockAsync(ct);
         using var c = await OpenAsync(ct);
-        await c.ExecuteAsync(
-            "UPDATE student SET password=@p WHERE id IN (SELECT student_id FROM candidate WHERE id IN @ids AND student_id IS NOT NULL);",
-            new { ids, p = string.IsNullOrEmpty(password) ? null : password });
+        foreach (long[] chunk in ids.Chunk(900))
+            await c.ExecuteAsync(
+                "UPDATE student SET password=@p WHERE id IN (SELECT student_id FROM candidate WHERE id IN @ids AND student_id IS NOT NULL);",
+                new { ids = chunk, p = string.IsNullOrEmpty(password) ? null : password });
     }
 
     public async Task SetPasswordToCodeForCandidatesAsync(IReadOnlyList<long> ids, CancellationToken ct = default)
@@ -37,9 +39,10 @@ public sealed partial class ExamRepository
         using var gate = await WriteLockAsync(ct);
         using var c = await OpenAsync(ct);
         // The password is copied from the student's own code column inside SQLite, row by row.
-        await c.ExecuteAsync(
-            "UPDATE student SET password=code WHERE id IN (SELECT student_id FROM candidate WHERE id IN @ids AND student_id IS NOT NULL);",
-            new { ids });
+        foreach (long[] chunk in ids.Chunk(900))
+            await c.ExecuteAsync(
+                "UPDATE student SET password=code WHERE id IN (SELECT student_id FROM candidate WHERE id IN @ids AND student_id IS NOT NULL);",
+                new { ids = chunk });
     }
 
     public async Task SetStudentBirthdaysAsync(IReadOnlyList<(string Code, string Birthday)> items, CancellationToken ct = default)
