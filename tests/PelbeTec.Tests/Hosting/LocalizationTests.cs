@@ -16,7 +16,7 @@ public class LocalizationTests
     [AvaloniaFact]
     public void T_binds_the_current_text_and_follows_a_language_switch()
     {
-        // Called from code with no services, as ExamView.2 and CandidateDetailDialog.3 do.
+        // Called from code with no services, as ExamView.Layout and CandidateDetailDialog.AnswerRow do.
         var binding = Assert.IsAssignableFrom<BindingBase>(new TExtension("common.female").ProvideValue(null!));
         var text = new TextBlock();
         text.Bind(TextBlock.TextProperty, binding);
