@@ -494,13 +494,12 @@ internal sealed class EmfParser
         if (n <= 0 || p + (long)n * (shortPts ? 5 : 9) > data.Length) return;
         // The type bytes follow the complete point array, so end marks where those bytes begin.
         int end = p + n * (shortPts ? 4 : 8);
-        const int PT_CTL = 0x04;
         bool sawFigure = false;
         for (int i = 0; i < n; i++)
         {
             var pt = shortPts ? TPt(tr, I16(data, p), I16(data, p + 2)) : TPt(tr, I32(data, p), I32(data, p + 4));
             // The low bit is the close-figure flag; it is masked off before the type is compared.
-            int ft = U8(data, end + i), f = ft & ~1;
+            int ft = U8(data, end + i), f = ft & ~PT_CLOSEFIGURE;
             if (f == PT_MOVETO)
             {
                 // A MOVETO always starts a new figure, so separate figures stay unconnected.
@@ -511,7 +510,7 @@ internal sealed class EmfParser
             {
                 gdi.LineTo(pt.X, pt.Y);
             }
-            else if (f == PT_CTL)
+            else if (f == PT_BEZIERTO)
             {
                 // A Bezier segment uses this point and the next two as control, control and end;
                 // the index and offset advance past the two extra points, and the close flag is
@@ -533,7 +532,7 @@ internal sealed class EmfParser
             }
             // Close is applied only after some MOVETO has started a figure, so a close flag at the
             // very start is ignored.
-            if ((ft & 1) != 0 && sawFigure) gdi.CloseFigure();
+            if ((ft & PT_CLOSEFIGURE) != 0 && sawFigure) gdi.CloseFigure();
             p += shortPts ? 4 : 8;
         }
     }
