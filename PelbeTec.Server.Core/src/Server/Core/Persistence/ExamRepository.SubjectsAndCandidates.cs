@@ -164,7 +164,7 @@ ORDER BY st.code;";
             // When code is blank the sbd doubles as the student code, so a re-import of the same
             // sbd reuses and overwrites one student row instead of creating another.
             int stu = await UpsertStudentAsync(c, string.IsNullOrWhiteSpace(code) ? sbd : code, fullName, birthday, tx);
-            // (WELF) ghi giới tính từ import vào student.gender
+            // ghi giới tính từ import vào student.gender
             if (gender != null)
             {
                 // A null gender leaves the stored value untouched, so imports without a gender
@@ -208,7 +208,7 @@ ORDER BY st.code;";
                 }
                 await c.ExecuteAsync("UPDATE student SET code=@code, full_name=@name, birthday=@b WHERE id=@sid;",
                     new { sid, code = stuCode, name = fullName, b = birthday }, tx);
-                // (WELF) giữ giới tính cá nhân khi sửa
+                // giữ giới tính cá nhân khi sửa
                 if (gender != null)
                 {
                     await c.ExecuteAsync("UPDATE student SET gender=@g WHERE id=@sid;", new { g=gender, sid }, tx);
