@@ -60,8 +60,8 @@ namespace PelbeTec.Client.App
                     var psi = new ProcessStartInfo(kill) { UseShellExecute = false, CreateNoWindow = true };
                     psi.ArgumentList.Add("-TERM");
                     psi.ArgumentList.Add(proc.Id.ToString(CultureInfo.InvariantCulture));
-                    using (var sender = Process.Start(psi))
-                        sender?.WaitForExit(1000);
+                    using (var killProc = Process.Start(psi))
+                        killProc?.WaitForExit(1000);
                     if (proc.WaitForExit(2000)) return;
                 }
             }

@@ -15,7 +15,7 @@ public sealed class ServerDiscoveryClient
         udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
         // PELBETEC_DISCOVERY_HOST points the request at one host (127.0.0.1 on a single machine).
         var host = Environment.GetEnvironmentVariable("PELBETEC_DISCOVERY_HOST");
-        var broadcast = new IPEndPoint(string.IsNullOrWhiteSpace(host) ? IPAddress.Broadcast : IPAddress.Parse(host), 45454);
+        var target = new IPEndPoint(string.IsNullOrWhiteSpace(host) ? IPAddress.Broadcast : IPAddress.Parse(host), DiscoveryProtocol.Port);
         var discover = DiscoveryProtocol.EncodeDiscover();
 
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -28,7 +28,7 @@ public sealed class ServerDiscoveryClient
             // Three sends at most, stopping early if the timeout passes.
             for (var i = 0; i < 3 && !timeoutCts.IsCancellationRequested; i++)
             {
-                try { await udp.SendAsync(discover, discover.Length, broadcast); }
+                try { await udp.SendAsync(discover, discover.Length, target); }
                 catch { }
                 try { await Task.Delay(200, timeoutCts.Token); } catch { break; }
             }

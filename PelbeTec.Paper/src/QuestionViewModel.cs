@@ -94,12 +94,12 @@ public abstract partial class QuestionViewModel : ObservableObject
         if (q.Children is { Count: > 0 })
             return new ParagraphQuestionViewModel(number, q);
         // 文件上传/音频录制（Other 类型）。
-        if (q is { Type: QuestionType.Other, DisplayType: 5 })
+        if (q is { Type: QuestionType.Other, DisplayType: QDisplay.EssayFile })
             return new FileSubmissionQuestionViewModel(number, q);
-        if (q is { Type: QuestionType.Other, DisplayType: 2 })
+        if (q is { Type: QuestionType.Other, DisplayType: QDisplay.EssayAudio })
             return new AudioRecordingQuestionViewModel(number, q);
         // 排序题（DisplayType 7）。
-        if (q is { Type: QuestionType.MultipleChoice, DisplayType: 7 })
+        if (q is { Type: QuestionType.MultipleChoice, DisplayType: QDisplay.Arrange })
             return new ArrangeQuestionViewModel(number, q);
         return q.Type switch
         {

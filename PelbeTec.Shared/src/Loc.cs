@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace PelbeTec.Shared;
 
 /// <summary>
-/// Phase 13 — localization dictionary. STATELESS at every consumption point:
+/// Localization dictionary. STATELESS at every consumption point:
 /// Loc.T("key") always resolves against the CURRENT language at call time; no code may capture a
 /// string into state and reuse it later. That is what makes a mid-run language switch safe.
 ///

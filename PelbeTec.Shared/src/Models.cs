@@ -13,16 +13,16 @@ public sealed record PingResult(string Reply, long ServerUtcTicks);
 /// </summary>
 public sealed record ConnectedClient(string ConnectionId, string Name, DateTime ConnectedUtc);
 
-// Queue payloads (Phase 2). ClientSeq is the per-candidate sequence number the server acknowledges.
+// Queue payloads. ClientSeq is the per-candidate sequence number the server acknowledges.
 public sealed record AnswerDto(long CandidateId, int QuestionId, string AnswersText, long ClientSeq);
 public sealed record AnswerAck(long ServerSeq, bool Accepted);
 
-// Phase 3: batch-flush result. Received reports what the server took from the batch.
+// Batch-flush result. Received reports what the server took from the batch.
 // RetryAfterMs > 0 means "server busy, wait this long before retrying" (backpressure).
 // Rejected is non-null when the server refused the batch outright.
 public sealed record BatchAck(long ServerSeq, int Received, int RetryAfterMs = 0, string Rejected = null);
 
-// Phase 3: NTP-style sample: the client's send time and the server's UTC time when it replied.
+// NTP-style sample: the client's send time and the server's UTC time when it replied.
 public sealed record TimeSyncResult(long ClientSendTicks, long ServerUtcTicks);
 
 // Language — a supported language code and its native name (entries of Loc.Supported).

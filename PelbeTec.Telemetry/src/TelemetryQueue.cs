@@ -45,8 +45,7 @@ public sealed class TelemetryQueue
 
     public void EnqueueUnique(string type, TelemetryPriority prio, string propsJson)
     {
-        var row = NewRow(type, propsJson);
-        EnqueueRaw(row, prio);
+        EnqueueRaw(NewRow(type, propsJson), prio);
     }
 
     /// <summary>Queues a row made elsewhere (relayed from a client); a repeated event id is kept once.</summary>

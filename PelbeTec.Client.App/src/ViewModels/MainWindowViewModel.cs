@@ -345,7 +345,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (IsServerConnected != online && (Screen != AppScreen.Connect)) IsServerConnected = online;
         SubjectList.IsOnline = online;
         _offlineSince = online ? null : _offlineSince ?? DateTime.UtcNow;
-        var lost = Screen == AppScreen.Exam && _offlineSince is { } t;
+        var lost = Screen == AppScreen.Exam && _offlineSince is not null;
         IsReconnecting = lost && DateTime.UtcNow - _offlineSince!.Value < TimeSpan.FromSeconds(10);
         IsConnectionLost = lost && !IsReconnecting;
         if (Screen == AppScreen.Exam) TickExam();

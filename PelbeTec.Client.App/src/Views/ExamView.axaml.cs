@@ -10,7 +10,7 @@ using PelbeTec.Shared;
 namespace PelbeTec.Client.App.Views;
 
 /// <summary>
-/// Màn thi MỘT đề: câu hỏi host trong <see cref="Hosting.WebHost"/> — KaTeX render sẵn.
+/// Màn thi MỘT đề: câu hỏi host trong <see cref="Hosting.WebHost"/> — MathJax render sẵn.
 /// Chỉ re-render khi trang câu hoặc cỡ chữ đổi.
 /// </summary>
 public partial class ExamView : UserControl
@@ -74,7 +74,7 @@ public partial class ExamView : UserControl
         try { QuestionWeb.InvokeScript($"window.VietnameseIME&&window.VietnameseIME.setMode({_vm.ImeMode})"); } catch { }
     }
 
-    /// <summary>Host HTML với đủ câu của trang + KaTeX; chỉ chạy khi trang/cỡ chữ đổi (không từng nhịp tick).</summary>
+    /// <summary>Host HTML với đủ câu của trang + MathJax; chỉ chạy khi trang/cỡ chữ đổi (không từng nhịp tick).</summary>
     void Render() {
         var qs = _vm?.CurrentPageQuestions;
         // When there are no questions, show an empty white page instead of leaving the previous
@@ -112,8 +112,7 @@ public partial class ExamView : UserControl
         // A null build result, a cancelled picker, a picker result with no local path, or a failed
         // write all report null to the view model.
         if (built is not (var fileName, var bytes)) { _vm.OnOfflineExportSaved(null); return; }
-        var provider = top.StorageProvider;
-        var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions {
+                var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions {
             Title = Loc.T("cli.save_submission_file"),
             SuggestedFileName = fileName,
             DefaultExtension = ".stsub".TrimStart('.'),

@@ -271,8 +271,8 @@ public sealed class LocalAssetServer : IDisposable
         using var resp = await _upstream.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
 
         ctx.Response.StatusCode = (int)resp.StatusCode;
-        var ct2 = resp.Content.Headers.ContentType?.ToString();
-        if (ct2 != null) ctx.Response.ContentType = ct2;
+        var contentType = resp.Content.Headers.ContentType?.ToString();
+        if (contentType != null) ctx.Response.ContentType = contentType;
 
         var cr = resp.Content.Headers.ContentRange;
         // Content-Range and Accept-Ranges are copied so 206 replies for media seeking reach the
@@ -290,7 +290,7 @@ public sealed class LocalAssetServer : IDisposable
             var body = await resp.Content.ReadAsByteArrayAsync(ct);
             // If two requests fetched the same key at once, only the first body is stored and
             // counted; the second is still served.
-            if (_proxyCache.TryAdd(pathAndQuery, (body, ct2)))
+            if (_proxyCache.TryAdd(pathAndQuery, (body, contentType)))
                 Interlocked.Add(ref _proxyCacheBytes, body.Length);
             ctx.Response.ContentLength64 = body.Length;
             await ctx.Response.OutputStream.WriteAsync(body, ct);

@@ -83,7 +83,7 @@ public sealed class PrefetchCoordinator : IDisposable
         }
         catch (Exception ex)
         {
-            _log?.Invoke(Loc.F("cli.pre_download_cannot_start_the_local", (object)ex.Message));
+            _log?.Invoke(Loc.F("cli.pre_download_cannot_start_the_local", ex.Message));
         }
 
         // Also reached after a failed start, so WebBaseUrl falls back to the server URL.
@@ -111,12 +111,12 @@ public sealed class PrefetchCoordinator : IDisposable
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
-            var ticket2 = _ticket;
-            _ = Task.Run(() => RunAllAsync(ticket2!, subjectIds, InitialJitter, ct), ct);
+            var runTicket = _ticket;
+            _ = Task.Run(() => RunAllAsync(runTicket!, subjectIds, InitialJitter, ct), ct);
         }
         catch (Exception ex)
         {
-            _log?.Invoke(Loc.F("cli.pre_download_failed_to_start", (object)ex.Message));
+            _log?.Invoke(Loc.F("cli.pre_download_failed_to_start", ex.Message));
         }
     }
 
@@ -194,7 +194,7 @@ public sealed class PrefetchCoordinator : IDisposable
         }
         catch (Exception ex)
         {
-            _log?.Invoke(Loc.F("cli.pre_download_stopped_midway", (object)ex.Message));
+            _log?.Invoke(Loc.F("cli.pre_download_stopped_midway", ex.Message));
         }
     }
 

@@ -84,7 +84,7 @@ public static class HtmlTokens
         for (var m = matches.Count - 1; m >= 0; m--) {
             var (start, end) = matches[m];
             var trailingTags = string.Concat(
-                Regex.Matches(content.Substring(start, end - start), @"<[^>]*>").Select(m => m.Value));
+                Regex.Matches(content.Substring(start, end - start), @"<[^>]*>").Select(tag => tag.Value));
             // Tags inside the span survive after the replacement: "(<b>x</b>)" with token "(x)"
             // and replacement "(1)" becomes "(1)<b></b>".
             result.Remove(start, end - start).Insert(start, replacement + trailingTags);

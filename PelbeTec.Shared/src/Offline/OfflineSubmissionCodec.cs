@@ -46,8 +46,7 @@ public static class OfflineSubmissionCodec
     {
         using var ms = new MemoryStream(package);
         using var zip = new ZipArchive(ms, ZipArchiveMode.Read);
-        var manifestBytes = ReadEntry(zip, ManifestEntry);
-        return DeserializeManifest(manifestBytes);
+        return DeserializeManifest(ReadEntry(zip, ManifestEntry));
     }
 
     /// <summary>Giải gói (máy chấm): trả payload + manifest. Lỗi GCM (sai khóa/AAD/đuôi)

@@ -99,11 +99,11 @@ public sealed class AssetCipher : IDisposable
     {
         // Any unaligned tail shorter than 8 bytes is dropped by the cast and handled by the byte
         // loop below.
-        var eight = MemoryMarshal.Cast<byte, ulong>(data);
-        var ek = MemoryMarshal.Cast<byte, ulong>(key);
-        for (int i = 0; i < eight.Length; i++)
-            eight[i] ^= ek[i];
-        for (int i = eight.Length * 8; i < data.Length; i++) // cola < 8 bytes
+        var dataWords = MemoryMarshal.Cast<byte, ulong>(data);
+        var keyWords = MemoryMarshal.Cast<byte, ulong>(key);
+        for (int i = 0; i < dataWords.Length; i++)
+            dataWords[i] ^= keyWords[i];
+        for (int i = dataWords.Length * 8; i < data.Length; i++) // cola < 8 bytes
             data[i] ^= key[i];
     }
 

@@ -17,8 +17,7 @@ public static class SubjectClock
     {
         // Extra seconds are added after the mode-specific end, so they also extend a scheduled
         // end; when the base end is null they are never added.
-        var baseEnd = BaseEndUtc(info, candidateStartUtc);
-        return baseEnd?.AddSeconds(info.ExtraSeconds);
+        return BaseEndUtc(info, candidateStartUtc)?.AddSeconds(info.ExtraSeconds);
     }
 
     private static DateTime? BaseEndUtc(
