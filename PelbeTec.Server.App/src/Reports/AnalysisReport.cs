@@ -355,8 +355,8 @@ public static partial class AnalysisReport
               .Append("<td><span class=\"chip ").Append(RClass(it.DiscriminationBand!.Value)).Append("\">").Append(F2(it.PointBiserial)).Append("</span>")
               .Append("<div class=\"sm\">").Append(CttStatistics.Text(it.DiscriminationBand.Value)).Append("</div></td>")
               .Append("<td>").Append(Signed(it.Discrimination)).Append("</td>");
-            bool rod = it.AlphaIfDeleted is { } adx && d.CronbachAlpha is { } ax && (adx > ax + 0.001);
-            sb.Append("<td").Append(rod ? " class=\"dneg\"" : "").Append('>').Append(F3(it.AlphaIfDeleted)).Append("</td>")
+            bool raisesAlpha = it.AlphaIfDeleted is { } alphaIfDeleted && d.CronbachAlpha is { } alpha && (alphaIfDeleted > alpha + 0.001);
+            sb.Append("<td").Append(raisesAlpha ? " class=\"dneg\"" : "").Append('>').Append(F3(it.AlphaIfDeleted)).Append("</td>")
               .Append("<td>").Append(it.AvgChanges > 0 ? F1(it.AvgChanges) : "—").Append("</td>")
               .Append("<td><span class=\"chip ").Append(QualityClass(q)).Append("\">").Append(CttStatistics.Text(q)).Append("</span></td>")
               .Append("<td class=\"l\">").Append(E(it.Recommendation)).Append("</td>")
@@ -406,7 +406,7 @@ public static partial class AnalysisReport
             sb.Append("</div></div>");
 
             sb.Append("<div class=\"iss\"><b>" + Loc.T("srv.problems_found") + "</b><ul>");
-            foreach (var i0 in it.Issues) sb.Append("<li>").Append(E(i0)).Append("</li>");
+            foreach (var issue in it.Issues) sb.Append("<li>").Append(E(issue)).Append("</li>");
             sb.Append("</ul></div>");
 
             sb.Append("<div class=\"stem\">").Append(it.Html ?? "").Append("</div>");
@@ -427,7 +427,7 @@ public static partial class AnalysisReport
                       .Append("<td>").Append(o.TopPercent.ToString("0", Inv)).Append("%</td>")
                       .Append("<td>").Append(o.BottomPercent.ToString("0", Inv)).Append("%</td>")
                       .Append("<td class=\"").Append(DOptClass(o.Discrimination, o.IsCorrect)).Append("\">").Append(Signed(o.Discrimination)).Append("</td>")
-                      .Append("<td class=\"").Append(o.PointBiserial is { } prp ? DOptClass(prp, o.IsCorrect) : "dzero").Append("\">").Append(F2(o.PointBiserial)).Append("</td>")
+                      .Append("<td class=\"").Append(o.PointBiserial is { } pointBiserial ? DOptClass(pointBiserial, o.IsCorrect) : "dzero").Append("\">").Append(F2(o.PointBiserial)).Append("</td>")
                       .Append("<td class=\"ev\">").Append(E(OptionVerdict(o))).Append("</td></tr>");
                 }
                 sb.Append("</tbody></table>");

@@ -55,7 +55,7 @@ public sealed class ScoreSheetSpec : TableReportSpec
         // Whole-group aggregates (overrideable by ComputeGroupVars per room / slot).
         var scores = list.Select(c => ScoreFormula.ApplyPenalty(c.Score, c.Penalty, subj)).Where(s => s.HasValue).Select(s => s!.Value).ToList();
         var participated = scores.Count;
-        var passed_n = passScore > 0 ? scores.Count(v => v >= passScore) : 0;
+        var passedCount = passScore > 0 ? scores.Count(v => v >= passScore) : 0;
         data.Vars["MON"] = subj?.Title ?? "";
         data.Vars["NGAY"] = now.ToString("dd/MM/yyyy");
         data.Vars["SISO"] = list.Count.ToString();
@@ -67,7 +67,7 @@ public sealed class ScoreSheetSpec : TableReportSpec
         // Percentage of scored candidates at or above the pass mark, rounded to a whole number.
         // Example: 2 of 3 pass gives 66.67, shown as "67%".
         data.Vars["TI_LE_DAT"] = passScore > 0 && participated > 0
-            ? Math.Round(passed_n * 100.0 / participated) + "%" : "—";
+            ? Math.Round(passedCount * 100.0 / participated) + "%" : "—";
         return data;
     }
 
@@ -174,7 +174,7 @@ public sealed class ScoreSheetSpec : TableReportSpec
         var participated = scores.Count;
         // Uses the pass mark cached by the last BuildData or SampleData call, so the per-group
         // rates match the data that produced these rows.
-        var passedn = _passScore > 0 ? scores.Count(v => v >= _passScore) : 0;
+        var passedCount = _passScore > 0 ? scores.Count(v => v >= _passScore) : 0;
         string Num(double v) => v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         vars["SISO"] = rows.Count.ToString();
         vars["DANOP"] = participated.ToString();
@@ -184,7 +184,7 @@ public sealed class ScoreSheetSpec : TableReportSpec
         vars["DIEM_CAO"] = participated > 0 ? Num(scores.Max()) : "—";
         vars["DIEM_THAP"] = participated > 0 ? Num(scores.Min()) : "—";
         vars["TI_LE_DAT"] = _passScore > 0 && participated > 0
-            ? Math.Round(passedn * 100.0 / participated) + "%" : "—";
+            ? Math.Round(passedCount * 100.0 / participated) + "%" : "—";
     }
 
     public override IReadOnlyList<ReportColumnDef> Catalog { get; } = new List<ReportColumnDef>

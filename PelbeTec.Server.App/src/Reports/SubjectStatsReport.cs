@@ -99,14 +99,14 @@ public static class SubjectStatsReport
           .Append("</style></head><body>");
 
         sb.Append("<div class=\"hd\">").Append(logoHtml)
-          .Append("<div class=\"org\">").Append(Dfn(org.Name)).Append("</div>")
-          .Append("<div class=\"t\">" + PelbeTec.Shared.Loc.T("srv.subject_statistics") + " ").Append(Dfn(subjectTitle)).Append("</div>")
+          .Append("<div class=\"org\">").Append(H(org.Name)).Append("</div>")
+          .Append("<div class=\"t\">" + PelbeTec.Shared.Loc.T("srv.subject_statistics") + " ").Append(H(subjectTitle)).Append("</div>")
           .Append("<div>" + PelbeTec.Shared.Loc.T("srv.print_date") + " ").Append(now.ToString("dd/MM/yyyy")).Append("</div></div>");
 
         sb.Append("<div class=\"stats\">");
         // Both the value and the label are HTML-encoded.
         void Stat(string n, string l) => sb.Append("<div class=\"stat\"><div class=\"n\">")
-            .Append(Dfn(n)).Append("</div><div class=\"l\">").Append(Dfn(l)).Append("</div></div>");
+            .Append(H(n)).Append("</div><div class=\"l\">").Append(H(l)).Append("</div></div>");
         Stat(totalCandidates.ToString(), PelbeTec.Shared.Loc.T("srv.total_candidates"));
         Stat(submitted.ToString(), PelbeTec.Shared.Loc.T("common.submitted"));
         Stat(testing.ToString(), PelbeTec.Shared.Loc.T("srv.exam_in_progress"));
@@ -159,7 +159,7 @@ public static class SubjectStatsReport
             {
                 // Room average uses scored candidates only. It shows "—" when none have a score.
                 var rs = kv.Where(c => c.SumScore.HasValue).Select(c => c.SumScore!.Value).ToList();
-                sb.Append("<tr><td>").Append(Dfn(kv.Key)).Append("</td><td style=\"text-align:center\">").Append(kv.Count())
+                sb.Append("<tr><td>").Append(H(kv.Key)).Append("</td><td style=\"text-align:center\">").Append(kv.Count())
                   .Append("</td><td style=\"text-align:center\">").Append(kv.Count(c => c.Status == "Finished"))
                   .Append("</td><td style=\"text-align:center\">").Append(rs.Count > 0 ? NumS(rs.Average()) : "—").Append("</td></tr>");
             }
@@ -167,7 +167,7 @@ public static class SubjectStatsReport
         }
 
         if (!string.IsNullOrWhiteSpace(org.Footer))
-            sb.Append("<div style=\"margin-top:18px;color:#6B7280\">").Append(Dfn(org.Footer)).Append("</div>");
+            sb.Append("<div style=\"margin-top:18px;color:#6B7280\">").Append(H(org.Footer)).Append("</div>");
         sb.Append("</body></html>");
         return sb.ToString();
     }
@@ -180,5 +180,5 @@ public static class SubjectStatsReport
     /// <summary>
     /// Null becomes an empty string before encoding.
     /// </summary>
-    internal static string Dfn(string s) => WebUtility.HtmlEncode(s ?? "");
+    internal static string H(string s) => WebUtility.HtmlEncode(s ?? "");
 }

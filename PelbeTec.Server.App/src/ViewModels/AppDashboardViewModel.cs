@@ -117,9 +117,9 @@ public sealed partial class AppDashboardViewModel : ViewModelBase
             DiskText = Loc.F("srv.free_disk_space_gb", (gb >= 1 ? "✅ " : "⚠️ "), root, gb);
         }
         catch { DiskText = Loc.T("srv.free_disk_space"); }
-        var port = PortGuard.CheckTcp(_port);
+        var portStatus = PortGuard.CheckTcp(_port);
         // Tiến trình CHÍNH MÌNH đang giữ cổng thì không tính là "cổng bận".
-        PortText = port.Free || port.OwnerIsSelf ? Loc.F("srv.port_available", _port) : Loc.F("srv.port_in_use_by", _port, port.OwnerName);
+        PortText = portStatus.Free || portStatus.OwnerIsSelf ? Loc.F("srv.port_available", _port) : Loc.F("srv.port_in_use_by", _port, portStatus.OwnerName);
         // Xem đề cần WebView2 (Windows) hoặc WebKitGTK (Linux).
         var os = OperatingSystem.IsLinux() ? "WebKitGTK" : "WebView2";
         var installed = DetectWebView();

@@ -17,7 +17,7 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
 {
     private readonly AppState _state;
     private readonly long _id;
-    private DashboardCandidate? _c;
+    private DashboardCandidate? _candidate;
 
     public CandidateDetailDialogViewModel(AppState state, long candidateId)
     {
@@ -35,7 +35,7 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
 
     private void Load()
     {
-        _c = _state.Snapshot().Candidates.FirstOrDefault(c => c.Id == _id);
+        _candidate = _state.Snapshot().Candidates.FirstOrDefault(c => c.Id == _id);
         foreach (var p in new[] { nameof(Name), nameof(StatusText), nameof(DetailLine), nameof(RemainingTimeText), nameof(IsFinished),
                      nameof(IsSuspended), nameof(CanAddTime), nameof(CanCollectPaper), nameof(CanReset), nameof(CanRetake),
                      nameof(ResetButtonText), nameof(HasViolation), nameof(ViolationText), nameof(ViolationReason),
@@ -43,17 +43,17 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
             OnPropertyChanged(p);
     }
 
-    private string St => _c?.Status ?? "";
+    private string CandidateStatus => _candidate?.Status ?? "";
     public bool HasPaper { get; }
     public string DocumentHtml { get; } = "";
     public string BaseUri => _state.Server.ExamBaseUri;
     public bool Changed { get; private set; }
 
-    public string Name => _c is null ? "" : $"{_c.Sbd} · {_c.FullName}";
-    public string StatusText => St;
-    public string DetailLine => _c is null ? "" : $"{_c.Code} · {_c.RoomName} {_c.SeatNo} · {_c.SlotName} · {_c.TestName} · {_c.Answered}/{_c.Expected}";
-    public string RemainingTimeText => _c is null ? "" : $"{_c.DurationMin}' + {_c.ExtraSeconds / 60}'";
-    public bool IsFinished => St == ExamStatus.Finished;
+    public string Name => _candidate is null ? "" : $"{_candidate.Sbd} · {_candidate.FullName}";
+    public string StatusText => CandidateStatus;
+    public string DetailLine => _candidate is null ? "" : $"{_candidate.Code} · {_candidate.RoomName} {_candidate.SeatNo} · {_candidate.SlotName} · {_candidate.TestName} · {_candidate.Answered}/{_candidate.Expected}";
+    public string RemainingTimeText => _candidate is null ? "" : $"{_candidate.DurationMin}' + {_candidate.ExtraSeconds / 60}'";
+    public bool IsFinished => CandidateStatus == ExamStatus.Finished;
     /// <summary>A suspension is a 100% penalty.</summary>
     public bool IsSuspended => _state.Server.Candidate(_id) is { Penalty: >= 100 };
 
@@ -66,7 +66,7 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
     public bool ShowPaperView => IsAnswersView && HasPaper;
     public bool ShowNoPaperState => IsAnswersView && !HasPaper;
     public bool ShowActions => IsAnswersView;
-    public bool CanHandleViolation => _c != null && St != ExamStatus.NotLogin;
+    public bool CanHandleViolation => _candidate != null && CandidateStatus != ExamStatus.NotLogin;
     [RelayCommand] private void ShowAnswers() => View = 0;
     [RelayCommand] private void ShowHistory() => View = 1;
     [RelayCommand] private void ShowViolation() => View = 2;
@@ -85,7 +85,7 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
 
     public void OpenPracticalFolder(int questionId)
     {
-        var dir = Path.Combine(_state.Server.ExamDirectory, "practical", (_c?.SubjectId ?? 0).ToString(), _id.ToString(), questionId.ToString());
+        var dir = Path.Combine(_state.Server.ExamDirectory, "practical", (_candidate?.SubjectId ?? 0).ToString(), _id.ToString(), questionId.ToString());
         if (Directory.Exists(dir)) Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
     }
 
@@ -97,11 +97,11 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
     [ObservableProperty] private string _addMinutesText = "";
     partial void OnSelectedQuickMinutesChanged(int? value) { if (value is int m) AddMinutesText = m.ToString(); }
 
-    public bool CanAddTime => St == ExamStatus.Testing || St == ExamStatus.NotLogin;
-    public bool CanCollectPaper => St == ExamStatus.Testing;
-    public bool CanReset => _c != null && St != ExamStatus.NotLogin;
-    public bool CanRetake => St == ExamStatus.Finished;
-    public bool CanImportOffline => St != ExamStatus.Finished;
+    public bool CanAddTime => CandidateStatus == ExamStatus.Testing || CandidateStatus == ExamStatus.NotLogin;
+    public bool CanCollectPaper => CandidateStatus == ExamStatus.Testing;
+    public bool CanReset => _candidate != null && CandidateStatus != ExamStatus.NotLogin;
+    public bool CanRetake => CandidateStatus == ExamStatus.Finished;
+    public bool CanImportOffline => CandidateStatus != ExamStatus.Finished;
     public string ResetButtonText => IsSuspended ? Loc.T("srv.lift_suspension_2") : IsFinished ? Loc.T("srv.let_continue_2") : Loc.T("srv.let_re_enter");
 
     private async Task Act(Func<Task> action)
@@ -137,15 +137,15 @@ public sealed partial class CandidateDetailDialogViewModel : ObservableObject
 
     // ---- violations ----
     [ObservableProperty] private string _violationReasonInput = "";
-    public bool HasViolation => _c is { Penalty: > 0 };
+    public bool HasViolation => _candidate is { Penalty: > 0 };
     public bool CanDeductScore => CanHandleViolation;
-    public bool CanStop => St == ExamStatus.Testing;
-    public bool CanSuspend => St == ExamStatus.Testing;
-    public string ViolationText => HasViolation ? $"-{_c!.Penalty}%" : "";
+    public bool CanStop => CandidateStatus == ExamStatus.Testing;
+    public bool CanSuspend => CandidateStatus == ExamStatus.Testing;
+    public string ViolationText => HasViolation ? $"-{_candidate!.Penalty}%" : "";
     public string ViolationReason => _state.Server.Candidate(_id)?.PenaltyReason ?? "";
     public string RawScoreText => _state.Server.Candidate(_id)?.RawScore is double r ? r.ToString("0.##") : "—";
-    public string DeductionText => HasViolation ? $"-{_c!.Penalty}%" : "0%";
-    public string FinalScoreText => _c?.SumScore is double s ? s.ToString("0.##") : "—";
+    public string DeductionText => HasViolation ? $"-{_candidate!.Penalty}%" : "0%";
+    public string FinalScoreText => _candidate?.SumScore is double s ? s.ToString("0.##") : "—";
 
     [RelayCommand] private Task Deduct25() => Act(() => _state.Server.ApplyPenaltyAsync(_id, 25, ViolationReasonInput));
     [RelayCommand] private Task Deduct50() => Act(() => _state.Server.ApplyPenaltyAsync(_id, 50, ViolationReasonInput));

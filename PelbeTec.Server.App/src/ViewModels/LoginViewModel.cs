@@ -243,20 +243,20 @@ public sealed partial class LoginViewModel : ViewModelBase
         Busy = true;
         try
         {
-            var (user0, code) = await _accounts.IssueEmailResetCodeAsync(user);
-            if (user0 is null) { Message = Loc.T("srv.account_not_found"); return; }
+            var (account, code) = await _accounts.IssueEmailResetCodeAsync(user);
+            if (account is null) { Message = Loc.T("srv.account_not_found"); return; }
             // A missing code or a missing address both mean no email is on file for this account.
-            if (code is null || user0.Email is null)
+            if (code is null || account.Email is null)
             {
                 Message = Loc.T("srv.this_account_has_no_registered_email_2");
                 return;
             }
-            var result = await _mail.SendCodeAsync(user0.Email, code);
+            var result = await _mail.SendCodeAsync(account.Email, code);
             if (!result.Success)
             {
                 // The send failed, so the code issued above never reached the user and is
                 // discarded.
-                await _accounts.DiscardEmailResetCodeAsync(user0.Id);
+                await _accounts.DiscardEmailResetCodeAsync(account.Id);
                 Message = result.Reason ?? Loc.T("srv.could_not_send_the_email");
                 return;
             }
@@ -264,7 +264,7 @@ public sealed partial class LoginViewModel : ViewModelBase
             // at once.
             _lastCodeSentUtc = DateTime.UtcNow;
             Message = Loc.F("srv.a_6_digit_code_was_sent",
-                RecoveryMailClient.MaskEmail(user0.Email),
+                RecoveryMailClient.MaskEmail(account.Email),
                 AccountRepository.EmailCodeLifetime.TotalMinutes);
             MessageOk = true;
         }

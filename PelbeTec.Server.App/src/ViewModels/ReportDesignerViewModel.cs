@@ -199,8 +199,8 @@ public sealed partial class ReportDesignerViewModel : ViewModelBase
         {
             // For a data URI, everything after "base64," is decoded. The offset 7 is the length of
             // that marker. Any other value is tried as a file path.
-            var comma = logo.IndexOf("base64,", StringComparison.Ordinal);
-            if (comma >= 0) return Convert.FromBase64String(logo[(comma + 7)..]);
+            var markerIndex = logo.IndexOf("base64,", StringComparison.Ordinal);
+            if (markerIndex >= 0) return Convert.FromBase64String(logo[(markerIndex + 7)..]);
             if (File.Exists(logo)) return File.ReadAllBytes(logo);
         }
         catch { }

@@ -92,8 +92,7 @@ public sealed partial class RoomPickerDialogViewModel : ObservableObject
         Busy = true;
         try
         {
-            var examRooms = _state.Server.Rooms();
-            var examNames = examRooms.Select(r => r.Name)
+            var examNames = _state.Server.Rooms().Select(r => r.Name)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Rooms the exam already holds under the same name are not added again.
             foreach (var r in picked)

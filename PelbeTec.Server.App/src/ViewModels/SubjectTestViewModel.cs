@@ -79,8 +79,8 @@ public sealed partial class SubjectTestViewModel : ViewModelBase
 
     private void Refresh()
     {
-        var links = _state.Server.Slots();
-        HasSlots = links.Count > 0;
+        var slots = _state.Server.Slots();
+        HasSlots = slots.Count > 0;
         // The saved test→slot links of this subject.
         var preset = HasSlots
             ? _state.Server.TestSlotLinksOf(_subjectId).ToHashSet()
@@ -96,7 +96,7 @@ public sealed partial class SubjectTestViewModel : ViewModelBase
             };
             // One toggle per slot — checked where this test is linked to it.
             if (HasSlots)
-                foreach (var s in links)
+                foreach (var s in slots)
                 {
                     // IsChecked is set in the initializer, before the handler is attached, so
                     // building the rows never triggers a save.
@@ -198,10 +198,10 @@ public sealed partial class SubjectTestViewModel : ViewModelBase
         Status = Loc.T("srv.reading_test_from_word_may_take");
         try
         {
-            var (_, tid) = await _state.Server.ImportSubjectTestFromWordAsync(_subjectId, path);
+            var (_, questionCount) = await _state.Server.ImportSubjectTestFromWordAsync(_subjectId, path);
             // Refresh runs before the message so that TestCount already includes the new test.
             Refresh();
-            Status = Loc.F("srv.added_1_test_questions_the_subject", tid, TestCount);
+            Status = Loc.F("srv.added_1_test_questions_the_subject", questionCount, TestCount);
         }
         catch (Exception ex) { Status = Loc.F("srv.error_importing_test", ex.Message); }
         finally { Busy = false; }

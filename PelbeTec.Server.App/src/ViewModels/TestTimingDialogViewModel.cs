@@ -71,10 +71,10 @@ public sealed partial class TestTimingDialogViewModel : ObservableObject
         if (scope == 1)
         {
             // An empty, non-numeric or ≤0 field is stored as 0.
-            var arr = Parts.Select(p => int.TryParse(p.SecondsText?.Trim(), out var v) && v > 0 ? v : 0);
+            var seconds = Parts.Select(p => int.TryParse(p.SecondsText?.Trim(), out var v) && v > 0 ? v : 0);
             // Fields "90", "" and "abc" are stored as "90,0,0", with one entry per part in display
             // order.
-            partCsv = string.Join(",", arr);
+            partCsv = string.Join(",", seconds);
         }
         else if (scope == 2)
         {

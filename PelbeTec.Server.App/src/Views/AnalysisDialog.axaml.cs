@@ -74,14 +74,14 @@ public partial class AnalysisDialog : Window
             return;
         }
 
-        var path = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Loc.T("srv.export_data_table"),
             SuggestedFileName = vm.SuggestedExcelName,
             DefaultExtension = "xlsx",
             FileTypeChoices = new[] { new FilePickerFileType("Excel") { Patterns = new[] { "*.xlsx" } } }
         });
-        string? target = path?.Path.LocalPath;
+        string? target = file?.Path.LocalPath;
         // A cancelled picker gives no path; Status is left unchanged.
         if (string.IsNullOrEmpty(target))
         {

@@ -6,7 +6,7 @@ namespace PelbeTec.Server.App.Views;
 
 /// <summary>
 /// Excel import of candidates or students over <see cref="ExcelImportDialogViewModel"/>: sheet,
-/// header row, column mapping, room/slot mapping and preview. (ExcelImportDialog.axaml.cs is
+/// header row, column mapping, room/slot mapping and preview. (ExcelImportDialog.SubjectTargets.axaml.cs is
 /// another dialog of the same name, written for an importer this app does not have.)
 /// </summary>
 public partial class ExcelImportDialog : Window

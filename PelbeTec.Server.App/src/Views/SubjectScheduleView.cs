@@ -16,8 +16,7 @@ public sealed class SubjectScheduleView : UserControl
         var rooms = Button(Loc.T("srv.computer_rooms"), async () =>
         {
             if (Vm() is not { } vm || Owner() is not { } owner) return;
-            var picker = vm.BuildRoomPicker();
-            await new RoomPickerDialog { DataContext = picker }.ShowTracked(owner);
+            await new RoomPickerDialog { DataContext = vm.BuildRoomPicker() }.ShowTracked(owner);
             vm.Load();
         });
         var slots = Button(Loc.T("srv.schedule"), async () =>
