@@ -12,9 +12,9 @@ public static class PortGuard
     {
         try
         {
-            var l = new TcpListener(IPAddress.Any, port);
-            l.Start();
-            l.Stop();
+            var listener = new TcpListener(IPAddress.Any, port);
+            listener.Start();
+            listener.Stop();
             return new(true, false, "");
         }
         catch (SocketException) { }

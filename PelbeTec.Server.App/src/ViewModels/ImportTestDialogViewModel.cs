@@ -7,7 +7,7 @@ namespace PelbeTec.Server.App.ViewModels;
 
 /// <summary>Modal import flow sharing one UI/flow across formats; only where imported content is
 /// saved, which duration it offers and the file chooser's filter/title change. Opened for a test
-/// (<see cref="ITestImportTarget"/>) or the question library (<see cref="ILibraryImportTarget"/>).</summary>
+/// (<see cref="ITestImportTarget"/>) or the question library (<see cref="LibraryImportTarget"/>).</summary>
 public sealed partial class ImportTestDialogViewModel : ObservableObject
 {
     private readonly ITestImportTarget _target;

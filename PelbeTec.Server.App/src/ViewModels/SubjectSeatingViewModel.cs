@@ -141,8 +141,8 @@ public sealed partial class SubjectSeatingViewModel : ViewModelBase
         Status = Loc.T("srv.arranging_seating_and_assigning_test_ver");
         try
         {
-            var a = await _state.Server.ArrangeSubjectAsync(_subjectId);
-            Status = a.Message;
+            var result = await _state.Server.ArrangeSubjectAsync(_subjectId);
+            Status = result.Message;
             Load();
         }
         catch (Exception ex) { Status = Loc.F("srv.seating_error", ex.Message); }

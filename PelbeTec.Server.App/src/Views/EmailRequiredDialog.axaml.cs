@@ -36,8 +36,8 @@ namespace PelbeTec.Server.App.Views
         {
             // Trimmed once, so both validation and saving see the address without surrounding
             // spaces.
-            var v = (EmailBox.Text ?? "").Trim();
-            if (!RecoveryMailClient.IsValidEmail(v))
+            var email = (EmailBox.Text ?? "").Trim();
+            if (!RecoveryMailClient.IsValidEmail(email))
             {
                 ShowError(Loc.T("srv.invalid_email"));
                 return;
@@ -49,10 +49,10 @@ namespace PelbeTec.Server.App.Views
             {
                 // A null result means saved; any other string is shown as the error and the dialog
                 // stays open. Without a callback, the address is accepted unsaved.
-                var err = _save == null ? null : await _save(v);
+                var err = _save == null ? null : await _save(email);
                 if (err is not null) { ShowError(err); return; }
                 // The dialog result is the trimmed address; Sign out yields null instead.
-                Close(v);
+                Close(email);
             }
             finally { SaveBtn.IsEnabled = true; }
         }

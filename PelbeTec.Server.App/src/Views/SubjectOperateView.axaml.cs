@@ -288,8 +288,8 @@ public partial class SubjectOperateView : UserControl
         {
             return;
         }
-        // Passing the row's Id opens the same dialog in edit mode, where null at line 239 means a
-        // new candidate.
+        // Passing the row's Id opens the same dialog in edit mode, where null (as in adding a
+        // candidate) means a new candidate.
         var dialogVm = vm.BuildCandidateDialog(row.Id);
         await DialogTelemetry.ShowTracked(new CandidateDialog { DataContext = dialogVm }, owner);
         if (dialogVm.Saved)
