@@ -342,7 +342,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     {
         if (_repo is null) return new ImportResult(0, 0, 0, 0);
         // Imported candidates are attached with test id 0.
-        const int testId = 0;
+        const int testId = ExamCatalog.UnassignedTestId;
         // Only the first two columns are read. Rows with fewer than two cells or a blank first
         // cell are skipped.
         var list = ExcelHelper.ReadGrid(path)
@@ -417,7 +417,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     public async Task<ImportResult> ImportStudentsToSubjectAsync(int subjectId, IReadOnlyList<(string idCode, string fullName, string grade, string birthDate, string gender, int? extraMin, int? extraSec, string note)> rows)
     {
         if (_repo is null) return new ImportResult(0, 0, 0, 0);
-        const int testId = 0;
+        const int testId = ExamCatalog.UnassignedTestId;
         // Rows with a blank id code are dropped. A null name becomes empty and a blank note
         // becomes null.
         var list = rows.Where(r => !string.IsNullOrWhiteSpace(r.idCode))

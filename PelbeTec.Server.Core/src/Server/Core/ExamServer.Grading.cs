@@ -57,10 +57,10 @@ public sealed partial class ExamServer : IAsyncDisposable
         // by the manager — expose the tree so the admin modal shows it under this row.
         if (PelbeTec.Shared.Exam.QDisplay.IsPracticalFile(q.Type, q.DisplayType))
         {
-            // Display type 2 marks the file item as limited.
-            bool limit = q.DisplayType == 2;
+            // The essay-audio display type marks the file item as limited.
+            bool limit = q.DisplayType == QDisplay.EssayAudio;
             var files = PracticalFilesFor(walk.c.SubjectId, walk.c.Id, q.Id);
-            items_Add(ref walk, new CandidateDetailItem(n, q.Html, null, null, earned, q.Score, false, autoScored,
+            walk.items.Add(new CandidateDetailItem(n, q.Html, null, null, earned, q.Score, false, autoScored,
                 null, true, limit, q.Id, files));
             return;
         }
@@ -74,7 +74,6 @@ public sealed partial class ExamServer : IAsyncDisposable
             , null, false, false, 0, null, q.Type, BuildDetailOptions(q, ans), q.ChildCols));
     }
 
-    private static void items_Add(ref DetailWalk walk, CandidateDetailItem item) => walk.items.Add(item);
 
     /// <summary>Answer-sheet walk: one row per leaf question (number, short answer, earned/max, flags).</summary>
     private void SheetNode(PelbeTec.Server.Core.Content.QuestionRecord q, string partScore, ref SheetWalk walk)

@@ -217,7 +217,7 @@ namespace PelbeTec.Server.Core
                 // The root is given a trailing separator before the prefix check, so a sibling
                 // folder like "assets2" cannot pass as "assets".
                 if (!Path.GetFullPath(full).StartsWith(Path.GetFullPath(AssetRoot + Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
-                    return Results.StatusCode(403);
+                    return Results.StatusCode(StatusCodes.Status403Forbidden);
                 if (!File.Exists(full)) return Results.NotFound();
 
                 // The range is validated against the manifest size, not the current file length. A
@@ -229,7 +229,7 @@ namespace PelbeTec.Server.Core
                 if (!RangeHeader.TryParse(ctx.Request.Headers.Range.ToString(), size, out var from, out var to))
                 {
                     ctx.Response.Headers.ContentRange = $"bytes */{size}";
-                    return Results.StatusCode(416);
+                    return Results.StatusCode(StatusCodes.Status416RangeNotSatisfiable);
                 }
                 // A range covering the whole file, such as bytes=0-(size-1), is answered with 200
                 // and no Content-Range header.
@@ -284,12 +284,12 @@ namespace PelbeTec.Server.Core
             // it takes priority over 503.
             if (!int.TryParse((string?)ctx.Request.Query["subject"], out subjectId)) { error = Results.BadRequest("Missing subject."); return false; }
             var cat = _catalogHolder.Current;
-            if (cat is null) { error = Results.StatusCode(503); return false; }
+            if (cat is null) { error = Results.StatusCode(StatusCodes.Status503ServiceUnavailable); return false; }
             int sid = subjectId;
             // The student is allowed the subject only if one of their candidates sits that
             // subject. Otherwise the answer is 403.
             bool ok = cat.CandidatesForStudent(studentId).Any(c => c.SubjectId == sid);
-            if (!ok) { error = Results.StatusCode(403); return false; }
+            if (!ok) { error = Results.StatusCode(StatusCodes.Status403Forbidden); return false; }
             return true;
         }
 

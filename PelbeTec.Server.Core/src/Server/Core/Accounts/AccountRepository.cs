@@ -264,13 +264,13 @@ public sealed class AccountRepository
         string username = (string)r.username;
         string display = r.display_name is null ? username : (string)r.display_name;
         // Any role text other than "admin" maps to the second UserRole value, in any letter case.
-        int roleInt = string.Equals((string)r.role, "admin", StringComparison.OrdinalIgnoreCase) ? 0 : 1;
+        UserRole role = string.Equals((string)r.role, "admin", StringComparison.OrdinalIgnoreCase) ? UserRole.Admin : UserRole.Teacher;
         string? email = r.email is null ? null : (string)r.email;
         // An unreadable created_at falls back to the current local time rather than failing the
         // whole read.
         var created = DateTime.TryParse((string)r.created_at, out var dt) ? dt : DateTime.Now;
         // is_active is read as a long because SQLite returns integers as 64-bit values.
-        return new UserRecord(id, username, display, (UserRole)roleInt, email, created, (long)r.is_active != 0);
+        return new UserRecord(id, username, display, role, email, created, (long)r.is_active != 0);
     }
 
     private static string GenerateRecoveryCode()

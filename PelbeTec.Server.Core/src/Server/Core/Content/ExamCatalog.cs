@@ -131,9 +131,9 @@ public sealed class ExamCatalog
         var nonEmpty   = ids.Where(id => !IsRootTest(id) && HasQuestions(id)).OrderBy(id => id).ToList();
         if (nonEmpty.Count > 0) return nonEmpty[VariantSlot(c) % nonEmpty.Count];                 // chia đề con theo thí sinh
         var stub = ids.FirstOrDefault(id => IsRootTest(id) && HasQuestions(id));                  // đề gốc có câu
-        if (stub != 0) return stub;
+        if (stub != UnassignedTestId) return stub;
         var anyChild = ids.FirstOrDefault(HasQuestions);
-        return anyChild != 0 ? anyChild : c.TestId;
+        return anyChild != UnassignedTestId ? anyChild : c.TestId;
     }
 
     /// <summary>Vị trí của thí sinh TRONG môn (theo thứ tự Phòng → Số ghế → SBD) — dùng để

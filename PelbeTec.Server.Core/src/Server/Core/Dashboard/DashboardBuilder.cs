@@ -28,7 +28,7 @@ public static class DashboardBuilder
             var slotName = c.SlotId is int sid && catalog.Slots.TryGetValue(sid, out var sl) ? sl.Name : "";
             // TestId 0 shows the localized self-assigned label, and an unknown test id shows an
             // empty name.
-            var testName = c.TestId == 0
+            var testName = c.TestId == ExamCatalog.UnassignedTestId
                                ? Loc.T("core.self_assigned")
                                : catalog.TestNames.TryGetValue(c.TestId, out var tn) ? tn : "";
             string lauPwd = "", birthday = "", gender = "";

@@ -30,13 +30,13 @@ public sealed class DiscoveryResponder : IAsyncDisposable
         // ReuseAddress is set before Bind so the fixed port can still be bound when another socket
         // on this host holds it.
         _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        _udp.Client.Bind(new IPEndPoint(IPAddress.Any, 45454));
+        _udp.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryProtocol.Port));
         _udp.EnableBroadcast = true;
         _cts = new CancellationTokenSource();
         // Fire-and-forget: ListenAsync catches its own exceptions, and Start returns while the
         // listener keeps running.
         _ = ListenAsync(_cts.Token);
-        _log?.Invoke(Loc.F("core.udp_discovery_is_listening_on_port", 45454));
+        _log?.Invoke(Loc.F("core.udp_discovery_is_listening_on_port", DiscoveryProtocol.Port));
     }
 
     private async Task ListenAsync(CancellationToken ct)

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using PelbeTec.Shared;
+using PelbeTec.Shared.Exam;
 
 namespace PelbeTec.Server.Core.FormatImport;
 
@@ -207,20 +208,20 @@ public static class QtiImportHelper
             // Two choices whose text is a true/false word, such as "Yes"/"No", count as T/F even
             // if both say "true".
             if (choices.Count == 2 && choices.All(c => IsTrueFalseText(InnerHtml(c))))
-                q.QuestionType = 0; // T/F
+                q.QuestionType = (byte)QuestionType.YesNo;
             else if (maxChoices == 1)
-                q.QuestionType = 1; // single choice
+                q.QuestionType = (byte)QuestionType.SingleChoice;
             else
-                q.QuestionType = 2; // multi choice
+                q.QuestionType = (byte)QuestionType.MultipleChoices;
         }
         else if (extendedText is not null)
         {
-            q.QuestionType = 4; // essay
+            q.QuestionType = (byte)QuestionType.Essay;
             q.Html = BodyHtmlWithoutInteraction(itemBody, extendedText);
         }
         else if (textEntry is not null || inlineChoice is not null)
         {
-            q.QuestionType = 3; // FIB
+            q.QuestionType = (byte)QuestionType.FillText;
             // For fill-in-the-blank questions the interactions stay in the HTML because the blanks
             // sit inside the text. Each correct value becomes an answer.
             q.Html = InnerHtml(itemBody);
@@ -229,14 +230,14 @@ public static class QtiImportHelper
         }
         else if (matchInteraction is not null)
         {
-            q.QuestionType = 5; // matching
+            q.QuestionType = (byte)QuestionType.Matching;
             q.Html = BodyHtmlWithoutInteraction(itemBody, matchInteraction);
             result.Warnings.Add(Loc.F("core.item_is_a_matching_type_matchinteraction", q.Identifier));
         }
         else
         {
             // Unknown interaction types are kept as essays with a warning, not dropped.
-            q.QuestionType = 4; // essay fallback
+            q.QuestionType = (byte)QuestionType.Essay; // fallback
             q.Html = InnerHtml(itemBody);
             result.Warnings.Add(Loc.F("core.item_has_an_unsupported_interaction_type", q.Identifier));
         }

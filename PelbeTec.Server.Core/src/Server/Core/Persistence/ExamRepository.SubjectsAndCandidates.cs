@@ -39,7 +39,7 @@ ORDER BY st.code;";
         return list;
     }
 
-    // (3.3) Đổi cấu hình bài thi (tiêu đề, dạng giờ, thời lượng, hạn nộp, kiosk)
+    // Đổi cấu hình bài thi (tiêu đề, dạng giờ, thời lượng, hạn nộp, kiosk)
     public async Task UpdateSubjectConfigAsync(int id, string title, int timeMode, int durationSec, string? latestJoinUtc, bool kioskMode, CancellationToken ct = default)
     {
         using (await WriteLockAsync(ct))
@@ -70,7 +70,7 @@ ORDER BY st.code;";
         }
     }
 
-    // (3.3) Cấu hình thời gian theo đề
+    // Cấu hình thời gian theo đề
     public async Task UpdateTestTimingAsync(int rootTestId, int scope, string? partTimes, int questionSec, CancellationToken ct = default)
     {
         using (await WriteLockAsync(ct))

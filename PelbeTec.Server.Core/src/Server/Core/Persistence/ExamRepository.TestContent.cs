@@ -2,6 +2,7 @@ using System.Data;
 using System.Security.Cryptography;
 using Dapper;
 using Microsoft.Data.Sqlite;
+using PelbeTec.Shared.Exam;
 
 namespace PelbeTec.Server.Core.Persistence;
 
@@ -231,7 +232,7 @@ public sealed partial class ExamRepository:IDisposable {
     /// <summary>
     /// Câu dùng chung bộ lựa chọn: loại 5, hoặc loại 6 với kiểu hiển thị 9.
     /// </summary>
-    static bool SharesOptions(long type,long displayType) => type==5||(type==6&&displayType==9);
+    static bool SharesOptions(long type,long displayType) => type==(long)QuestionType.Matching||(type==(long)QuestionType.Paragraph&&displayType==QDisplay.ParagraphGrid);
 
     /// <summary>
     /// Sinh <paramref name="count"/> phiên bản của đề <paramref name="sourceTestId"/>, mỗi bản

@@ -60,7 +60,7 @@ public static class AssetManifestBuilder
         // Without a shared cache, every file is hashed again on each build.
         cache ??= new AssetHashCache();
 
-        // Bước 1 — gom THEO TỪNG MÔN. Tệp có thể thuộc nhiều môn; khi đó nó thuộc MỌI môn đó.
+        // Gom THEO TỪNG MÔN. Tệp có thể thuộc nhiều môn; khi đó nó thuộc MỌI môn đó.
         // Đề không thuộc môn nào thì không đưa vào bất kỳ manifest nào.
         var namesBySubject = new Dictionary<int, SortedSet<string>>();
         foreach (var (subjectId, testIds) in catalog.TestsBySubject)

@@ -207,7 +207,7 @@ public static partial class FossWordConverter
                 o.Append("</table>");
             }
         }
-        // [5.4] borders có thể đến từ styleId liên kết (TableGrid→TableNormal), không chỉ bảng trực tiếp.
+        // borders có thể đến từ styleId liên kết (TableGrid→TableNormal), không chỉ bảng trực tiếp.
         TableBorders? StyleBorders(string? styleId)
         {
             // Follows the basedOn chain at most 10 steps, so a cyclic or very long style chain

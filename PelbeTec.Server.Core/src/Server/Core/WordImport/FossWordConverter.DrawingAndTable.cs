@@ -310,7 +310,7 @@ public static partial class FossWordConverter
 
                 if (qtype == "1") // true/false question: its statements are the rows that follow
                 {
-                    curYesno = new ImportQuestion { QuestionType = 0, Code = code,
+                    curYesno = new ImportQuestion { QuestionType = (sbyte)QuestionType.YesNo, Code = code,
                         HtmlContent = CellHtml(content), Score = 1f, QuestionGroup = groupKey };
                     test.Questions.Add(curYesno);
                     // A true/false question switches its part to stepped scoring.
@@ -387,7 +387,7 @@ public static partial class FossWordConverter
 
             if (qtype is "RW" or "VL")
             {
-                var rw = new ImportQuestion { QuestionType = (sbyte)QuestionType.MultiChoiceMixed, Code = code, Score = 1f, DisplayType = 7 };
+                var rw = new ImportQuestion { QuestionType = (sbyte)QuestionType.MultiChoiceMixed, Code = code, Score = 1f, DisplayType = QDisplay.Arrange };
                 var n = 0;
                 // The cell's plain text is split on '/'. Every part is a correct answer worth 1,
                 // and empty parts are dropped.
@@ -419,7 +419,7 @@ public static partial class FossWordConverter
             {
                 var essay = new ImportQuestion { QuestionType = (sbyte)QuestionType.Essay, Code = code,
                     HtmlContent = stem0.Length > 0 ? stem0 : SliceHtml(tokens, 0, Proj(tokens).Length),
-                    Score = 1f, DisplayType = qtype == "TH" ? (sbyte)5 : qtype == "RC" ? (sbyte)2 : (sbyte)0, Note = note };
+                    Score = 1f, DisplayType = qtype == "TH" ? (sbyte)QDisplay.EssayFile : qtype == "RC" ? (sbyte)QDisplay.EssayAudio : (sbyte)QDisplay.Default, Note = note };
                 var points = EssayScores(key);
                 var i = 0;
                 foreach (var o in opts)
@@ -459,7 +459,7 @@ public static partial class FossWordConverter
             // The "-2" variants get display type 8, the others 6.
             var four = qtype is "MC-2" or "GD-2" or "GĐ-2";
             var q = new ImportQuestion { QuestionType = (sbyte)QuestionType.MatchSource, Code = code, HtmlContent = CellHtml(cell),
-                Score = 1f, DisplayType = (sbyte)(four ? 8 : 6) };
+                Score = 1f, DisplayType = (sbyte)(four ? QDisplay.MatchingDrag : QDisplay.MatchingWire) };
 
             var inner = cell.Descendants<Table>().FirstOrDefault(); // inner table: reference code, prompt, matching answer
             if (inner == null) return q;
