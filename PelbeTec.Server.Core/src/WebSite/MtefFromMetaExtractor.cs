@@ -48,7 +48,7 @@ internal static partial class MtefFromMetaExtractor
             int recBytes = checked((int)recSizeWords * 2);
             if (p + recBytes > len) break;
 
-            ushort recFunc = (ushort)ReadU16(wmf, p + 4);
+            ushort recFunc = ReadU16(wmf, p + 4);
             byte funcHigh = (byte)(recFunc >> 8);
             const byte META_ESCAPE = 6;
 

@@ -1323,18 +1323,18 @@ namespace WebSite
                     // The first LINE is taken even if empty, but the second is looked up among
                     // non-empty lines only. With a single non-empty line no second line is found,
                     // and the output is <msqrt> of the first line.
-                    var idx = KthLine(t.Children, 0);
-                    var idx2 = KthLine(t.Children, 1, skipEmpty: true);
+                    var radicand = KthLine(t.Children, 0);
+                    var rootIndex = KthLine(t.Children, 1, skipEmpty: true);
 
-                    XElement idxXml = (idx != null) ? One(TransformLine(idx)) : new XElement(mml + "mrow");
-                    if (idx2 != null)
+                    XElement radicandXml = (radicand != null) ? One(TransformLine(radicand)) : new XElement(mml + "mrow");
+                    if (rootIndex != null)
                     {
-                        var content = One(TransformLine(idx2));
-                        return new[] { new XElement(mml + "mroot", idxXml, content) };
+                        var rootIndexXml = One(TransformLine(rootIndex));
+                        return new[] { new XElement(mml + "mroot", radicandXml, rootIndexXml) };
                     }
                     else
                     {
-                        return new[] { new XElement(mml + "msqrt", idxXml) };
+                        return new[] { new XElement(mml + "msqrt", radicandXml) };
                     }
                 }
 
@@ -1401,7 +1401,7 @@ namespace WebSite
                             : (t.Variation & VAR_LIMITS_UNDER_OVER) != 0;
 
                     // Empty lines are removed before positions are read, so body, lower and upper
-                    // are the first three lines that have content.
+                    // are the first three lines that have rootIndexXml.
                     var children =
                         t.Children
                             ?.OfType<LineRecord>() // keep only Mtef Lines
@@ -1512,16 +1512,16 @@ namespace WebSite
                 case TmplSel.tmLDIV:
                 {
                     var lines = t.Children.OfType<LineRecord>().ToList();
-                    var num = lines.ElementAtOrDefault(0);
-                    var den = lines.ElementAtOrDefault(1);
+                    var first = lines.ElementAtOrDefault(0);
+                    var second = lines.ElementAtOrDefault(1);
 
                     // ⇢ forgiving: substitute bare <mrow/> if a side is absent
-                    XElement numXml = (num != null) ? One(TransformLine(num)) : new XElement(mml + "mrow");
+                    XElement firstXml = (first != null) ? One(TransformLine(first)) : new XElement(mml + "mrow");
 
-                    XElement denXml = (den != null) ? One(TransformLine(den)) : new XElement(mml + "mrow");
+                    XElement secondXml = (second != null) ? One(TransformLine(second)) : new XElement(mml + "mrow");
 
                     // Note the reversal: the “second” goes in the numerator slot, the “first” in the denominator slot.
-                    return new[] { new XElement(mml + "mfrac", denXml, numXml) };
+                    return new[] { new XElement(mml + "mfrac", secondXml, firstXml) };
                 }
 
                 // ----- 8) Limit: tmLIM → <munder> for “lim” -----

@@ -50,14 +50,14 @@ public sealed partial class ExamServer : IAsyncDisposable
         }
         else
         {
-            var byRoot = new Dictionary<int, List<CandidateRecord>>();
+            var bySlot = new Dictionary<int, List<CandidateRecord>>();
             for (int i = 0; i < cands.Count; i++)
             {
                 // Candidates are dealt round-robin in code order over the sorted shift ids, so
                 // shift sizes differ by at most one. For example, 7 candidates over 3 shifts gives
                 // 3, 2 and 2.
                 int sid = slotIds[i % slotIds.Count];
-                if (!byRoot.TryGetValue(sid, out var lst)) byRoot[sid] = lst = new List<CandidateRecord>();
+                if (!bySlot.TryGetValue(sid, out var lst)) bySlot[sid] = lst = new List<CandidateRecord>();
                 lst.Add(cands[i]);
             }
             foreach (var sid in slotIds)
@@ -65,7 +65,7 @@ public sealed partial class ExamServer : IAsyncDisposable
                 // A shift with no candidates, no rooms or no usable codes is skipped. Its
                 // candidates then get no seat and show up in the unplaced count rather than
                 // causing an error.
-                if (!byRoot.TryGetValue(sid, out var shiftCands) || shiftCands.Count == 0) continue;
+                if (!bySlot.TryGetValue(sid, out var shiftCands) || shiftCands.Count == 0) continue;
                 var shiftRooms = RoomsOf(s => s.SlotId == sid);
                 if (shiftRooms.Count == 0) continue;
                 // Only tests that are roots of this subject are kept. When none are kept, the

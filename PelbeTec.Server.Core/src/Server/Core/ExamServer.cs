@@ -163,11 +163,11 @@ public sealed partial class ExamServer : IAsyncDisposable
         // Groups hold 27% of the ranked cohort, rounded and never below one. With 10 finished
         // candidates, 10 × 0.27 = 2.7, which rounds to 3, so the top and bottom groups have 3
         // each. With 2 candidates the result is 1, so each group has a single sheet.
-        var third = Math.Max(1, (int)Math.Round(ranked.Count * 0.27));
-        var top = ranked.Take(third).ToList();
+        var groupSize = Math.Max(1, (int)Math.Round(ranked.Count * 0.27));
+        var top = ranked.Take(groupSize).ToList();
         // The bottom group is taken from the same ranking read backwards, so with fewer candidates
         // than two groups' worth the same sheets can sit in both groups.
-        var bottom = ranked.AsEnumerable().Reverse().Take(third).ToList();
+        var bottom = ranked.AsEnumerable().Reverse().Take(groupSize).ToList();
 
         // Reliability runs over graded items only, in row order:
         // Cronbach's alpha and KR-20.
@@ -208,7 +208,7 @@ public sealed partial class ExamServer : IAsyncDisposable
             double disc = Share(top, rid, it => it.Correct) - Share(bottom, rid, it => it.Correct);
 
             // Discrimination: correlation between the score on this item and the total score.
-            double? indexDc = g.Scored ? CttStatistics.Pearson(examinees.Select(c => perCand[c.Id][rid].Score).ToList(), totalScores) : null;
+            double? pointBiserial = g.Scored ? CttStatistics.Pearson(examinees.Select(c => perCand[c.Id][rid].Score).ToList(), totalScores) : null;
 
             // Reliability once this one item is taken out ("alpha if item deleted");
             // blank for items outside the reliability set.
@@ -262,11 +262,11 @@ public sealed partial class ExamServer : IAsyncDisposable
             if (g.Scored && g.Examinees > 0)
             {
                 // A discrimination that could not be computed is banded as 0.
-                double r2 = indexDc ?? 0;
+                double correlation = pointBiserial ?? 0;
                 difficultyBand = CttStatistics.Difficulty(difficulty);
-                discriminationBand = CttStatistics.Discrimination(r2);
-                quality = CttStatistics.Quality(difficulty, r2);
-                warnings.AddRange(CttStatistics.ItemIssues(difficulty, r2));
+                discriminationBand = CttStatistics.Discrimination(correlation);
+                quality = CttStatistics.Quality(difficulty, correlation);
+                warnings.AddRange(CttStatistics.ItemIssues(difficulty, correlation));
                 // Alpha-if-deleted has to beat the current alpha by more than AlphaGainEpsilon.
                 // With alpha 0.800, a value of 0.8015 is flagged but 0.8008 is not.
                 if (alphaIfDeleted is { } loo && rel.Alpha is { } alpha && loo > alpha + AlphaGainEpsilon)
@@ -278,7 +278,7 @@ public sealed partial class ExamServer : IAsyncDisposable
             rows.Add(new ItemAnalysisDto(
                 idx++, q.Code, q.Html, TypeText(q.Type), q.Score,
                 g.Examinees, g.Answered, g.Correct, difficulty, disc,
-                overwriteAvg, g.Scored, indexDc, alphaIfDeleted, difficultyBand, discriminationBand, quality, recommendation,
+                overwriteAvg, g.Scored, pointBiserial, alphaIfDeleted, difficultyBand, discriminationBand, quality, recommendation,
                 warnings, warnings.Count > 0, options));
         }
 

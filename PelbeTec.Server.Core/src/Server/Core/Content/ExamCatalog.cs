@@ -314,19 +314,19 @@ public sealed class ExamCatalog
     /// <summary>Thống kê nội dung: số môn, đề, câu, đáp án và tổng độ dài HTML.</summary>
     public CatalogContentStats ContentStats()
     {
-        long bytes = 0;
+        long htmlChars = 0;
         var answers = 0;
         foreach (var q in Questions.Values)
         {
             // Counts UTF-16 characters, not encoded bytes.
-            bytes += q.Html?.Length ?? 0;
+            htmlChars += q.Html?.Length ?? 0;
             foreach (var a in q.Answers)
             {
                 answers++;
-                bytes += a.Html?.Length ?? 0;
+                htmlChars += a.Html?.Length ?? 0;
             }
         }
-        return new CatalogContentStats(Subjects.Count, Tests.Count, Questions.Count, answers, bytes);
+        return new CatalogContentStats(Subjects.Count, Tests.Count, Questions.Count, answers, htmlChars);
     }
 
     public Dictionary<int, StudentRecord> Students { get; } = new();

@@ -23,17 +23,17 @@ public static class SubjectStartGate
         var schedRows = catalog.Schedules.Where(s => s.SubjectId == subjectId).ToList();
         // Schedule rows without a slot are ignored here, while rooms are counted as-is, so a null
         // room counts as one distinct value.
-        var slotRows  = schedRows.Where(s => s.SlotId.HasValue).Select(s => s.SlotId.Value).Distinct().Count();
-        var roomRows  = schedRows.Select(s => s.RoomId).Distinct().Count();
+        var slotCount  = schedRows.Where(s => s.SlotId.HasValue).Select(s => s.SlotId.Value).Distinct().Count();
+        var roomCount  = schedRows.Select(s => s.RoomId).Distinct().Count();
 
         // Checking only happens with more than one slot; with a single slot, unslotted candidates
         // may still start.
-        if (slotRows > 1 && candidates.Count(c => c.SlotId == null) > 0)
+        if (slotCount > 1 && candidates.Count(c => c.SlotId == null) > 0)
         {
             var unSlotted = candidates.Count(c => c.SlotId == null);
             return (false, Loc.F("core.candidates_are_not_yet_assigned_to", unSlotted));
         }
-        if (roomRows > 1 && candidates.Count(c => c.RoomId == null) > 0)
+        if (roomCount > 1 && candidates.Count(c => c.RoomId == null) > 0)
         {
             var unRoomed = candidates.Count(c => c.RoomId == null);
             return (false, Loc.F("core.candidates_are_not_yet_assigned_to_2", unRoomed));

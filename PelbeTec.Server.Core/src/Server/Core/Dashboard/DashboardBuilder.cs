@@ -31,10 +31,10 @@ public static class DashboardBuilder
             var testName = c.TestId == ExamCatalog.UnassignedTestId
                                ? Loc.T("core.self_assigned")
                                : catalog.TestNames.TryGetValue(c.TestId, out var tn) ? tn : "";
-            string lauPwd = "", birthday = "", gender = "";
+            string password = "", birthday = "", gender = "";
             if (c.StudentId is int stId && catalog.Students.TryGetValue(stId, out var st))
             {
-                lauPwd = st.Password ?? "";
+                password = st.Password ?? "";
                 birthday = st.Birthday ?? "";
                 gender = st.Gender ?? "";
             }
@@ -55,7 +55,7 @@ public static class DashboardBuilder
                                                   c.RoomId, roomName, c.ExtraSeconds,
                                                   c.SlotId, slotName, seat,
                                                   testName, c.StudentCode,
-                                                  !string.IsNullOrEmpty(lauPwd), lauPwd,
+                                                  !string.IsNullOrEmpty(password), password,
                                                   birthday, gender, durMin, scoreDigits, c.Penalty,
                                                   sumScore));
         }

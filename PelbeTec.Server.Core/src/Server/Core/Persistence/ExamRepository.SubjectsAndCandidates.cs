@@ -98,8 +98,8 @@ ORDER BY st.code;";
     /// <summary>Ensures a student row exists for the given code (creates if missing). Returns student id.</summary>
     private static async Task<int> EnsureStudentAsync(SqliteConnection c, string code, string name, SqliteTransaction? tx = null)
     {
-        int? ex = await c.ExecuteScalarAsync<int?>("SELECT id FROM student WHERE code=@code;", new { code }, tx);
-        if (ex != null) return ex.Value;
+        int? existingId = await c.ExecuteScalarAsync<int?>("SELECT id FROM student WHERE code=@code;", new { code }, tx);
+        if (existingId != null) return existingId.Value;
         // The new id is MAX(id)+1 rather than autoincrement. This only stays unique because every
         // caller holds the write lock, so two inserts cannot read the same maximum.
         int nid = await c.ExecuteScalarAsync<int>("SELECT COALESCE(MAX(id),0)+1 FROM student;", transaction: tx);
@@ -142,10 +142,10 @@ ORDER BY st.code;";
 
     private static async Task<int> UpsertStudentAsync(SqliteConnection c, string code, string name, string birthday, SqliteTransaction? tx = null)
     {
-        int? ex = await c.ExecuteScalarAsync<int?>("SELECT id FROM student WHERE code=@code;", new { code }, tx);
-        if (ex != null)
+        int? existingId = await c.ExecuteScalarAsync<int?>("SELECT id FROM student WHERE code=@code;", new { code }, tx);
+        if (existingId != null)
         {
-            int id = ex.Value;
+            int id = existingId.Value;
             await c.ExecuteAsync("UPDATE student SET full_name=@n, birthday=@b WHERE id=@id;", new { id, n=name, b=birthday }, tx);
             return id;
         }
@@ -193,10 +193,10 @@ ORDER BY st.code;";
             await c.ExecuteAsync("UPDATE candidate SET sbd=@sbd, full_name=@name, room_id=@room, slot_id=@slot, test_id=CASE WHEN @tid>0 THEN @tid ELSE test_id END WHERE id=@id;",
                 new { id, sbd, name = fullName, room = roomId, slot = slotId, tid = testId }, tx);
             // update the linked student's profile (code/name/birthday) so CRUD edits persist
-            int? sidq = await c.ExecuteScalarAsync<int?>("SELECT student_id FROM candidate WHERE id=@id;", new { id }, tx);
-            if (sidq != null)
+            int? linkedStudentId = await c.ExecuteScalarAsync<int?>("SELECT student_id FROM candidate WHERE id=@id;", new { id }, tx);
+            if (linkedStudentId != null)
             {
-                int sid = sidq.Value;
+                int sid = linkedStudentId.Value;
                 string stuCode = string.IsNullOrWhiteSpace(code) ? sbd : code;
                 // This rewrites the code of the already linked student. If another student already
                 // has that code, the candidate is relinked to that student and its profile is updated.

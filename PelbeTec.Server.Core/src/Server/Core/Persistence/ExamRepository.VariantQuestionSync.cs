@@ -39,20 +39,20 @@ public sealed partial class ExamRepository : IDisposable
             var a = rootAns[i];
             int srcId = (int)a.id;
             string html = (string)a.html;
-            long acorr = (long)a.is_corrected, afix = (long)a.is_fixed;
-            double asc = (double?)a.score ?? 0;
-            string an = (string)a.note;
-            if (bySource.TryGetValue(srcId, out var ex))
+            long isCorrect = (long)a.is_corrected, isFixed = (long)a.is_fixed;
+            double score = (double?)a.score ?? 0;
+            string note = (string)a.note;
+            if (bySource.TryGetValue(srcId, out var existing))
             {
-                varIds[i] = ex.id;
-                await c.ExecuteAsync("UPDATE answer SET html=@h, is_corrected=@c, is_fixed=@f, score=@sc, note=@note WHERE id=@id;", new { id = ex.id, h = html, c = acorr, f = afix, sc = asc, note = an }, tx);
+                varIds[i] = existing.id;
+                await c.ExecuteAsync("UPDATE answer SET html=@h, is_corrected=@c, is_fixed=@f, score=@sc, note=@note WHERE id=@id;", new { id = existing.id, h = html, c = isCorrect, f = isFixed, sc = score, note }, tx);
             }
             else
             {
                 varIds[i] = nextAid();
                 // New answers start at display_index 0; the real position is written once the
                 // order is computed.
-                await c.ExecuteAsync("INSERT INTO answer(id,question_id,html,display_index,is_corrected,is_fixed,score,note,source_answer_id) VALUES(@id,@q,@h,0,@c,@f,@sc,@note,@src);", new { id = varIds[i], q = varQid, h = html, c = acorr, f = afix, sc = asc, note = an, src = srcId }, tx);
+                await c.ExecuteAsync("INSERT INTO answer(id,question_id,html,display_index,is_corrected,is_fixed,score,note,source_answer_id) VALUES(@id,@q,@h,0,@c,@f,@sc,@note,@src);", new { id = varIds[i], q = varQid, h = html, c = isCorrect, f = isFixed, sc = score, note = note, src = srcId }, tx);
             }
         }
 

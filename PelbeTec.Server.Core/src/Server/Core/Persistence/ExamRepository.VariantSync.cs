@@ -55,13 +55,12 @@ public sealed partial class ExamRepository : IDisposable
 
             // Existing canonical questions changed -> replace their variant copies in place.
             var kept = varTop.Where(v => rootIndex.ContainsKey(v.Item2!.Value)).ToList();
-            // If two copies share a source, only the first is kept for syncing and ordering. Line
-            // 83 follows the same first-wins rule.
+            // If two copies share a source, only the first is kept for syncing and ordering.
+            // ArrangeVariantOrder follows the same first-wins rule.
             var varBySrc = kept.GroupBy(v => v.Item2!.Value).ToDictionary(g => g.Key, g => g.First().Item1);
-            var rs = kept;
             // The variant counts as shuffled if any pair of adjacent kept copies is in descending
             // root order. For example, root positions [0,2,1] give true.
-            bool shuffled = rs.Select(v => rootIndex[v.Item2!.Value]).Zip(kept.Skip(1).Select(v => rootIndex[v.Item2!.Value])).Any(p => p.First > p.Second);
+            bool shuffled = kept.Select(v => rootIndex[v.Item2!.Value]).Zip(kept.Skip(1).Select(v => rootIndex[v.Item2!.Value])).Any(p => p.First > p.Second);
             foreach (var rid in changedRootQids)
                 if (varBySrc.TryGetValue(rid, out var vq))
                     await SyncQuestionRecursiveAsync(c, tx, rid, vq, answersShuffled, shuffled, rnd, () => ++qidMax, () => ++aidMax, null);

@@ -30,7 +30,7 @@ public static partial class FossWordConverter
 
     /// <summary>
     /// The six widths are in twentieths of a point and sum to 10600; each one matches the width
-    /// passed to bbr for the same header column, so the two lists must change together.
+    /// passed to BoldTextCell for the same header column, so the two lists must change together.
     /// </summary>
     static TableGrid BuildGrid() => new(new[] { 600, 900, 6000, 1200, 1000, 900 }
         .Select(w => new GridColumn { Width = w.ToString() }));
@@ -40,9 +40,9 @@ public static partial class FossWordConverter
     /// come from localisation keys.
     /// </summary>
     static TableRow HeaderRow() => new(
-        bbr("STT", 600), bbr(Loc.T("common.code_2"), 900),
-        bbr(Loc.T("core.content"), 6000),
-        bbr(Loc.T("common.answer"), 1200), bbr(Loc.T("core.type"), 1000), bbr(Loc.T("common.fixed"), 900));
+        BoldTextCell("STT", 600), BoldTextCell(Loc.T("common.code_2"), 900),
+        BoldTextCell(Loc.T("core.content"), 6000),
+        BoldTextCell(Loc.T("common.answer"), 1200), BoldTextCell(Loc.T("core.type"), 1000), BoldTextCell(Loc.T("common.fixed"), 900));
 
     private static readonly Regex RePart = PelbeTec.ExamKeywords.WordKeywords.PartHeading;
     private static readonly Regex ReSection = new(@"^\s*([IVX]{1,4})\.\s+[A-Za-zÀ-ỹ]", RegexOptions.IgnoreCase);
@@ -93,7 +93,7 @@ public static partial class FossWordConverter
     private static readonly Regex ReLeadTag = new(@"^\s*(?:<[^>]*>\s*)+");
     private static readonly Regex ReLeadOptLetter = new(@"^\s*#?(?:[A-D]\.|[a-d]\))", RegexOptions.None);
 
-    internal static TableCell bbr(string s, int w) => new(
+    internal static TableCell BoldTextCell(string s, int w) => new(
         new TableCellProperties(new TableCellWidth { Type = TableWidthUnitValues.Dxa, Width = w.ToString() }),
         new Paragraph(new Run(new RunProperties(new Bold()), new Text(s))));
 

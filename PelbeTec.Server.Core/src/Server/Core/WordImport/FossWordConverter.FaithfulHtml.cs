@@ -134,7 +134,7 @@ public static partial class FossWordConverter
                 ? hp / 2.0 : 13.0;
         }
 
-        private static string FontNamePt(W.Run run)
+        private static string FontName(W.Run run)
             => run?.RunProperties?.RunFonts?.Ascii?.Value ?? "Times New Roman";
 
         // Width (pt) of a text chunk under the run's effective font; falls back
@@ -148,7 +148,7 @@ public static partial class FossWordConverter
                 // An unknown family name falls back to the default typeface, so a missing font
                 // still measures instead of failing.
                 using var font = new SkiaSharp.SKFont(
-                    SkiaSharp.SKTypeface.FromFamilyName(FontNamePt(run)) ?? SkiaSharp.SKTypeface.Default, (float)pt);
+                    SkiaSharp.SKTypeface.FromFamilyName(FontName(run)) ?? SkiaSharp.SKTypeface.Default, (float)pt);
                 return SkiaCompat.MeasureText(font, text);
             }
             catch
@@ -231,14 +231,14 @@ public static partial class FossWordConverter
             bool i = rp?.Italic != null && (rp.Italic.Val == null || rp.Italic.Val.Value);
 
             var va = rp?.GetFirstChild<VerticalTextAlignment>()?.Val?.Value;
-            string pre = "", postt = "";
+            string pre = "", post = "";
             // Closing tags are prepended in reverse order of the opening tags so the generated
             // HTML nests correctly.
-            if (b) { pre += "<b>"; postt = "</b>" + postt; }
-            if (i) { pre += "<i>"; postt = "</i>" + postt; }
-            if (u) { pre += "<u>"; postt = "</u>" + postt; }
-            if (va == VerticalPositionValues.Superscript) { pre += "<sup>"; postt = "</sup>" + postt; }
-            else if (va == VerticalPositionValues.Subscript) { pre += "<sub>"; postt = "</sub>" + postt; }
+            if (b) { pre += "<b>"; post = "</b>" + post; }
+            if (i) { pre += "<i>"; post = "</i>" + post; }
+            if (u) { pre += "<u>"; post = "</u>" + post; }
+            if (va == VerticalPositionValues.Superscript) { pre += "<sup>"; post = "</sup>" + post; }
+            else if (va == VerticalPositionValues.Subscript) { pre += "<sub>"; post = "</sub>" + post; }
 
             var content = new StringBuilder();
             foreach (var el in run.ChildElements)
@@ -260,13 +260,13 @@ public static partial class FossWordConverter
                     case W.Drawing d:                  // w:drawing / a:blip → image
                     {
                         var (w, h) = DrawingPx(d);
-                        var content2 = Img(d.Descendants<A.Blip>().FirstOrDefault()?.Embed?.Value, w, h);
+                        var imageHtml = Img(d.Descendants<A.Blip>().FirstOrDefault()?.Embed?.Value, w, h);
                         // no image from the blip → render the drawing itself
-                        if (content2.Length == 0) content2 = RenderDrawing(d);
+                        if (imageHtml.Length == 0) imageHtml = RenderDrawing(d);
                         // wp:anchor → image gets its own centered block
-                        if (content2.StartsWith("<img") && d.Descendants<DW.Anchor>().Any())
-                            content2 = "<div style=\"text-align:center;margin:10px 0\">" + content2 + "</div>";
-                        content.Append(content2);
+                        if (imageHtml.StartsWith("<img") && d.Descendants<DW.Anchor>().Any())
+                            imageHtml = "<div style=\"text-align:center;margin:10px 0\">" + imageHtml + "</div>";
+                        content.Append(imageHtml);
                         break;
                     }
                     case W.Picture p:                  // w:pict / v:imagedata → inline image
@@ -285,7 +285,7 @@ public static partial class FossWordConverter
             }
             // A run with no renderable content emits nothing, not even empty formatting tags.
             if (content.Length > 0)
-                o.Append(pre).Append(content).Append(postt);
+                o.Append(pre).Append(content).Append(post);
         }
 
         private static bool IsOptionLayoutTable(Table tbl)

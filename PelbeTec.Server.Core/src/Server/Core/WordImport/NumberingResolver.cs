@@ -37,24 +37,24 @@ internal sealed class NumberingResolver
         {
             foreach (var an in part.Numbering.Elements<AbstractNum>())
             {
-                int aid = (int?)an.AbstractNumberId?.Value ?? -1;
+                int aid = an.AbstractNumberId?.Value ?? -1;
                 if (aid < 0) continue;
                 var levels = new Dictionary<int, LevelDef>();
                 foreach (var lvl in an.Elements<Level>())
                 {
-                    int idx = (int?)lvl.LevelIndex?.Value ?? 0;
+                    int idx = lvl.LevelIndex?.Value ?? 0;
                     var fmt = lvl.NumberingFormat?.Val?.Value;
                     string numFmt = fmt == null ? "decimal" : NumFmtName(fmt.Value);
                     string lvlText = lvl.LevelText?.Val?.Value ?? "%1.";
-                    int start = (int?)lvl.StartNumberingValue?.Val?.Value ?? 1;
+                    int start = lvl.StartNumberingValue?.Val?.Value ?? 1;
                     levels[idx] = new LevelDef(numFmt, lvlText, start);
                 }
                 _abstractLevels[aid] = levels;
             }
             foreach (var ni in part.Numbering.Elements<NumberingInstance>())
             {
-                int nid = (int?)ni.NumberID?.Value ?? -1;
-                int? aid = (int?)ni.AbstractNumId?.Val?.Value;
+                int nid = ni.NumberID?.Value ?? -1;
+                int? aid = ni.AbstractNumId?.Val?.Value;
                 if (nid >= 0 && aid != null) _numToAbstract[nid] = aid.Value;
             }
             // With no num instances no paragraph can resolve, so MarkerFor short-circuits to "".
@@ -132,10 +132,10 @@ internal sealed class NumberingResolver
     {
         // Values outside 1..3999 are written as decimal digits.
         if (n < 1 || n > 3999) return n.ToString();
-        int[] kv = { 1000, 900, 500, 400, 100, 90, 50, 40, 10, 9, 5, 4, 1 };
-        string[] sb = { "M", "CM", "D", "CD", "C", "XC", "L", "XL", "X", "IX", "V", "IV", "I" };
+        int[] values = { 1000, 900, 500, 400, 100, 90, 50, 40, 10, 9, 5, 4, 1 };
+        string[] numerals = { "M", "CM", "D", "CD", "C", "XC", "L", "XL", "X", "IX", "V", "IV", "I" };
         var res = new StringBuilder();
-        for (int i = 0; i < kv.Length; i++) while (n >= kv[i]) { res.Append(sb[i]); n -= kv[i]; }
+        for (int i = 0; i < values.Length; i++) while (n >= values[i]) { res.Append(numerals[i]); n -= values[i]; }
         return res.ToString();
     }
 

@@ -289,15 +289,15 @@ internal sealed class EmfParser
                 case EMR_CREATEPEN:
                     // Pen width is taken at creation, so the transform in effect then decides its
                     // scaling, not the transform in effect when it draws.
-                    objs[I32(d, 0)] = (IGdiObject)CreatePen(gdi, I32(d, 4), I32(d, 8), I32(d, 16), tr);
+                    objs[I32(d, 0)] = CreatePen(gdi, I32(d, 4), I32(d, 8), I32(d, 16), tr);
                     break;
                 case EMR_EXTCREATEPEN:
                     // EXTCREATEPEN keeps the style, width and colour 20 bytes into its data, after
                     // its bitmap offset and size fields.
-                    objs[I32(d, 0)] = (IGdiObject)CreatePen(gdi, I32(d, 20), I32(d, 24), I32(d, 32), tr);
+                    objs[I32(d, 0)] = CreatePen(gdi, I32(d, 20), I32(d, 24), I32(d, 32), tr);
                     break;
                 case EMR_CREATEBRUSHINDIRECT:
-                    objs[I32(d, 0)] = (IGdiObject)gdi.CreateBrushIndirect(I32(d, 4), I32(d, 8), I32(d, 12));
+                    objs[I32(d, 0)] = gdi.CreateBrushIndirect(I32(d, 4), I32(d, 8), I32(d, 12));
                     break;
                 case EMR_EXTCREATEFONTINDIRECTW:
                     {
@@ -310,7 +310,7 @@ internal sealed class EmfParser
                         // the same way as pen widths.
                         int h = FontH(I32(d, 4), tr);
                         int w = FontW(I32(d, 8), tr);
-                        objs[idx] = (IGdiObject)gdi.CreateFontIndirect(h, w, I32(d, 12), I32(d, 16), I32(d, 20),
+                        objs[idx] = gdi.CreateFontIndirect(h, w, I32(d, 12), I32(d, 16), I32(d, 20),
                                 U8(d, 24) != 0, U8(d, 25) != 0, U8(d, 26) != 0, cs, U8(d, 28), U8(d, 29), U8(d, 30), U8(d, 31),
                                 Utf16FaceBytes(d, 32, 32));
                         break;
