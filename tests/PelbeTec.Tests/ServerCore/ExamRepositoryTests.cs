@@ -84,6 +84,16 @@ public class ExamRepositoryTests
     }
 
     [Fact]
+    public async Task A_candidate_edited_to_another_students_code_is_linked_to_that_student()
+    {
+        using var repo = await SeededAsync();
+        var c = (await repo.LoadCatalogAsync()).CandidatesBySbd["SV0003"];
+        await repo.UpdateCandidateFullAsync(c.Id, c.Sbd, c.FullName, "HS001", "", c.RoomId, c.SlotId, 0);
+        var cat = await repo.LoadCatalogAsync();
+        Assert.Equal(("HS001", cat.CandidatesBySbd["SV0001"].StudentId), (cat.CandidatesBySbd["SV0003"].StudentCode, cat.CandidatesBySbd["SV0003"].StudentId));
+    }
+
+    [Fact]
     public void A_shuffled_version_synced_again_keeps_the_places_its_answers_had()
     {
         // Answer 1 is fixed; the free answers stood at places 4, 0, 5, 2 and 3.
