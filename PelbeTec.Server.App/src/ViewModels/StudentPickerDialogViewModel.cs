@@ -42,6 +42,7 @@ public sealed partial class StudentPickerDialogViewModel : ObservableObject
     [ObservableProperty] private string _search = "";
     [ObservableProperty] private string? _selectedGroup;
     [ObservableProperty] private bool _allChecked;
+    private bool _resettingAll;
     [ObservableProperty] private string _status = "";
     [ObservableProperty] private bool _busy;
 
@@ -87,6 +88,7 @@ public sealed partial class StudentPickerDialogViewModel : ObservableObject
 
     partial void OnAllCheckedChanged(bool value)
     {
+        if (_resettingAll) return;
         // Only visible rows that are not already in the subject are ticked or cleared; rows hidden
         // by the filter keep their state.
         foreach (var s in Items.Where(s => !s.AlreadyIn)) s.IsSelected = value;
@@ -110,9 +112,11 @@ public sealed partial class StudentPickerDialogViewModel : ObservableObject
                              && !s.FullName.Contains(q, StringComparison.OrdinalIgnoreCase)) continue;
             Items.Add(s);
         }
-        // If AllChecked was true, resetting it clears the ticks on the rows now visible through
-        // OnAllCheckedChanged.
-        AllChecked = false;
+        // The select-all box resets on every filter without unticking any row; ticks on rows
+        // hidden by the filter stay set.
+        _resettingAll = true;
+        try { AllChecked = false; }
+        finally { _resettingAll = false; }
         UpdateStatus();
     }
 

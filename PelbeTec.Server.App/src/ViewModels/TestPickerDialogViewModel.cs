@@ -22,6 +22,7 @@ public sealed partial class TestPickerDialogViewModel : ObservableObject
 
     [ObservableProperty] private string _search = "";
     [ObservableProperty] private bool _allChecked;
+    private bool _resettingAll;
     [ObservableProperty] private string _status = "";
     [ObservableProperty] private bool _busy;
 
@@ -58,9 +59,11 @@ public sealed partial class TestPickerDialogViewModel : ObservableObject
                 continue;
             Items.Add(t);
         }
-        // If AllChecked was true, this change unticks every row now visible. Ticks on hidden rows
-        // stay.
-        AllChecked = false;
+        // The select-all box resets on every filter without unticking any row; ticks on hidden
+        // rows stay.
+        _resettingAll = true;
+        try { AllChecked = false; }
+        finally { _resettingAll = false; }
         UpdateStatus();
     }
 
@@ -70,6 +73,7 @@ public sealed partial class TestPickerDialogViewModel : ObservableObject
     partial void OnSearchChanged(string value) => ApplyFilter();
     partial void OnAllCheckedChanged(bool value)
     {
+        if (_resettingAll) return;
         // Only the visible rows change, so hidden selections are kept.
         foreach (var t in Items) t.IsSelected = value;
         UpdateStatus();
