@@ -7,6 +7,10 @@ namespace PelbeTec.Server.Core.Persistence;
 /// </summary>
 public sealed partial class ExamRepository : IDisposable
 {
+    /// <summary>Ids bound per "IN @ids" statement: Dapper expands one parameter per id, and this keeps a
+    /// statement under SQLite's cap on bound parameters.</summary>
+    private const int IdsPerStatement = 900;
+
     public async Task<IReadOnlyDictionary<long, IReadOnlyDictionary<int, string>>> GetAnswersForCandidatesAsync(IReadOnlyList<long> candidateIds, CancellationToken ct = default)
     {
         Dictionary<long, Dictionary<int, string>> acc = new();
@@ -19,7 +23,7 @@ public sealed partial class ExamRepository : IDisposable
         // SQLite caps bound parameters per statement, and Dapper expands "IN @ids" into one
         // parameter per id. Chunks of 900 keep each query under that cap, e.g. 2,000 ids run as
         // 900, 900 and 200.
-        foreach (long[] chunk in candidateIds.Chunk(900))
+        foreach (long[] chunk in candidateIds.Chunk(IdsPerStatement))
         {
             // Candidates with no stored answers get no rows here, so they are absent from the
             // result rather than mapped to an empty dictionary.
@@ -168,7 +172,7 @@ public async Task WriteBatchAsync(IReadOnlyList<PersistEvent> batch, Cancellatio
         await using SqliteConnection read = new(_connectionString);
         await read.OpenAsync(ct);
         List<(long, int, int)> list = new();
-        foreach (long[] chunk in candidateIds.Chunk(900))
+        foreach (long[] chunk in candidateIds.Chunk(IdsPerStatement))
         {
             IEnumerable<dynamic> rows = await read.QueryAsync("SELECT candidate_id, question_id, COUNT(*) AS c FROM answer_log WHERE candidate_id IN @ids GROUP BY candidate_id, question_id;", new { ids = chunk });
             foreach (dynamic row in rows)

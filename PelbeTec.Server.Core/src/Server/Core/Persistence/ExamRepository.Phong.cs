@@ -18,7 +18,7 @@ public sealed partial class ExamRepository
         if (ids.Count == 0) return;
         using var gate = await WriteLockAsync(ct);
         using var c = await OpenAsync(ct);
-        foreach (long[] chunk in ids.Chunk(900))
+        foreach (long[] chunk in ids.Chunk(IdsPerStatement))
             await c.ExecuteAsync("UPDATE candidate SET test_id=@t WHERE id IN @ids;", new { ids = chunk, t = testId });
     }
 
@@ -27,7 +27,7 @@ public sealed partial class ExamRepository
         if (ids.Count == 0) return;
         using var gate = await WriteLockAsync(ct);
         using var c = await OpenAsync(ct);
-        foreach (long[] chunk in ids.Chunk(900))
+        foreach (long[] chunk in ids.Chunk(IdsPerStatement))
             await c.ExecuteAsync(
                 "UPDATE student SET password=@p WHERE id IN (SELECT student_id FROM candidate WHERE id IN @ids AND student_id IS NOT NULL);",
                 new { ids = chunk, p = string.IsNullOrEmpty(password) ? null : password });
@@ -39,7 +39,7 @@ public sealed partial class ExamRepository
         using var gate = await WriteLockAsync(ct);
         using var c = await OpenAsync(ct);
         // The password is copied from the student's own code column inside SQLite, row by row.
-        foreach (long[] chunk in ids.Chunk(900))
+        foreach (long[] chunk in ids.Chunk(IdsPerStatement))
             await c.ExecuteAsync(
                 "UPDATE student SET password=code WHERE id IN (SELECT student_id FROM candidate WHERE id IN @ids AND student_id IS NOT NULL);",
                 new { ids = chunk });

@@ -239,7 +239,7 @@ ORDER BY st.code;";
             await using SqliteConnection c = await OpenAsync(ct);
             // Dapper expands @ids into one parameter per element, so the list is bound in chunks
             // that stay under SQLite's limit on the number of parameters.
-            foreach (long[] chunk in ids.Chunk(900))
+            foreach (long[] chunk in ids.Chunk(IdsPerStatement))
                 await c.ExecuteAsync("DELETE FROM candidate WHERE id IN @ids;", new { ids = chunk });
         }
     }
