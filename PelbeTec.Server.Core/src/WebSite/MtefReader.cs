@@ -773,8 +773,9 @@ namespace WebSite
         private List<EmbellRecord> ReadEmbellRecordList()
         {
             var embellishments = new List<EmbellRecord>();
-            Record? record;
-            while (!((record = ReadRecord()) is EndRecord))
+            // The list is read through ReadRecordList, so a character in it that carries its own
+            // embellishment list counts towards MaxRecordDepth too.
+            foreach (var record in ReadRecordList())
             {
                 if (record is EmbellRecord emb)
                     embellishments.Add(emb);

@@ -324,6 +324,34 @@ public sealed class WordImportTests : IDisposable
         Assert.Equal((96, 48), (bmp.Width, bmp.Height));
         Assert.Equal(SKColors.Black, bmp.GetPixel(48, 24));
         Assert.Equal(SKColors.White, bmp.GetPixel(2, 2));
+
+        // Characters whose embellishment lists each hold the next one, 300 deep, pass the reader's nesting limit.
+        var deep = new byte[] { 5, 1, 0, 7, 0, 0, 0 }.Concat(Enumerable.Repeat(new byte[] { 2, 1, 0x83, (byte)'x', 0 }, 300).SelectMany(r => r)).ToArray();
+        Assert.Throws<Exception>(() => new WebSite.MtefReader(deep));
+    }
+
+    [Fact]
+    public async Task Free_form_options_numbered_by_Word_start_again_under_each_question()
+    {
+        var docx = Docx("numbered.docx", (main, b) =>
+        {
+            main.AddNewPart<NumberingDefinitionsPart>().Numbering = new Numbering(
+                new AbstractNum(
+                    new Level(new StartNumberingValue { Val = 1 }, new NumberingFormat { Val = NumberFormatValues.Decimal }, new LevelText { Val = "Câu %1." }) { LevelIndex = 0 },
+                    new Level(new StartNumberingValue { Val = 1 }, new NumberingFormat { Val = NumberFormatValues.UpperLetter }, new LevelText { Val = "%2." }) { LevelIndex = 1 })
+                { AbstractNumberId = 0 },
+                new NumberingInstance(new AbstractNumId { Val = 0 }) { NumberID = 1 });
+            Paragraph N(string text, int level) => new(new ParagraphProperties(new NumberingProperties(
+                new NumberingLevelReference { Val = level }, new NumberingId { Val = 1 })), R(text));
+            b.Append(N("Thủ đô của Việt Nam là?", 0), N("Huế", 1), N("Hà Nội", 1), P("Đáp án: B"),
+                N("Hà Nội ở miền nào?", 0), N("Nam", 1), N("Bắc", 1), P("Đáp án: B"));
+        });
+
+        var t = await Import(docx);
+
+        Assert.All(t.Questions, q => Assert.Equal((sbyte)QuestionType.SingleChoice, q.QuestionType));
+        Assert.Equal(new[] { "Nam", "Bắc" }, t.Questions[1].Answers.Select(a => a.HtmlContent));
+        Assert.Equal(new[] { false, true }, t.Questions[1].Answers.Select(a => a.IsCorrected));
     }
 
     [Fact]
