@@ -21,8 +21,8 @@ internal sealed class NumberingResolver
     private readonly Dictionary<int, int> _numToAbstract = new();
     private readonly Dictionary<int, Dictionary<int, LevelDef>> _abstractLevels = new();
     /// <summary>
-    /// Counters are keyed by (numId, level), so each list and level counts on its own; a lower
-    /// level never resets when a higher one advances.
+    /// Counters are keyed by (numId, level), so each list and level counts on its own; when a
+    /// level advances, the deeper levels of that list start again from their Start.
     /// </summary>
     private readonly Dictionary<(int NumId, int Lvl), int> _counters = new();
     private readonly bool _available;
@@ -78,6 +78,7 @@ internal sealed class NumberingResolver
         // Start 3 gives 3, 4, 5.
         int current = _counters.TryGetValue(key, out var n) ? n + 1 : def.Start;
         _counters[key] = current;
+        foreach (var deeper in _counters.Keys.Where(k => k.NumId == numId.Value && k.Lvl > lvlIdx).ToList()) _counters.Remove(deeper);
         string value = FormatNumber(current, def.NumFmt);
         // Only this level's placeholder is replaced; for level index 2, "%3)" with value "c"
         // becomes "c)".
