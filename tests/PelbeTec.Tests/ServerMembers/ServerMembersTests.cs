@@ -47,6 +47,21 @@ public class ServerMembersTests
     }
 
     [Fact]
+    public void A_QTI_inline_choice_blank_takes_the_text_of_its_right_choice()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("pt-qti").FullName, "inline.xml");
+        File.WriteAllText(path, """
+<assessmentItem xmlns="http://www.imsglobal.org/xsd/imsqti_v2p1" identifier="IC1" title="Capital">
+  <responseDeclaration identifier="RESPONSE" cardinality="single" baseType="identifier"><correctResponse><value>C2</value></correctResponse></responseDeclaration>
+  <itemBody><p>The capital of France is <inlineChoiceInteraction responseIdentifier="RESPONSE">
+    <inlineChoice identifier="C1">Lyon</inlineChoice><inlineChoice identifier="C2">Paris</inlineChoice></inlineChoiceInteraction>.</p></itemBody>
+</assessmentItem>
+""");
+        var q = Assert.Single(Server.Core.FormatImport.QtiConverter.Convert(path, Path.GetDirectoryName(path)!).Test.Questions);
+        Assert.Equal("Paris", Assert.Single(q.Answers).HtmlContent);
+    }
+
+    [Fact]
     public async Task A_subject_is_added_and_configured()
     {
         await using var server = await StartAsync();

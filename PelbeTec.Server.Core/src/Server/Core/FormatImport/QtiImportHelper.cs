@@ -223,10 +223,14 @@ public static class QtiImportHelper
         {
             q.QuestionType = (byte)QuestionType.FillText;
             // For fill-in-the-blank questions the interactions stay in the HTML because the blanks
-            // sit inside the text. Each correct value becomes an answer.
+            // sit inside the text. Each correct value becomes an answer; an inline choice's
+            // identifier becomes that choice's text.
             q.Html = InnerHtml(itemBody);
             foreach (var cv in correctValues)
-                q.Answers.Add(new QtiAnswer { Html = cv, IsCorrect = true });
+            {
+                var choice = inlineChoice?.Descendants().FirstOrDefault(x => Normalize(x.Name.LocalName) == "inlinechoice" && Attr(x, "identifier") == cv);
+                q.Answers.Add(new QtiAnswer { Html = choice is null ? cv : InnerHtml(choice), IsCorrect = true });
+            }
         }
         else if (matchInteraction is not null)
         {
