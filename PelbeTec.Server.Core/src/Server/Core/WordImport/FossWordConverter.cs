@@ -200,9 +200,12 @@ namespace PelbeTec.Server.Core.WordImport
             {
                 if (attr.NamespaceUri != RelNs || string.IsNullOrEmpty(attr.Value)) continue;
                 var newId = MapId(src, dst, attr.Value, cache);
-                // When no mapping is found, the attribute keeps its source id.
+                // When no mapping is found, the attribute is removed, so no source id is left to
+                // point at a missing or unrelated part of the destination.
                 if (newId != null)
                     node.SetAttribute(new OpenXmlAttribute(attr.Prefix, attr.LocalName, attr.NamespaceUri, newId));
+                else
+                    node.RemoveAttribute(attr.LocalName, attr.NamespaceUri);
             }
     }
 
