@@ -171,15 +171,15 @@ public sealed partial class ExamRepository : IDisposable
 
     public sealed record AttachmentInfo(string Name, string MimeType, long? CandidateId);
 
-    public async Task<long?> AddAttachmentAsync(long? candidateId, string fileName, string mime, byte[] data, CancellationToken ct = default)
+    public async Task<long?> AddAttachmentAsync(int testId, long? candidateId, string fileName, string mime, byte[] data, CancellationToken ct = default)
     {
         using var c = Open();
-        var cmd = "INSERT INTO attachments (candidate_id, file_name, mime, data, sha256) VALUES (@c, @f, @m, @d, @s) RETURNING id;";
+        var cmd = "INSERT INTO attachments (test_id, candidate_id, file_name, mime, data, sha256) VALUES (@t, @c, @f, @m, @d, @s) RETURNING id;";
         // The hash is computed over the full byte array before the insert and stored beside the
         // data.
         var sha = System.Security.Cryptography.SHA256.HashData(data);
         long id = c.ExecuteScalar<long>(cmd,
-            new { c = candidateId, f = fileName, m = mime, d = data, s = sha });
+            new { t = testId, c = candidateId, f = fileName, m = mime, d = data, s = sha });
         return id;
     }
 
